@@ -1,0 +1,11 @@
+namespace CyvaRa.Wow
+{
+	/// <summary>
+	/// Whether the upgrade is always applied.
+	/// </summary>
+	public enum BibUpgradeModes
+	{
+		None,
+		Always
+	}
+}

@@ -1,0 +1,14 @@
+namespace CyvaRa.Wow.Simulator.Input
+{
+    /// <summary>
+    /// None is zero, meaning no spread by default.
+    /// </summary>
+    public enum DotSpreadModes
+    {
+        None,
+        Best,
+        Random,
+        ClearOrStack,
+        ClearOrRefresh
+    }
+}

@@ -1,0 +1,11 @@
+namespace CyvaRa.Wow.Simulator.Input
+{
+    /// <summary>
+    /// Auto is zero, the default list type.
+    /// </summary>
+    public enum RotationActionListTypes
+    {
+        Auto,
+        OnDemand
+    }
+}

@@ -1,0 +1,263 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.Net.Http;
+using System.Threading;
+using System.Threading.Tasks;
+using CyvaRa.OpenSource;
+using CyvaRa.Wow.Data;
+using CyvaRa.Wow.Simulator.Batch;
+using CyvaRa.Wow.Simulator.Config;
+using CyvaRa.Wow.Simulator.Data;
+using CyvaRa.Wow.Simulator.Optimize;
+using CyvaRa.Wow.Strats;
+
+namespace CyvaRa.Wow.Simulator.Services
+{
+    public class SimulationProcessor
+    {
+        private readonly TrSettings _settings;
+        private readonly WowSettings _wowSettings;
+        private readonly ISimDataProvider _provider;
+        private readonly IWowSimChunkQueueDatabase _chunkDb;
+        private readonly IWowSimChunkTableDatabase _chunkTableDb;
+        private readonly LruCache<string> _badChunkReports = new LruCache<string>(50);
+        public static int MAX_CHUNK_TIME_MS = 300000;
+
+        public SimulationProcessor(TrSettings settings, WowSettings wowSettings, ISimDataProvider provider, 
+            IWowSimChunkQueueDatabase chunkDb, IWowSimChunkTableDatabase chunkTableDb)
+        {
+            _settings = settings;
+            _wowSettings = wowSettings;
+            _provider = provider;
+            _chunkDb = chunkDb;
+            _chunkTableDb = chunkTableDb;
+        }
+
+        public async Task<(int, int, long, string)> GetChunkStatusAsync(string reportId, string chunkTableName)
+        {
+            int chunks = 0;
+            int chunksDone = 0;
+            int runsDone = 0;
+            long totalMs = 0;
+            string errorId = null;
+            DateTime? startDate = null, endDate = null;
+            await _chunkTableDb.ProcessPartitionAsync<SimBatchChunkStatus>(
+                chunkTableName,
+                reportId + "_status",
+                (chunkStatus, row) =>
+                {
+                    chunks++;
+                    if (chunkStatus.Error)
+                    {
+                        // An errored chunk still counts toward chunks but adds no runs or dates,
+                        // and returning true ends the scan.
+                        errorId = chunkStatus.ErrorId ?? "unknown";
+                        return true;
+                    }
+
+                    runsDone += chunkStatus.Completed;
+                    if (startDate == null)
+                    {
+                        startDate = chunkStatus.StartDate;
+                    }
+                    else if (chunkStatus.StartDate < startDate)
+                    {
+                        startDate = chunkStatus.StartDate;
+                    }
+                    if (endDate == null)
+                    {
+                        endDate = chunkStatus.EndDate;
+                    }
+                    else if (chunkStatus.EndDate > endDate)
+                    {
+                        endDate = chunkStatus.EndDate;
+                    }
+
+                    if (chunkStatus.Completed >= chunkStatus.Total) chunksDone++;
+                    return false;
+                });
+
+            // With no successful chunk, or a chunk lacking dates, the elapsed time is left at
+            // zero.
+            if (startDate == null || endDate == null) totalMs = 0;
+            else totalMs = Convert.ToInt64((endDate.Value - startDate.Value).TotalMilliseconds);
+            return (chunksDone, runsDone, totalMs, errorId);
+        }
+
+        private async Task<SimReport> ScoopAsync(CharacterComplete charComplete, SimPayload payload, SimReport report, SimRunSetup runSetup, string chunkQueueName, string chunkTableName, string csvFolder, Action<SimStatusMessage> status, CancellationToken canceller)
+        {
+            // Reports run on the global network are not merged here.
+            if (report.IsGlobalNetwork == true) return null;
+
+            var (chunksDone, runsDone, totalMs, errorId) = await GetChunkStatusAsync(report.Id, chunkTableName);
+            if (errorId != null) return null;
+            // Finishing only starts once every chunk reports Completed >= Total; an error in any
+            // chunk stops the scoop entirely.
+            if (chunksDone == report.BatchChunks.Length)
+            {
+                return await FinishAsync(report, runSetup, payload, charComplete, totalMs, chunkQueueName, chunkTableName, csvFolder, status, canceller);
+            }
+            else
+            {
+                // The message reads summary_{runs done}_{total runs}, e.g. summary_300_1000.
+                status(new SimStatusMessage() { ReportId = report.Id, Message = $"summary_{runsDone}_{report.BatchRuns}", IsGlobalNetwork = report.IsGlobalNetwork == true });
+                return null;
+            }
+        }
+
+        public async Task<SimReport> FinishAsync(string reportId, long totalMs, string chunkQueueName, string chunkTableName, string csvFolder, Action<SimStatusMessage> status, CancellationToken canceller)
+        {
+            var report = await _provider.GetReportAsync(reportId);
+            var runSetup = report.RunSetup;
+            var profile = runSetup.Setup.ProfileCollection?.ActiveProfile();
+            if (profile == null)
+            {
+                throw new ArgumentException("No active spec profile was provided in the SimSetup.");
+            }
+
+            var payload = await _provider.CreatePayloadAsync(report.RunSetup);
+            var charComplete = new CharacterComplete(profile);
+            charComplete.Initialize(payload);
+            return await FinishAsync(report, runSetup, payload, charComplete, totalMs, chunkQueueName, chunkTableName, csvFolder, status, canceller);
+        }
+
+        private async Task<SimReport> FinishAsync(SimReport report, SimRunSetup runSetup, SimPayload payload,
+            CharacterComplete charComplete, long totalMs, string chunkQueueName, string chunkTableName, string csvFolder,
+            Action<SimStatusMessage> status, CancellationToken canceller)
+        {
+            var timer = Stopwatch.StartNew();
+            // A new GUID suffix keeps two finishes of the same report from writing the same file.
+            var csvFileName = report.Id + "_" + Guid.NewGuid().ToString("N");
+            var csvPath = Path.Combine(csvFolder, csvFileName + ".csv");
+
+            // The writer must be disposed before compressing so all buffered rows reach the file.
+            using (var fs = File.Create(csvPath))
+            using (var sw = new StreamWriter(fs))
+            {
+                await _chunkTableDb.ProcessPartitionAsync<string>(
+                    chunkTableName,
+                    report.Id + "_data",
+                    (data, row) =>
+                    {
+                        // Rows ending in the ~~ marker drop their last comma-separated field
+                        // before being written.
+                        if (data.EndsWith("~~"))
+                        {
+                            data = data.Substring(0, data.LastIndexOf(','));
+                        }
+
+                        sw.WriteLine(data);
+                        return false;
+                    });
+            }
+
+            // Compress CSV
+            var gzPath = csvPath + ".gz";
+            using (var fs = File.OpenRead(csvPath))
+            {
+                using (var fs2 = File.Create(gzPath))
+                {
+                    using (var gs = new GZipStream(fs2, CompressionMode.Compress))
+                    {
+                        fs.CopyTo(gs);
+                    }
+                }
+            }
+
+            // upload gz file to the database
+            using (var fs = File.OpenRead(gzPath))
+            {
+                await _provider.UpdateReportCsvAsync(report.Id, fs);
+            }
+
+            bool completed = false;
+            if (report.IsGearStrat2 == true)
+            {
+                report.BatchRunsCompleted = report.BatchRuns;
+                // Fill CSV List
+                var sequencer = new SimBatchSequencer(_settings, _provider, payload, charComplete, _chunkDb, _wowSettings);
+                var csvList = sequencer.LoadBatchFromFile(csvPath);
+                // Files are deleted after the batch has been loaded into memory; in development
+                // they are kept for inspection.
+                if (!_settings.IsDevelopment)
+                {
+                    try { if (File.Exists(csvPath)) File.Delete(csvPath); } catch { }
+                    try { if (File.Exists(gzPath)) File.Delete(gzPath); } catch { }
+                }
+                var wowParams = runSetup.Setup.Parameters;
+                var batchParams = runSetup.Setup.BatchParameters;
+                // A zero or negative ally item level falls back to the character's average.
+                if (wowParams.AllyItemLevel <= 0)
+                {
+                    wowParams.AllyItemLevel = charComplete.AverageItemLevel();
+                }
+
+                // A run count mismatch is tolerated only when the strategy updates an existing
+                // report.
+                if (csvList != report.BatchRuns)
+                {
+                    if (string.IsNullOrEmpty(batchParams.StratParameters.UpdateReportId))
+                        throw new InvalidOperationException($"Expected {report.BatchRuns} runs, but only found data for {csvList}.");
+                }
+
+                completed = await sequencer.RunAsync(wowParams, batchParams, chunkQueueName, report, csvFolder, status, canceller);
+                if (!completed)
+                {
+                    throw new InvalidOperationException($"Gearing Strategy returned disallowed state.");
+                }
+            }
+            else
+            {
+                if (!_settings.IsDevelopment)
+                {
+                    try { if (File.Exists(csvPath)) File.Delete(csvPath); } catch { }
+                    try { if (File.Exists(gzPath)) File.Delete(gzPath); } catch { }
+                }
+                completed = true;
+            }
+
+            if (completed)
+            {
+                timer.Stop();
+                report.Status = SimRunStatuses.Completed;
+                // Reported time is the chunk span plus the time spent merging, uploading and
+                // running the strategy here.
+                report.BatchTimeMs = totalMs + timer.ElapsedMilliseconds;
+                await _provider.UpdateReportAsync(report);
+                // Dalek completion is signalled only after the report is saved.
+                if (report.DalekId != null)
+                {
+                    await _provider.DalekCompletedAsync(report.DalekId, report.Id);
+                }
+            }
+
+            // Null means the report did not reach the completed state.
+            return completed ? report : null;
+        }
+
+        private async Task HandleErrorAsync(Exception ex, SimReport report)
+        {
+            var realEx = ex.GetFirstReal();
+            string logId = null;
+            // Non-critical exceptions are not logged, so logId stays null.
+            if (!(realEx is INonCriticalException))
+            {
+                logId = _provider.LogException(realEx);
+            }
+
+            var type = realEx is ChillTimeoutException ? SimRunErrorTypes.ChillFactorTooLow : SimRunErrorTypes.Default;
+            // Full exception text, including stack, is stored only in development or the Dev2
+            // beta; otherwise only the innermost message.
+            var errMsg = _settings.IsDevelopment || _settings.ClosedBetaVersion == "Dev2" ? ex.ToString() : realEx.Message;
+            report.SetErrorState(type, logId, errMsg);
+            await _provider.UpdateReportAsync(report);
+            if (report.DalekId != null)
+            {
+                await _provider.DalekCompletedAsync(report.DalekId, report.Id);
+            }
+        }
+    }
+}

@@ -1,0 +1,13 @@
+namespace CyvaRa.Wow.Simulator
+{
+    /// <summary>
+    /// None is zero and so is what a fresh field holds.
+    /// </summary>
+    public enum SimSequenceTypes
+    {
+        None,
+        GearingStrategy,
+        Custom,
+        TankParameters
+    }
+}

@@ -1,0 +1,12 @@
+namespace CyvaRa.Wow.Simulator
+{
+    /// <summary>
+    /// None is zero, the default when no pattern is set.
+    /// </summary>
+    public enum SimTankHealerPatterns
+    {
+        None,
+        HeavyDamage,
+        LightDamage
+    }
+}
