@@ -3,6 +3,11 @@ using System.Threading.Tasks;
 namespace CyvaRa
 {
   /// <summary>
+  /// The database that holds the general purpose tables and blobs.
+  /// </summary>
+  public interface IGeneralDatabase : INoSqlDatabase { }
+
+  /// <summary>
   /// General purpose database. 
   /// Used for some low-rate blob and tables that aren't otherwise tied to a specific service.
   /// </summary>

@@ -5,6 +5,9 @@ using System.Threading.Tasks;
 
 namespace CyvaRa
 {
+    // The database that backups of other databases are written to
+    public interface IBackupDatabase : INoSqlDatabase { }
+
     // The interface all NoSql databases make available
     public interface INoSqlDatabase
     {

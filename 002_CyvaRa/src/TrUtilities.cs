@@ -494,7 +494,7 @@ namespace CyvaRa
         public static Task UpdateGzippedBlobAsync<T>(this INoSqlDatabase db, string container, string blobId, T data)
         {
             // The content encoding passed with the stream must stay gzip so readers decompress it.
-            var stream = JsonUtility.SerializeObjectToGzippedStream(data, dataIsFinished: true);
+            var stream = JsonUtility.SerializeObjectToGzippedStream(data);
             return db.UpdateBlobFromStreamAsync(container, blobId, stream, contentType: "application/json", contentEncoding: "gzip");
         }
     }

@@ -3,6 +3,11 @@ using System;
 namespace CyvaRa
 {
   /// <summary>
+  /// Marks an exception that is expected in normal use and is not reported as an error.
+  /// </summary>
+  public interface INonCriticalException { }
+
+  /// <summary>
   /// Non-critical format exception.
   /// </summary>
   public class ChillFormatException : FormatException, INonCriticalException
