@@ -57,6 +57,15 @@ namespace fenvelin
 
         public SimWorker Worker { get; private set; }
 
+        // The running state the simulation source shares with the worker.
+        public SimWorker.RunningSim Sim => Worker.Sim;
+        public bool QueueBusy { get => Worker.QueueBusy; set => Worker.QueueBusy = value; }
+        public bool WorkerRunning => Worker.WorkerRunning;
+        public bool GlobalNetworkWorkerRunning => Worker.GlobalNetworkWorkerRunning;
+        public bool PokeWorkerQueue { set => Worker.PokeWorkerQueue = value; }
+        public bool PokeGloQueue { set => Worker.PokeGloQueue = value; }
+        public Action<SimWorker.RunningSim, int> UpdateReference => Worker.UpdateReference;
+
         internal SasInfo QueueInfo;
         internal SasInfo ChunkQueueInfo;
         internal SasInfo ChunkTableInfo;
@@ -130,7 +139,7 @@ namespace fenvelin
                 throw;
             }
 
-            Processor = new SimulationProcessor(TrOptions, WowOptions, Provider, DbChunkQueue, DbChunkTable);
+            Processor = new SimulationProcessor(TrOptions.Value, WowOptions.Value, Provider, DbChunkQueue, DbChunkTable);
 
             if (GnChunkQueueInfo != null)
             {
@@ -138,7 +147,7 @@ namespace fenvelin
                 DbGnLockTable = new AzureNoSqlDatabase(new AzureCredentials(GnLockTableInfo.Account, GnLockTableInfo.Token));
             }
             // The global-network processor is always built, even when its queue is null.
-            var gnProcessor = new SimulationProcessor(TrOptions, WowOptions, Provider, DbGnChunkQueue, null);
+            var gnProcessor = new SimulationProcessor(TrOptions.Value, WowOptions.Value, Provider, DbGnChunkQueue, null);
             Source = new ClientSimulationSource(this, DbQueue, DbChunkQueue, DbChunkTable, DbGnChunkQueue, DbGnLockTable);
             Notifier = new WebSimNotifier(WowOptions, Logger);
 
@@ -267,6 +276,19 @@ namespace fenvelin
             public Dictionary<string, int> RuntimeMs { get; set; }
         }
 
+        /// <summary>
+        /// The simulation source reads the queue and table names from the settings; each credential
+        /// set names its resource. Call under QueueLock.
+        /// </summary>
+        private void UpdateStorageNames()
+        {
+            WowOptions.Value.CpuSimQueueName = QueueInfo?.Name;
+            WowOptions.Value.ChunkQueueName = ChunkQueueInfo?.Name;
+            WowOptions.Value.ChunkTableName = ChunkTableInfo?.Name;
+            WowOptions.Value.GlobalNetworkChunkQueueName = GnChunkQueueInfo?.Name;
+            WowOptions.Value.GlobalNetworkLockTableName = GnLockTableInfo?.Name;
+        }
+
         public async Task CheckConnectionAsync()
         {
             await HttpWeb.GetAsync("api/wow/client/ping");
@@ -296,6 +318,7 @@ namespace fenvelin
                 ChunkTableInfo = rsp.ChunkTableInfo;
                 GnChunkQueueInfo = rsp.GnChunkQueueInfo;
                 GnLockTableInfo = rsp.GnLockTableInfo;
+                UpdateStorageNames();
                 UpdateMedianRuntimes(rsp.RuntimeMs);
                 _isConnected = true;
             }
@@ -343,7 +366,7 @@ namespace fenvelin
                             {
                                 ClientId = UserOptions.Value.ClientId,
                                 ClientRuntimeSec = UserOptions.Value.ClientRuntimeMs,
-                                IsGlobalNetwork = (UserOptions.Value.GlobalNetworkRunMode != RunModes.Off),
+                                IsGlobalNetwork = (UserOptions.Value.GlobalNetworkRunMode != RunModes.None),
                                 GlobalNetworkSec = _glonetSec,
                                 GlobalNetworkIterations = _glonetIterations
                             };
@@ -370,6 +393,7 @@ namespace fenvelin
                                 ChunkTableInfo = rsp.ChunkTableInfo;
                                 GnChunkQueueInfo = rsp.GnChunkQueueInfo;
                                 GnLockTableInfo = rsp.GnLockTableInfo;
+                                UpdateStorageNames();
                                 DbQueue.RefreshCredentials(new AzureCredentials(QueueInfo.Account, QueueInfo.Token));
                                 if (DbChunkQueue != null && ChunkQueueInfo != null)
                                 {

@@ -71,7 +71,7 @@ namespace fenvelin {
 					// When the global network is on and inside its hours, this loop hands off to
 					// GloNetListenAsync and exits, so normal queue polling stops until ListenAsync
 					// is called again.
-					if ((_client.UserOptions.Value.GlobalNetworkRunMode != RunModes.Off) &&
+					if ((_client.UserOptions.Value.GlobalNetworkRunMode != RunModes.None) &&
 						(IsInGloNetActiveHours(_client.UserOptions.Value.GlobalNetworkSchedule))) {
 						_ = GloNetListenAsync(chunkAction, status, canceller);
 						break;
@@ -223,6 +223,11 @@ namespace fenvelin {
 			CancellationTokenSource localGloNetTokenSource=null;
 			Task localGloNetTask=null;
 
+			// global network names are served by the global network stores
+			var isGloNet = chunkQueueName == _client.WowOptions.Value.GlobalNetworkChunkQueueName;
+			var chunkDb = isGloNet ? _gnChunkDb : _chunkDb;
+			var lockTableDb = isGloNet ? _gnLockTableDb : _chunkTableDb;
+
 			// return false for failure
 			// return true if it worked
 
@@ -237,7 +242,7 @@ namespace fenvelin {
 
 					//sleep gives the message time to spread through the network
 					await Task.Delay(250, canceller);
-					var message = await _chunkDb.PeekTrMessageAsync(chunkQueueName, cTokenSource.Token);
+					var message = await chunkDb.PeekTrMessageAsync(chunkQueueName, cTokenSource.Token);
 					if (canceller.IsCancellationRequested) {
 						break;
 					}
@@ -264,7 +269,7 @@ namespace fenvelin {
 					cTokenSource?.Dispose();
 					cTokenSource = null;
 					cTokenSource = new CancellationTokenSource(5000);
-					await ChunkQueueHelpers.ExecuteChunkMessageAsync(_chunkTableDb, _db, chunkQueueName, _client.WowOptions.Value.SimEndpointBase,
+					await ChunkQueueHelpers.ExecuteChunkMessageAsync(lockTableDb, chunkDb, chunkQueueName, chunkTableName,
 						TimeSpan.FromSeconds(25), message, _client.UserOptions.Value.Username, chunkAction, cTokenSource.Token);
 
 					// keep trying to get overflow if we have some, once that's done we take more regular batches until
@@ -277,7 +282,7 @@ namespace fenvelin {
 
 					// Receives with a 60 second visibility timeout; a missing or different message
 					// means the remote runner took over, so this exits without cancelling glonet.
-					message = await _chunkDb.ReceiveTrMessageAsync(chunkQueueName, TimeSpan.FromSeconds(60), canceller);
+					message = await chunkDb.ReceiveTrMessageAsync(chunkQueueName, TimeSpan.FromSeconds(60), canceller);
 					if (canceller.IsCancellationRequested) {
 						break;
 					}
@@ -301,7 +306,7 @@ namespace fenvelin {
 					cTokenSource?.Dispose();
 					cTokenSource = null;
 					cTokenSource = new CancellationTokenSource(5000);
-					await ChunkQueueHelpers.ExecuteChunkMessageAsync(_chunkTableDb, _db, chunkQueueName, _client.WowOptions.Value.SimEndpointBase,
+					await ChunkQueueHelpers.ExecuteChunkMessageAsync(lockTableDb, chunkDb, chunkQueueName, chunkTableName,
 						TimeSpan.FromSeconds(25), message, _client.UserOptions.Value.Username, chunkAction, cTokenSource.Token);
 
 					return true;
@@ -379,7 +384,7 @@ namespace fenvelin {
 				//check to exit global network mode
 				bool work;
 				lock (_client.QueueLock) {
-					if (_client.UserOptions.Value.GlobalNetworkRunMode == RunModes.Off || !IsInGloNetActiveHours(_client.UserOptions.Value.GlobalNetworkSchedule)) {
+					if (_client.UserOptions.Value.GlobalNetworkRunMode == RunModes.None || !IsInGloNetActiveHours(_client.UserOptions.Value.GlobalNetworkSchedule)) {
 						break;
 					}
 				}
@@ -417,7 +422,7 @@ namespace fenvelin {
 				//do our gloNetmodeCheck
 				lock (_client.QueueLock) {
 
-					if (_client.UserOptions.Value.GlobalNetworkRunMode == RunModes.Off || !IsInGloNetActiveHours(_client.UserOptions.Value.GlobalNetworkSchedule)) {
+					if (_client.UserOptions.Value.GlobalNetworkRunMode == RunModes.None || !IsInGloNetActiveHours(_client.UserOptions.Value.GlobalNetworkSchedule)) {
 						return false;
 					}
 				}

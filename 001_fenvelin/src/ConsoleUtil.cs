@@ -42,7 +42,7 @@ namespace fenvelin {
 		/// Returns the chosen index, or -1 on Escape when allowed. Up and Down clamp at the ends,
 		/// and the menu rows are always cleared afterwards.
 		/// </summary>
-		public static int ReadMenuChoice(int startPos, bool allowEscape, string[] choices) {
+		public static int ReadMenuChoice(int startPos, bool allowEscape, params string[] choices) {
 			// get 1 past top of console
 			Program.TemporaryHeight += choices.Length;
 			var cursorOffset = Console.CursorTop;

@@ -28,7 +28,8 @@ namespace fenvelin
             _wowSettings = wowSettings;
             _httpWeb = httpWeb;
             _debug = debug;
-            _httpCdn = new HttpClient { BaseAddress = new Uri(STATIC_URL) };
+            // The setting (WowSettings:ClientStaticUrl) points the download elsewhere; it needs the trailing slash.
+            _httpCdn = new HttpClient { BaseAddress = new Uri(wowSettings.Value.ClientStaticUrl ?? STATIC_URL) };
         }
 
         string VersionFolder(int ver)

@@ -196,7 +196,7 @@ namespace fenvelin
             // Sources added later override earlier ones, so values in the saved settings file take
             // precedence over the built-in host defaults. The file is optional and may have just
             // been deleted.
-            IConfiguration config = new ConfigurationBuilder()
+            IConfigurationRoot config = new ConfigurationBuilder()
                 .AddInMemoryCollection(new Dictionary<string, string>
                 {
                     ["WowSettings:SimNotifierHost"] = NOTIFY_HOST,

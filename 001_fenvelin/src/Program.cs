@@ -5,13 +5,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
-using garmetra.def;
-using fenvelin.Models;
-using fenvelin.Wow;
-using garmetra.dalek;
-using garmetra.dalek.Data;
-using fenvelin.Saved;
-using fenvelin.Web;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
@@ -23,7 +16,6 @@ using CyvaRa.Wow.Simulator;
 using CyvaRa.Wow.Simulator.Config;
 using CyvaRa.Wow.Simulator.Data;
 using CyvaRa.Wow.Simulator.Input;
-using CyvaRa.Wow.Simulator.Local;
 using CyvaRa.Wow.Simulator.Parser;
 
 namespace fenvelin
@@ -75,6 +67,112 @@ namespace fenvelin
             return value;
         }
 
+        // The downloaded tables are per quality (Budget keyed by quality number, the shield and
+        // weapon tables indexed by it). These lookups take no quality, so they read the epic one.
+        private const int SCALE_QUALITY = (int)ItemQualities.Epic;
+
+        public int EffectBudget(int ilvl)
+        {
+            return RawScaleData(ilvl).EffectBudget;
+        }
+
+        public int Budget(int ilvl, int gameSlotType)
+        {
+            // Slot types outside 0 to 4 yield 0, as on the server.
+            if (gameSlotType < 0 || gameSlotType > 4)
+            {
+                return 0;
+            }
+            return RawScaleData(ilvl).Budget[SCALE_QUALITY][gameSlotType];
+        }
+
+        /// <summary>
+        /// The server's search over the levels in order: an exact budget gives its level, otherwise
+        /// the level is interpolated between the last level below the budget and the first above.
+        /// </summary>
+        public int TrinketBudgetToItemLevel(int budget)
+        {
+            var ret = 0;
+            var retBudget = 0;
+            foreach (var ilvl in _rawScaleData.Keys.OrderBy(x => x))
+            {
+                var b = Budget(ilvl, 0);
+                if (b < budget)
+                {
+                    ret = ilvl;
+                    retBudget = b;
+                }
+                else if (b == budget)
+                {
+                    return ilvl;
+                }
+                else
+                {
+                    var frac = (budget - retBudget) / (double)(b - retBudget);
+                    return Convert.ToInt32(ret + frac * (ilvl - ret));
+                }
+            }
+            throw new ArgumentOutOfRangeException("budget was too high to look up item level.");
+        }
+
+        public double Armor(int ilvl, int armorType)
+        {
+            // Armor types outside 0 to 3 yield 0, as on the server.
+            if (armorType < 0 || armorType > 3)
+            {
+                return 0;
+            }
+            return RawScaleData(ilvl).Armor[armorType];
+        }
+
+        public double ShieldArmor(int ilvl)
+        {
+            return RawScaleData(ilvl).ShieldArmor[SCALE_QUALITY];
+        }
+
+        /// <summary>
+        /// The client's scale data carries no block values; nothing the client runs asks for them.
+        /// </summary>
+        public double ShieldBlockAmount(int ilvl)
+        {
+            throw new NotSupportedException("The client's scale data has no shield block amounts.");
+        }
+
+        public double WeaponDps(int ilvl, ItemSubclasses subclass, bool isCaster)
+        {
+            var data = RawScaleData(ilvl);
+            switch (subclass)
+            {
+                case ItemSubclasses.OneHand:
+                case ItemSubclasses.MainHand:
+                case ItemSubclasses.OffHand:
+                    return (isCaster ? data.OneHandCasterDps : data.OneHandDps)[SCALE_QUALITY];
+                case ItemSubclasses.TwoHand:
+                    return (isCaster ? data.TwoHandCasterDps : data.TwoHandDps)[SCALE_QUALITY];
+                case ItemSubclasses.Ranged:
+                    return data.RangedDps[SCALE_QUALITY];
+                case ItemSubclasses.Wand:
+                    return data.WandDps[SCALE_QUALITY];
+                default:
+                    return 0;
+            }
+        }
+
+        public double ScaleTrinket(int ilvl, double coefficient)
+        {
+            return WowConstants.ApplyBudgetMultiplier(coefficient, Budget(ilvl, 0));
+        }
+
+        public double ScaleTrinketEffect(int ilvl, double coefficient)
+        {
+            return WowConstants.ApplyBudgetMultiplier(coefficient, EffectBudget(ilvl));
+        }
+
+        public double ScaleTrinketRating(int ilvl, double coefficient, Slots slot = Slots.Trinket1)
+        {
+            return WowConstants.ApplyRatingMultiplier(coefficient, Budget(ilvl, 0), slot, ilvl);
+        }
+
         public async Task<SimPayload> CreatePayloadAsync(SimRunSetup runSetup)
         {
             var payload = new SimPayload();
@@ -105,12 +203,12 @@ namespace fenvelin
                     payload.Mechanics[version.Id] = inMemory;
             }
             payload.Items = new Dictionary<string, Item>();
-            payload.ItemMetadata = new Dictionary<int, ItemMetadata>();
+            payload.ItemMetadatas = new Dictionary<int, ItemMetadata>();
             payload.ItemSets = new Dictionary<int, ItemSet>();
             payload.Enchants = new Dictionary<int, Enchant>();
             payload.Gems = new Dictionary<string, Item>();
             local.Items = new Dictionary<string, Item>();
-            local.ItemMetadata = new Dictionary<int, ItemMetadata>();
+            local.ItemMetadatas = new Dictionary<int, ItemMetadata>();
             local.ItemSets = new Dictionary<int, ItemSet>();
             local.Enchants = new Dictionary<int, Enchant>();
             local.Gems = new Dictionary<string, Item>();
@@ -157,7 +255,7 @@ namespace fenvelin
                         var gemId = kv.Value.GemIds[j];
                         // Empty and "0" gem ids mean an empty socket and are skipped.
                         if (!string.IsNullOrEmpty(gemId) && gemId != "0")
-                            dirty |= CheckCache(gemId, _gemCache, payload.Gems, local.Gems) == null;
+                            dirty |= CheckCache(gemId, _gemCache, payload.Items, local.Gems) == null;
                     }
                 }
 
@@ -185,7 +283,7 @@ namespace fenvelin
                     // Metadata is keyed by the first part of the unique id, and the item itself by
                     // the full unique id.
                     var id = ItemBase.SplitUniqueId(itemId);
-                    dirty |= CheckCache(id.Item1, _metaCache, payload.ItemMetadata, local.ItemMetadata) == null;
+                    dirty |= CheckCache(id.Item1, _metaCache, payload.ItemMetadatas, local.ItemMetadatas) == null;
                     var foundItem = CheckCache(itemId, _itemCache, payload.Items, local.Items);
                     if (foundItem == null)
                         dirty = true;
@@ -195,7 +293,7 @@ namespace fenvelin
                             dirty |= CheckCache(foundItem.SetId.Value, _setCache, payload.ItemSets, local.ItemSets) == null;
                     }
                 }
-                foreach (var setId in batch.GetReferencedItemSetIds(character.SubSpec))
+                foreach (var setId in SimBatchParameters.GetReferencedItemSetIds(batch, character.SubSpec))
                 {
                     if (setId == 0)
                         continue;
@@ -242,9 +340,9 @@ namespace fenvelin
                     _itemCache.Add(v.Key, v.Value);
                 }
 
-                foreach (var v in local.ItemMetadata.If().Where(x => x.Value != null))
+                foreach (var v in local.ItemMetadatas.If().Where(x => x.Value != null))
                 {
-                    payload.ItemMetadata[v.Key] = v.Value;
+                    payload.ItemMetadatas[v.Key] = v.Value;
                     _metaCache.Add(v.Key.ToString(), v.Value);
                 }
 
@@ -262,7 +360,7 @@ namespace fenvelin
 
                 foreach (var v in local.Gems.If().Where(x => x.Value != null))
                 {
-                    payload.Gems[v.Key] = v.Value;
+                    payload.Items[v.Key] = v.Value;
                     _gemCache.Add(v.Key, v.Value);
                 }
 
@@ -355,7 +453,7 @@ namespace fenvelin
                     $"api/wow/client/report/chunk/{_userSettings.Value.ClientId}?{UserQuery()}");
                 // The serialized result is passed through GameText with the client id and the MD5
                 // instance, then gzipped and sent as text/plain.
-                var g = new Item().GameText(_userSettings.Value.ClientId, JsonUtility.SerializeObject(result, false, true, true), _m);
+                var g = _wowSettings.Value.GameText(_userSettings.Value.ClientId, JsonUtility.SerializeObject(result, false, true, true), _m);
                 using (var resStream = new MemoryStream(Encoding.UTF8.GetBytes(g)))
                 using (var resZip = new MemoryStream())
                 {
@@ -384,7 +482,7 @@ namespace fenvelin
             {
                 var req = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Delete,
                     $"api/wow/client/report/chunk/{_userSettings.Value.ClientId}?{UserQuery()}");
-                var g = new Item().GameText(_userSettings.Value.ClientId, JsonUtility.SerializeObject(result, false, true, true), _m);
+                var g = _wowSettings.Value.GameText(_userSettings.Value.ClientId, JsonUtility.SerializeObject(result, false, true, true), _m);
                 using (var resStream = new MemoryStream(Encoding.UTF8.GetBytes(g)))
                 using (var resZip = new MemoryStream())
                 {
@@ -407,6 +505,11 @@ namespace fenvelin
         public Task<string> LogExceptionAsync(Exception ex)
         {
             return _logger.LogExceptionAsync(ex);
+        }
+
+        public string LogException(Exception ex)
+        {
+            return _logger.LogExceptionAsync(ex).GetAwaiter().GetResult();
         }
 
         /// <summary>

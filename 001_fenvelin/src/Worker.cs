@@ -279,8 +279,8 @@ namespace fenvelin
                 Console.WriteLine("last completed run:");
                 Console.Write("  status:   ");
                 ConsoleUtil.WriteColored(_lastReport.Status.ToString(),
-                    _lastReport.Status == SimRunStatuses.Success ? ConsoleColor.Green :
-                    _lastReport.Status == SimRunStatuses.Fail ? ConsoleColor.Red :
+                    _lastReport.Status == SimRunStatuses.Completed ? ConsoleColor.Green :
+                    _lastReport.Status == SimRunStatuses.Error ? ConsoleColor.Red :
                     ConsoleColor.Yellow);
                 Console.WriteLine();
                 Console.WriteLine($"  url:      http://{_services.WowOptions.Value.SimWebHost}/wow/simulator/report/{_lastReport.Id}");

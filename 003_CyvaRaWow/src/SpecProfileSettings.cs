@@ -17,5 +17,7 @@ namespace CyvaRa.Wow
         public PotionTypes Potion { get; set; } = PotionTypes.PrimaryStat;
 
         public bool AugmentRune { get; set; } = true;
+
+        public GameModes GameMode { get; set; }
     }
 }

@@ -17,6 +17,10 @@ namespace CyvaRa.Wow
 		public string SimNotifierHost { get; set; }
 		public string SimWebHost { get; set; }
 		public string SimCsvUrl { get; set; }
+		/// <summary>
+		/// Where the client driver downloads client versions; null means the built-in address.
+		/// </summary>
+		public string ClientStaticUrl { get; set; }
 		public bool SimCanBatch { get; set; }
 		public string WarcraftLogsApiKey { get; set; }
 
@@ -65,5 +69,14 @@ namespace CyvaRa.Wow
 		public int SimulationMaxTimeSec { get; set; } = 60;
 		public int SimulationMaxIterations { get; set; } = 20000;
 		public int SimulationPollingInterval { get; set; } = 4;
+
+		/// <summary>
+		/// Storage names a simulation client works on, handed out by the server with their access tokens.
+		/// </summary>
+		public string CpuSimQueueName { get; set; }
+		public string ChunkQueueName { get; set; }
+		public string ChunkTableName { get; set; }
+		public string GlobalNetworkChunkQueueName { get; set; }
+		public string GlobalNetworkLockTableName { get; set; }
 	}
 }

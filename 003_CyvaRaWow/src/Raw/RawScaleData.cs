@@ -10,6 +10,11 @@ namespace CyvaRa.Wow.Raw
         /// </summary>
         public Dictionary<int, int[]> Budget { get; set; }
 
+        /// <summary>
+        /// Budget for item effects (procs and use effects), much smaller than the stat budgets.
+        /// </summary>
+        public int EffectBudget { get; set; }
+
 
         /// <summary>
         /// Shield armor value

@@ -15,6 +15,8 @@ namespace CyvaRa.Wow.Simulator.Data
 
         public int PlayerLevel { get; set; }
 
+        public GameModes GameMode { get; set; }
+
         public Dictionary<string, Item> Items { get; set; }
 
         public Dictionary<int, ItemMetadata> ItemMetadatas { get; set; }
@@ -22,6 +24,11 @@ namespace CyvaRa.Wow.Simulator.Data
         public Dictionary<int, ItemSet> ItemSets { get; set; }
 
         public Dictionary<int, Enchant> Enchants { get; set; }
+
+        /// <summary>
+        /// Gems asked for by id. Lookups go through Items, so a client adds the gems it receives there.
+        /// </summary>
+        public Dictionary<string, Item> Gems { get; set; }
 
         public Dictionary<int, Spell> Spells { get; set; }
 

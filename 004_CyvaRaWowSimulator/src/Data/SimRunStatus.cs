@@ -24,6 +24,9 @@ namespace CyvaRa.Wow.Simulator.Data
         None,
         Cancelled,
         TooSlow,
-        Expired
+        Expired,
+        Default,
+        Loading,
+        ChillFactorTooLow
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using CyvaRa.Wow.Simulator.Batch;
@@ -29,6 +30,6 @@ namespace CyvaRa.Wow.Simulator.Services
         /// It should scan the source, find a simulation to process and execute the 'action' function.
         /// It should remove the job from the source after finished executing the action.
         /// </summary>
-        Task ListenAsync(Func<int, string, CancellationToken, Task> action, Func<SimBatchQueueMessage, CancellationToken, Task> chunkAction, Action<string> status, CancellationToken canceller);
+        Task ListenAsync(Func<int, string, Dictionary<string, int>, CancellationToken, Task> action, Func<SimBatchQueueMessage, Dictionary<string, int>, CancellationToken, Task> chunkAction, Action<string> status, CancellationToken canceller);
     }
 }
