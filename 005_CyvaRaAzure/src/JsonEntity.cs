@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
@@ -33,9 +34,9 @@ namespace CyvaRa.Azure
         {
             if (!string.IsNullOrEmpty(json) && Encoding.Unicode.GetByteCount(json) > 65536)
             {
-                // The compressed bytes are UTF-16, e.g. a 40000-character string becomes 80000
-                // bytes before gzip.
-                using (var source = new MemoryStream(Encoding.Unicode.GetBytes(json)))
+                // The compressed bytes are UTF-16 behind its byte-order mark, which readers use to
+                // detect the encoding; e.g. a 40000-character string becomes 80002 bytes before gzip.
+                using (var source = new MemoryStream(Encoding.Unicode.GetPreamble().Concat(Encoding.Unicode.GetBytes(json)).ToArray()))
                 using (var output = new MemoryStream())
                 {
                     // The gzip stream must be disposed before ToArray so its final block and
