@@ -57,6 +57,7 @@ namespace CyvaRa.Wow.Simulator
 
         public int SpellQueueMs;
         public bool IsLowVariance;
+        public bool FixedLength;
         private int _reoriginationMult;
         private bool _giftOfTheLoaEnabled;
 
@@ -508,6 +509,7 @@ namespace CyvaRa.Wow.Simulator
 
             SpellQueueMs = parameters.SpellQueueMs;
             IsLowVariance = parameters.LowVariance;
+            FixedLength = parameters.FixedLength;
             _reoriginationMult = (int)parameters.ReoriginationArrayLevel;
             _giftOfTheLoaEnabled = parameters.GiftOfTheLoa;
 

@@ -190,6 +190,17 @@ namespace CyvaRa.Wow.Simulator
         DownThenUp
     }
 
+    /// <summary>
+    /// The value is the Reorigination Array multiplier: each level adds 75 secondary stat.
+    /// </summary>
+    public enum ReoriginationArrayLevels
+    {
+        Disabled = 0,
+        Secondary75 = 1,
+        Secondary150 = 2,
+        Secondary225 = 3
+    }
+
     public enum RotationParameterModes
     {
         All,

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 
 using CyvaRa.Wow.Simulator.Data;
-using static CyvaRa.Wow.Simulator.Config.StrategyConstants;
+using static CyvaRa.Wow.StrategyConstants;
 
 namespace CyvaRa.Wow.Simulator.Config
 {

@@ -4,6 +4,11 @@ using CyvaRa;
 
 namespace CyvaRa.Wow.Simulator.Data
 {
+    /// <summary>
+    /// The database that holds the Global Network queues and tables.
+    /// </summary>
+    public interface IWowSimGlobalNetworkDatabase : INoSqlDatabase { }
+
     public static class GlonetDb
     {
         /// <summary>

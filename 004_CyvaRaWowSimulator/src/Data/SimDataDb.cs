@@ -7,6 +7,11 @@ using CyvaRa.Wow.Simulator;
 
 namespace CyvaRa.Wow.Simulator.Data
 {
+	/// <summary>
+	/// The database that holds the simulation reports and setups.
+	/// </summary>
+	public interface IWowSimDataDatabase : INoSqlDatabase { }
+
 	public static class SimDataDb
 	{
 		public const string TABLE_SETUP_INDEX = "WowSimSetupIndex";

@@ -4,6 +4,11 @@ using System.Threading.Tasks;
 namespace CyvaRa.Wow.Simulator.Data
 {
     /// <summary>
+    /// The database that holds the simulation metadata.
+    /// </summary>
+    public interface IWowSimMetadataDatabase : INoSqlDatabase { }
+
+    /// <summary>
     /// Names of the storage tables, blob containers and queue for simulation metadata; renaming one
     /// points code at a different store, leaving existing data under the old name.
     /// </summary>

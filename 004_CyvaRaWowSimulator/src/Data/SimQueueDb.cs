@@ -5,6 +5,21 @@ using CyvaRa;
 namespace CyvaRa.Wow.Simulator.Data
 {
     /// <summary>
+    /// The database that holds the user simulation queues.
+    /// </summary>
+    public interface IWowSimQueueDatabase : INoSqlDatabase { }
+
+    /// <summary>
+    /// The database that holds the simulation chunk queues.
+    /// </summary>
+    public interface IWowSimChunkQueueDatabase : INoSqlDatabase { }
+
+    /// <summary>
+    /// The database that holds the simulation chunk tables.
+    /// </summary>
+    public interface IWowSimChunkTableDatabase : INoSqlDatabase { }
+
+    /// <summary>
     /// This manages queues and tables
     /// </summary>
     public static class SimQueueDb

@@ -1,5 +1,6 @@
 using System;
 using System.Security.Cryptography;
+using CyvaRa.Wow.Simulator.Input;
 
 namespace CyvaRa.Wow.Simulator.Data
 {

@@ -222,8 +222,8 @@ namespace CyvaRa.Wow.Simulator.Services
 				// floor(45000/285000*100)/100 = 0.15.
 				ret.VaryPercent = Math.Floor((double)(ret.BaseDurationMs - minLengthEdge) / ret.BaseDurationMs * 100d) / 100;
 			}		
-			ret.EnableReporting = parameters.OutputLevel >= OutputLevels.Summary;
-			ret.EnableLogging = parameters.OutputLevel >= OutputLevels.All;
+			ret.EnableReporting = parameters.OutputLevel >= SimOutputLevels.Report;
+			ret.EnableLogging = parameters.OutputLevel >= SimOutputLevels.Log;
 			ret.TimeoutMs = parameters.TimeoutMs;
 			ret.FailOnTimeout = parameters.FailOnTimeout;
 			ret.MaxIterations = parameters.MaxIterations;
