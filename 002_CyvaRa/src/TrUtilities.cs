@@ -271,7 +271,7 @@ namespace CyvaRa
             }
         }
 
-        public static void IncrementItem<TKey>(this Dictionary<TKey, int> dictionary, TKey key, int increment)
+        public static void IncrementItem<TKey>(this Dictionary<TKey, int> dictionary, TKey key, int increment = 1)
         {
             if (dictionary.ContainsKey(key))
             {

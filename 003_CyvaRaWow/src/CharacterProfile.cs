@@ -287,8 +287,8 @@ namespace CyvaRa.Wow
         /// </summary>
         public void ValidateWeapons(IWowDataRepository wowRepo)
         {
-            var rawMainHand = this[Slots.MainHand] == null ? null : wowRepo.Item(this[Slots.MainHand], level: 120);
-            var rawOffHand = this[Slots.OffHand] == null ? null : wowRepo.Item(this[Slots.OffHand], level: 120);
+            var rawMainHand = this[Slots.MainHand] == null ? null : wowRepo.Item(this[Slots.MainHand], playerLevel: 120);
+            var rawOffHand = this[Slots.OffHand] == null ? null : wowRepo.Item(this[Slots.OffHand], playerLevel: 120);
             switch (SubSpec)
             {
                 case SubSpecs.DeathKnightBlood:

@@ -14,6 +14,10 @@ namespace CyvaRa.Wow
 		/// </summary>
 		SomeExpensiveMats,
 		/// <summary>
+		/// Like SomeExpensiveMats, but no epic enchants outside the weapon slots
+		/// </summary>
+		NoEmbellishments,
+		/// <summary>
 		/// Spend lots of wowhead-class gold providing easier mats for enchanter to enchant
 		/// </summary>
 		NoExpensiveMats,

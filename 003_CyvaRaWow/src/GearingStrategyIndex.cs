@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using CyvaRa.Utils;
 
 namespace CyvaRa.Wow
 {

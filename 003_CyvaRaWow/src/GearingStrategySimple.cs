@@ -552,7 +552,7 @@ namespace CyvaRa.Wow
         {
             // Builds the slim form through a JSON round trip, so only members whose names and
             // types match GearingStrategySlim carry over.
-            var result = JsonUtility.DeserializeObject<GearingStrategySlim>(JsonUtility.SerializeObject(this, excludeNulls: false, includeIndent: true, includeCustom: true));
+            var result = JsonUtility.DeserializeObject<GearingStrategySlim>(JsonUtility.SerializeObject(this, ignoreNulls: false, indent: true, ignoreDefaults: false));
             if (!string.IsNullOrEmpty(result.Id))
             {
                 // The suffix keeps the slim Id apart from the full Id. The secondary strategy

@@ -6,7 +6,6 @@ namespace CyvaRa.Wow
     using System.Collections.Generic;
     using System.Linq;
     using static CyvaRa.Wow.GearConstants;
-    using static CyvaRa.Wow.GearUtil;
 
     /// <summary>
     /// An optimizer strategy designed to reduce the file size of shared strategies.

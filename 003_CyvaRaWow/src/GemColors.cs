@@ -14,6 +14,10 @@ namespace CyvaRa.Wow
 		Purple,
 		Meta,
 		Prismatic,
+		/// <summary>
+		/// Placed before Cogwheel so IsRelic stays false for it.
+		/// </summary>
+		Primordial,
 		Cogwheel,
 		ShaTouched,
 		IronRelic,

@@ -3,8 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
-using static CyvaRa.Helpers.EnumExtensions;
-using static CyvaRa.Helpers.TrExtensions;
 
 namespace CyvaRa.Wow
 {

@@ -19,5 +19,6 @@ namespace CyvaRa.Wow
         PawnString = 256,
         RankAzerite = 512,
         Scraptimize = 1024,
+        Raid = 2048,
     }
 }

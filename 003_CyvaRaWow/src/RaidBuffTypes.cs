@@ -8,5 +8,7 @@ namespace CyvaRa.Wow
         None = 0,
         WellFed = 1,
         Flask = 2,
+        BonusStatOrDps = 3,
+        Healer = 4,
     }
 }

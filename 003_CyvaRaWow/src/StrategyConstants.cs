@@ -47,14 +47,14 @@ namespace CyvaRa.Wow
         /// 100.5, which rounds to 101.
         /// </summary>
         public static double PrimaryStatAlloc(IRawDataRepository rawRepo, int ilvl = SPECIAL_ILVL) {
-            return Math.Round(rawRepo.Budget(ilvl) * 0.50, MidpointRounding.AwayFromZero);
+            return Math.Round(rawRepo.Budget(ilvl, RawScaleDataConstants.SLOT_TRINKET_BUDGET) * 0.50, MidpointRounding.AwayFromZero);
         }
         /// <summary>
         /// Uses the same half-budget share as the primary stat, but the value goes through the
         /// rating multiplier for the trinket slot at the same item level.
         /// </summary>
         public static double RatingStatAlloc(IRawDataRepository rawRepo, int ilvl = SPECIAL_ILVL) {
-            var newBudget = rawRepo.Budget(ilvl);
+            var newBudget = rawRepo.Budget(ilvl, RawScaleDataConstants.SLOT_TRINKET_BUDGET);
             return WowConstants.ApplyRatingMultiplier(0.50, newBudget, Slots.Trinket1, ilvl);
         }
 

@@ -30,6 +30,8 @@ namespace CyvaRa.Wow
 		public int OptimizerVersion { get; set; } = 143;
 		public int SimVersion { get; set; } = 1165;
 		public int SimpleStrategyVersion { get; set; } = 2;
+		public int ClassicItemVersion { get; set; } = 1;
+		public int ClassicStrategyVersion { get; set; } = 1;
 		public int ReportStatusTableVersion { get; set; } = 1;
 
 		public class SimVersionAlias

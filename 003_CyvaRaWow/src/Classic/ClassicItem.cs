@@ -161,7 +161,7 @@ namespace CyvaRa.Wow.Classic
         /// <summary>
         /// Shields and off-hand items are excluded, while ranged types still count as weapons.
         /// </summary>
-        public bool IsWeapon { get { return WeaponType != WeaponTypes.NotAWeapon && WeaponType != WeaponTypes.Shield && WeaponType != WeaponTypes.OffHand; } }
+        public bool IsWeapon { get { return WeaponType != WeaponTypes.None && WeaponType != WeaponTypes.Shield && WeaponType != WeaponTypes.OffHand; } }
         public bool IsRanged { get { return WeaponType == WeaponTypes.Bow || WeaponType == WeaponTypes.Crossbow || WeaponType == WeaponTypes.Gun; } }
         public bool IsDagger { get { return WeaponType == WeaponTypes.Dagger; } }
         /// <summary>

@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using CyvaRa;
-using static CyvaRa.TrConstants;
 using static CyvaRa.TrUtil;
 
 namespace CyvaRa.Wow.Classic
@@ -284,7 +283,7 @@ namespace CyvaRa.Wow.Classic
             public override string ToString() => $"{ItemLevel}:{Value:F6}";
         }
 
-        public (int tier, int threshold) ParseSimpleSetKey(object key) => SplitSetBonusKey((string)key);
+        public (int setId, int threshold) ParseSimpleSetKey(object key) => SplitSetBonusKey((string)key);
         public (int mhEnchantId, int ohEnchantId) ParseEnchantKey(object key) => SplitEnchantKey((string)key);
         /// <summary>
         /// Strips the three-letter "trk" prefix; throws if the key is not a string or the rest is

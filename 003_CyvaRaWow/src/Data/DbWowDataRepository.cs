@@ -300,7 +300,7 @@ namespace CyvaRa.Wow.Data
 			{
 				var (subspec, aoe, diff, subtype) = StrategyConstants.SplitAdaptiveUiKey(id);
 				var boss = StrategyConstants.ClusterBossDefault(subspec, aoe);
-				tals = _talentInfos[subspec].NormalizeTalents(tals, boss, diff, aoe);
+				tals = _talentInfos[subspec].NormalizeTalents(tals, boss, diff, aoe, true);
 				var key = StrategyConstants.AdaptiveDatabaseKey(_settings.SimpleStrategyVersion, subspec, aoe, diff, subtype, tals);
 				return _db.GetGzippedBlobAsync<GearingStrategyDisplay>("wow-stratdisplay", key);
 			}
@@ -410,7 +410,7 @@ namespace CyvaRa.Wow.Data
 		public async Task<IOptimizerStrategy> AdaptiveStrategyAsync(SubSpecs subspec, bool aoe, Difficulties diff, string subtype, string tals)
 		{
 			var boss = StrategyConstants.ClusterBossDefault(subspec, aoe);
-			tals = _talentInfos[subspec].NormalizeTalents(tals, boss, diff, aoe);
+			tals = _talentInfos[subspec].NormalizeTalents(tals, boss, diff, aoe, true);
 			var key = StrategyConstants.AdaptiveDatabaseKey(_settings.SimpleStrategyVersion, subspec, aoe, diff, subtype, tals);
 			return await _db.GetGzippedBlobAsync<GearingStrategySlim>("wow-stratadaptive", key);
 		}

@@ -420,7 +420,7 @@ namespace CyvaRa.Wow.Classic.Data
 
         public async Task<IClassicStrategy> AdaptiveStrategyAsync(SubSpecs subspec, bool aoe, Difficulties diff)
         {
-            var key = StrategyConstants.AdaptiveDatabaseKey(_settings.ClassicStrategyVersion, subspec, aoe, diff, "classic", "0", 0);
+            var key = StrategyConstants.AdaptiveDatabaseKey(_settings.ClassicStrategyVersion, subspec, aoe, diff, "classic", "0");
             return await _db.GetGzippedBlobAsync<GearingStrategyClassic>("wow-stratadaptive", key, false);
         }
 
