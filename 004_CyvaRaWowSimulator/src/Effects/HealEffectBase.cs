@@ -61,7 +61,7 @@ namespace CyvaRa.Wow.Simulator.Effects
                     actions.Add(statExpr);
                 }
                 return actions;
-            }, useCache: $"{nameof(HealEffectBase)}_{nameof(CreateMaxTargetsFunction)}_{effect?.Name}");
+            }, identifier: $"{nameof(HealEffectBase)}_{nameof(CreateMaxTargetsFunction)}_{effect?.Name}");
         }
 
         /// <summary>

@@ -20,7 +20,7 @@ namespace CyvaRa.Wow.Simulator.Parser
 		/// <summary>
 		/// When set, Lambda takes priority over Method.
 		/// </summary>
-		public Expression? Lambda;
+		public LambdaExpression? Lambda;
 
 		public FormulaFunctionInstanceTypes InstanceType;
 
