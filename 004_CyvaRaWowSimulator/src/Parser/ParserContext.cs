@@ -654,7 +654,7 @@ namespace CyvaRa.Wow.Simulator.Parser
         /// Registers an enum's member names. A member named exactly "None" is skipped unless
         /// allowNone is true.
         /// </summary>
-        private void AddAllowedEnum<T>(Boolean allowNone = false)
+        private void AddAllowedEnum<T>(Boolean allowNone = false) where T : struct, Enum
         {
             var type = typeof(T);
 
