@@ -259,7 +259,7 @@ namespace CyvaRa
             }
         }
 
-        public static void IncrementItem<TKey>(this Dictionary<TKey, double> dictionary, TKey key, double increment)
+        public static void IncrementItem<TKey>(this Dictionary<TKey, double> dictionary, TKey key, double increment = 1)
         {
             if (dictionary.ContainsKey(key))
             {
@@ -283,7 +283,7 @@ namespace CyvaRa
             }
         }
 
-        public static void IncrementItem<TKey>(this Dictionary<TKey, long> dictionary, TKey key, long increment)
+        public static void IncrementItem<TKey>(this Dictionary<TKey, long> dictionary, TKey key, long increment = 1)
         {
             if (dictionary.ContainsKey(key))
             {

@@ -70,5 +70,10 @@ namespace CyvaRa.Wow
         SpellSpeed = 60,
         MoveCasting = 61,
         ShieldMultiplier = 62,
+        /// <summary>
+        /// Aggregates with no value of their own; the debug stat listing skips them.
+        /// </summary>
+        AllStats = 63,
+        AllRatings = 64,
     }
 }

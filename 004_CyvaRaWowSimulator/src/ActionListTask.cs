@@ -2,7 +2,6 @@ using MathNet.Numerics.Distributions;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CyvaRa.Wow.Landing;
 using CyvaRa.Wow.Log.Events;
 using CyvaRa.Wow.Simulator.Config;
 using CyvaRa.Wow.Simulator.Effects;
@@ -153,7 +152,7 @@ namespace CyvaRa.Wow.Simulator
             BossJson boss, WowSimulatorParameters parameters)
         {
             StartTimeMs = _sim.Parser.ParseSecFormulaAsMsNoCache(null, "StartTimeSec", json.StartTimeSec);
-            if (json.Type == RotationActionListTypes.Main &&
+            if (json.Type == RotationActionListTypes.Auto &&
                 json.StartCondition != null)
             {
                 StartConditionFunc = _sim.Parser.ParseBooleanFormula(null, "StartCondition",
@@ -328,7 +327,7 @@ namespace CyvaRa.Wow.Simulator
                 FormulaJson condition = actionJson.Condition;
                 // In auto mode, a boss-defined Bloodlust condition replaces the entry's own
                 // condition.
-                if (isBloodlust && parameters.BloodlustMode == BloodlustModes.Auto &&
+                if (isBloodlust && parameters.BloodlustMode == BloodlustModes.BossScript &&
                     boss.BloodlustCondition != null)
                 {
                     condition = boss.BloodlustCondition;
@@ -463,7 +462,7 @@ namespace CyvaRa.Wow.Simulator
                                 Label = "".PadLeft((level + 1) * 2) + " " + id.ToString().PadLeft(3) + " " +
                                     trinketId + " " + actionJson.ToString((level + 1) * 2).TrimStart()
                             };
-                            var actionJson1 = actionJson.Clone();
+                            var actionJson1 = JsonUtility.Clone(actionJson);
                             actionJson1.Type = RotationActionTypes.Spell;
                             actionJson1.Name = trinketId;
                             actionJson1.Once = false;
@@ -709,7 +708,7 @@ namespace CyvaRa.Wow.Simulator
 
         public static TargetPriorityEntry[] InitializeTargetPriority(
             WowSimulator sim,
-            List<RotationTargetJson> targetPriority, BossJson boss)
+            List<RotationTargetJson> targetPriority, BossJson boss = null)
         {
             List<TargetPriorityEntry> entries = new List<TargetPriorityEntry>();
             if (targetPriority != null)
@@ -3222,7 +3221,7 @@ namespace CyvaRa.Wow.Simulator
                 SourceId = _sim.CurrentSourceTask?.Identifier.Id ?? _sim.Player.Id,
                 TargetId = isAllyCast ? (_sim.CurrentAllyTask?.Id ?? 0) : (_sim.CurrentNpcTask?.Id ?? 0),
                 SpellId = spell.Identifier.Id,
-                Type = SpellTypes.Player
+                Type = SpellTypes.Spell
             };
             _sim.Log.Add(log);
             if (actionId != 0)
@@ -3243,7 +3242,7 @@ namespace CyvaRa.Wow.Simulator
                 SourceId = sim.CurrentSourceTask?.Identifier.Id ?? sim.Player.Id,
                 TargetId = isAllyCast ? (sim.CurrentAllyTask?.Id ?? 0) : (sim.CurrentNpcTask?.Id ?? 0),
                 SpellId = spell.Identifier.Id,
-                Type = SpellTypes.Player
+                Type = SpellTypes.Spell
             };
             sim.Log.Add(log);
             if (actionId != 0)
@@ -3259,7 +3258,7 @@ namespace CyvaRa.Wow.Simulator
                 TimeOffsetMs = _sim.CurrentTimeMs,
                 SourceId = _sim.Player.Id,
                 SpellId = spell.Identifier.Id,
-                Type = SpellTypes.Player
+                Type = SpellTypes.Spell
             };
             _sim.Log.Add(log);
             _sim.LogInfo[_sim.Log.Count - 1] = "+Move__" + msg;
@@ -3481,7 +3480,7 @@ namespace CyvaRa.Wow.Simulator
                         interrupt = _sim.ExecuteBoolFormula(Action.InterruptFunc);
                         // StartOfNextGcd picks the follow-up action now. AfterNextTick waits for
                         // the next periodic tick of this spell on the target before breaking.
-                        if (interrupt && Action.InterruptMode == CastInterruptModes.StartOfNextGcd)
+                        if (interrupt && Action.InterruptMode == CastInterruptModes.Immediate)
                         {
                             actionToUse = _listTask.ChooseAction(null, false);
                         }
@@ -3499,7 +3498,7 @@ namespace CyvaRa.Wow.Simulator
                         int delayMs = _sim.CurrentTimeMs;
                         switch (Action.InterruptMode)
                         {
-                            case CastInterruptModes.StartOfNextGcd:
+                            case CastInterruptModes.Immediate:
                                 break;
                             case CastInterruptModes.AfterNextTick:
                                 if (IsAllyCast)
@@ -3592,7 +3591,7 @@ namespace CyvaRa.Wow.Simulator
                     TimeOffsetMs = _sim.CurrentTimeMs,
                     SourceId = _sim.CurrentSourceTask?.Identifier.Id ?? _sim.Player.Id,
                     SpellId = spell.Identifier.Id,
-                    Type = SpellTypes.Player
+                    Type = SpellTypes.Spell
                 };
                 _sim.Log.Add(log);
                 _sim.LogInfo[_sim.Log.Count - 1] = "-Cast__" + spell.Identifier.Name + " cancelled";

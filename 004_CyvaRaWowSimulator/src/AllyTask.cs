@@ -77,9 +77,9 @@ namespace CyvaRa.Wow.Simulator
         {
             // Item level is clamped to 1285 before the stat lookup.
             ilvl = Math.Min(ilvl, 1285); // Our formula only goes up to 1285
-            var alloc = StatConstants.GetStandardAlloc(sim.Character.SubSpec, ilvl, dataProvider: sim.DataProvider);
+            var alloc = StatConstants.GetStandardAlloc(sim.Character.SubSpec, ilvl, false, sim.DataProvider);
             // For example, 4000 stamina gives (4000 + 1017) * 20 = 100340, or 160544 for tanks.
-            double result = (alloc[WowStats.STAM] + 1017.0) * 20.0;
+            double result = (alloc[WowStats.Stamina] + 1017.0) * 20.0;
             if (isTank)
                 result *= 1.6;
             return result;
@@ -434,6 +434,23 @@ namespace CyvaRa.Wow.Simulator
                 LogInfoEvent("+HAbs", $"{amount:F0} heal absorption added, {_healAbsorb:F0} remaining");
         }
 
+        /// <summary>
+        /// Logs damage a reduction prevented as healing from its source to this ally.
+        /// </summary>
+        private void LogHealFromReduction(int amount, int sourceId, int spellId)
+        {
+            _sim.Log.Add(new SpellHealEvent
+            {
+                TimeOffsetMs = _sim.CurrentTimeMs,
+                SourceId = sourceId,
+                TargetId = Id,
+                SpellId = spellId,
+                Type = SpellTypes.Spell,
+                Amount = amount
+            });
+            _sim.LogInfo[_sim.Log.Count - 1] = "damage prevented";
+        }
+
         private void LogInfoEvent(string result, string info)
         {
             // This adds a dummy event with a hacky custom info
@@ -466,10 +483,10 @@ namespace CyvaRa.Wow.Simulator
             {
                 if (Type == Input.AllyTypes.Self)
                 {
-                    amount *= _sim.Player.StatMultiplier(WowStats.DAMAGE_REDUCTION);
+                    amount *= _sim.Player.StatMultiplier(WowStats.DamageTakenMultiplier);
                     versMult = _sim.ExecuteDoubleFormula(_sim.VersFunc);
                 }
-                amount *= versMult * StatMultiplier(WowStats.DAMAGE_REDUCTION); // use multiplier from buffs
+                amount *= versMult * StatMultiplier(WowStats.DamageTakenMultiplier); // use multiplier from buffs
             }
             
             // Calculate healing from vers reduction
@@ -505,7 +522,7 @@ namespace CyvaRa.Wow.Simulator
                     }
                     if (Type == Input.AllyTypes.Self)
                     {
-                        foreach (var effect in _sim.Player.GetTankMultBuff(WowStats.DAMAGE_REDUCTION))
+                        foreach (var effect in _sim.Player.GetTankMultBuff(WowStats.DamageTakenMultiplier))
                         {
                             var source = _sim.Player.GetBuff(_sim.Player.Id, effect.Key);
                             sources.Add(source);
@@ -837,7 +854,7 @@ namespace CyvaRa.Wow.Simulator
                         defaultShield = item;
                         shield = item;
                     }
-                    else if (item.ShieldType == Input.ShieldTypes.General)
+                    else if (item.ShieldType == Input.ShieldTypes.All)
                     {
                         if (defaultShield == null || item.AmountRemaining < defaultShield.AmountRemaining)
                             defaultShield = item;

@@ -112,20 +112,20 @@ namespace CyvaRa.Wow.Simulator
 
             switch (_sim.Character.SubSpec)
             {
-                case SubSpecs.BloodDk:
+                case SubSpecs.DeathKnightBlood:
                     _canParry = true;
                     _canDodge = true;
                     break;
-                case SubSpecs.BrewmasterMonk:
+                case SubSpecs.MonkBrewmaster:
                     _canDodge = true;
                     _canParry = true;
                     break;
-                case SubSpecs.GuardianDruid:
-                case SubSpecs.IvDemonHunter:
+                case SubSpecs.DruidGuardian:
+                case SubSpecs.DemonHunterVengeance:
                     _canDodge = true;
                     break;
-                case SubSpecs.ProtectionPaladin:
-                case SubSpecs.ProtectionWarrior:
+                case SubSpecs.PaladinProtection:
+                case SubSpecs.WarriorProtection:
                     _canDodge = true;
                     _canParry = true;
                     _canBlock = true;
@@ -145,17 +145,17 @@ namespace CyvaRa.Wow.Simulator
             _preventDeathIdentifier = CreateIdentifier("st-preventdeath", nextSpellId++, "Prevent Death", "trade_engineering");
             _statIdentifiers[WowStats.Armor]
                 = CreateIdentifier("st-armorstat", 76268, "Stat - Armor", "inv_chest_plate04");
-            _statIdentifiers[WowStats.Vers]
+            _statIdentifiers[WowStats.Versatility]
                 = CreateIdentifier("st-versstat", 23797, "Gear - Versatility", "spell_shadow_burningspirit");
-            _statIdentifiers[WowStats.Avoid]
+            _statIdentifiers[WowStats.Avoidance]
                 = CreateIdentifier("st-avoidstat", 143927, "Gear - Avoidance", "ability_rogue_quickrecovery");
-            _statIdentifiers[WowStats.MaxHp]
+            _statIdentifiers[WowStats.MaxHealth]
                 = CreateIdentifier("st-maxhpstat", 182012, "Stat - Max Health", "spell_shadow_lifedrain");
             _statIdentifiers[WowStats.Dodge]
                 = CreateIdentifier("st-dodgestat", 25071, "Gear - Dodge", "spell_nature_invisibilty");
             _statIdentifiers[WowStats.Parry]
                 = CreateIdentifier("st-parrystat", 82245, "Gear - Parry", "ability_parry");
-            _statIdentifiers[WowStats.BlockPct]
+            _statIdentifiers[WowStats.Block]
                 = CreateIdentifier("st-blockstat", -82245, "BlockPlaceholder", "");
             _statIdentifiers[WowStats.Dodge].CustomGroupSpellId = 81;
             _statIdentifiers[WowStats.Parry].CustomGroupSpellId = 3127;
@@ -572,7 +572,7 @@ namespace CyvaRa.Wow.Simulator
             double avoidMult = 1; // +1 if AoE
             double armorBonus = 0; 
             double armorMult = 1; // +1 if physical
-            double finalMult = vers * _sim.StatMultiplier(WowStats.HealingBonus); // applies to all damage
+            double finalMult = vers * _sim.StatMultiplier(WowStats.DamageTakenMultiplier); // applies to all damage
 
             // report details
             List<SpellIdentifier> idents = null;
@@ -591,15 +591,15 @@ namespace CyvaRa.Wow.Simulator
                     finalMult *= armorMult;
                 }
 
-                finalMult *= _sim.StatMultiplier(WowStats.PhysicalTakenMult);
+                finalMult *= _sim.StatMultiplier(WowStats.PhysicalDamageTakenMultiplier);
                 if (action.Type == BossActionTypes.Melee)
                 {
-                    finalMult *= _sim.StatMultiplier(WowStats.MeleeTakenMult);
+                    finalMult *= _sim.StatMultiplier(WowStats.AutoDamageTakenMultiplier);
                 }
             }
             else
             {
-                finalMult *= _sim.StatMultiplier(WowStats.MagicTakenMult);
+                finalMult *= _sim.StatMultiplier(WowStats.MagicDamageTakenMultiplier);
             }
 
             if (action.IsAoe)
@@ -623,14 +623,14 @@ namespace CyvaRa.Wow.Simulator
                     idents = new List<SpellIdentifier>();
                     mults = new List<double>();
 
-                    idents.Add(_statIdentifiers[WowStats.Vers]);
+                    idents.Add(_statIdentifiers[WowStats.Versatility]);
                     mults.Add(1 - vers);
                     totalMult = 1 - vers;
 
                     // immunity
                     if (immunityIdent == null)
                     {
-                        foreach (var buff in _sim.Player.GetTankMultBuff(WowStats.HealingBonus))
+                        foreach (var buff in _sim.Player.GetTankMultBuff(WowStats.DamageTakenMultiplier))
                         {
                             var ident = _sim.Player.GetBuff(_sim.Player.Id, buff.Key).Identifier;
                             // A multiplier of exactly IMMUNITY_AMT marks immunity. It stops
@@ -648,7 +648,7 @@ namespace CyvaRa.Wow.Simulator
                     }
                     if (immunityIdent == null)
                     {
-                        foreach (var debuff in action.Npc.GetTankMultBuff(WowStats.HealingBonus))
+                        foreach (var debuff in action.Npc.GetTankMultBuff(WowStats.DamageTakenMultiplier))
                         {
                             var ident = action.Npc.GetDebuff(_sim.Player.Id, debuff.Key).Identifier;
                             if (debuff.Value == IMMUNITY_AMT)
@@ -704,7 +704,7 @@ namespace CyvaRa.Wow.Simulator
 
                         if (immunityIdent == null)
                         {
-                            foreach (var buff in _sim.Player.GetTankMultBuff(WowStats.PhysicalTakenMult))
+                            foreach (var buff in _sim.Player.GetTankMultBuff(WowStats.PhysicalDamageTakenMultiplier))
                             {
                                 var ident = _sim.Player.GetBuff(_sim.Player.Id, buff.Key).Identifier;
                                 if (buff.Value == IMMUNITY_AMT)
@@ -719,7 +719,7 @@ namespace CyvaRa.Wow.Simulator
                         }
                         if (immunityIdent == null)
                         {
-                            foreach (var debuff in action.Npc.GetTankMultBuff(WowStats.PhysicalTakenMult))
+                            foreach (var debuff in action.Npc.GetTankMultBuff(WowStats.PhysicalDamageTakenMultiplier))
                             {
                                 var ident = action.Npc.GetDebuff(_sim.Player.Id, debuff.Key).Identifier;
                                 if (debuff.Value == IMMUNITY_AMT)
@@ -739,7 +739,7 @@ namespace CyvaRa.Wow.Simulator
                             // melee
                             if (immunityIdent == null)
                             {
-                                foreach (var buff in _sim.Player.GetTankMultBuff(WowStats.MeleeTakenMult))
+                                foreach (var buff in _sim.Player.GetTankMultBuff(WowStats.AutoDamageTakenMultiplier))
                                 {
                                     var ident = _sim.Player.GetBuff(_sim.Player.Id, buff.Key).Identifier;
                                     if (buff.Value == IMMUNITY_AMT)
@@ -751,7 +751,7 @@ namespace CyvaRa.Wow.Simulator
                                     mults.Add(-buff.Value);
                                     totalMult += -buff.Value;
                                 }
-                                foreach (var debuff in action.Npc.GetTankMultBuff(WowStats.MeleeTakenMult))
+                                foreach (var debuff in action.Npc.GetTankMultBuff(WowStats.AutoDamageTakenMultiplier))
                                 {
                                     var ident = action.Npc.GetDebuff(_sim.Player.Id, debuff.Key).Identifier;
                                     if (debuff.Value == IMMUNITY_AMT)
@@ -770,7 +770,7 @@ namespace CyvaRa.Wow.Simulator
                     {
                         if (immunityIdent == null)
                         {
-                            foreach (var buff in _sim.Player.GetTankMultBuff(WowStats.MagicTakenMult))
+                            foreach (var buff in _sim.Player.GetTankMultBuff(WowStats.MagicDamageTakenMultiplier))
                             {
                                 var ident = _sim.Player.GetBuff(_sim.Player.Id, buff.Key).Identifier;
                                 if (buff.Value == IMMUNITY_AMT)
@@ -785,7 +785,7 @@ namespace CyvaRa.Wow.Simulator
                         }
                         if (immunityIdent == null)
                         {
-                            foreach (var debuff in action.Npc.GetTankMultBuff(WowStats.MagicTakenMult))
+                            foreach (var debuff in action.Npc.GetTankMultBuff(WowStats.MagicDamageTakenMultiplier))
                             {
                                 var ident = action.Npc.GetDebuff(_sim.Player.Id, debuff.Key).Identifier;
                                 if (debuff.Value == IMMUNITY_AMT)
@@ -802,7 +802,7 @@ namespace CyvaRa.Wow.Simulator
 
                     if (action.IsAoe && immunityIdent == null)
                     {
-                        idents.Add(_statIdentifiers[WowStats.Avoid]);
+                        idents.Add(_statIdentifiers[WowStats.Avoidance]);
                         mults.Add(1 - avoidMult);
                         totalMult += 1 - avoidMult;
                     }
@@ -846,7 +846,7 @@ namespace CyvaRa.Wow.Simulator
                     };
                     block = new AvoidTracker()
                     {
-                        Stat = WowStats.BlockPct
+                        Stat = WowStats.Block
                     };
 
                     if (_canDodge)
@@ -885,7 +885,7 @@ namespace CyvaRa.Wow.Simulator
 
                     if (_canBlock)
                     {
-                        block.Total = Math.Min(1, _sim.Player.StatExtra(WowStats.BlockPct));
+                        block.Total = Math.Min(1, _sim.Player.StatExtra(WowStats.Block));
                     }
 
                     if (_sim.IsReportEnabled)
@@ -918,7 +918,7 @@ namespace CyvaRa.Wow.Simulator
                                 avg = (1 - block.CritChance) * avg + block.CritChance * Math.Min(BLOCK_AMOUNT_CAP, block.TotalAmount * 2);
                             }
                             var uptime = block.Total * avg;
-                            idents.Add(_statIdentifiers[WowStats.BlockPct]);
+                            idents.Add(_statIdentifiers[WowStats.Block]);
                             mults.Add(uptime);
                             totalMult += uptime;
                         }
@@ -1004,7 +1004,7 @@ namespace CyvaRa.Wow.Simulator
                         {
                             parry.Record(hitAmt, didParry, this, action.Npc.NpcId);
                         }
-                        else if (idents[i] == _statIdentifiers[WowStats.BlockPct])
+                        else if (idents[i] == _statIdentifiers[WowStats.Block])
                         {
                             block.Record(hitAmt, didBlock, this, action.Npc.NpcId);
                         }
@@ -1191,7 +1191,7 @@ namespace CyvaRa.Wow.Simulator
         /// Returns the amount of time before a big hit should happen, returns 0 if a big spell is already happening
         /// </summary>
         /// <returns></returns>
-        public double NextBigHitMs(bool magicOnly, bool physicalOnly, bool avoidableOnly)
+        public double NextBigHitMs(bool magicOnly = false, bool physicalOnly = false, bool avoidableOnly = false)
         {
             if (!magicOnly && InBigMelee > 0)
             {
@@ -1461,6 +1461,37 @@ namespace CyvaRa.Wow.Simulator
             var noTarget = Convert.ToInt32(_sim.SecondsUntilNoTarget() * 1000);
 
             return Math.Min(ret == int.MaxValue ? 6 * 1000 : ret, noTarget);
+        }
+
+        private void LogMiss(BossAction action, SpellMissEnum missType)
+        {
+            _sim.Log.Add(new SpellMissEvent
+            {
+                TimeOffsetMs = _sim.CurrentTimeMs,
+                SourceId = action.Npc.Id,
+                TargetId = _sim.Player.Id,
+                SpellId = action.Identifier.Id,
+                Type = action.Type == BossActionTypes.Melee ? SpellTypes.Swing : SpellTypes.Spell,
+                MissType = missType
+            });
+        }
+
+        /// <summary>
+        /// Logs a hit on the player after mitigation; the unmitigated amount goes in the info text.
+        /// </summary>
+        private void LogDamage(BossAction action, int amount, int blocked, int raw)
+        {
+            _sim.Log.Add(new SpellDamageEvent
+            {
+                TimeOffsetMs = _sim.CurrentTimeMs,
+                SourceId = action.Npc.Id,
+                TargetId = _sim.Player.Id,
+                SpellId = action.Identifier.Id,
+                Type = action.Type == BossActionTypes.Melee ? SpellTypes.Swing : SpellTypes.Spell,
+                Amount = amount,
+                Blocked = blocked
+            });
+            _sim.LogInfo[_sim.Log.Count - 1] = $"{raw} before mitigation";
         }
 
         /// <summary>
@@ -1917,11 +1948,11 @@ namespace CyvaRa.Wow.Simulator
                     {
                         if (_action.IsStacking && _stack > 1)
                         {
-                            LogAura(SpellAuraEventType.Stack, _stack);
+                            LogAura(SpellAuraEventType.AppliedDose, _stack);
                         }
                         else
                         {
-                            LogAura(SpellAuraEventType.Apply, _stack);
+                            LogAura(SpellAuraEventType.Applied, _stack);
                         }
                     }
                 }
@@ -2014,7 +2045,7 @@ namespace CyvaRa.Wow.Simulator
                             _stack = 0;
                             if (_sim.IsLoggingEnabled)
                             {
-                                LogAura(SpellAuraEventType.Remove, 1);
+                                LogAura(SpellAuraEventType.Removed, 1);
                             }
                         }
                     }
@@ -2099,7 +2130,7 @@ namespace CyvaRa.Wow.Simulator
 
                 if (_sim.IsLoggingEnabled)
                 {
-                    LogAura(_stack > 1 ? SpellAuraEventType.Stack : SpellAuraEventType.Apply, _stack);
+                    LogAura(_stack > 1 ? SpellAuraEventType.AppliedDose : SpellAuraEventType.Applied, _stack);
                 }
             }
 
@@ -2156,9 +2187,27 @@ namespace CyvaRa.Wow.Simulator
                     _stack = 0;
                     if (_sim.IsLoggingEnabled)
                     {
-                        LogAura(SpellAuraEventType.Remove, 1);
+                        LogAura(SpellAuraEventType.Removed, 1);
                     }
                 }
+            }
+
+            /// <summary>
+            /// Boss buffs are logged on the npc itself, periodic damage as a debuff on the player.
+            /// </summary>
+            private void LogAura(SpellAuraEventType type, int stacks)
+            {
+                _sim.Log.Add(new SpellAuraEvent
+                {
+                    TimeOffsetMs = _sim.CurrentTimeMs,
+                    SourceId = _action.Npc.Id,
+                    TargetId = _isBuff ? _action.Npc.Id : _sim.Player.Id,
+                    SpellId = _action.Identifier.Id,
+                    Type = SpellTypes.Spell,
+                    AuraEventType = type,
+                    IsDebuff = !_isBuff,
+                    Stacks = stacks
+                });
             }
 
             private void LogCastStart()
@@ -2169,7 +2218,7 @@ namespace CyvaRa.Wow.Simulator
                     SourceId = _action.Npc.Id,
                     TargetId = _sim.Player.Id,
                     SpellId = _action.Identifier.Id,
-                    Type = SpellTypes.Damage
+                    Type = SpellTypes.Spell
                 });
             }
 
@@ -2181,7 +2230,7 @@ namespace CyvaRa.Wow.Simulator
                     SourceId = _action.Npc.Id,
                     TargetId = _sim.Player.Id,
                     SpellId = _action.Identifier.Id,
-                    Type = SpellTypes.Damage
+                    Type = SpellTypes.Spell
                 });
             }
         }

@@ -151,7 +151,7 @@ namespace CyvaRa.Wow.Simulator
                     continue;
 
                 // Attribute multipliers come from the player directly instead of a parsed formula.
-                if (s == WowStats.StamMultiplier || s == WowStats.IntellectMultiplier || s == WowStats.AgilityMultiplier || s == WowStats.SpiritMultiplier)
+                if (s == WowStats.CritRatingMultiplier || s == WowStats.HasteRatingMultiplier || s == WowStats.MasteryRatingMultiplier || s == WowStats.VersatilityRatingMultiplier)
                 {
                     v = _sim.Player.StatMultiplier(s);
                 }
@@ -208,7 +208,7 @@ namespace CyvaRa.Wow.Simulator
                 if (s == WowStats.None || s == WowStats.AllStats || s == WowStats.AllRatings)
                     continue;
 
-                if (s == WowStats.StamMultiplier || s == WowStats.IntellectMultiplier || s == WowStats.AgilityMultiplier || s == WowStats.SpiritMultiplier)
+                if (s == WowStats.CritRatingMultiplier || s == WowStats.HasteRatingMultiplier || s == WowStats.MasteryRatingMultiplier || s == WowStats.VersatilityRatingMultiplier)
                 {
                     // The multiplier is read but never stored, so multiplier stats are absent from
                     // the returned dictionary.

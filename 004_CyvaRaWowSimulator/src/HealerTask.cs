@@ -5,7 +5,6 @@ using CyvaRa;
 using CyvaRa.OpenSource;
 using CyvaRa.Wow.Log;
 using CyvaRa.Wow.Log.Events;
-using CyvaRa.Wow.Log.Xml;
 using CyvaRa.Wow.Simulator;
 using CyvaRa.Wow.Simulator.Config;
 using CyvaRa.Wow.Simulator.Data;
@@ -337,7 +336,7 @@ namespace CyvaRa.Wow.Simulator
                 Region = _sim.Character.Region,
                 Realm = _sim.Character.Realm,
                 PlayerName = $"{healer}",
-                SubSpec = SubSpecs.ProtectionPaladin,
+                SubSpec = SubSpecs.PaladinProtection,
                 Identifier = $"{healer}-{_sim.Character.Realm.Replace(" ", "")}"
             };
             // The unit is registered under its new id so that log events from this healer resolve
@@ -507,7 +506,7 @@ namespace CyvaRa.Wow.Simulator
 
             // Selection and healing change the simulator's current source, ally and target. These
             // are restored so the task that ran before this one sees its own context again.
-            _sim.SetSource(prevSource, force: false);
+            _sim.SetSource(prevSource, false);
             _sim.SetAlly(prevAlly);
             _sim.SetTarget(prevTarget);
         }
@@ -879,7 +878,7 @@ namespace CyvaRa.Wow.Simulator
                         }
                         // Damage reduction is applied to the ally for DurationFunc ms. The Healing
                         // formula supplies the reduction amount.
-                        reductionState.ApplyBuff(WowStats.DamageReductionPercent, _sim.ExecuteDoubleFormula(HealingFunc), true, _sim.ExecuteIntFormula(DurationFunc));
+                        reductionState.ApplyBuff(WowStats.DamageTakenMultiplier, _sim.ExecuteDoubleFormula(HealingFunc), true, _sim.ExecuteIntFormula(DurationFunc));
                         break;
                     case AllyHealTypes.Hot:
                         if (!_state.TryGetValue(ally.Id, out HealState state))
@@ -1125,7 +1124,7 @@ namespace CyvaRa.Wow.Simulator
                     SourceId = _healer.Identifier.Id,
                     TargetId = ally.Id,
                     SpellId = Spell.Id,
-                    Type = SpellTypes.Heal
+                    Type = SpellTypes.Spell
                 });
             }
 
@@ -1137,8 +1136,24 @@ namespace CyvaRa.Wow.Simulator
                     SourceId = _healer.Identifier.Id,
                     TargetId = ally.Id,
                     SpellId = Spell.Id,
-                    Type = SpellTypes.Heal
+                    Type = SpellTypes.Spell
                 });
+            }
+
+            private void LogHeal(AllyTask ally, int healed, int overheal, bool crit, double health, double maxHealth)
+            {
+                _sim.Log.Add(new SpellHealEvent
+                {
+                    TimeOffsetMs = _sim.CurrentTimeMs,
+                    SourceId = _healer.Identifier.Id,
+                    TargetId = ally.Id,
+                    SpellId = Spell.Id,
+                    Type = SpellTypes.Spell,
+                    Amount = healed,
+                    Overheal = overheal,
+                    Critical = crit
+                });
+                _sim.LogInfo[_sim.Log.Count - 1] = $"Health: {health:F0}, {health / maxHealth:P2}, over: {overheal}";
             }
 
             #endregion
@@ -1224,6 +1239,51 @@ namespace CyvaRa.Wow.Simulator
                         RefreshMs = -1;
                         LastTickMs = -1;
                     }
+                }
+
+                /// <summary>
+                /// Puts the rule's stat buff on the ally for durationMs, replacing one still on. A
+                /// multiplier is also listed with the ally as this healer's reduction for the report.
+                /// </summary>
+                public void ApplyBuff(WowStats stat, double amount, bool isMultiplier, int durationMs)
+                {
+                    RemoveBuff();
+                    BuffStat = stat;
+                    BuffAmount = amount;
+                    BuffIsMultiplier = isMultiplier;
+                    if (isMultiplier)
+                    {
+                        _ally.AddMult(stat, amount);
+                        _ally.AddHealerTaskDrMult(_rule.Spell.Id, _rule._healer.Identifier.Id, amount);
+                    }
+                    else
+                    {
+                        _ally.IncrementExtra(stat, amount);
+                    }
+                    FinishMs = _sim.CurrentTimeMs + durationMs;
+                    _sim.ScheduleTask(RemoveBuffTask, FinishMs);
+                }
+
+                /// <summary>
+                /// Takes the buff off the ally again; does nothing when none is on.
+                /// </summary>
+                public void RemoveBuff()
+                {
+                    if (BuffStat == WowStats.None) return;
+                    if (BuffIsMultiplier)
+                    {
+                        _ally.RemoveMult(BuffStat, BuffAmount);
+                        _ally.RemoveHealerTaskDrMult(_rule.Spell.Id, _rule._healer.Identifier.Id);
+                    }
+                    else
+                    {
+                        _ally.IncrementExtra(BuffStat, -BuffAmount);
+                    }
+                    BuffStat = WowStats.None;
+                    BuffAmount = 0;
+                    BuffIsMultiplier = false;
+                    FinishMs = -1;
+                    _sim.CancelTask(RemoveBuffTask);
                 }
             }
 
@@ -1381,7 +1441,7 @@ namespace CyvaRa.Wow.Simulator
                         SourceId = _rule._healer.Identifier.Id,
                         TargetId = Ally.Id,
                         SpellId = _rule.Spell.Id,
-                        Type = SpellTypes.Heal
+                        Type = SpellTypes.Spell
                     });
                     // LogInfo is keyed by the index of the event just added, so this has to run
                     // immediately after the Log.Add.

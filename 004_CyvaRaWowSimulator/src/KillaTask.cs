@@ -161,7 +161,7 @@ namespace CyvaRa.Wow.Simulator
                     Id = _sim.GetNextSpellId(),
                     Name = name,
                     SpellId = spellId,
-                    School = SchoolTypes.Arcane,
+                    School = (int)SpellSchools.Arcane,
                     Icon = icon
                 };
                 _sim.Spells[ident.Id] = _sim.UniqueSpells[key] = ident;
@@ -603,6 +603,21 @@ namespace CyvaRa.Wow.Simulator
             }
             return ms == int.MaxValue ? NOT_SCHEDULED : ms;
         }
+        private void LogDamage(AllyTask ally, double amount, bool crit, double health, double maxHealth)
+        {
+            _sim.Log.Add(new SpellDamageEvent
+            {
+                TimeOffsetMs = _sim.CurrentTimeMs,
+                SourceId = _sim.BossNpcTask.Id,
+                TargetId = ally.Id,
+                SpellId = _spell.Id,
+                Type = SpellTypes.Spell,
+                Amount = Convert.ToInt32(amount),
+                Critical = crit
+            });
+            _sim.LogInfo[_sim.Log.Count - 1] = $"Health: {health:F0}, {health / maxHealth:P2}";
+        }
+
         private void LogCastSuccess(AllyTask ally)
         {
             _sim.Log.Add(new SpellCastSuccessEvent
@@ -611,7 +626,7 @@ namespace CyvaRa.Wow.Simulator
                 SourceId = _sim.BossNpcTask.Id,
                 TargetId = ally.Id,
                 SpellId = _spell.Id,
-                Type = SpellTypes.Cast
+                Type = SpellTypes.Spell
             });
         }
 

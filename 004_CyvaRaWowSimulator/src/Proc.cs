@@ -213,7 +213,7 @@ namespace CyvaRa.Wow.Simulator
     }
 
     /// <summary>Execute a bunch of effects.</summary>
-    public void TryEffects(SpellAction triggerSpell, SpellEffectBase trigger, string label)
+    public void TryEffects(SpellAction triggerSpell = null, SpellEffectBase trigger = null, string label = null)
     {
       // The trigger context is saved here and restored at the end, because procs can nest inside
       // other procs' effects.
@@ -228,9 +228,9 @@ namespace CyvaRa.Wow.Simulator
         _sim.SpellSlotValue = _spell.Json.Slot;
       }
       // if the slot is "-", make sure it doesn't pick up the hit_trigger that caused this proc
-      if (_sim.SpellSlotValue == Slots.none)
+      if (_sim.SpellSlotValue == Slots.None)
       {
-        _sim.SpellSlotValue = Slots.proc;
+        _sim.SpellSlotValue = Slots.Special;
       }
 
       if (Try())
@@ -245,7 +245,7 @@ namespace CyvaRa.Wow.Simulator
           effectCount = _sim.ExecuteIntFormula(_funcCount);
         }
 
-        if (_actorMode == UnitModes.Player)
+        if (_actorMode == UnitModes.Self)
         {
           DoEffects(effectCount, triggerSpell, trigger, label);
         }

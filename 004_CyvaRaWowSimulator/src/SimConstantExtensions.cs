@@ -128,10 +128,10 @@ using CyvaRa.Wow.Simulator.Input;
 		{
 			switch(stat)
 			{
-				case WowStats.Attack: return WowStats.AttackMod;
-				case WowStats.Spell: return WowStats.SpellMod;
-				case WowStats.Heal: return WowStats.HealMod;
-				case WowStats.Resource: return WowStats.ResourceMod;
+				case WowStats.CriticalStrike: return WowStats.CritRatingMultiplier;
+				case WowStats.Haste: return WowStats.HasteRatingMultiplier;
+				case WowStats.Mastery: return WowStats.MasteryRatingMultiplier;
+				case WowStats.Versatility: return WowStats.VersatilityRatingMultiplier;
 			}
 			return WowStats.None;
 		}
@@ -145,10 +145,10 @@ using CyvaRa.Wow.Simulator.Input;
 		{
 			switch(multiplierStat)
 			{
-				case WowStats.AttackMod: return WowStats.Attack;
-				case WowStats.SpellMod: return WowStats.Spell;
-				case WowStats.HealMod: return WowStats.Heal;
-				case WowStats.ResourceMod: return WowStats.Resource;
+				case WowStats.CritRatingMultiplier: return WowStats.CriticalStrike;
+				case WowStats.HasteRatingMultiplier: return WowStats.Haste;
+				case WowStats.MasteryRatingMultiplier: return WowStats.Mastery;
+				case WowStats.VersatilityRatingMultiplier: return WowStats.Versatility;
 			}
 			return multiplierStat;
 		}
@@ -163,16 +163,16 @@ using CyvaRa.Wow.Simulator.Input;
 		{
 			switch(stat)
 			{
-				case WowStats.Attack:
-				case WowStats.CritPower:
-				case WowStats.CritSpellPower:
-				case WowStats.Tenacity:
-				case WowStats.Spell:
-				case WowStats.AttackMod:
-				case WowStats.Flexibility:
-				case WowStats.HealMod:
-				case WowStats.SpellMod:
-				case WowStats.BarrierMod:
+				case WowStats.CriticalStrike:
+				case WowStats.CritDamageMultiplier:
+				case WowStats.CritHealingMultiplier:
+				case WowStats.ExtraCritDamageMultiplier:
+				case WowStats.IgnoreArmor:
+				case WowStats.DamageMultiplier:
+				case WowStats.ExtraCritHealingMultiplier:
+				case WowStats.HealingMultiplier:
+				case WowStats.MaxTargetsMod:
+				case WowStats.ShieldMultiplier:
 					return true;
 			}
 			return false;
@@ -182,12 +182,12 @@ using CyvaRa.Wow.Simulator.Input;
 		{
 			switch(stat)
 			{
-				case WowStats.Attack:
-				case WowStats.CritPower:
-				case WowStats.Tenacity:
-				case WowStats.Spell:
-				case WowStats.AttackMod:
-				case WowStats.SpellMod:
+				case WowStats.CriticalStrike:
+				case WowStats.CritDamageMultiplier:
+				case WowStats.ExtraCritDamageMultiplier:
+				case WowStats.IgnoreArmor:
+				case WowStats.DamageMultiplier:
+				case WowStats.MaxTargetsMod:
 					return true;
 			}
 			return false;
@@ -197,11 +197,11 @@ using CyvaRa.Wow.Simulator.Input;
 		{
 			switch(stat)
 			{
-				case WowStats.Attack:
-				case WowStats.CritSpellPower:
-				case WowStats.Flexibility:
-				case WowStats.HealMod:
-				case WowStats.SpellMod:
+				case WowStats.CriticalStrike:
+				case WowStats.CritHealingMultiplier:
+				case WowStats.ExtraCritHealingMultiplier:
+				case WowStats.HealingMultiplier:
+				case WowStats.MaxTargetsMod:
 					return true;
 			}
 			return false;
@@ -211,11 +211,11 @@ using CyvaRa.Wow.Simulator.Input;
 		{
 			switch(stat)
 			{
-				case WowStats.Attack:
-				case WowStats.CritSpellPower:
-				case WowStats.Flexibility:
-				case WowStats.HealMod:
-				case WowStats.BarrierMod:
+				case WowStats.CriticalStrike:
+				case WowStats.CritHealingMultiplier:
+				case WowStats.ExtraCritHealingMultiplier:
+				case WowStats.HealingMultiplier:
+				case WowStats.ShieldMultiplier:
 					return true;
 			}
 			return false;
@@ -225,13 +225,13 @@ using CyvaRa.Wow.Simulator.Input;
 		{
 			switch(stat)
 			{
-				case WowStats.CastHasteMod:
+				case WowStats.MoveCasting:
 				case WowStats.GcdModifier:
 				case WowStats.ChannelModifier:
 				case WowStats.CastModifier:
 				case WowStats.MaxTargetsMod:
-				case WowStats.SpellMod:
-				case WowStats.MaxCooldownBonus:
+				case WowStats.PowerCostMod:
+				case WowStats.AlternatePowerCostMod:
 					return true;
 			}
 			return false;
@@ -362,7 +362,7 @@ using CyvaRa.Wow.Simulator.Input;
 				padding = 100 - idc.Length;
 				idc = idc.PadRight(100, '_');
 			}
-			var gid = idc.H(hc).Item1;
+			var gid = WowEnumExtensions.H(idc, hc).Item1;
 			// Output is the hash length, then the pad count, each as 4 digits, followed by the H
 			// result.
 			return hc.Length.ToString().PadLeft(4, '0') + padding.ToString().PadLeft(4, '0') + gid;

@@ -83,13 +83,13 @@ namespace CyvaRa.Wow.Simulator
 
         if (item.IsWeapon)
         {
-          if (kvp.Key == Slots.mainhand)
+          if (kvp.Key == Slots.MainHand)
           {
-            result.IncrementItem(WowStats.MELEE_MAINHAND_ITEM_DAMAGE, item.Damage);
+            result.IncrementItem(WowStats.MainHandDamage, item.Damage);
           }
-          else if (kvp.Key == Slots.offhand)
+          else if (kvp.Key == Slots.OffHand)
           {
-            result.IncrementItem(WowStats.MELEE_OFFHAND_ITEM_DAMAGE, item.Damage);
+            result.IncrementItem(WowStats.OffHandDamage, item.Damage);
           }
         }
 
@@ -158,7 +158,7 @@ namespace CyvaRa.Wow.Simulator
                 {
                   // A negative property value marks the stat as a rating. Its magnitude is scaled
                   // as trinket rating, and the rest are scaled as plain trinket values.
-                  result.IncrementItem(property.Key, rawRepo.ScaleTrinketRating(item.ItemLevel, -property.Value, Slots.trinket1));
+                  result.IncrementItem(property.Key, rawRepo.ScaleTrinketRating(item.ItemLevel, -property.Value, Slots.Trinket1));
                 }
               }
             }
@@ -191,13 +191,13 @@ namespace CyvaRa.Wow.Simulator
 
               if (item.IsWeapon)
               {
-                if (kvp.Key == Slots.mainhand)
+                if (kvp.Key == Slots.MainHand)
                 {
-                  result.IncrementItem(WowStats.MELEE_MAINHAND_ITEM_DAMAGE, item.Damage);
+                  result.IncrementItem(WowStats.MainHandDamage, item.Damage);
                 }
-                else if (kvp.Key == Slots.offhand)
+                else if (kvp.Key == Slots.OffHand)
                 {
-                  result.IncrementItem(WowStats.MELEE_OFFHAND_ITEM_DAMAGE, item.Damage);
+                  result.IncrementItem(WowStats.OffHandDamage, item.Damage);
                 }
               }
 
@@ -221,13 +221,13 @@ namespace CyvaRa.Wow.Simulator
             case -207:
               if (kvp.Value >= 2)
               {
-                result.IncrementItem(WowStats.ABSORB, GearConstants.SetBrainTrustBlockAmount(profile.Level));
+                result.IncrementItem(WowStats.BlockAmount, GearConstants.SetBrainTrustBlockAmount(profile.Level));
               }
               break;
             case -205:
               if (kvp.Value >= 2)
               {
-                result.IncrementItem(WowStats.INTELLECT, GearConstants.SetSeaSistersIntellect(profile.Level));
+                result.IncrementItem(WowStats.Intellect, GearConstants.SetSeaSistersIntellect(profile.Level));
               }
               break;
           }
@@ -254,35 +254,36 @@ namespace CyvaRa.Wow.Simulator
 
       var primary = StatConstants.PrimaryStatBySpec[subspec];
       rr[primary] = result[primary];
-      rr[WowStats.STAMINA] = result[WowStats.STAMINA];
-      rr[WowStats.AIR_RESIST] = result[WowStats.AIR_RESIST];
-      rr[WowStats.ABSORB] = result[WowStats.ABSORB];
+      rr[WowStats.Stamina] = result[WowStats.Stamina];
+      rr[WowStats.Armor] = result[WowStats.Armor];
+      rr[WowStats.BlockAmount] = result[WowStats.BlockAmount];
 
       if (!subspec.IsCaster())
       {
-        rr[WowStats.MELEE_MAINHAND_ITEM_DAMAGE] = result[WowStats.MELEE_MAINHAND_ITEM_DAMAGE];
+        rr[WowStats.MainHandDamage] = result[WowStats.MainHandDamage];
         if (subspec.IsDualWielder())
         {
           // The offhand reuses mainhand damage, so both hands get the same weapon value.
-          rr[WowStats.MELEE_OFFHAND_ITEM_DAMAGE] = result[WowStats.MELEE_MAINHAND_ITEM_DAMAGE];
+          rr[WowStats.OffHandDamage] = result[WowStats.MainHandDamage];
         }
       }
 
-      rr[WowStats.MAX_HEALTH] = result[WowStats.MAX_HEALTH];
+      rr[WowStats.Indestructible] = result[WowStats.Indestructible];
 
-      // The versatility value is copied into avoidance, and into armor and dodge for tanks or
-      // armor for healers. The secondary stats themselves are left out of this result.
-      var versatility = result[WowStats.VERSATILITY];
-      rr[WowStats.AVOIDANCE] = versatility;
+      // The secondary budget (carried under None) stays under None, and is copied into leech and
+      // dodge for tanks or leech for healers. The secondary stats themselves are left out of this
+      // result.
+      var versatility = result[WowStats.None];
+      rr[WowStats.None] = versatility;
 
       if (subspec.IsTank())
       {
-        rr[WowStats.ARMOR] = versatility;
-        rr[WowStats.DODGE] = versatility;
+        rr[WowStats.Leech] = versatility;
+        rr[WowStats.Dodge] = versatility;
       }
       else if (subspec.IsHealer())
       {
-        rr[WowStats.ARMOR] = versatility;
+        rr[WowStats.Leech] = versatility;
       }
 
       return rr;
@@ -313,40 +314,40 @@ namespace CyvaRa.Wow.Simulator
     {
       [RaidBuffTypes.AgilityStrength] = new HashSet<SubSpecs>()
       {
-        SubSpecs.Warrior_Arms,
-        SubSpecs.Warrior_Fury,
-        SubSpecs.Warrior_Protection
+        SubSpecs.WarriorArms,
+        SubSpecs.WarriorFury,
+        SubSpecs.WarriorProtection
       },
       [RaidBuffTypes.AgilityStrengthLow] = new HashSet<SubSpecs>()
       {
       },
       [RaidBuffTypes.Intellect] = new HashSet<SubSpecs>()
       {
-        SubSpecs.Mage_Arcane,
-        SubSpecs.Mage_Fire,
-        SubSpecs.Mage_Frost
+        SubSpecs.MageArcane,
+        SubSpecs.MageFire,
+        SubSpecs.MageFrost
       },
       [RaidBuffTypes.IntellectLow] = new HashSet<SubSpecs>()
       {
       },
       [RaidBuffTypes.MagicalDebuff] = new HashSet<SubSpecs>()
       {
-        SubSpecs.DemonHunter_Havoc,
-        SubSpecs.DemonHunter_Vengeance,
+        SubSpecs.DemonHunterHavoc,
+        SubSpecs.DemonHunterVengeance,
       },
       [RaidBuffTypes.None] = new HashSet<SubSpecs>()
       {
       },
       [RaidBuffTypes.PhysicalDebuff] = new HashSet<SubSpecs>()
       {
-        SubSpecs.Monk_Brewmaster,
-        SubSpecs.Monk_Windwalker,
+        SubSpecs.MonkBrewmaster,
+        SubSpecs.MonkWindwalker,
       },
       [RaidBuffTypes.Stamina] = new HashSet<SubSpecs>()
       {
-        SubSpecs.Priest_Discipline,
-        SubSpecs.Priest_Holy,
-        SubSpecs.Priest_Shadow
+        SubSpecs.PriestDiscipline,
+        SubSpecs.PriestHoly,
+        SubSpecs.PriestShadow
       },
       [RaidBuffTypes.StaminaLow] = new HashSet<SubSpecs>()
       {

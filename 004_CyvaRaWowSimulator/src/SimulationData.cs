@@ -56,7 +56,7 @@ namespace CyvaRa.Wow.Simulator
 		
 		public FightReportRow GetNopeRow(int targetId, int spellId)
 		{
-			return GetRow(CombatLogDimension.Nope, PlayerId, 0, 0, targetId, spellId);
+			return GetRow(CombatLogDimension.DamageTaken, PlayerId, 0, 0, targetId, spellId);
 		}
 		public FightReportRow GetDamageRow(int sourceId, int targetId, int spellId)
 		{
@@ -72,19 +72,19 @@ namespace CyvaRa.Wow.Simulator
 		{
 			// The pet slot holds the recipient here. GetFinalResult reads it as a unit to look up
 			// a duration.
-			return GetRow(CombatLogDimension.BuffApplied, PlayerId, (recipientId == PlayerId ? 0 : recipientId), 0, 0, spellId);
+			return GetRow(CombatLogDimension.AuraGained, PlayerId, (recipientId == PlayerId ? 0 : recipientId), 0, 0, spellId);
 		}
 		public FightReportRow GetDebuffRow(int targetId, int spellId)
 		{
-			return GetRow(CombatLogDimension.DebuffApplied, PlayerId, 0, 0, targetId, spellId);
+			return GetRow(CombatLogDimension.AuraCast, PlayerId, 0, 0, targetId, spellId);
 		}
 		public FightReportRow GetResourceRow(int spellId)
 		{
-			return GetRow(CombatLogDimension.Resource, PlayerId, 0, 0, 0, spellId);
+			return GetRow(CombatLogDimension.PowerGained, PlayerId, 0, 0, 0, spellId);
 		}
 		public FightReportRow GetSummonRow(int petId, int spellId)
 		{
-			return GetRow(CombatLogDimension.Summon, PlayerId, petId, 0, 0, spellId);
+			return GetRow(CombatLogDimension.Summons, PlayerId, petId, 0, 0, spellId);
 		}
 		
 		
@@ -192,8 +192,8 @@ namespace CyvaRa.Wow.Simulator
 			foreach(var row in _rowIndex.Values.Where(x
 				=> x.Dimension == CombatLogDimension.Damage
 				|| x.Dimension == CombatLogDimension.Healing
-				|| x.Dimension == CombatLogDimension.Nope
-				|| x.Dimension == CombatLogDimension.DebuffApplied).ToList())
+				|| x.Dimension == CombatLogDimension.DamageTaken
+				|| x.Dimension == CombatLogDimension.AuraCast).ToList())
 			{
 				// Target 0 makes a rollup row over all targets for the same spell. Rows already at
 				// target 0 merge into themselves.
@@ -201,7 +201,7 @@ namespace CyvaRa.Wow.Simulator
 				newRow.Combine(row);
 				if(row.Dimension == CombatLogDimension.Damage
 					|| row.Dimension == CombatLogDimension.Healing
-					|| row.Dimension == CombatLogDimension.Nope)
+					|| row.Dimension == CombatLogDimension.DamageTaken)
 				{
 					spellRelatedRows.Add(newRow);
 				}
@@ -218,7 +218,7 @@ namespace CyvaRa.Wow.Simulator
 				// lifetime instead of the whole fight. A unit missing from UnitDurationMs throws
 				// here.
 				var duration = FightLength;
-				if(row.Dimension == CombatLogDimension.BuffApplied
+				if(row.Dimension == CombatLogDimension.AuraGained
 					&& row.PetId != 0)
 				{
 					duration = UnitDurationMs[row.PetId];

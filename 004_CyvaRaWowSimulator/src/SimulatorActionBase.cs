@@ -9,7 +9,7 @@ namespace CyvaRa.Wow.Simulator
 	/// </summary>
 	internal abstract class SimulatorActionBase
 	{
-		public abstract bool CanExecute(PetInstanceTask pet);
+		public abstract bool CanExecute(PetInstanceTask pet = null);
 		public abstract void Execute();
 		public abstract void Reset();
 	}

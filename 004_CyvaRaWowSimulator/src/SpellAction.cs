@@ -315,7 +315,7 @@ namespace CyvaRa.Wow.Simulator
             }
         }
 
-        public override bool CanExecute(PetInstanceTask pet)
+        public override bool CanExecute(PetInstanceTask pet = null)
         {
             bool canCast = true;
 
@@ -378,7 +378,7 @@ namespace CyvaRa.Wow.Simulator
             // Movement limits apply only to player casts that can't be done while moving and
             // aren't blocked by CannotCast. The +1 ms makes a cast that would end exactly at the
             // next move count as too long.
-            if (canCast && pet == null && !_isWhileMoving && _sim.Player.StatExtra(WowStats.CannotCast) <= 0 && StatExtra(WowStats.CannotCast) <= 0)
+            if (canCast && pet == null && !_isWhileMoving && _sim.Player.StatExtra(WowStats.MoveCasting) <= 0 && StatExtra(WowStats.MoveCasting) <= 0)
             {
                 var secMove = (int)(_sim.SecondsUntilMove() * 1000) + 1;
                 var ctc = CastTimeMs();
@@ -856,8 +856,8 @@ namespace CyvaRa.Wow.Simulator
             return
                 Math.Max(
                     (int)Math.Ceiling(
-                        (_sim.ExecuteDoubleFormula(_funcGcdSec) + StatExtra(WowStats.SpellSpeedOnGlobalCooldown)
-                        ) * StatMultiplier(WowStats.SpellSpeedOnGlobalCooldown) 
+                        (_sim.ExecuteDoubleFormula(_funcGcdSec) + StatExtra(WowStats.GcdModifier)
+                        ) * StatMultiplier(WowStats.GcdModifier) 
                         
                         * 1000),
                     _gcdMin
@@ -923,14 +923,14 @@ namespace CyvaRa.Wow.Simulator
         {
             FormulaJson modified = ModifyFormulaBySpellSpeed("CastTimeSec", Json.CastTimeSec);
 
-            return CreateModifiableSecAsMsFunction("CastTimeSec", modified, WowStats.SpellSpeedOnCast);
+            return CreateModifiableSecAsMsFunction("CastTimeSec", modified, WowStats.CastModifier);
         }
 
         private int CreateChannelFunction()
         {
             FormulaJson modified = ModifyFormulaBySpellSpeed("ChannelTimeSec", Json.ChannelTimeSec);
 
-            return CreateModifiableSecAsMsFunction("ChannelTimeSec", modified, WowStats.SpellSpeedOnChannel);
+            return CreateModifiableSecAsMsFunction("ChannelTimeSec", modified, WowStats.ChannelModifier);
         }
 
         /// <summary>
@@ -982,14 +982,14 @@ namespace CyvaRa.Wow.Simulator
                 var exprs = new List<Expression>();
                 Expression call;
                 var statExtraMethod = typeof(SpellAction).GetMethod("StatExtra");
-                var args = new List<Expression> { Expression.Constant(WowStats.SpellPowerCost) };
+                var args = new List<Expression> { Expression.Constant(WowStats.PowerCostMod) };
                 var spell = Expression.Property(Expression.PropertyOrField(locals["__sim"], "SpellActions"), "Item", Expression.Constant(Json.Name));
                 call = Expression.Call(spell, statExtraMethod, args);
                 calls.Add(new KeyValuePair<string, List<Expression>>("StatExtra", args));
                 call = Expression.Add(ret, call);
 
                 var statMult = typeof(SpellAction).GetMethod("StatMultiplier");
-                args = new List<Expression> { Expression.Constant(WowStats.SpellPowerCost) };
+                args = new List<Expression> { Expression.Constant(WowStats.PowerCostMod) };
                 var call2 = Expression.Call(spell, statMult, args);
                 calls.Add(new KeyValuePair<string, List<Expression>>("StatMultiplier", args));
 
@@ -1013,13 +1013,13 @@ namespace CyvaRa.Wow.Simulator
                 var spell = Expression.Property(Expression.PropertyOrField(locals["__sim"], "SpellActions"), "Item", Expression.Constant(Json.Name));
                 Expression call;
                 var statExtraMethod = typeof(SpellAction).GetMethod("StatExtra");
-                var args = new List<Expression> { Expression.Constant(WowStats.SpellAlternatePowerCost) };
+                var args = new List<Expression> { Expression.Constant(WowStats.AlternatePowerCostMod) };
                 call = Expression.Call(spell, statExtraMethod, args);
                 calls.Add(new KeyValuePair<string, List<Expression>>("StatExtra", args));
                 call = Expression.Add(ret, call);
 
                 var statMult = typeof(SpellAction).GetMethod("StatMultiplier");
-                args = new List<Expression> { Expression.Constant(WowStats.SpellAlternatePowerCost) };
+                args = new List<Expression> { Expression.Constant(WowStats.AlternatePowerCostMod) };
                 var call2 = Expression.Call(spell, statMult, args);
                 calls.Add(new KeyValuePair<string, List<Expression>>("StatMultiplier", args));
 
@@ -1233,7 +1233,7 @@ namespace CyvaRa.Wow.Simulator
             return task?.GetChargeTimeRemainingMs() ?? 0;
         }
 
-        public int ChargesRemaining(string pet)
+        public int ChargesRemaining(string pet = null)
         {
             var task = GetCooldownTask(pet);
 
@@ -1383,7 +1383,7 @@ namespace CyvaRa.Wow.Simulator
                 TimeOffsetMs = _sim.CurrentTimeMs,
                 SourceId = _sim.CurrentSourceTask?.Identifier.Id ?? _sim.Player.Id,
                 SpellId = Identifier.Id,
-                Type = Identifier.SpellId == 6603 ? SpellTypes.Melee : SpellTypes.Cast,
+                Type = Identifier.SpellId == 6603 ? SpellTypes.Swing : SpellTypes.Spell,
                 PowerType = type,
                 Amount = Convert.ToInt32(power * 10)
             };

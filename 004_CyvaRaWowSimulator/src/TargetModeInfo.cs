@@ -331,7 +331,7 @@ namespace CyvaRa.Wow.Simulator
 					switch (AoeMode)
 					{
 						case AoeModes.Random:
-							targets = _sim.GetTargetsInRadius(_sim.ExecuteDoubleFormula(FuncRadiusYd)).ShuffleIterate(_sim.Rng);
+							targets = _sim.Rng.ShuffleIterate(_sim.GetTargetsInRadius(_sim.ExecuteDoubleFormula(FuncRadiusYd)));
 							break;
 						case AoeModes.BuffThenClosest:
 							targets = _sim.BuffThenClosestNpcIterate(AoeBuffs, AoeHots, _sim.ExecuteDoubleFormula(FuncRadiusYd));

@@ -4,12 +4,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using CyvaRa.OpenSource;
-using CyvaRa.Wow.Helpers;
-using CyvaRa.Wow.ItemModel;
 using CyvaRa.Wow.Log;
 using CyvaRa.Wow.Log.Events;
-using CyvaRa.Wow.Log.Json.Char;
-using CyvaRa.Wow.Log.Profile;
 using CyvaRa.Wow.Simulator.Effects;
 using CyvaRa.Wow.Simulator.Input;
 
@@ -96,7 +92,7 @@ namespace CyvaRa.Wow.Simulator
             HashSet<string> ignore = new HashSet<string>() { "PotionHealing", "PotionMana", "PotionRejuvenation" };
             // The first potion that matches wins, and healing, mana and rejuvenation potions are
             // never picked for "UsePotion".
-            var potion = spells.FirstOrDefault(x => x.Category == SpellCategories.Potion && !ignore.Contains(x.Name) && x.Name.Contains("Potion"));
+            var potion = spells.FirstOrDefault(x => x.Category == SpellCategories.Consumable && !ignore.Contains(x.Name) && x.Name.Contains("Potion"));
             if (potion != null) SpellAliases["UsePotion"] = potion.Name;
         }
 
@@ -297,7 +293,7 @@ namespace CyvaRa.Wow.Simulator
             #endregion
 
             #region Get Additional Spells Used To Refund
-            foreach (var spell in spells.Where(x => x.Effects.If().Any(y => y.Type == EffectTypes.Cooldown || y.Type == EffectTypes.Cooldown2 || y.Type == EffectTypes.PopStack || y.Type == EffectTypes.CpReset)))
+            foreach (var spell in spells.Where(x => x.Effects.If().Any(y => y.Type == EffectTypes.ModifyCooldown || y.Type == EffectTypes.ConsumeBuff || y.Type == EffectTypes.Resource)))
             {
                 SpellActions[spell.Name] = new SpellAction(this, spell);
                 SpellAliases[spell.Name] = spell.Name;
@@ -329,6 +325,18 @@ namespace CyvaRa.Wow.Simulator
                 }
             }
             #endregion
+
+            // Registers a spell the rotation names under its own name. Names already in
+            // SpellAliases (trinket and potion slots, spells seen before) and names that match no
+            // spell are left as they are.
+            void Get(string name)
+            {
+                if (string.IsNullOrEmpty(name) || SpellAliases.ContainsKey(name)) return;
+                var spell = spells.FirstOrDefault(x => x.Name == name);
+                if (spell == null) return;
+                SpellActions[spell.Name] = new SpellAction(this, spell);
+                SpellAliases[spell.Name] = spell.Name;
+            }
         }
 
         int InitializeSpells()

@@ -401,7 +401,7 @@ namespace CyvaRa.Wow.Simulator
 
             foreach (var actionList in _mainRotation.ActionLists.Where(x => x.Actions != null))
             {
-                foreach (var actionJson in actionList.Actions.Where(x => x.DebugId != null && x.Debug != DebugActionOptions.None))
+                foreach (var actionJson in actionList.Actions.Where(x => x.DebugId != null && x.Debug != DebugActionTypes.None))
                 {
                     DebugActions[actionJson.DebugId] = new DebugAction(this, actionJson);
                 }
@@ -459,7 +459,7 @@ namespace CyvaRa.Wow.Simulator
                 // is not assigned here.
                 if (_healerPosition == SimHealerPositions.Auto)
                 {
-                    if (Character.SubSpec == SubSpecs.MasteryHoly)
+                    if (Character.SubSpec == SubSpecs.PaladinHoly)
                     {
                         // Holy is placed in melee with CrusadersMight or without
                         // BeaconOfTheLightbringer, and at range otherwise.
@@ -468,7 +468,7 @@ namespace CyvaRa.Wow.Simulator
                         else
                             _healerPosition = SimHealerPositions.Ranged;
                     }
-                    else if (Character.SubSpec == SubSpecs.MasteryMistweaver)
+                    else if (Character.SubSpec == SubSpecs.MonkMistweaver)
                     {
                         if (Player.HasTalent("SpiritOfTheCrane") || Player.HasTalent("RisingMist"))
                             _healerPosition = SimHealerPositions.Melee;

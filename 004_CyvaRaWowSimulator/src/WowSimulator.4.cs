@@ -207,7 +207,7 @@ namespace CyvaRa.Wow.Simulator
             var identifier = new UnitIdentifier()
             {
                 Id = unitId,
-                Guid = new WowGuid() {Type = WowGuidTypes.Creature, NpcId = npcJson.Id, UniqueId = $"Npc-{unitId}"},
+                Guid = new WowGuid() {Type = WowGuidTypes.Npc, NpcId = npcJson.Id, UniqueId = $"Npc-{unitId}"},
                 Identifier = npcJson.Title,
                 Icon = npcJson.Icon,
                 School = (int) npcJson.School
@@ -236,10 +236,10 @@ namespace CyvaRa.Wow.Simulator
                 Realm = Character.Realm,
                 PlayerName = $"{allyJson.Name}{index + 1}",
                 SubSpec = allyJson.Type == AllyTypes.Tank
-                    ? SubSpecs.ProtectionWarrior
+                    ? SubSpecs.WarriorProtection
                     : allyJson.Type == AllyTypes.Melee
-                        ? SubSpecs.ArmsWarrior
-                        : SubSpecs.FrostMage,
+                        ? SubSpecs.WarriorArms
+                        : SubSpecs.MageFrost,
                 Identifier = $"{allyJson.Name}{index + 1}-{Character.Realm.Replace(" ", "")}"
             };
 
@@ -462,7 +462,7 @@ namespace CyvaRa.Wow.Simulator
 
                 if (!Player.SubSpec().IsTank())
                 {
-                    Data.GearStats[WowStats.DamageDone] = Player.GetGear(WowStats.DamageDone);
+                    Data.GearStats[WowStats.Stamina] = Player.GetGear(WowStats.Stamina);
                 }
             }
 

@@ -638,7 +638,7 @@ namespace CyvaRa.Wow.Simulator
 			return petTask;
 		}
 
-		public void SetSource(PetInstanceTask pet, bool changeTarget)
+		public void SetSource(PetInstanceTask pet = null, bool changeTarget = false)
 		{
 			// Setting the same source again is a no-op and does not retarget.
 			if (pet == CurrentSourceTask) return;
@@ -698,7 +698,7 @@ namespace CyvaRa.Wow.Simulator
 			{
 				WowStats stat = effect.AffectedStats[i];
 				// Haste changes rescale every hasted cooldown, and the GCD when it is scheduled.
-				if (stat == WowStats.HasteRating || stat == WowStats.SpellHaste)
+				if (stat == WowStats.Haste || stat == WowStats.SpellSpeed)
 				{
 					for (int j = 0; j < _hastedCooldowns.Length;  j++)
 					{

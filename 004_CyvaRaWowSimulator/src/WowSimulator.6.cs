@@ -9,22 +9,6 @@ namespace CyvaRa.Wow.Simulator
 {
     partial class WowSimulator : SimulatorBase
     {
-        private class CacheEntry<T>
-        {
-            public int Id;
-            public Func<WowSimulator, T> Func;
-
-            public bool ConstSet;
-            public T Const;
-
-            public Dictionary<ulong, T> Cache;
-            public ulong Mask; //Used when caching
-
-            public CacheEntryTypes Type;
-
-            public HashSet<WowStats> DependsOnStats;
-        }
-
         /// <summary>
         /// Flags stat buff formulas that are dependent on the value of other stats as certain types so they snapshot on the correct stats.
         /// </summary>
@@ -239,7 +223,7 @@ namespace CyvaRa.Wow.Simulator
                         // A cooldown read from haste is fixed when the cooldown starts, so haste
                         // changes must trigger a recalculation even if the formula itself is
                         // constant.
-                        if (stat == WowStats.haste || stat == WowStats.hastemultiplier)
+                        if (stat == WowStats.Haste || stat == WowStats.HasteRatingMultiplier)
                         {
                             //Cooldown formulas that cared about haste need to be recalculated when haste changes because the icon "started" when they were created regardless of whether the formula is static or not
                             hastedCooldowns.Add(pendingEntry.CooldownSpell);

@@ -193,8 +193,8 @@ namespace CyvaRa.Wow.Simulator
         /// Returns the level of the target. This can be higher than max level for npcs.
         /// </summary>
         public double TargetLevel() => Player.PlayerLevel() + (CurrentNpcTask?.Json.Level.ToLevelDifference() ?? 0);
-        public CreatureTypes TargetCreatureType() => CurrentNpcTask?.Json.CreatureType ?? CreatureTypes.None;
-        public CreatureClasses TargetCreatureClass() => CurrentNpcTask?.Json.CreatureClass ?? CreatureClasses.None;
+        public CreatureTypes TargetCreatureType() => CurrentNpcTask?.Json.CreatureType ?? CreatureTypes.Unspecified;
+        public CreatureClasses TargetCreatureClass() => CurrentNpcTask?.Json.CreatureClass ?? CreatureClasses.WarriorCreature;
         public AllyTypes AllyType() => CurrentAllyTask?.Type ?? AllyTypes.None;
         public bool IsAllyOfType(AllyTypes type) => CurrentAllyTask?.Type == type;
 
@@ -1088,7 +1088,7 @@ namespace CyvaRa.Wow.Simulator
             switch (_boss.Difficulty)
             {
                 case Difficulties.Lfr:
-                case Difficulties.MythicDungeon:
+                case Difficulties.Mythic5:
                     return Math.Round(_npcArmorConstant * 1.344);
                 case Difficulties.Normal:
                     return Math.Round(_npcArmorConstant * 1.485);

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CyvaRa.Open;
 using CyvaRa.Wow.Simulator.Effects;
 using CyvaRa.Wow.Simulator.Input;
 
@@ -132,7 +131,7 @@ namespace CyvaRa.Wow.Simulator
             }
         }
 
-        public List<AllyTask> GetAlliesInRadius(double radiusYd, bool centerOnSelf)
+        public List<AllyTask> GetAlliesInRadius(double radiusYd, bool centerOnSelf = false)
         {
             // Cached radius lists are dropped whenever AllyRangeCheckKey changes, so any change to
             // ally positions must bump that key or stale lists are returned.

@@ -2,27 +2,20 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Ext;
-using System.ExtMath;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using CyvaRa.OpenSource;
-using CyvaRa.Wow.Simulator.Cooldowns;
 using CyvaRa.Wow.Simulator.Effects;
 using CyvaRa.Wow.Simulator.Input;
-using CyvaRa.Wow.Simulator.Logging;
-using CyvaRa.Wow.Simulator.Npc;
 using CyvaRa.Wow.Simulator.Parser;
-using CyvaRa.Wow.Simulator.Utilities;
 using CyvaRa.Wow.Log;
 using MathNet.Numerics.LinearAlgebra;
 using CyvaRa.Wow.Simulator.Config;
 using CyvaRa.Wow.Simulator.Data;
 using CyvaRa.Wow.Log.Events;
-using CyvaRa.OpenSource.PoolMonitor;
 #pragma warning disable 162
 
 namespace CyvaRa.Wow.Simulator

@@ -1,4 +1,3 @@
-using CyvaRa.Wow.Character.Modules;
 
 namespace CyvaRa.Wow.Simulator
 {

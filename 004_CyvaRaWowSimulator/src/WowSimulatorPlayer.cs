@@ -86,14 +86,14 @@ namespace CyvaRa.Wow.Simulator
         {
             WowStats.Armor,
             WowStats.Block,
-            WowStats.BlockRating,
+            WowStats.PhysicalDamageTakenMultiplier,
             WowStats.BonusArmor,
-            WowStats.CritRating,
-            WowStats.DodgeRating,
-            WowStats.HasteRating,
-            WowStats.ParryRating,
+            WowStats.MagicDamageTakenMultiplier,
+            WowStats.Dodge,
+            WowStats.AutoDamageTakenMultiplier,
+            WowStats.Parry,
             WowStats.Stamina,
-            WowStats.VersatilityDamageTakenBonus
+            WowStats.DamageTakenMultiplier
         };
 
         public WowSimulatorPlayer(WowSimulator sim, int id, CharacterComplete rawCharacter, TalentTreeJson talentJson, List<SpellJson> spells)
@@ -211,11 +211,11 @@ namespace CyvaRa.Wow.Simulator
                     {
                         if (kvp.Key == Slots.MainHand)
                         {
-                            IncrementGear(WowStats.DamageMainhand, item.Damage);
+                            IncrementGear(WowStats.MainHandDamage, item.Damage);
                         }
                         else if (kvp.Key == Slots.SecondaryHand)
                         {
-                            IncrementGear(WowStats.DamageOffhand, item.Damage);
+                            IncrementGear(WowStats.OffHandDamage, item.Damage);
                         }
                     }
 
@@ -323,7 +323,7 @@ namespace CyvaRa.Wow.Simulator
                                 IncrementGear(WowStats.Intellect, GearConstants.SetSeaSistersIntellect(_player.Level));
                                 break;
                             case -207:
-                                IncrementGear(WowStats.SecondaryRatingBlockbuster, GearConstants.SetBrainTrustBlockAmount(_player.Level));
+                                IncrementGear(WowStats.BlockAmount, GearConstants.SetBrainTrustBlockAmount(_player.Level));
                                 break;
                         }
                     }
@@ -408,8 +408,8 @@ namespace CyvaRa.Wow.Simulator
                     json.PowerType,
                     _sim.Parser.ParseDoubleFormula(null, "PowerMin", json.PowerMin),
                     _sim.Parser.ParseDoubleFormula(null, "PowerStart", json.PowerStart),
-                    CreateStatModifiedDoubleFunction(json.PowerMax, "PowerMax", WowStats.MaxPower),
-                    CreateStatModifiedDoubleFunction(json.PowerRegenPerSec, "PowerRegenPerSec", WowStats.PowerRegenPerSec));
+                    CreateStatModifiedDoubleFunction(json.PowerMax, "PowerMax", WowStats.MaxPowerMod),
+                    CreateStatModifiedDoubleFunction(json.PowerRegenPerSec, "PowerRegenPerSec", WowStats.PowerRegenMod));
             }
 
             if (json.AlternatePowerType != PowerTypes.None)
@@ -441,8 +441,8 @@ namespace CyvaRa.Wow.Simulator
                     json.AlternatePowerType,
                     _sim.Parser.ParseDoubleFormula(null, "AlternatePowerMin", json.AlternatePowerMin),
                     _sim.Parser.ParseDoubleFormula(null, "AlternatePowerStart", json.AlternatePowerStart),
-                    CreateStatModifiedDoubleFunction(json.AlternatePowerMax, "AlternatePowerMax", WowStats.MaxAlternatePower),
-                    CreateStatModifiedDoubleFunction(json.AlternatePowerRegenPerSec, "AlternatePowerRegenPerSec", WowStats.AlternatePowerRegenPerSec));
+                    CreateStatModifiedDoubleFunction(json.AlternatePowerMax, "AlternatePowerMax", WowStats.MaxAlternatePowerMod),
+                    CreateStatModifiedDoubleFunction(json.AlternatePowerRegenPerSec, "AlternatePowerRegenPerSec", WowStats.AlternatePowerRegenMod));
             }
 
             // Health uses the same tracker; start and max both come from the rounded total max
@@ -548,7 +548,7 @@ namespace CyvaRa.Wow.Simulator
             // multiplier.
             if (_gearMovementMultiplier > 0)
             {
-                IncrementExtra(WowStats.Movement, _gearMovementMultiplier);
+                IncrementExtra(WowStats.MovementSpeed, _gearMovementMultiplier);
             }
 
             _itemBudgets.Clear();
@@ -736,7 +736,7 @@ namespace CyvaRa.Wow.Simulator
         {
             // Movement returns 0 with no entries, not 1 like other stats, and otherwise the
             // largest entry.
-            if (stat == WowStats.Movement)
+            if (stat == WowStats.MovementSpeed)
             {
                 if (_moveMultipliers.Count == 0)
                 {
@@ -1092,7 +1092,7 @@ namespace CyvaRa.Wow.Simulator
         /// </summary>
         public void AddMult(WowStats stat, double val, int buffId = 0)
         {
-            if (stat == WowStats.Movement)
+            if (stat == WowStats.MovementSpeed)
             {
                 _moveMultipliers.Add(val);
                 _moveMultipliers.Sort();
@@ -1113,7 +1113,7 @@ namespace CyvaRa.Wow.Simulator
         /// </summary>
         public void RemoveMult(WowStats stat, double val, int buffId = 0)
         {
-            if (stat == WowStats.Movement)
+            if (stat == WowStats.MovementSpeed)
             {
                 for (int i = 0; i < _moveMultipliers.Count; i++)
                 {
@@ -1168,8 +1168,8 @@ namespace CyvaRa.Wow.Simulator
             }
             Type thisType = GetType();
             return _sim.Parser.ParseDoubleFormula(null, name, formula, null,
-                stat == WowStats.PowerRegenPerSec,
-                stat == WowStats.AlternatePowerRegenPerSec,
+                stat == WowStats.PowerRegenMod,
+                stat == WowStats.AlternatePowerRegenMod,
                 (ret, locals, calls) =>
                 {
                     var list = new List<Expression>();

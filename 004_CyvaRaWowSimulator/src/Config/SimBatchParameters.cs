@@ -549,7 +549,7 @@ namespace CyvaRa.Wow.Simulator.Config
                     }
 
                     // OscillateToMax ranges always start from zero, whatever Start was given.
-                    if (range.Mode == RotationParameterModes.OscillateToMax)
+                    if (range.Mode == RotationParameterModes.All)
                     {
                         range.Start = 0;
                     }
@@ -557,7 +557,7 @@ namespace CyvaRa.Wow.Simulator.Config
                     {
                         // Counts across the whole dictionary on each pass, so two or more
                         // non-OscillateToMax ranges fail on the first such range reached.
-                        if (ParameterRanges.Count(x => x.Value.Mode != RotationParameterModes.OscillateToMax) > 1)
+                        if (ParameterRanges.Count(x => x.Value.Mode != RotationParameterModes.All) > 1)
                         {
                             throw new ChillFormatException("There can be only one rotation parameter with the Until Higher and Until Lower mode selected.");
                         }

@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using CyvaRa.Wow.Blizzard;
 using CyvaRa.Wow.Simulator.Data;
+using CyvaRa.Wow.Simulator.Input;
 
 namespace CyvaRa.Wow.Simulator.Config
 {
@@ -97,7 +97,7 @@ namespace CyvaRa.Wow.Simulator.Config
                         {
                             BatchOutputLevel = SimOutputLevels.ResultOnly
                         };
-                        if (Parameters.ErrorMetric != SimErrorMetrics.Auto)
+                        if (Parameters.ErrorMetric != GearingStrategyMetrics.Auto)
                         {
                             throw new ChillFormatException("Auto is the only suppored Error Metric for gearing strategies.");
                         }

@@ -12,13 +12,13 @@ namespace CyvaRa.Wow.Simulator.Config
 
         public DateTime LastUpdated { get; set; }
 
-        public Blizzard.WowRegions Region { get; set; }
+        public WowRegions Region { get; set; }
 
         public string Realm { get; set; }
 
         public string CharacterName { get; set; }
 
-        public Blizzard.SubSpecs SubSpec { get; set; }
+        public SubSpecs SubSpec { get; set; }
 
         public string Version { get; set; }
 

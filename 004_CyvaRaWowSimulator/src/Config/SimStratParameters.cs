@@ -197,7 +197,7 @@ namespace CyvaRa.Wow.Simulator.Config
             }
 
             boss = ClusterNormalizeBoss(subspec, boss, aoe);
-            var timestamp = await verSvc.SimulatorVersionTimestampAsync();
+            var timestamp = await verSvc.SimulatorVersionTimestampAsync(null);
             var out1 = await repo.GetFullStrategyParametersAsync(subspec, boss, timestamp);
             // When no strategy is stored for the chosen boss, the default boss is tried once. Only
             // if that is also missing, or is the same boss, does the call throw.

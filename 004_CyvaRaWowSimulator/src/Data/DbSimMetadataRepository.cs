@@ -1126,7 +1126,7 @@ namespace CyvaRa.Wow.Simulator.Data
                 DateTime.MaxValue.Ticks - DateTime.UtcNow.Ticks, row, d, TrUtil.NewGuid());
         }
 
-        protected (string, string, bool, string) ParseMechanicHistoryKey(string key)
+        protected (string timestamp, string rowKey, bool isDelete, string guid) ParseMechanicHistoryKey(string key)
         {
             // Splitting on "__" assumes the row key itself never contains "__". Otherwise the row,
             // flag and guid parts shift position.

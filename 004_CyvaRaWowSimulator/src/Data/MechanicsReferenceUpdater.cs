@@ -44,13 +44,13 @@ namespace CyvaRa.Wow.Simulator.Data
                 {
                     case "array":
                         {
-                            allMechanics.Arrays.Add(json.DeserializeObject<ArrayJson>());
+                            allMechanics.Arrays.Add(JsonUtility.DeserializeObject<ArrayJson>(json));
                             break;
                         }
 
                     case "class":
                         {
-                            var c = json.DeserializeObject<ClassJson>();
+                            var c = JsonUtility.DeserializeObject<ClassJson>(json);
                             // Spec records and base class records go to separate maps. A later row
                             // for the same spec or class replaces the earlier one.
                             if (c.SubSpec != SubSpecs.None)
@@ -66,37 +66,37 @@ namespace CyvaRa.Wow.Simulator.Data
 
                     case "enchant":
                         {
-                            allMechanics.Enchants.Add(json.DeserializeObject<SpellJson>());
+                            allMechanics.Enchants.Add(JsonUtility.DeserializeObject<SpellJson>(json));
                             break;
                         }
 
                     case "func":
                         {
-                            allMechanics.Functions.Add(json.DeserializeObject<FuncJson>());
+                            allMechanics.Functions.Add(JsonUtility.DeserializeObject<FuncJson>(json));
                             break;
                         }
 
                     case "item":
                         {
-                            allMechanics.Items.Add(json.DeserializeObject<SpellJson>());
+                            allMechanics.Items.Add(JsonUtility.DeserializeObject<SpellJson>(json));
                             break;
                         }
 
                     case "lookup":
                         {
-                            allMechanics.Lookups.Add(json.DeserializeObject<LookupJson>());
+                            allMechanics.Lookups.Add(JsonUtility.DeserializeObject<LookupJson>(json));
                             break;
                         }
 
                     case "spell":
                         {
-                            allMechanics.Spells.Add(json.DeserializeObject<SpellJson>());
+                            allMechanics.Spells.Add(JsonUtility.DeserializeObject<SpellJson>(json));
                             break;
                         }
 
                     case "stat":
                         {
-                            allMechanics.Stats.Add(json.DeserializeObject<StatJson>());
+                            allMechanics.Stats.Add(JsonUtility.DeserializeObject<StatJson>(json));
                             break;
                         }
 
@@ -829,14 +829,14 @@ namespace CyvaRa.Wow.Simulator.Data
         /// </summary>
         private void FindReferencedStats(HashSet<WowStats> stats, SpellJson spell, Dictionary<string, FuncJson> functions, SubSpecs subspec)
         {
-            if (spell.TriggersGcd) { stats.Add(WowStats.SpellHaste); }
+            if (spell.TriggersGcd) { stats.Add(WowStats.GcdModifier); }
             if (spell.CastTimeSec != null)
             {
                 // The check is an exact string compare. A formula of "0" adds nothing, but "0.0"
                 // or "1-1" counts as a real cast time.
                 if (spell.CastTimeSec.Steps != null || spell.CastTimeSec.Formula != "0")
                 {
-                    stats.Add(WowStats.SpellCastSpeed);
+                    stats.Add(WowStats.CastModifier);
                 }
             }
 
@@ -844,7 +844,7 @@ namespace CyvaRa.Wow.Simulator.Data
             {
                 if (spell.ChannelTimeSec.Steps != null || spell.ChannelTimeSec.Formula != "0")
                 {
-                    stats.Add(WowStats.SpellChannelSpeed);
+                    stats.Add(WowStats.ChannelModifier);
                 }
             }
 
@@ -852,7 +852,7 @@ namespace CyvaRa.Wow.Simulator.Data
             {
                 if (spell.PowerCost.Steps != null || spell.PowerCost.Formula != "0")
                 {
-                    stats.Add(WowStats.SpellPowerCost);
+                    stats.Add(WowStats.PowerCostMod);
                 }
             }
 
@@ -860,7 +860,7 @@ namespace CyvaRa.Wow.Simulator.Data
             {
                 if (spell.AlternatePowerCost.Steps != null || spell.AlternatePowerCost.Formula != "0")
                 {
-                    stats.Add(WowStats.SpellAlternatePowerCost);
+                    stats.Add(WowStats.AlternatePowerCostMod);
                 }
             }
 
@@ -878,12 +878,12 @@ namespace CyvaRa.Wow.Simulator.Data
             {
                 if (e.Type == EffectTypes.Damage || e.Type == EffectTypes.PeriodicDamage)
                 {
-                    stats.Add(WowStats.AbilityDamageDone);
+                    stats.Add(WowStats.DamageMultiplier);
                     // Without its own crit chance the effect uses the general crit stats.
                     if (e.CritChance == null)
                     {
-                        stats.Add(WowStats.CritChance);
-                        stats.Add(WowStats.CritMultiplier);
+                        stats.Add(WowStats.CriticalStrike);
+                        stats.Add(WowStats.CritRatingMultiplier);
                     }
 
                     if (e.CritDamage == null)
@@ -892,7 +892,7 @@ namespace CyvaRa.Wow.Simulator.Data
                         // "0". The same rule applies to the multiplier and to healing crits below.
                         if (e.CritChance == null || e.CritChance.Formula != "0")
                         {
-                            stats.Add(WowStats.CritDamageBonus);
+                            stats.Add(WowStats.ExtraCritDamageMultiplier);
                         }
                     }
 
@@ -906,18 +906,18 @@ namespace CyvaRa.Wow.Simulator.Data
                 }
                 else if (e.Type == EffectTypes.Heal || e.Type == EffectTypes.PeriodicHeal)
                 {
-                    stats.Add(WowStats.AbilityDamageDone);
+                    stats.Add(WowStats.HealingMultiplier);
                     if (e.CritChance == null)
                     {
-                        stats.Add(WowStats.CritChance);
-                        stats.Add(WowStats.CritMultiplier);
+                        stats.Add(WowStats.CriticalStrike);
+                        stats.Add(WowStats.CritRatingMultiplier);
                     }
 
                     if (e.CritHealing == null)
                     {
                         if (e.CritChance == null || e.CritChance.Formula != "0")
                         {
-                            stats.Add(WowStats.CritHealingBonus);
+                            stats.Add(WowStats.ExtraCritHealingMultiplier);
                         }
                     }
 
@@ -959,7 +959,7 @@ namespace CyvaRa.Wow.Simulator.Data
             {
                 if (!subspec.IsTank())
                 {
-                    skipStats.Add(WowStats.BlockChance);
+                    skipStats.Add(WowStats.Block);
                 }
             }
 
@@ -1004,7 +1004,7 @@ namespace CyvaRa.Wow.Simulator.Data
 
                             // ResourceMax in a time-valued field also makes the current Resource
                             // relevant.
-                            if (stat == WowStats.ResourceMax)
+                            if (stat == WowStats.Haste)
                             {
                                 switch (fieldName)
                                 {
@@ -1016,7 +1016,7 @@ namespace CyvaRa.Wow.Simulator.Data
                                     case "IntervalSec":
                                     case "SpellGcdSec":
                                         {
-                                            stats.Add(WowStats.Resource);
+                                            stats.Add(WowStats.SpellSpeed);
                                             break;
                                         }
                                 }
@@ -1028,11 +1028,11 @@ namespace CyvaRa.Wow.Simulator.Data
                                 {
                                     if (subspec.IsRole(ClassRoles.Healer))
                                     {
-                                        stats.Add(WowStats.BonusHealing);
+                                        stats.Add(WowStats.HealingMultiplier);
                                     }
                                     else if (subspec.IsRole(ClassRoles.Dps))
                                     {
-                                        stats.Add(WowStats.BonusDamage);
+                                        stats.Add(WowStats.DamageMultiplier);
                                     }
                                     else
                                     {
@@ -1044,7 +1044,7 @@ namespace CyvaRa.Wow.Simulator.Data
                                             case SubSpecs.MonkMistweaver:
                                             case SubSpecs.PaladinHoly:
                                                 {
-                                                    stats.Add(WowStats.BonusSpecialized);
+                                                    stats.Add(WowStats.Mastery);
                                                     break;
                                                 }
                                         }
@@ -1054,11 +1054,11 @@ namespace CyvaRa.Wow.Simulator.Data
                                     // overload skips for everyone else.
                                     if (subspec.IsTank())
                                     {
-                                        stats.Add(WowStats.BlockChance);
+                                        stats.Add(WowStats.Block);
                                     }
                                 }
                             }
-                            else if (stat == WowStats.AbilityDamagePower && subspec != SubSpecs.None)
+                            else if (stat == WowStats.SpellPower && subspec != SubSpecs.None)
                             {
                                 // For these specs AbilityDamagePower stands for the AbilityDamage
                                 // function, so that function's stats are added in its place. A
@@ -1079,7 +1079,7 @@ namespace CyvaRa.Wow.Simulator.Data
 
                                     default:
                                         {
-                                            stats.Add(WowStats.BonusSpecialized);
+                                            stats.Add(WowStats.Mastery);
                                             break;
                                         }
                                 }

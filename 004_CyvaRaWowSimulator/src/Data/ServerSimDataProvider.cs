@@ -7,7 +7,6 @@ using Microsoft.Extensions.Logging;
 using CyvaRa.Wow.Simulator.Batch;
 using CyvaRa.Wow.Simulator.Config;
 using CyvaRa.Wow.Simulator.Input;
-using CyvaRa.Wow.Simulator.Input.Generators;
 
 namespace CyvaRa.Wow.Simulator.Data
 {
@@ -210,7 +209,7 @@ namespace CyvaRa.Wow.Simulator.Data
 			return _wowRepo.ScaleTrinketEffect(ilvl, coefficient);
 		}
 
-		public double ScaleTrinketRating(int ilvl, double coefficient, Slots slot = Slots.trinket_1)
+		public double ScaleTrinketRating(int ilvl, double coefficient, Slots slot = Slots.Trinket1)
 		{
 			return _wowRepo.ScaleTrinketRating(ilvl, coefficient, slot);
 		}

@@ -2,7 +2,6 @@ using Newtonsoft.Json;
 using System;
 using System.Threading.Tasks;
 using CyvaRa;
-using CyvaRa.Extensions;
 using CyvaRa.Wow.Simulator;
 
 namespace CyvaRa.Wow.Simulator.Data

@@ -202,13 +202,13 @@ namespace CyvaRa.Wow.Simulator.Data
                     SecondaryStats.Add(stat, result.PlayerStats?.GetOrDefault(stat, 0.0) ?? 0.0);
                 }
             }
-            // Non-tanks also get Int; it is duplicated into ExtraValue1 because the CSV has no Int
-            // gear column, and FromCsv restores it from there. Adding Int here throws if the spec
+            // Non-tanks also get Stamina; it is duplicated into ExtraValue1 because the CSV has no Stamina
+            // gear column, and FromCsv restores it from there. Adding Stamina here throws if the spec
             // list already contains it.
             if ( !SubSpec.IsTank() )
             {
-                GearStats.Add(WowStats.Int, result.GearStats?.GetOrDefault(WowStats.Int, 0.0) ?? 0.0);
-                ExtraValue1 = GearStats[WowStats.Int];
+                GearStats.Add(WowStats.Stamina, result.GearStats?.GetOrDefault(WowStats.Stamina, 0.0) ?? 0.0);
+                ExtraValue1 = GearStats[WowStats.Stamina];
             }
             Dps = result.Dps;
             DpsError = result.MarginOfError;
@@ -376,10 +376,10 @@ namespace CyvaRa.Wow.Simulator.Data
             r.Hrps = double.Parse(fields[i++], CultureInfo.InvariantCulture);
             r.AllyDeaths = double.Parse(fields[i++], CultureInfo.InvariantCulture);
             r.ExtraValue1 = double.Parse(fields[i++], CultureInfo.InvariantCulture);
-            // Int is recovered from ExtraValue1, mirroring the constructor.
+            // Stamina is recovered from ExtraValue1, mirroring the constructor.
             if ( !r.SubSpec.IsTank() )
             {
-                r.GearStats[WowStats.Int] = r.ExtraValue1;
+                r.GearStats[WowStats.Stamina] = r.ExtraValue1;
             }
             r.ExtraValue2 = double.Parse(fields[i++], CultureInfo.InvariantCulture);
             r.ExtraValue3 = double.Parse(fields[i++], CultureInfo.InvariantCulture);

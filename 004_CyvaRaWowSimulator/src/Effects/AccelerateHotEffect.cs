@@ -1,6 +1,4 @@
-using CyvaRa.Wow.Input;
 using CyvaRa.Wow.Simulator.Input;
-using CyvaRa.Wow.Simulator.Input.Functions;
 
 namespace CyvaRa.Wow.Simulator.Effects
 {

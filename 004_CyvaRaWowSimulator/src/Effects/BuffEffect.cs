@@ -790,7 +790,7 @@ namespace CyvaRa.Wow.Simulator.Effects
 
             if (_sim.IsLoggingEnabled)
             {
-                LogAura(SpellAuraEventType.Updated, ExtendCount);
+                LogAura(SpellAuraEventType.Extend, ExtendCount);
             }
         }
 
@@ -960,7 +960,7 @@ namespace CyvaRa.Wow.Simulator.Effects
 
                 if (_sim.IsLoggingEnabled)
                 {
-                    LogAura(SpellAuraEventType.Refreshed, 0);
+                    LogAura(SpellAuraEventType.Refresh, 0);
                 }
             }
 
@@ -1427,11 +1427,11 @@ namespace CyvaRa.Wow.Simulator.Effects
                 {
                     for (int i = 0; i < stat.ModifiedEffects.Length; i++)
                     {
-                        if (stat.CombineType == WowStatCombineTypes.Extra)
+                        if (stat.CombineType == WowStatCombineTypes.Add)
                         {
                             stat.ModifiedEffects[i].IncrementExtra(stat.Stat, value, unitId);
                         }
-                        else if (stat.CombineType == WowStatCombineTypes.Mult)
+                        else if (stat.CombineType == WowStatCombineTypes.Multiply)
                         {
                             if (_scalesWithStacks)
                             {
@@ -1467,7 +1467,7 @@ namespace CyvaRa.Wow.Simulator.Effects
 
                 if (_includedSpells == null)
                 {
-                    if (stat.CombineType == WowStatCombineTypes.Extra)
+                    if (stat.CombineType == WowStatCombineTypes.Add)
                     {
                         if (IsDebuff)
                         {
@@ -1495,7 +1495,7 @@ namespace CyvaRa.Wow.Simulator.Effects
                         var uniqueScore = _sim.Player.IsTank() && _sim.Player.TankStats.Contains(stat.Stat) ? UniqueId : 0;
                         _sim.Player.IncrementExtraRating(stat.Stat, value, uniqueScore);
                     }
-                    else if (stat.CombineType == WowStatCombineTypes.Mult)
+                    else if (stat.CombineType == WowStatCombineTypes.Multiply)
                     {
                         if (_scalesWithStacks)
                         {
@@ -1523,14 +1523,14 @@ namespace CyvaRa.Wow.Simulator.Effects
                     {
                         for (int i = 0; i < _excludedSpells.Length; i++)
                         {
-                            if (stat.CombineType == WowStatCombineTypes.Extra)
+                            if (stat.CombineType == WowStatCombineTypes.Add)
                             {
                                 // Excluded spells receive the opposite adjustment, so the
                                 // unit-wide change is cancelled for them and only the remaining
                                 // spells end up modified.
                                 _excludedSpells[i].IncrementExtra(stat.Stat, -value, unitId);
                             }
-                            else if (stat.CombineType == WowStatCombineTypes.Mult)
+                            else if (stat.CombineType == WowStatCombineTypes.Multiply)
                             {
                                 if (_scalesWithStacks)
                                 {
@@ -1562,11 +1562,11 @@ namespace CyvaRa.Wow.Simulator.Effects
                 {
                     for (int i = 0; i < _includedSpells.Length; i++)
                     {
-                        if (stat.CombineType == WowStatCombineTypes.Extra)
+                        if (stat.CombineType == WowStatCombineTypes.Add)
                         {
                             _includedSpells[i].IncrementExtra(stat.Stat, value, unitId);
                         }
-                        else if (stat.CombineType == WowStatCombineTypes.Mult)
+                        else if (stat.CombineType == WowStatCombineTypes.Multiply)
                         {
                             if (_scalesWithStacks)
                             {
@@ -1606,7 +1606,7 @@ namespace CyvaRa.Wow.Simulator.Effects
             else if (IsAllyBuff)
             {
                 // For healers, healing percent is tracked per buff object.
-                AllyTarget.AddMult(stat, amt, _isHealer && stat == WowStats.HealingDonePercent ? this : null);
+                AllyTarget.AddMult(stat, amt, _isHealer && stat == WowStats.DamageTakenMultiplier ? this : null);
             }
             else if (Pet != null)
             {
@@ -1614,7 +1614,7 @@ namespace CyvaRa.Wow.Simulator.Effects
             }
             else
             {
-                uniqueScore = (_isHealer && stat == WowStats.HealingDonePercent) || (_isTank && _sim.Player.TankStats.Contains(stat)) ? UniqueId : 0;
+                uniqueScore = (_isHealer && stat == WowStats.DamageTakenMultiplier) || (_isTank && _sim.Player.TankStats.Contains(stat)) ? UniqueId : 0;
                 _sim.Player.AddMult(stat, amt, uniqueScore);
             }
         }
@@ -1630,7 +1630,7 @@ namespace CyvaRa.Wow.Simulator.Effects
             }
             else if (IsAllyBuff)
             {
-                AllyTarget.RemoveMult(stat, amt, _isHealer && stat == WowStats.HealingDonePercent ? this : null);
+                AllyTarget.RemoveMult(stat, amt, _isHealer && stat == WowStats.DamageTakenMultiplier ? this : null);
             }
             else if (Pet != null)
             {
@@ -1638,7 +1638,7 @@ namespace CyvaRa.Wow.Simulator.Effects
             }
             else
             {
-                uniqueScore = (_isHealer && stat == WowStats.HealingDonePercent) || (_sim.Player.IsTank() && _sim.Player.TankStats.Contains(stat)) ? UniqueId : 0;
+                uniqueScore = (_isHealer && stat == WowStats.DamageTakenMultiplier) || (_sim.Player.IsTank() && _sim.Player.TankStats.Contains(stat)) ? UniqueId : 0;
                 _sim.Player.RemoveMult(stat, amt, uniqueScore);
             }
         }
@@ -1747,11 +1747,26 @@ namespace CyvaRa.Wow.Simulator.Effects
 
                 if (_sim.IsLoggingEnabled)
                 {
-                    LogAura(SpellAuraEventType.Refreshed);
+                    LogAura(SpellAuraEventType.Refresh);
                 }
             }
 
             _sim.ScheduleTask(_rampTask, _sim.CurrentTimeMs + _sim.ExecuteIntFormula(_funcRampIntervalMs) + extraDelay);
+        }
+
+        /// <summary>
+        /// Logs an aura event on the unit carrying this buff, with the time it has left.
+        /// </summary>
+        private void LogAura(SpellAuraEventType type, int amount = 0)
+        {
+            int targetId = IsDebuff ? Target.Id : (IsAllyBuff ? AllyTarget.Id : (Pet?.Id ?? _sim.Player.Id));
+            LogEvent(new SpellAuraEvent
+            {
+                AuraEventType = type,
+                IsDebuff = IsDebuff,
+                Stacks = Stack,
+                Amount = amount
+            }, -1, targetId, SpellTypes.Spell, GetTimeRemainingSec().ToString("F1") + "s left");
         }
 
         private FightReportRow ReportRow

@@ -4,7 +4,6 @@ using System.Linq;
 using CyvaRa.Wow.Log.Events;
 using CyvaRa.Wow.Log.Report;
 using CyvaRa.Wow.Simulator.Input;
-using CyvaRa.Wow.Models;
 
 namespace CyvaRa.Wow.Simulator.Effects
 {
@@ -259,7 +258,7 @@ namespace CyvaRa.Wow.Simulator.Effects
                     double critChance = _sim.ExecuteDoubleFormula(_funcCritChance);
                     _sim.FormulaEffect = null;
 
-                    if (_critChanceType == CritChanceTypes.Default)
+                    if (_critChanceType == CritChanceTypes.Hit)
                     {
                         // The same rand is reused, so the crit band sits at the bottom and never
                         // overlaps the miss band; crit chance is scaled by the hit chance, e.g.
@@ -557,7 +556,7 @@ namespace CyvaRa.Wow.Simulator.Effects
                 missileTimeMs = _sim.ExecuteIntFormula(_funcMissileTimeMs);
             }
 
-            if (_sim.Character.SubSpec == SubSpecs.FuryWarrior)
+            if (_sim.Character.SubSpec == SubSpecs.WarriorFury)
             {
                 // Fury Warrior flight time is capped at 750 ms.
                 missileTimeMs = Math.Min(missileTimeMs, 750);
@@ -584,19 +583,19 @@ namespace CyvaRa.Wow.Simulator.Effects
         private int CreateCritDamageFunction()
         {
             // With no JSON formula, the character's total crit damage multiplier is used.
-            var json = Json.CritDamage ?? new FormulaJson { Formula = nameof(Character.TotalCritDamageMultiplier) };
+            var json = Json.CritDamage ?? new FormulaJson { Formula = "TotalCritDamageMultiplier" };
             return _sim.Parser.ParseDoubleFormula(Spell?.Name, nameof(EffectJson.CritDamage), json);
         }
 
         private int CreateExtraCritDamageFunction()
         {
-            var json = Json.ExtraCritDamage ?? new FormulaJson { Formula = nameof(Character.TotalExtraCritDamageMultiplier) };
+            var json = Json.ExtraCritDamage ?? new FormulaJson { Formula = "TotalExtraCritDamageMultiplier" };
             return _sim.Parser.ParseDoubleFormula(Spell?.Name, nameof(EffectJson.ExtraCritDamage), json);
         }
 
         private int CreateCritChanceFunction()
         {
-            var json = Json.CritChance ?? new FormulaJson { Formula = nameof(Character.TotalCriticalStrike) };
+            var json = Json.CritChance ?? new FormulaJson { Formula = "TotalCriticalStrike" };
             return _sim.Parser.ParseDoubleFormula(Spell?.Name, nameof(EffectJson.CritChance), json);
         }
 
@@ -609,7 +608,7 @@ namespace CyvaRa.Wow.Simulator.Effects
 
         private void LogMiss(bool multi)
         {
-            LogEvent(new SpellMissEvent { Multistrike = multi, MissType = SpellMissEnum.MISS });
+            LogEvent(new SpellMissEvent { Multistrike = multi, MissType = SpellMissEnum.Miss });
         }
 
         private void LogDamage(double dmg, bool crit, double blocked)
@@ -622,7 +621,7 @@ namespace CyvaRa.Wow.Simulator.Effects
             },
             -1,
             -1,
-            IsPeriodic ? SpellTypes.PERIODIC : SpellTypes.NORMAL,
+            IsPeriodic ? SpellTypes.Periodic : SpellTypes.Spell,
             blocked > 0 ? blocked.ToString("F0") + " blocked" : null);
         }
     }

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq.Expressions;
 using System.Reflection;
 using CyvaRa.Wow.Simulator.Input;
-using CyvaRa.Wow.Models;
 
 namespace CyvaRa.Wow.Simulator.Effects
 {
@@ -62,7 +61,7 @@ namespace CyvaRa.Wow.Simulator.Effects
                         var item = Expression.Property(Expression.PropertyOrField(locals["__sim"], nameof(sim.DamageEffects)), "Item", Expression.Constant(effect.Name));
                         Expression expr;
                         var getStatExtraMi = typeof(BuffableEffectBase).GetMethod(nameof(StatExtra));
-                        var statExtraParams = new List<Expression> { Expression.Constant(WowStats.MAX_TARGETS) };
+                        var statExtraParams = new List<Expression> { Expression.Constant(WowStats.MaxTargetsMod) };
                         expr = Expression.Call(item, getStatExtraMi, statExtraParams);
                         calls.Add(new KeyValuePair<string, List<Expression>>(nameof(StatExtra), statExtraParams));
                         expr = Expression.Add(ret, expr);

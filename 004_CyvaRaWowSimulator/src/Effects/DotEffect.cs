@@ -2,7 +2,6 @@ using System.Linq;
 using System.Collections.Generic;
 using CyvaRa.Wow.Log.Report;
 using CyvaRa.Wow.Log.Events;
-using CyvaRa.Wow.Log.Json;
 using CyvaRa.Wow.Simulator.Input;
 
 namespace CyvaRa.Wow.Simulator.Effects
@@ -432,7 +431,7 @@ namespace CyvaRa.Wow.Simulator.Effects
                 IsDebuff = true,
                 Stacks = Stack,
                 Amount = extendCount,
-            }, Source?.Identifier.Id ?? _sim.Player.Id, Target.Id, SpellTypes.Normal, msg);
+            }, Source?.Identifier.Id ?? _sim.Player.Id, Target.Id, SpellTypes.Spell, msg);
         }
         protected override void LogAccelerate(double factor)
         {
@@ -440,11 +439,11 @@ namespace CyvaRa.Wow.Simulator.Effects
         }
         protected override void LogAddStack()
         {
-            LogAura(SpellAuraEventType.ApplyStack);
+            LogAura(SpellAuraEventType.AppliedDose);
         }
         protected override void LogApplied()
         {
-            LogAura(SpellAuraEventType.Apply);
+            LogAura(SpellAuraEventType.Applied);
         }
         protected override void LogExtend(int count, int ms)
         {
@@ -456,11 +455,11 @@ namespace CyvaRa.Wow.Simulator.Effects
         }
         protected override void LogRemoved()
         {
-            LogAura(SpellAuraEventType.Remove);
+            LogAura(SpellAuraEventType.Removed);
         }
         protected override void LogRemoveStack()
         {
-            LogAura(SpellAuraEventType.RemoveStack);
+            LogAura(SpellAuraEventType.RemovedDose);
         }
     }
 }

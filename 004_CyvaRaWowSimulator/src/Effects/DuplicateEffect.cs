@@ -1,4 +1,3 @@
-using CyvaRa.Wow.Simulator.Events;
 
 namespace CyvaRa.Wow.Simulator.Effects
 {

@@ -1,5 +1,3 @@
-using CyvaRa.Wow.Log.Core;
-using CyvaRa.Wow.Simulator.Events;
 using CyvaRa.Wow.Log.Events;
 
 namespace CyvaRa.Wow.Simulator.Effects

@@ -1,4 +1,3 @@
-using CyvaRa.Wow.Simulator.Events;
 using CyvaRa.Wow.Log.Events;
 
 namespace CyvaRa.Wow.Simulator.Effects

@@ -1,5 +1,4 @@
 using CyvaRa.Wow.Log.Events;
-using CyvaRa.Wow.Simulator.Events;
 using CyvaRa.Wow.Simulator.Input;
 
 namespace CyvaRa.Wow.Simulator.Effects

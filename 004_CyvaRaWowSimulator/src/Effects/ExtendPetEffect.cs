@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using CyvaRa.Wow.Log.Events;
-using CyvaRa.Wow.Simulator.Events;
 using CyvaRa.Wow.Simulator.Input;
 
 namespace CyvaRa.Wow.Simulator.Effects

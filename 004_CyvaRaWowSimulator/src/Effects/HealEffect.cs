@@ -541,7 +541,7 @@ namespace CyvaRa.Wow.Simulator.Effects
                 Amount = Convert.ToInt32(heal),
                 Overheal = Convert.ToInt32(over),
                 Critical = crit
-            }, -1, _sim.CurrentAllyTask.Id, IsPeriodic ? SpellTypes.PERIODIC_HEAL : SpellTypes.HEAL);
+            }, -1, _sim.CurrentAllyTask.Id, IsPeriodic ? SpellTypes.Periodic : SpellTypes.Spell);
             if (_isTank)
             {
                 var health = _sim.Player.Health();
@@ -563,7 +563,7 @@ namespace CyvaRa.Wow.Simulator.Effects
             {
                 Amount = Convert.ToInt32(dmg),
                 Critical = crit
-            }, -1, _sim.CurrentAllyTask.Id, IsPeriodic ? SpellTypes.PERIODIC_HEAL : SpellTypes.HEAL);
+            }, -1, _sim.CurrentAllyTask.Id, IsPeriodic ? SpellTypes.Periodic : SpellTypes.Spell);
             if (_isTank)
             {
                 var health = _sim.Player.Health();

@@ -53,7 +53,7 @@ namespace CyvaRa.Wow.Simulator.Effects
                     // time, so the name must be registered there.
                     var eff = Expression.Property(heals, "Item", Expression.Constant(effect.Name));
                     var statExprType = typeof(BuffableEffectBase).GetMethod(nameof(BuffableEffectBase.StatExtra));
-                    var statExprArgs = new List<Expression> { Expression.Constant(WowStats.HealingPower) };
+                    var statExprArgs = new List<Expression> { Expression.Constant(WowStats.MaxTargetsMod) };
                     Expression statExpr = Expression.Call(eff, statExprType, statExprArgs);
                     calls.Add(new KeyValuePair<string, List<Expression>>(nameof(BuffableEffectBase.StatExtra), statExprArgs));
                     statExpr = Expression.Add(ret, statExpr);

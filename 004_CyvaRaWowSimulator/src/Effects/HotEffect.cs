@@ -170,7 +170,7 @@ namespace CyvaRa.Wow.Simulator.Effects
                     // Worked example: with 10000 ms left and a 3000 ms interval, a partial-tick
                     // effect gets 3.33 ticks. Otherwise it gets 3, and a fourth is added only when
                     // 4*3000 <= 10000+1+1, which does not hold here.
-                    var ticks = _ticks;
+                    double ticks = _ticks;
                     if (_finishMs != -1)
                     {
                         var timeLeft = _finishMs - _sim.CurrentTimeMs;
@@ -203,7 +203,7 @@ namespace CyvaRa.Wow.Simulator.Effects
 
                 if (_appendHealing)
                 {
-                    var ticks = _ticks;
+                    double ticks = _ticks;
                     double old;
                     if (_finishMs != -1)
                     {
@@ -482,7 +482,7 @@ namespace CyvaRa.Wow.Simulator.Effects
         }
         protected override void LogAddStack()
         {
-            LogAura(SpellAuraEventType.AddStack);
+            LogAura(SpellAuraEventType.AppliedDose);
         }
         protected override void LogApplied()
         {
@@ -494,7 +494,7 @@ namespace CyvaRa.Wow.Simulator.Effects
         }
         protected override void LogRefreshed()
         {
-            LogAura(SpellAuraEventType.Refreshed);
+            LogAura(SpellAuraEventType.Refresh);
         }
         protected override void LogRemoved()
         {
@@ -502,7 +502,7 @@ namespace CyvaRa.Wow.Simulator.Effects
         }
         protected override void LogRemoveStack()
         {
-            LogAura(SpellAuraEventType.RemoveStack);
+            LogAura(SpellAuraEventType.RemovedDose);
         }
     }
 }

@@ -35,7 +35,7 @@ namespace CyvaRa.Wow.Simulator.Effects
                 // Presence-category spells are always excluded. Bloodlust is included only for
                 // Rogues. Sorting by name gives a fixed order for modifications and log entries.
                 _spells = _sim.SpellActions.Values.Where(x => x.HasCooldown() &&
-                    x.Json.Category != SpellCategories.HeroicPresence && x.Json.Category != SpellCategories.RacialPresence &&
+                    x.Json.Category != SpellCategories.RaidBuff && x.Json.Category != SpellCategories.Racial &&
                     !(_sim.Player.Class() != Classes.Rogue && x.Json.Name == "Bloodlust") &&
                     Json.AffectedSpells.Passes(x, _sim.Character.SubSpec, _funcAffectedSpellsCondition, _sim)).Distinct().OrderBy(x => x.Name).ToArray();
             }

@@ -781,7 +781,7 @@ namespace CyvaRa.Wow.Simulator.Effects
 			}
 		}
 
-		public void MasterCancel(int sourceId, PetInstanceTask unit, NpcTask target, AllyTask ally)
+		public void MasterCancel(int sourceId, PetInstanceTask unit = null, NpcTask target = null, AllyTask ally = null)
 		{
 			// ToList copies the set first, so Cancel can change instance tracking during the loop.
 			foreach (var instance in GetInstances(sourceId, unit, target, ally).ToList())

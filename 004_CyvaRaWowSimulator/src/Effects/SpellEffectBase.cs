@@ -230,7 +230,7 @@ namespace CyvaRa.Wow.Simulator.Effects
             get { return _sim.IsReportEnabled && !_noReport; }
         }
 
-        protected int CurrentReportActorId(bool useSource)
+        protected int CurrentReportActorId(bool useSource = false)
         {
             if (useSource)
             {
@@ -260,7 +260,7 @@ namespace CyvaRa.Wow.Simulator.Effects
             evt.TargetId = targetId;
             evt.SpellId = Identifier.Id;
             // Spell id 6603 is logged as an auto attack rather than a cast.
-            evt.Type = Identifier.SpellId == 6603 ? SpellTypes.AutoAttack : SpellTypes.Cast;
+            evt.Type = Identifier.SpellId == 6603 ? SpellTypes.Swing : SpellTypes.Spell;
             _sim.Log.Add(evt);
 
             var parts = new List<string>();
@@ -281,7 +281,7 @@ namespace CyvaRa.Wow.Simulator.Effects
             evt.SourceId = sourceId == -1 ? CurrentActorId() : sourceId;
             evt.TargetId = targetId == -1 ? _sim.CurrentNpcTask.Id : targetId;
             evt.SpellId = Identifier.Id;
-            evt.Type = spellType != SpellTypes.None ? spellType : (Identifier.SpellId == 6603 ? SpellTypes.AutoAttack : SpellTypes.Cast);
+            evt.Type = spellType != SpellTypes.None ? spellType : (Identifier.SpellId == 6603 ? SpellTypes.Swing : SpellTypes.Spell);
             _sim.Log.Add(evt);
 
             // Info text is stored only when there is something to say: a given info or a proc

@@ -3,6 +3,7 @@ namespace CyvaRa.Wow.Simulator.Effects
     using Simulator.Input;
     using System;
     using System.Collections.Generic;
+    using CyvaRa.OpenSource;
 
     /// <summary>
     /// Copies a DoT from the current target to other enemies within a radius, picking targets by

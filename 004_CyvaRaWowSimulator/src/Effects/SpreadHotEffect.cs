@@ -3,6 +3,7 @@ namespace CyvaRa.Wow.Simulator.Effects
     using Simulator.Input;
     using System;
     using System.Collections.Generic;
+    using CyvaRa.OpenSource;
 
     /// <summary>
     /// Healing counterpart of the DoT spread: copies a HoT from the current ally to allies within a

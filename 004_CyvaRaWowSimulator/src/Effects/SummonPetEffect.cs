@@ -316,7 +316,7 @@ namespace CyvaRa.Wow.Simulator.Effects
 
             if (_sim.IsLoggingEnabled)
             {
-                LogInfoEvent("-Summon", instanceId: instance.Identifier.Id);
+                LogInfoEvent("-Summon", targetId: instance.Identifier.Id);
             }
 
             // Reset happens after logging and reporting, which still read the instance's id and
@@ -354,7 +354,7 @@ namespace CyvaRa.Wow.Simulator.Effects
 
         void LogSummon(PetInstanceTask instance)
         {
-            LogEvent(new SpellSummonEvent(), actualTargetId: instance.Identifier.Id);
+            LogEvent(new SpellSummonEvent(), targetId: instance.Identifier.Id);
         }
 
         public int DurationMsFunc => _funcDurationMs;

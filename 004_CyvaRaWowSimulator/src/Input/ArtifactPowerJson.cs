@@ -5,7 +5,6 @@ namespace CyvaRa.Wow.Simulator.Input
     using System.Linq;
     using Newtonsoft.Json;
     using CyvaRa.Wow.Simulator.Input.Metadata;
-    using CyvaRa.Wow.Warcraft;
 
     public class ArtifactPowerJson : IValidatedEntity
     {
@@ -76,7 +75,7 @@ namespace CyvaRa.Wow.Simulator.Input
         public bool CanActivate(Dictionary<int, int> current, Dictionary<int, ArtifactPowerJson> powersById)
         {
             // it's always possible to buy the starting spell
-            if (PowerType == ArtifactPowerTypes.Starting)
+            if (PowerType == ArtifactPowerTypes.Start)
             {
                 return true;
             }
@@ -92,7 +91,7 @@ namespace CyvaRa.Wow.Simulator.Input
             foreach (var power in powersById.Values)
             {
                 var rank = current.GetOrDefault(power.Id, 0);
-                if (power.PowerType != ArtifactPowerTypes.Finale)
+                if (power.PowerType != ArtifactPowerTypes.Final)
                 {
                     if (rank < power.BaseMaxRank)
                     {
@@ -103,18 +102,18 @@ namespace CyvaRa.Wow.Simulator.Input
                 {
                     isMainCompleteFinal = false;
                 }
-                if (power.PowerType == ArtifactPowerTypes.Extra && rank > 0)
+                if (power.PowerType == ArtifactPowerTypes.ExtraStart && rank > 0)
                 {
                     isExtraStarted = true;
                 }
             }
 
-            if (PowerType == ArtifactPowerTypes.PassiveExtra && isExtraStarted)
+            if (PowerType == ArtifactPowerTypes.RankPassive && isExtraStarted)
             {
                 return true;
             }
 
-            if (PowerType == ArtifactPowerTypes.Extra && !isMainCompleteFinal)
+            if (PowerType == ArtifactPowerTypes.ExtraStart && !isMainCompleteFinal)
             {
                 return false;
             }
@@ -124,7 +123,7 @@ namespace CyvaRa.Wow.Simulator.Input
                 return false;
             }
 
-            if (PowerType == ArtifactPowerTypes.Finale && !isMainComplete)
+            if (PowerType == ArtifactPowerTypes.Final && !isMainComplete)
             {
                 return false;
             }

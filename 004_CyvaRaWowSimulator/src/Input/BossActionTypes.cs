@@ -21,6 +21,10 @@ namespace CyvaRa.Wow.Simulator.Input
         Move,
         Taunt,
         OffTankTaunt,
-        RandomDelay
+        RandomDelay,
+        /// <summary>
+        /// Periodic damage on the tank for the action's duration, ticking at its interval.
+        /// </summary>
+        Periodic
     }
 }

@@ -552,7 +552,7 @@ namespace CyvaRa.Wow.Simulator.Input
                         if (PetHasPower && (PetPowerType == PowerTypes.None || PetPowerMax == null)) yield return "If a pet has a resource, you must specify a type and maximum amount of power.";
                         // The action list is null-checked before its members are read, and only a
                         // non-pre-fight Auto list is accepted.
-                        if (PetActionList == null || PetActionList.Type != RotationTypes.Auto || PetActionList.IsPreFight) yield return "A pet must have an action list of type 'Auto', not flagged as pre-fight.";
+                        if (PetActionList == null || PetActionList.Type != RotationActionListTypes.Auto || PetActionList.IsPreFight) yield return "A pet must have an action list of type 'Auto', not flagged as pre-fight.";
                         break;
                     case EffectTypes.DismissPet:
                         if (string.IsNullOrEmpty(PetName)) yield return Metadata.Title + " Pet Name is required for effects of type Dismiss Pet.";

@@ -225,7 +225,7 @@ namespace CyvaRa.Wow.Simulator.Input
                 // Steps without Var use the caller's result type and name.
                 if (step.Var != null && step.Variables != null)
                 {
-                    sb.Append((step.Variables.FirstOrDefault(x => x.Name == step.Var)?.Type ?? VariableTypes.Constant));
+                    sb.Append((step.Variables.FirstOrDefault(x => x.Name == step.Var)?.Type ?? VariableTypes.Double));
                     sb.Append(" ");
                     sb.Append(step.Var);
                 }

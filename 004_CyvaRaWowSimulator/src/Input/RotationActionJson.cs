@@ -647,7 +647,7 @@ namespace CyvaRa.Wow.Simulator.Input
 					// branch.
 					if (DelaySec != null)
 					{
-						str.Append($"{DelaySec.ToString($"{nameof(DelaySec)}", supportSingleLine: false)}");
+						str.Append($"{DelaySec.ToString($"{nameof(DelaySec)}", isSingleLineCondition: false)}");
 					}
 					else
 					{
@@ -731,26 +731,26 @@ namespace CyvaRa.Wow.Simulator.Input
 					// The condition formulas are rendered with supportSingleLine true and the
 					// power thresholds with false. This follows the IsSingleLineFormula flags set
 					// in the metadata.
-					str.Append(PadHelper($"\non: {OnCondition.ToString($"{nameof(OnCondition)}", supportSingleLine: true)}", padding + 2));
+					str.Append(PadHelper($"\non: {OnCondition.ToString($"{nameof(OnCondition)}", isSingleLineCondition: true)}", padding + 2));
 				}
 				if (OnPowerThreshold != null)
 				{
-					str.Append(PadHelper($"\non power: {OnPowerThreshold.ToString($"{nameof(OnPowerThreshold)}", supportSingleLine: false)}", padding + 2));
+					str.Append(PadHelper($"\non power: {OnPowerThreshold.ToString($"{nameof(OnPowerThreshold)}", isSingleLineCondition: false)}", padding + 2));
 				}
 				if (OffCondition != null)
 				{
-					str.Append(PadHelper($"\noff: {OffCondition.ToString($"{nameof(OffCondition)}", supportSingleLine: true)}", padding + 2));
+					str.Append(PadHelper($"\noff: {OffCondition.ToString($"{nameof(OffCondition)}", isSingleLineCondition: true)}", padding + 2));
 				}
 				if (OffPowerThreshold != null)
 				{
-					str.Append(PadHelper($"\noff power: {OffPowerThreshold.ToString($"{nameof(OffPowerThreshold)}", supportSingleLine: false)}", padding + 2));
+					str.Append(PadHelper($"\noff power: {OffPowerThreshold.ToString($"{nameof(OffPowerThreshold)}", isSingleLineCondition: false)}", padding + 2));
 				}
 			}
 			else if(Condition != null)
 			{
 				// The padding passed here is the action's own, not padding plus two. Any line
 				// breaks inside the condition therefore line up with the action's start.
-				str.Append(PadHelper($" {Condition.ToString($"{nameof(Condition)}", supportSingleLine: true)}", padding));
+				str.Append(PadHelper($" {Condition.ToString($"{nameof(Condition)}", isSingleLineCondition: true)}", padding));
 			}
 
 			// Save-for-AoE and the estimated cooldown are printed only for cooldown actions. This
@@ -760,13 +760,13 @@ namespace CyvaRa.Wow.Simulator.Input
 				if(SaveForAoe)
 				{
 					str.Append(PadHelper($"\nSave for AoE", padding + 2));
-					str.Append(PadHelper($"\ntargets {AoeCount.ToString(nameof(AoeCount), supportSingleLine: false)}", padding + 4));
-					str.Append(PadHelper($"\nradius {AoeRadiusYd.ToString(nameof(AoeRadiusYd), supportSingleLine: false)}", padding + 4));
+					str.Append(PadHelper($"\ntargets {AoeCount.ToString(nameof(AoeCount), isSingleLineCondition: false)}", padding + 4));
+					str.Append(PadHelper($"\nradius {AoeRadiusYd.ToString(nameof(AoeRadiusYd), isSingleLineCondition: false)}", padding + 4));
 				}
 
 				if (EstimatedCooldownSec != null)
 				{
-					str.Append(PadHelper($"\nEstimated Cooldown {EstimatedCooldownSec.ToString(nameof(EstimatedCooldownSec), supportSingleLine: false)}", padding + 2));
+					str.Append(PadHelper($"\nEstimated Cooldown {EstimatedCooldownSec.ToString(nameof(EstimatedCooldownSec), isSingleLineCondition: false)}", padding + 2));
 				}
 			}
 

@@ -226,17 +226,17 @@ namespace CyvaRa.Wow.Simulator.Input
                 {
                     // The two ranged hunter specs use AutoShot and keep any off-hand value chosen
                     // above.
-                    case SubSpecType.BeastMasteryHunter:
-                    case SubSpecType.MarksmanshipHunter:
+                    case SubSpecType.HunterBeastMastery:
+                    case SubSpecType.HunterMarksmanship:
                         main = "AutoShot";
                         break;
                     // Survival and Enhancement always set both hands, whatever IsDualWielder
                     // returned.
-                    case SubSpecType.SurvivalHunter:
+                    case SubSpecType.HunterSurvival:
                         main = "AutoAttackMainSub";
                         off = "AutoAttackOffSub";
                         break;
-                    case SubSpecType.EnhancementShaman:
+                    case SubSpecType.ShamanEnhancement:
                         main = "AutoAttackMainEnhance";
                         off = "AutoAttackOffEnhance";
                         break;

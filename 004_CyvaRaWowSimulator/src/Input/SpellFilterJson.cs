@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using CyvaRa.Wow.Simulator.Effects;
 using CyvaRa.Wow.Simulator.Input.Metadata;
-using CyvaRa.Wow.Simulator.Json;
 
 namespace CyvaRa.Wow.Simulator.Input
 {
@@ -224,7 +223,7 @@ namespace CyvaRa.Wow.Simulator.Input
             if (IsPassive && !spell.IsPassive) return false;
             if (ExcludeItemsAndEnchants)
             {
-                if (spell.IsItem || spell.IsEnchant || spell.Category == SpellCategories.Item)
+                if (spell.IsItem || spell.IsEnchant || spell.Category == SpellCategories.SetBonus)
                 {
                     return false;
                 }
@@ -321,7 +320,7 @@ namespace CyvaRa.Wow.Simulator.Input
             if (IsPassive && !action.Json.IsPassive) return false;
             if (ExcludeItemsAndEnchants)
             {
-                if (action.Json.IsItem || action.Json.IsEnchant || action.Json.Category == SpellCategories.Item)
+                if (action.Json.IsItem || action.Json.IsEnchant || action.Json.Category == SpellCategories.SetBonus)
                 {
                     return false;
                 }

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using Newtonsoft.Json;
-using CyvaRa.OpenSource.Converters;
-using CyvaRa.Wow.Simulator.Environments;
 using CyvaRa.Wow.Simulator.Input.Metadata;
 
 namespace CyvaRa.Wow.Simulator.Input
@@ -134,11 +132,16 @@ namespace CyvaRa.Wow.Simulator.Input
 		/// </summary>
 		internal override bool IsValid(CharacterComplete playerComplete, TalentTreeJson talentJson)
 		{
-			if(Category == SpellCategories.Azerite && !playerComplete.Profile.Character.HasAzeritePower(Id))
+			if(Category == SpellCategories.AzeritePower && !playerComplete.Profile.Character.HasAzeritePower(Id))
 				return false;
 
 			return base.IsValid(playerComplete, talentJson);
 		}
+
+		/// <summary>
+		/// Deep copy through a JSON round trip, so edits to it never reach the shared mechanics entry.
+		/// </summary>
+		public SpellJson Clone() => JsonUtility.Clone(this);
 
 		/// <summary>
 		/// Builds slash-joined segments, e.g. an item with Id 1234 and Name "Foo" gives

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using Newtonsoft.Json;
-using CyvaRa.Wow.Simulator.Environments;
 using CyvaRa.Wow.Simulator.Input.Metadata;
 
 namespace CyvaRa.Wow.Simulator.Input

@@ -7,7 +7,6 @@ using CyvaRa.Wow.Simulator.Batch;
 using CyvaRa.Wow.Simulator.Config;
 using CyvaRa.Wow.Simulator.Data;
 
-using CyvaRa.Wow.Strats;
 
 namespace CyvaRa.Wow.Simulator.Services
 {
@@ -15,7 +14,7 @@ namespace CyvaRa.Wow.Simulator.Services
     {
         public Tuple<double, double> FitToLine(double[] xData, double[] yData)
         {
-            return MathNet.Numerics.Fit.Line(xData, yData);
+            return MathNet.Numerics.Fit.Line(xData, yData).ToTuple();
         }
 
         public double[] FitToPolynomial(double[] xData, double[] yData, int order)

@@ -11,8 +11,6 @@ using CyvaRa.Wow.Data;
 using CyvaRa.Wow.Simulator.Batch;
 using CyvaRa.Wow.Simulator.Config;
 using CyvaRa.Wow.Simulator.Data;
-using CyvaRa.Wow.Simulator.Optimize;
-using CyvaRa.Wow.Strats;
 
 namespace CyvaRa.Wow.Simulator.Services
 {
@@ -248,7 +246,7 @@ namespace CyvaRa.Wow.Simulator.Services
                 logId = _provider.LogException(realEx);
             }
 
-            var type = realEx is ChillTimeoutException ? SimRunErrorTypes.ChillFactorTooLow : SimRunErrorTypes.Default;
+            var type = realEx is ChillTimeoutException ? SimRunErrorTypes.TooSlow : SimRunErrorTypes.None;
             // Full exception text, including stack, is stored only in development or the Dev2
             // beta; otherwise only the innermost message.
             var errMsg = _settings.IsDevelopment || _settings.ClosedBetaVersion == "Dev2" ? ex.ToString() : realEx.Message;

@@ -2,16 +2,6 @@ namespace CyvaRa.Wow.Simulator.Input.Metadata
 {
     using System;
     using System.Collections.Generic;
-    using Json.Input.BossScript;
-    using Json.Input.CharacterSheet;
-    using Json.Input.Class;
-    using Json.Input.Metadata;
-    using Json.Input.Rotation;
-    using Json.Input.Rotation.Action;
-    using Json.Input.Rotation.Action.Target;
-    using Json.Input.Spell;
-    using Json.Input.Spell.Filter;
-    using CyvaRa.OpenSource.Attributes;
 
     /// <summary>
     /// Central, read-only catalogue that the configuration editor uses for in-editor guidance: the
