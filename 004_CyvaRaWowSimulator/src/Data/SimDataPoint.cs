@@ -83,7 +83,7 @@ namespace CyvaRa.Wow.Simulator.Data
         /// Copies setup from the parameters, outcome figures from the result and gear from the
         /// character; empty slots are recorded as item "0" at item level 0.
         /// </summary>
-        public SimDataPoint(CharacterComplete charComplete, WowSimulatorParameters parameters, SimResult result, string reportId)
+        public SimDataPoint(CharacterComplete charComplete, WowSimulatorParameters parameters, SimResult result, string reportId = null)
         {
             ReportId = reportId;
             BatchIndex = parameters.BatchIndex;
