@@ -2,11 +2,15 @@ using Newtonsoft.Json;
 using System;
 using System.Threading.Tasks;
 using CyvaRa;
-using CyvaRa.Extensions;
 using CyvaRa.Wow.Simulator;
 
 namespace CyvaRa.Wow.Simulator.Data
 {
+	/// <summary>
+	/// The database that holds the simulation reports and setups.
+	/// </summary>
+	public interface IWowSimDataDatabase : INoSqlDatabase { }
+
 	public static class SimDataDb
 	{
 		public const string TABLE_SETUP_INDEX = "WowSimSetupIndex";
