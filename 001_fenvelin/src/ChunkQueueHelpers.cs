@@ -45,7 +45,7 @@ namespace fenvelin
                 }
             }
 
-            var chunk = JsonUtility.DeserializeObject<SimBatchQueueMessage>(message.String);
+            var chunk = SimBatchQueueMessage.Decompress(message.String);
             _executingQueue.Value = queueName;
             _held[canceller] = message;
             using (var keepSource = new CancellationTokenSource())
