@@ -12,5 +12,6 @@ namespace CyvaRa.Wow
         BurstingBlood = 4,
         RisingDeath = 5,
         Custom = 6,
+        Best = 7,
     }
 }

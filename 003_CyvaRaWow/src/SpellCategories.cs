@@ -12,5 +12,7 @@ namespace CyvaRa.Wow
         SetBonus = 4,
         RaidBuff = 5,
         Pet = 6,
+        PetArea = 7,
+        Enchant = 8,
     }
 }

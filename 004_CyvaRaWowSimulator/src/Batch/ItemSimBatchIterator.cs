@@ -608,7 +608,7 @@ namespace CyvaRa.Wow.Simulator.Batch
             // A non-Discipline spec holding a two-hand main hand cannot use the secondary hand, so
             // this slot is forced empty ("0") instead of branching over its candidates; Discipline
             // is the only spec exempt from that rule here.
-            if (slot == Slots.SecondaryHand && _charComplete.Profile.Character.SubSpec != SubSpecs.Discipline && current.TryGetValue(Slots.MainHand, out string mainHand)
+            if (slot == Slots.SecondaryHand && _charComplete.Profile.Character.SubSpec != SubSpecs.PriestDiscipline && current.TryGetValue(Slots.MainHand, out string mainHand)
                 && _payload.Items[mainHand].Subclass == ItemSubclasses.TwoHand)
             {
                 equipped[slot] = null;

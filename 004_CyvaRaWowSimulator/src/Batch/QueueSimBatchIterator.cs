@@ -67,7 +67,7 @@ namespace CyvaRa.Wow.Simulator.Batch
             {
                 msPerRun *= 2;
             }
-            if (subSpec == SubSpecs.DRUID_Balance)
+            if (subSpec == SubSpecs.DruidBalance)
             {
                 msPerRun *= 2;
             }

@@ -31,11 +31,11 @@ namespace CyvaRa.Wow.Simulator.Batch
                     {
                         // Single-mode parameters come first and the rest follow by name, so the
                         // last entry is the swept parameter whose mode picks the stop rule.
-                        var paramList = _parameters.ParameterRanges.OrderBy(x => x.Value.Mode == RotationParameterModes.Single ? 0 : 1).ThenBy(x => x.Key).ToList();
+                        var paramList = _parameters.ParameterRanges.OrderBy(x => x.Value.Mode == RotationParameterModes.All ? 0 : 1).ThenBy(x => x.Key).ToList();
                         // determine if we need to break when higher or lower
                         var breakIfHigher = paramList.Last().Value.Mode == RotationParameterModes.UntilHigher;
                         var breakIfLower = paramList.Last().Value.Mode == RotationParameterModes.UntilLower;
-                        var lastValues = new Dictionary<string, Tuple<double, double, double>>();
+                        var lastValues = new Dictionary<string, Tuple<double, double, int>>();
                         var broke = new HashSet<string>();
                         // traverse going up
                         foreach (var combo in GetUpCombos(paramList))

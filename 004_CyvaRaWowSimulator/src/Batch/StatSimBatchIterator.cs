@@ -178,7 +178,7 @@ namespace CyvaRa.Wow.Simulator.Batch
                                     // armor, health and primary stats.
                                     _maxAlloc[allocStat.Key] += 2000;
                                 }
-                                else if (allocStat.Key == WowStats.Health && _isTank)
+                                else if (allocStat.Key == WowStats.Stamina && _isTank)
                                 {
                                     _maxAlloc[allocStat.Key] += 2000;
                                 }
@@ -186,7 +186,7 @@ namespace CyvaRa.Wow.Simulator.Batch
                                 {
                                     _maxAlloc[allocStat.Key] += 2000;
                                 }
-                                else if (allocStat.Key == WowStats.Resilience && _isTank)
+                                else if (allocStat.Key == WowStats.Leech && _isTank)
                                 {
                                     _maxAlloc[allocStat.Key] = 1200;
                                 }
@@ -236,7 +236,7 @@ namespace CyvaRa.Wow.Simulator.Batch
                 keys.Remove(WowStats.Parry);
                 // Only the spec's own primary stat is kept; Health is kept even though it counts
                 // as primary.
-                keys.RemoveAll(x => x != WowStats.Health && x.IsPrimary() && x != StatConstants.PrimaryStatBySpec[subspec]);
+                keys.RemoveAll(x => x != WowStats.Stamina && x.IsPrimary() && x != StatConstants.PrimaryStatBySpec[subspec]);
                 if (!subspec.IsDualWielder())
                 {
                     keys.Remove(WowStats.OffHandDamageMultiplier);
@@ -248,11 +248,11 @@ namespace CyvaRa.Wow.Simulator.Batch
                 if (!_isTank)
                 {
                     keys.Remove(WowStats.Armor);
-                    keys.Remove(WowStats.ArmorPenetration);
+                    keys.Remove(WowStats.BonusArmor);
                 }
-                if (subspec != SubSpecs.HolyPaladin && subspec != SubSpecs.RestorationDruid)
+                if (subspec != SubSpecs.PaladinHoly && subspec != SubSpecs.DruidRestoration)
                 {
-                    keys.Remove(WowStats.HealingShieldOverTime);
+                    keys.Remove(WowStats.BlockAmount);
                 }
                 if (!_isTank)
                 {
@@ -263,7 +263,7 @@ namespace CyvaRa.Wow.Simulator.Batch
                     else
                     {
                         keys.Remove(WowStats.Dodge);
-                        keys.Remove(WowStats.Resilience);
+                        keys.Remove(WowStats.Leech);
                     }
                 }
 
@@ -489,7 +489,7 @@ namespace CyvaRa.Wow.Simulator.Batch
         {
             var primary = StatConstants.PrimaryStatBySpec[_charComplete.Profile.Character.SubSpec];
             combo[primary] = _alloc[primary];
-            combo[WowStats.Health] = _alloc[WowStats.Health];
+            combo[WowStats.Stamina] = _alloc[WowStats.Stamina];
             combo[WowStats.Armor] = _alloc[WowStats.Armor];
             if (combo.ContainsKey(WowStats.SpellPower))
             {
@@ -499,9 +499,9 @@ namespace CyvaRa.Wow.Simulator.Batch
             {
                 combo[WowStats.OffHandDamageMultiplier] = _alloc.GetOrDefault(WowStats.SpellPower, 0);
             }
-            if (combo.ContainsKey(WowStats.HealingShieldOverTime))
+            if (combo.ContainsKey(WowStats.BlockAmount))
             {
-                combo[WowStats.HealingShieldOverTime] = _alloc.GetOrDefault(WowStats.HealingShieldOverTime, 0);
+                combo[WowStats.BlockAmount] = _alloc.GetOrDefault(WowStats.BlockAmount, 0);
             }
             var total = _alloc[WowStats.None];
             combo[WowStats.AttackSpeed] = Math.Round(combo[WowStats.AttackSpeed] * total);
@@ -570,7 +570,7 @@ namespace CyvaRa.Wow.Simulator.Batch
                     {
                         // Tank resilience is excluded from the minor sum because its range is set
                         // separately.
-                        if (alloc.Key != WowStats.Resilience || !_isTank)
+                        if (alloc.Key != WowStats.Leech || !_isTank)
                         {
                             minor += alloc.Value;
                         }
@@ -591,7 +591,7 @@ namespace CyvaRa.Wow.Simulator.Batch
                     return false;
                 }
                 // Minor stats together may reach at most twice the max hit allocation.
-                if (minor > _maxAlloc[WowStats.Hit] * 2)
+                if (minor > _maxAlloc[WowStats.Indestructible] * 2)
                 {
                     return false;
                 }

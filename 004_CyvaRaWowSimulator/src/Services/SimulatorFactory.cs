@@ -89,7 +89,7 @@ namespace CyvaRa.Wow.Simulator.Services
 									simResult.BloodlustEarly = rotationObj.BloodlustEarly || !rotationObj.BloodlustLate;
 									simResult.BloodlustLate = rotationObj.BloodlustLate;
 								}
-								else if (parameters.BloodlustMode == BloodlustModes.Boss)
+								else if (parameters.BloodlustMode == BloodlustModes.BossScript)
 								{
 									BossJson boss = payload.Bosses[parameters.Boss];
 									simResult.BloodlustEarly = boss.BloodlustEarly || !boss.BloodlustLate;
@@ -286,7 +286,7 @@ namespace CyvaRa.Wow.Simulator.Services
 
 			// Potions, pet area spells and enchant scripts are excluded here and added back below
 			// only as the profile and the equipped weapons call for them.
-			ret.Spells.AddRange(mechanics.Spells.Where(x => x.Category != SpellCategories.Potion && x.Category != SpellCategories.PetArea && x.Category != SpellCategories.Enchant && x.IsValid(charComplete, mechanics.TalentTree)));
+			ret.Spells.AddRange(mechanics.Spells.Where(x => x.Category != SpellCategories.Consumable && x.Category != SpellCategories.PetArea && x.Category != SpellCategories.Enchant && x.IsValid(charComplete, mechanics.TalentTree)));
 
 
 			SpecProfileSettings profileOptions = charComplete.Profile.Options;
@@ -303,14 +303,14 @@ namespace CyvaRa.Wow.Simulator.Services
 
 			if (profileOptions.Potion == PotionTypes.Best)
 			{
-				ret.Spells.AddRange(mechanics.Spells.Where(x => x.Category == SpellCategories.Potion && x.Name.Contains("Potion")));
+				ret.Spells.AddRange(mechanics.Spells.Where(x => x.Category == SpellCategories.Consumable && x.Name.Contains("Potion")));
 			}
 			else if (profileOptions.Potion != PotionTypes.None)
 			{
 				string name = "";
 				switch (profileOptions.Potion)
 				{
-					case PotionTypes.Main:
+					case PotionTypes.PrimaryStat:
 						// For a main stat potion, a spec whose primary stat is not agility,
 						// intellect or strength leaves the name empty, so no potion is added.
 						WowStats stat = StatConstants.PrimaryStatBySpec[player.SubSpec];
@@ -330,13 +330,13 @@ namespace CyvaRa.Wow.Simulator.Services
 					case PotionTypes.Stamina:
 						name = "BattlePotionOfStamina";
 						break;
-					case PotionTypes.RepMana:
+					case PotionTypes.Replenishment:
 						name = "PotionOfReplenishment";
 						break;
-					case PotionTypes.Bursting:
+					case PotionTypes.BurstingBlood:
 						name = "PotionOfBurstingBlood";
 						break;
-					case PotionTypes.Rising:
+					case PotionTypes.RisingDeath:
 						name = "PotionOfRisingDeath";
 						break;
 				}
@@ -363,7 +363,7 @@ namespace CyvaRa.Wow.Simulator.Services
 				{
 					script = mechanics.Spells.FirstOrDefault(x => x.Name == "FlaskStamina");
 				}
-				else if (profileOptions.Flask == FlaskTypes.Main)
+				else if (profileOptions.Flask == FlaskTypes.PrimaryStat)
 				{
 					script = mechanics.Spells.FirstOrDefault(x => x.Name == $"Flask{StatConstants.PrimaryStatBySpec[player.SubSpec]}");
 				}
@@ -380,17 +380,17 @@ namespace CyvaRa.Wow.Simulator.Services
 				string foodName = "Food";
 				switch (profileOptions.Food)
 				{
-					case FoodTypes.BestCrit:
+					case FoodTypes.HighestStat:
 						// Best food picks the highest secondary stat, using gear stat overrides
 						// where given and otherwise the summed item stats; items with no stats
 						// count as zero.
-						WowStats best = new[] { WowStats.Crit, WowStats.Haste, WowStats.Mastery, WowStats.Versatility }.Best(x => parameters.GearStatOverrides?.ContainsKey(x) ?? false ? parameters.GearStatOverrides[x] : charComplete.Items.Values.SumOrZero(y => y.Stats?.GetOrDefault(x, 0) ?? 0));
-						foodName += (best == WowStats.Crit ? "Crit" : best.ToString());
+						WowStats best = new[] { WowStats.CriticalStrike, WowStats.Haste, WowStats.Mastery, WowStats.Versatility }.Best(x => parameters.GearStatOverrides?.ContainsKey(x) ?? false ? parameters.GearStatOverrides[x] : charComplete.Items.Values.SumOrZero(y => y.Stats?.GetOrDefault(x, 0) ?? 0));
+						foodName += (best == WowStats.CriticalStrike ? "Crit" : best.ToString());
 						break;
-					case FoodTypes.Crit:
+					case FoodTypes.CriticalStrike:
 						foodName += "Crit";
 						break;
-					case FoodTypes.MainStat:
+					case FoodTypes.PrimaryStat:
 						foodName += StatConstants.PrimaryStatBySpec[player.SubSpec].ToString();
 						break;
 					default:
@@ -412,7 +412,7 @@ namespace CyvaRa.Wow.Simulator.Services
 					ret.Spells.Add(script);
 				}
 			}
-			if (parameters.RaidBuffAgilityStrength != RaidBuffTypes.None && (player.SubSpec.IsRole(ClassRoles.DpsMelee) || player.SubSpec.IsRole(ClassRoles.Tank)))
+			if (parameters.RaidBuffAgilityStrength != RaidBuffTypes.None && (player.SubSpec.IsRole(ClassRoles.MeleeDps) || player.SubSpec.IsRole(ClassRoles.Tank)))
 			{
 				script = mechanics.Spells.FirstOrDefault(x => x.Name == SimConstants.RaidBuffTypeToSpell[parameters.RaidBuffAgilityStrength]);
 				if (script != null)
@@ -524,7 +524,7 @@ namespace CyvaRa.Wow.Simulator.Services
 			// Damage multiplier and affixes only join the key when they can change the result,
 			// which is for the Nps metric, tanks under BestStat, and for the multiplier also
 			// healers.
-			bool useGear = parameters.ErrorMetric == GearingStrategyMetrics.Nps || (parameters.ErrorMetric == GearingStrategyMetrics.BestStat && player.SubSpec.IsTank());
+			bool useGear = parameters.ErrorMetric == GearingStrategyMetrics.Nps || (parameters.ErrorMetric == GearingStrategyMetrics.Auto && player.SubSpec.IsTank());
 			int allyIlvl = 0;
 			if (player.SubSpec.IsHealer())
 			{
@@ -574,7 +574,7 @@ namespace CyvaRa.Wow.Simulator.Services
 				player.Level.ToString(),
 				player.Race.ToString(),
 				player.Talents.ToString(),
-				charComplete.SetCountKey(includeTier:true).ToString()
+				charComplete.SetCountKey().ToString()
 			};
 
 			List<string> tmp = new List<string>();
