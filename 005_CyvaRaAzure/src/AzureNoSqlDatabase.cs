@@ -10,6 +10,8 @@ using Microsoft.WindowsAzure.Storage;
 using Microsoft.WindowsAzure.Storage.Blob;
 using Microsoft.WindowsAzure.Storage.Queue;
 using Microsoft.WindowsAzure.Storage.Table;
+using CyvaRa.Wow;
+using CyvaRa.Wow.Simulator.Data;
 
 namespace CyvaRa.Azure
 {
@@ -17,7 +19,7 @@ namespace CyvaRa.Azure
     /// INoSqlDatabase on Azure Storage: rows are JsonEntity rows in tables, blobs hold JSON and
     /// queues hold text messages. Scan callbacks return true to stop the scan, as all callers do.
     /// </summary>
-    public class AzureNoSqlDatabase : INoSqlDatabase // TODO with 003/004: , IGeneralDatabase, IBackupDatabase, IWowDatabase, IWowSimQueueDatabase, IWowSimChunkQueueDatabase, IWowSimChunkTableDatabase, IWowSimMetadataDatabase, IWowSimDataDatabase, IWowSimGlobalNetworkDatabase
+    public class AzureNoSqlDatabase : INoSqlDatabase, IGeneralDatabase, IBackupDatabase, IWowDatabase, IWowSimQueueDatabase, IWowSimChunkQueueDatabase, IWowSimChunkTableDatabase, IWowSimMetadataDatabase, IWowSimDataDatabase, IWowSimGlobalNetworkDatabase
     {
         // Azure accepts at most 100 operations in one entity group transaction.
         private const int BatchSize = 100;

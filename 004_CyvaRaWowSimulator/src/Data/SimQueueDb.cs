@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Threading.Tasks;
 using CyvaRa;
 
@@ -7,12 +8,28 @@ namespace CyvaRa.Wow.Simulator.Data
     /// <summary>
     /// The database that holds the user simulation queues.
     /// </summary>
-    public interface IWowSimQueueDatabase : INoSqlDatabase { }
+    public interface IWowSimQueueDatabase : INoSqlDatabase
+    {
+        /// <summary>
+        /// The first message of the queue as T, left on the queue; null when the queue is empty or the peek is cancelled.
+        /// </summary>
+        Task<T> PeekMessageAsync<T>(string queue, CancellationToken cancellationToken);
+    }
 
     /// <summary>
     /// The database that holds the simulation chunk queues.
     /// </summary>
-    public interface IWowSimChunkQueueDatabase : INoSqlDatabase { }
+    public interface IWowSimChunkQueueDatabase : INoSqlDatabase
+    {
+        /// <summary>
+        /// The first message of the queue, left on the queue; null when the queue is empty or the peek is cancelled.
+        /// </summary>
+        Task<TrQueueMessage> PeekTrMessageAsync(string queue, CancellationToken cancellationToken);
+        /// <summary>
+        /// Takes the first message, hidden from others for the visibility timeout; null when the queue is empty or cancelled.
+        /// </summary>
+        Task<TrQueueMessage> ReceiveTrMessageAsync(string queue, TimeSpan visibilityTimeout, CancellationToken cancellationToken);
+    }
 
     /// <summary>
     /// The database that holds the simulation chunk tables.
