@@ -72,10 +72,14 @@ namespace WebStandIn
                 await table.CreateIfNotExistsAsync();
                 _created["t:" + name] = true;
             }
-            var token = table.GetSharedAccessSignature(new SharedAccessTablePolicy
+            // An account SAS for the table service: Azurite checks a table SAS of a batch request against the batch URL
+            // and refuses it, and the client writes chunk rows in batches.
+            var token = _account.GetSharedAccessSignature(new SharedAccessAccountPolicy
             {
-                Permissions = SharedAccessTablePermissions.Query | SharedAccessTablePermissions.Add
-                    | SharedAccessTablePermissions.Update | SharedAccessTablePermissions.Delete,
+                Services = SharedAccessAccountServices.Table,
+                ResourceTypes = SharedAccessAccountResourceTypes.Container | SharedAccessAccountResourceTypes.Object,
+                Permissions = SharedAccessAccountPermissions.Read | SharedAccessAccountPermissions.Add | SharedAccessAccountPermissions.Update
+                    | SharedAccessAccountPermissions.Delete | SharedAccessAccountPermissions.List | SharedAccessAccountPermissions.Write,
                 SharedAccessExpiryTime = expiration
             });
             return new SasInfo { Account = _endpoints, Name = name, Token = token.TrimStart('?'), Expiration = expiration };
