@@ -34,6 +34,250 @@ namespace CyvaRa.Wow.Simulator.Services
             _chunkTableDb = chunkTableDb;
         }
 
+        /// <summary>
+        /// Runs a report. A single sim is run here and the completed report returned; a batch or a
+        /// gearing strategy is queued as chunks and null returned, as the report finishes with its
+        /// last chunk. A failed report is returned in its error state.
+        /// </summary>
+        public async Task<SimReport> RunAsync(string reportId, int targetError, Dictionary<string, int> runtimeMs, string chunkQueueName, string chunkTableName, string csvFolder, Action<SimStatusMessage> status, CancellationToken canceller)
+        {
+            SimReport report = null;
+            try
+            {
+                report = await _provider.GetReportAsync(reportId);
+                var runSetup = report.RunSetup;
+                var profile = runSetup.Setup.ProfileCollection?.ActiveProfile();
+                if (profile == null)
+                {
+                    throw new ArgumentException("No active spec profile was provided in the SimSetup.");
+                }
+
+                var payload = await _provider.CreatePayloadAsync(runSetup);
+                var charComplete = new CharacterComplete(profile);
+                charComplete.Initialize(payload);
+
+                var wowParams = runSetup.Setup.Parameters;
+                var batchParams = runSetup.Setup.BatchParameters;
+                // The thread, time and iteration limits of this machine apply to every run.
+                wowParams.Threads = _wowSettings.SimulationThreads;
+                wowParams.TimeoutMs = _wowSettings.SimulationMaxTimeSec * 1000;
+                wowParams.MaxIterations = _wowSettings.SimulationMaxIterations;
+                // A zero or negative ally item level falls back to the character's average, as in
+                // FinishAsync; every queued setup carries it from here.
+                if (wowParams.AllyItemLevel <= 0)
+                {
+                    wowParams.AllyItemLevel = charComplete.AverageItemLevel();
+                }
+
+                if (wowParams.SequenceType == SimSequenceTypes.None && batchParams == null)
+                {
+                    report.Status = SimRunStatuses.Started;
+                    await _provider.UpdateReportAsync(report);
+                    var timer = Stopwatch.StartNew();
+                    var wrapper = new SimulatorFactory().Create(charComplete, wowParams, payload, _provider);
+                    canceller.ThrowIfCancellationRequested();
+                    report.Result = wrapper.Simulate(canceller);
+                    timer.Stop();
+                    // Reported like a batch status, so the client records its run time.
+                    status(new SimStatusMessage
+                    {
+                        ReportId = report.Id,
+                        TotalMs = (int)timer.ElapsedMilliseconds,
+                        Iterations = report.Result.Iterations,
+                        Count = 1,
+                        Message = "status_0_1",
+                        SubSpec = profile.Character.SubSpec,
+                        Boss = wowParams.Boss,
+                        IsGlobalNetwork = report.IsGlobalNetwork
+                    });
+                    report.Status = SimRunStatuses.Completed;
+                    await _provider.UpdateReportAsync(report);
+                    if (report.DalekId != null)
+                    {
+                        await _provider.DalekCompletedAsync(report.DalekId, report.Id);
+                    }
+                    return report;
+                }
+
+                report.BatchStartTime = DateTime.UtcNow;
+                if (wowParams.SequenceType == SimSequenceTypes.GearingStrategy)
+                {
+                    // With no batch loaded the sequencer queues its steps and saves the report.
+                    var sequencer = new SimBatchSequencer(_settings, _provider, payload, charComplete, _chunkDb, _wowSettings);
+                    await sequencer.RunAsync(wowParams, batchParams, chunkQueueName, report, csvFolder, status, canceller);
+                    return null;
+                }
+
+                // A debug run only writes the setups the batch would run, here, into the report's
+                // CSV.
+                if (batchParams.DebugOnly)
+                {
+                    var debugTimer = Stopwatch.StartNew();
+                    using (var ms = new MemoryStream())
+                    {
+                        DebugAggregator debugAgg;
+                        using (var gs = new GZipStream(ms, CompressionMode.Compress, true))
+                        using (var sw = new StreamWriter(gs))
+                        {
+                            debugAgg = new DebugAggregator(report, sw);
+                            var debugTail = new DebugSimBatchIterator(wowParams, _provider, payload, charComplete, batchParams, debugAgg);
+                            var debugHead = BuildChain(wowParams, payload, charComplete, batchParams, debugTail);
+                            debugAgg.Start();
+                            await debugTail.ExecuteReferenceAsync();
+                            await debugHead.RunAsync(wowParams);
+                            await debugAgg.EndAsync();
+                        }
+                        ms.Position = 0;
+                        await _provider.UpdateReportCsvAsync(report.Id, ms);
+                        report.BatchRuns = debugAgg.Count;
+                        report.BatchRunsCompleted = debugAgg.Count;
+                    }
+                    report.Status = SimRunStatuses.Completed;
+                    report.BatchTimeMs = debugTimer.ElapsedMilliseconds;
+                    await _provider.UpdateReportAsync(report);
+                    if (report.DalekId != null)
+                    {
+                        await _provider.DalekCompletedAsync(report.DalekId, report.Id);
+                    }
+                    return report;
+                }
+
+                // The aggregator saves the report as started with its chunk sizes, then queues the
+                // chunks.
+                var agg = new QueueAggregator(report, _wowSettings.SimVersion, chunkQueueName, _provider, _chunkDb);
+                var tail = new QueueSimBatchIterator(report, wowParams, _provider, payload, charComplete, batchParams, agg);
+                var head = BuildChain(wowParams, payload, charComplete, batchParams, tail);
+                agg.Start();
+                await head.RunAsync(wowParams);
+                await agg.EndAsync();
+                return null;
+            }
+            catch (Exception ex) when (report != null && !ex.IsCancellation())
+            {
+                await HandleErrorAsync(ex, report);
+                return report;
+            }
+        }
+
+        /// <summary>
+        /// Links Explicit (when setups are listed), General, FightLength, Talent, SetBonus, Enchant,
+        /// Item, Stat and RoatParam in front of tail and returns the first link. Built from the last
+        /// link up, so the stat link reads the item overrides before the item link changes them.
+        /// </summary>
+        private SimBatchIterator BuildChain(WowSimulatorParameters wowParams, SimPayload payload, CharacterComplete charComplete, SimBatchParameters batchParams, SimBatchIterator tail)
+        {
+            SimBatchIterator it = new RoatParamSimBatchIterator(payload, charComplete, batchParams, tail);
+            it = new StatSimBatchIterator(wowParams, _provider, payload, charComplete, batchParams, it);
+            it = new ItemSimBatchIterator(wowParams, _provider, payload, charComplete, batchParams, it);
+            it = new EnchantSimBatchIterator(wowParams, payload, charComplete, batchParams, it);
+            it = new SetBonusSimBatchIterator(wowParams, payload, charComplete, batchParams, it);
+            it = new TalentSimBatchIterator(wowParams, payload, charComplete, batchParams, it);
+            it = new FightLengthIterator(payload, charComplete, batchParams, it);
+            it = new GeneralSimBatchIterator(payload, charComplete, batchParams, it);
+            if (batchParams.ExplicitSetups?.Count > 0)
+            {
+                it = new ExplicitSimBatchIterator(wowParams, payload, charComplete, batchParams, it);
+            }
+            return it;
+        }
+
+        /// <summary>
+        /// Runs one queued chunk within MAX_CHUNK_TIME_MS; the setups left over are queued again.
+        /// Returns the report once its last chunk is done, or in its error state when this chunk
+        /// failed it; otherwise null. A null chunk table means a global-network chunk, whose result
+        /// goes to the provider and which always returns null.
+        /// </summary>
+        public async Task<SimReport> RunChunkAsync(SimBatchQueueMessage chunk, string chunkQueueName, string chunkTableName, string csvFolder, Action<SimStatusMessage> status, CancellationToken canceller)
+        {
+            // Chunks of a report failed by an earlier chunk here are dropped.
+            if (_badChunkReports.TryGet(chunk.ReportId, out _))
+            {
+                return null;
+            }
+
+            var timer = Stopwatch.StartNew();
+            var result = new SimChunkResult
+            {
+                IsGlobalNetwork = chunkTableName == null,
+                ReportId = chunk.ReportId,
+                ChunkNumber = chunk.ChunkNumber,
+                Chunk = chunk,
+                StartDate = DateTime.UtcNow
+            };
+            SimReport report = null;
+            SimRunSetup runSetup = null;
+            SimPayload payload = null;
+            CharacterComplete charComplete = null;
+            try
+            {
+                report = await _provider.GetReportAsync(chunk.ReportId);
+                result.BatchChunks = report.BatchChunks;
+                // A chunk queued again after running out of time holds fewer setups than it began
+                // with.
+                result.IsContinuation = chunk.Setups.Count < report.BatchChunks[chunk.ChunkNumber - 1];
+                runSetup = report.RunSetup;
+                var profile = runSetup.Setup.ProfileCollection?.ActiveProfile();
+                if (profile == null)
+                {
+                    throw new ArgumentException("No active spec profile was provided in the SimSetup.");
+                }
+
+                payload = await _provider.CreatePayloadAsync(runSetup);
+                charComplete = new CharacterComplete(profile);
+                charComplete.Initialize(payload);
+
+                var wowParams = runSetup.Setup.Parameters;
+                wowParams.Threads = chunkTableName == null ? _wowSettings.GnSimulationThreads : _wowSettings.SimulationThreads;
+                wowParams.TimeoutMs = _wowSettings.SimulationMaxTimeSec * 1000;
+                wowParams.MaxIterations = _wowSettings.SimulationMaxIterations;
+
+                var lines = new List<string>();
+                var agg = new ExecuteAggregator(report, lines, status) { ChunkNumber = chunk.ChunkNumber };
+                var execute = new ExecuteSimBatchIterator(report, wowParams, _provider, payload, charComplete, runSetup.Setup.BatchParameters, null, canceller, agg);
+                var head = new ChunkSimBatchIterator(chunk, wowParams, payload, charComplete, runSetup.Setup.BatchParameters, execute);
+                agg.Start();
+                await head.RunAsync(wowParams);
+                await agg.EndAsync();
+
+                result.Data = lines;
+                result.RuntimeMs = timer.ElapsedMilliseconds;
+                await _provider.FinishChunkAsync(result, chunkQueueName, chunkTableName);
+            }
+            catch (Exception ex) when (!ex.IsCancellation())
+            {
+                // Logged and typed as in HandleErrorAsync; the provider marks the chunk and, unless
+                // it runs on the global network, the report as failed.
+                var realEx = ex.GetFirstReal();
+                result.RuntimeMs = timer.ElapsedMilliseconds;
+                result.ErrorId = realEx is INonCriticalException ? null : _provider.LogException(realEx);
+                result.ErrorType = realEx is ChillTimeoutException ? SimRunErrorTypes.TooSlow : SimRunErrorTypes.None;
+                result.ErrorMessage = _settings.IsDevelopment || _settings.ClosedBetaVersion == "Dev2" ? ex.ToString() : realEx.Message;
+                var failed = await _provider.ChunkErrorAsync(result, chunkTableName);
+                if (failed?.Status != SimRunStatuses.Error)
+                {
+                    return null;
+                }
+                // Its other chunks are dropped here from now on.
+                _badChunkReports.Add(chunk.ReportId, chunk.ReportId);
+                return failed;
+            }
+
+            if (chunkTableName == null)
+            {
+                return null;
+            }
+
+            try
+            {
+                return await ScoopAsync(charComplete, payload, report, runSetup, chunkQueueName, chunkTableName, csvFolder, status, canceller);
+            }
+            catch (Exception ex) when (!ex.IsCancellation())
+            {
+                await HandleErrorAsync(ex, report);
+                return report;
+            }
+        }
+
         public async Task<(int, int, long, string)> GetChunkStatusAsync(string reportId, string chunkTableName)
         {
             int chunks = 0;
