@@ -2,6 +2,8 @@ using System.Collections.Generic;
 using System.IO;
 using CyvaRa;
 using CyvaRa.Wow;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using static System.IO.Path;
 
 namespace fenvelin {
@@ -34,7 +36,9 @@ namespace fenvelin {
 
 		public void SaveToFile(string basePath, bool worker) {
 			var path = SettingsPath(basePath, worker);
-			var container = new SavedSettings { ClientUserSettings = this };
+			// Other sections of the file (e.g. WowSettings) are kept as they are.
+			var container = File.Exists(path) ? JsonUtility.DeserializeObject<SavedSettings>(File.ReadAllText(path)) : new SavedSettings();
+			container.ClientUserSettings = this;
 			File.WriteAllText(path, JsonUtility.SerializeObject(container, true, true, true));
 		}
 
@@ -73,6 +77,8 @@ namespace fenvelin {
 		// a wrapper around settings to give them a schema
 		public class SavedSettings {
 			public ClientUserSettings ClientUserSettings { get; set; }
+			[JsonExtensionData]
+			public IDictionary<string, JToken> OtherSections { get; set; }
 		}
 
 	}
