@@ -610,17 +610,20 @@ namespace CyvaRa.Wow.Simulator
 
         public bool ExecuteBoolFormula(int funcId)
         {
-            return ExecuteFormula(_boolFuncs[funcId]);
+            // -1 is the parser's id for a formula that was not given (e.g. the player's HealthMin).
+            return funcId < 0 ? default : ExecuteFormula(_boolFuncs[funcId]);
         }
 
         public double ExecuteDoubleFormula(int funcId)
         {
-            return ExecuteFormula(_doubleFuncs[funcId]);
+            // -1 is the parser's id for a formula that was not given (e.g. the player's HealthMin).
+            return funcId < 0 ? default : ExecuteFormula(_doubleFuncs[funcId]);
         }
 
         public int ExecuteIntFormula(int funcId)
         {
-            return ExecuteFormula(_intFuncs[funcId]);
+            // -1 is the parser's id for a formula that was not given (e.g. the player's HealthMin).
+            return funcId < 0 ? default : ExecuteFormula(_intFuncs[funcId]);
         }
 
         public bool IsConstantFormula(int funcId)

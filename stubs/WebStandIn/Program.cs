@@ -208,13 +208,19 @@ app.MapGet("/api/wow/client/report/{id}", (HttpRequest req, string id) =>
 
 app.MapPost("/api/wow/client/report", async (HttpRequest req) =>
 {
-    if (Auth(req) == null) return Forbidden();
+    var user = Auth(req);
+    if (user == null) return Forbidden();
     var report = JObject.Parse(await ReadTextAsync(req));
     var id = (string)report["Id"];
     if (string.IsNullOrEmpty(id)) return Message(400, "The report has no Id.");
     lock (state.Lock)
     {
         state.Reports[id] = report;
+    }
+    // A report that a client has taken (started, completed or failed) leaves the user's queue, as the web site's server does.
+    if (new[] { "Started", "Completed", "Error" }.Contains((string)report["Status"]))
+    {
+        await storage.RemoveMessagesAsync(Storage.UserQueue(user.Id), id);
     }
     return Results.Ok();
 });

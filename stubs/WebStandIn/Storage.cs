@@ -7,6 +7,7 @@ using Microsoft.WindowsAzure.Storage;
 using Microsoft.WindowsAzure.Storage.Blob;
 using Microsoft.WindowsAzure.Storage.Queue;
 using Microsoft.WindowsAzure.Storage.Table;
+using Newtonsoft.Json.Linq;
 
 namespace WebStandIn
 {
@@ -105,6 +106,19 @@ namespace WebStandIn
             var queue = Queue(queueName);
             await queue.CreateIfNotExistsAsync();
             await queue.AddMessageAsync(new CloudQueueMessage(text));
+        }
+
+        /// <summary>Deletes the queue's messages whose JSON Id is the given id; others show again after a second.</summary>
+        public async Task RemoveMessagesAsync(string queueName, string id)
+        {
+            var queue = Queue(queueName);
+            foreach (var message in await queue.GetMessagesAsync(32, TimeSpan.FromSeconds(1), null, null))
+            {
+                if ((string)JObject.Parse(message.AsString)["Id"] == id)
+                {
+                    await queue.DeleteMessageAsync(message);
+                }
+            }
         }
 
         public async Task ClearQueueAsync(string queueName)
