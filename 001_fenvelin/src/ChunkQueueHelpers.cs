@@ -25,8 +25,9 @@ namespace fenvelin
         /// <summary>
         /// A peeked message is claimed first: it is received and a lock row in lockTableName
         /// decides between clients that received it at the same time. A message that was already
-        /// received (it has a pop receipt) runs as it is. The token bounds the claim only; the
-        /// chunk runs until it ends or the worker stops it. While it runs the message is kept
+        /// received (it has a pop receipt) runs as it is. The token is the listener's: it stops a
+        /// claim not yet made, and ContentEquals finds the running message under it; the chunk
+        /// runs until it ends or the worker stops it. While it runs the message is kept
         /// hidden from other clients; it is deleted after the chunk has run, and comes back after
         /// the visibility timeout if the chunk throws.
         /// </summary>

@@ -25,6 +25,7 @@ namespace fenvelin {
 		private readonly IWowSimChunkTableDatabase _chunkTableDb;
 		private readonly IWowSimChunkQueueDatabase _gnChunkDb;
 		private readonly IWowSimChunkTableDatabase _gnLockTableDb;
+		private Task _gloNetListener;
 
 		public ClientSimulationSource(ClientServices client, IWowSimQueueDatabase db, IWowSimChunkQueueDatabase chunkDb, IWowSimChunkTableDatabase chunkTableDb,
 			IWowSimChunkQueueDatabase gnChunkDb, IWowSimChunkTableDatabase gnLockTableDb) {
@@ -68,13 +69,12 @@ namespace fenvelin {
 
 				//lock the client for api userOptions access
 				lock (_client.QueueLock) {
-					// When the global network is on and inside its hours, this loop hands off to
-					// GloNetListenAsync and exits, so normal queue polling stops until ListenAsync
-					// is called again.
+					// When the global network is on and inside its hours, one GloNetListenAsync runs its
+					// chunks in the background while this loop goes on polling the user's own queue:
+					// an own sim found here stops a running global network chunk (QueueBusy).
 					if ((_client.UserOptions.Value.GlobalNetworkRunMode != RunModes.None) &&
-						(IsInGloNetActiveHours(_client.UserOptions.Value.GlobalNetworkSchedule))) {
-						_ = GloNetListenAsync(chunkAction, status, canceller);
-						break;
+						(IsInGloNetActiveHours(_client.UserOptions.Value.GlobalNetworkSchedule)) && (_gloNetListener == null || _gloNetListener.IsCompleted)) {
+						_gloNetListener = GloNetListenAsync(chunkAction, status, canceller);
 					}
 				}
 
@@ -105,8 +105,8 @@ namespace fenvelin {
 					if (message == null) {
 
 						// Global network chunks are tried before regular chunks whenever the CPU
-						// queue is empty.
-						if (await CheckForGnChunkAsync(chunkAction, status, canceller)) {
+						// queue is empty, here only while no global network listener takes them.
+						if ((_gloNetListener == null || _gloNetListener.IsCompleted) && await CheckForGnChunkAsync(chunkAction, status, canceller, false)) {
 							continue;
 						}
 					}
@@ -270,7 +270,7 @@ namespace fenvelin {
 					cTokenSource = null;
 					cTokenSource = new CancellationTokenSource(5000);
 					await ChunkQueueHelpers.ExecuteChunkMessageAsync(lockTableDb, chunkDb, chunkQueueName, chunkTableName,
-						TimeSpan.FromSeconds(25), message, _client.UserOptions.Value.Username, chunkAction, cTokenSource.Token);
+						TimeSpan.FromSeconds(25), message, _client.UserOptions.Value.Username, chunkAction, canceller);
 
 					// keep trying to get overflow if we have some, once that's done we take more regular batches until
 					// we run out of all globals, then connect again
@@ -307,7 +307,7 @@ namespace fenvelin {
 					cTokenSource = null;
 					cTokenSource = new CancellationTokenSource(5000);
 					await ChunkQueueHelpers.ExecuteChunkMessageAsync(lockTableDb, chunkDb, chunkQueueName, chunkTableName,
-						TimeSpan.FromSeconds(25), message, _client.UserOptions.Value.Username, chunkAction, cTokenSource.Token);
+						TimeSpan.FromSeconds(25), message, _client.UserOptions.Value.Username, chunkAction, canceller);
 
 					return true;
 
@@ -356,7 +356,7 @@ namespace fenvelin {
 		/// 08:00 through 17:30. Null or empty means always active. An odd count throws on the
 		/// missing end.
 		/// </summary>
-		private bool IsInGloNetActiveHours(List<double> schedule) {
+		internal bool IsInGloNetActiveHours(List<double> schedule) {
 			if (schedule?.Count > 0) {
 				var now = DateTime.Now;
 				var midnight = now.Date;
@@ -373,7 +373,7 @@ namespace fenvelin {
 		}
 
 		private async Task GloNetListenAsync(Func<SimBatchQueueMessage, Dictionary<string, int>, CancellationToken, Task> chunkAction,
-			Action<string> status, CancellationToken canceller) {
+			Action<string> status, CancellationToken canceller, bool remote = false) {
 
 			// Polls every 10s under a debugger, otherwise every 30s.
 			var checkTime = Debugger.IsAttached ? 10000 : 30000;
@@ -389,7 +389,7 @@ namespace fenvelin {
 					}
 				}
 
-				work = await CheckForGnChunkAsync(chunkAction, status, canceller);
+				work = await CheckForGnChunkAsync(chunkAction, status, canceller, remote);
 				if (canceller.IsCancellationRequested) {
 					break;
 				}
@@ -410,8 +410,14 @@ namespace fenvelin {
 			}
 		}
 
+		/// <summary>
+		/// Outside a remote runner, a nested listener (the remote runner) takes chunks of the same
+		/// queue alongside this check, under its own token: a chunk this check finds to be the one
+		/// the runner holds is taken over, cancelling the runner. The runner starts none of its own
+		/// and is stopped when this check ends.
+		/// </summary>
 		private async Task<bool> CheckForGnChunkAsync(Func<SimBatchQueueMessage, Dictionary<string, int>, CancellationToken, Task> chunkAction,
-			Action<string> status, CancellationToken canceller) {
+			Action<string> status, CancellationToken canceller, bool remote) {
 			//check if gn mode is on, if so,
 			while (!canceller.IsCancellationRequested) {
 				CancellationTokenSource tokenSource = null;
@@ -440,7 +446,7 @@ namespace fenvelin {
 
 					// Starts a nested glonet listener under its own token, which
 					// CheckForChunkAsync may cancel when it takes over a matching chunk.
-					gloNetTask = GloNetListenAsync(chunkAction, status, gloNetTokenSource.Token);
+					gloNetTask = remote ? null : GloNetListenAsync(chunkAction, status, gloNetTokenSource.Token, true);
 					work = await CheckForChunkAsync(_client.WowOptions.Value.GlobalNetworkChunkQueueName, _client.WowOptions.Value.GlobalNetworkLockTableName,
 						chunkAction, status, canceller, gloNetTokenSource, gloNetTask);
 
@@ -477,7 +483,8 @@ namespace fenvelin {
 					//cleanup gn
 					//we still have a chance for jar loose since we only cancel our gloNetToken after an exec
 					//we can get stuck a chunk open and uncompleted ,which is not ideal and really should never happen, but is possible
-					if (gloNetTokenSource != null && gloNetTokenSource.IsCancellationRequested) {
+					if (gloNetTask != null) {
+						gloNetTokenSource.Cancel();
 						while (true) {
 							var task = await Task.WhenAny(gloNetTask, Task.Delay(100));
 							if (canceller.IsCancellationRequested) {

@@ -78,8 +78,8 @@ namespace fenvelin
                     (chunk, runtimeMs, token) => RunChunkAsync(chunk, chunkQueueName, chunkTableName, csvFolder, finished, post,
                         canceller, token),
                     simpleStatus, canceller).GetAwaiter().GetResult();
-                // The source returns before cancellation when it hands over to global-network
-                // listening or finds a report still running; listening starts again after a pause.
+                // The source returns before cancellation when it finds a report still running;
+                // listening starts again after a pause.
                 canceller.WaitHandle.WaitOne(Program.GLONET_IDLE_MS);
             }
         }

@@ -609,7 +609,7 @@ namespace fenvelin
         /// input gives an empty list, which the rest of the class shows as "always on". Bad input
         /// throws FormatException, and ChooseGlobalNetworkMode catches it and asks again.
         /// </summary>
-        private List<double> ParseSchedule(string raw)
+        internal List<double> ParseSchedule(string raw)
         {
             if (string.IsNullOrWhiteSpace(raw))
             {
@@ -657,10 +657,11 @@ namespace fenvelin
             // Sorting by start time must come before the merge loop, which only compares
             // neighbouring spans.
             result.Sort((a, b) => a.Item1.CompareTo(b.Item1));
-            // The loop walks backwards so that RemoveAt(i) does not shift entries it has yet to
-            // visit. Spans that touch or overlap are joined, keeping the later end. For example,
-            // (0, 7) and (5, 6) become (0, 7), and (0, 6) and (6, 8) become (0, 8).
-            for (int i = result.Count - 1; i >= 1; i--)
+            // The loop walks forwards and looks at the same index again after a join, so a span
+            // is compared with everything joined before it. Spans that touch or overlap are
+            // joined, keeping the later end. For example, (0, 7) and (5, 6) become (0, 7), and
+            // (0, 6) and (6, 8) become (0, 8).
+            for (int i = 1; i < result.Count; i++)
             {
                 Tuple<double, double> range = result[i];
                 Tuple<double, double> previousRange = result[i - 1];
@@ -668,6 +669,7 @@ namespace fenvelin
                 {
                     result[i - 1] = new Tuple<double, double>(previousRange.Item1, Math.Max(previousRange.Item2, range.Item2));
                     result.RemoveAt(i);
+                    i--;
                 }
             }
             // The result is flattened as start, end, start, end. WriteRunMode reads it two values

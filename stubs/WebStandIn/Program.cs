@@ -321,6 +321,59 @@ app.MapPost("/standin/queue/{username}", async (HttpRequest req, string username
     return Json(new { ReportId = id, Queue = queue, Message = message });
 });
 
+// Queues a global-network chunk as the web site's server would for a report of the given user: stores the report as a started
+// global-network batch of one chunk and puts that chunk on the shared global-network queue as a SimBatchQueueMessage in the form
+// its Compress writes (gzipped JSON in base64). The chunk's setups are ?setups= copies (default 2) of the report's parameters,
+// with the ally item level the server's split fills in when the report has none: ?allyItemLevel=, by default 100, the sample
+// character's average item level (0 leaves it out, and the engine then fails the chunk).
+app.MapPost("/standin/gnqueue/{username}", async (HttpRequest req, string username) =>
+{
+    var user = state.FindUser(username);
+    if (user == null) return Message(404, "No such user.");
+    var report = JObject.Parse(await ReadTextAsync(req));
+    var id = (string)report["Id"];
+    if (string.IsNullOrEmpty(id))
+    {
+        id = Guid.NewGuid().ToString("N");
+    }
+    var count = int.Parse(req.Query["setups"].FirstOrDefault() ?? "2");
+    var setup = (JObject)report["RunSetup"]["Setup"];
+    setup["Parameters"]["SequenceType"] = "Custom";
+    setup["Parameters"]["OutputLevel"] = "ResultOnly";
+    setup["BatchParameters"] ??= new JObject();
+    if (((int?)setup["Parameters"]["AllyItemLevel"] ?? 0) <= 0)
+    {
+        setup["Parameters"]["AllyItemLevel"] = int.Parse(req.Query["allyItemLevel"].FirstOrDefault() ?? "100");
+    }
+    report["Id"] = id;
+    report["Username"] = user.Username;
+    report["Status"] = "Started";
+    report["IsGlobalNetwork"] = true;
+    report["BatchRuns"] = count;
+    report["BatchChunks"] = new JArray { count };
+    report["Date"] ??= DateTime.UtcNow;
+    lock (state.Lock)
+    {
+        state.Reports[id] = report;
+    }
+    var chunk = new JObject
+    {
+        ["Id"] = id + "_1",
+        ["ReportId"] = id,
+        ["SimVersion"] = int.Parse(req.Query["simVersion"].FirstOrDefault() ?? state.SimVersion.ToString()),
+        ["ChunkNumber"] = 1,
+        ["Offset"] = 0,
+        ["Setups"] = new JArray(Enumerable.Range(0, count).Select(_ => setup["Parameters"].DeepClone()))
+    };
+    using var zipped = new MemoryStream();
+    using (var gz = new GZipStream(zipped, CompressionMode.Compress))
+    {
+        gz.Write(Encoding.UTF8.GetBytes(chunk.ToString(Formatting.None)));
+    }
+    await storage.AddMessageAsync(storage.GnChunkQueue, Convert.ToBase64String(zipped.ToArray()));
+    return Json(new { ReportId = id, Queue = storage.GnChunkQueue });
+});
+
 app.MapGet("/standin/reports", () => { lock (state.Lock) return Json(state.Reports.Keys.ToList()); });
 app.MapGet("/standin/reports/{id}", (string id) =>
 {
