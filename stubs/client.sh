@@ -10,8 +10,8 @@ MODE="${1:-worker}"
 source "$RUN/env.sh"
 VERSION="$(curl -sf "https://localhost:${STANDIN_HTTPS_PORT:-443}/api/wow/sim/version2")"
 
-dotnet publish "$HERE/../001_fenvelin/fenvelin.csproj" -c Release -o "$RUN/publish" > "$RUN/publish.log" 2>&1 \
-  || { tail -n 30 "$RUN/publish.log" >&2; exit 1; }
+# Publishes the program into $RUN/publish and zips it for the stand-in's static host (stubs/zip.sh).
+bash "$HERE/zip.sh" "$VERSION"
 mkdir -p "$CLIENT"
 if [ ! -f "$CLIENT/settings.json" ]; then
   cat > "$CLIENT/settings.json" <<JSON
@@ -33,7 +33,7 @@ case "$MODE" in
     exec ./garmetra worker "$VERSION";;
   driver|debug)
     # The driver runs from the client folder itself and installs versionN/ below it: from the zip that the stand-in serves
-    # (stubs/start.sh puts the published program there), or with debug by copying its own folder.
+    # (stubs/zip.sh, run above and by stubs/start.sh, puts the published program there), or with debug by copying its own folder.
     cp -r "$RUN/publish/." "$CLIENT/"
     echo debian > "$CLIENT/runtime.txt"
     cd "$CLIENT"

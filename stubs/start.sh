@@ -67,8 +67,12 @@ if ! running "$RUN/webstandin.pid"; then
 fi
 wait_for "http://127.0.0.1:$HTTP_PORT/api/wow/sim/version2" "$RUN/webstandin.log"
 running "$RUN/webstandin.pid" || { log "the web stand-in exited"; tail -n 20 "$RUN/webstandin.log" >&2; exit 1; }
-curl -sf --cacert "$RUN/localhost.crt" "https://localhost:$HTTPS_PORT/api/wow/sim/version2" > /dev/null \
+SIM_VERSION="$(curl -sf --cacert "$RUN/localhost.crt" "https://localhost:$HTTPS_PORT/api/wow/sim/version2")" \
   || { log "https://localhost:$HTTPS_PORT does not answer"; exit 1; }
+
+# The client zip the driver installs, for the version the stand-in serves.
+log "publishing the program and zipping it for version $SIM_VERSION"
+bash "$HERE/zip.sh" "$SIM_VERSION"
 
 # SSL_CERT_FILE is what .NET (OpenSSL) reads; curl reads CURL_CA_BUNDLE.
 printf 'export SSL_CERT_FILE=%s\nexport CURL_CA_BUNDLE=%s\n' "$RUN/ca-bundle.crt" "$RUN/ca-bundle.crt" > "$RUN/env.sh"

@@ -81,7 +81,7 @@ namespace fenvelin
             return process.ExitCode;
         }
 
-        async Task UpdateAsync()
+        internal async Task UpdateAsync()
         {
             Program.ClearTemporary();
             Program.TemporaryHeight = 0;
@@ -193,6 +193,9 @@ namespace fenvelin
             var versionFolder = VersionFolder(ver);
             foreach (var f in Directory.GetFiles(_appPath))
             {
+                // The running driver holds its lock file (Program) open without sharing, so it cannot be copied.
+                if (Path.GetFileName(f) == "zamr")
+                    continue;
                 File.Copy(f, Path.Combine(versionFolder, Path.GetFileName(f)));
             }
             var di = new DirectoryInfo(_appPath);
