@@ -35,7 +35,7 @@ namespace CyvaRa.Wow.Simulator.Parser
 
 		private static bool IsRightAssociative(string op)
 		{
-			return op == "^";
+			return op == "^" || op == "#";
 		}
 
 		/// <summary>
@@ -65,14 +65,14 @@ namespace CyvaRa.Wow.Simulator.Parser
 			for (int i = 0; i < original.Length; i++)
 			{
 				var c = original[i];
-				// A minus directly after an operator, "(", "," or the start is unary, so a 0 is
-				// inserted before it. For example "2*-x" becomes "2*0-x", and CreateOperatorNode
-				// later turns "0 - x" into Negate(x).
+				// A minus directly after an operator, "(", "," or the start is unary: it becomes the
+				// internal "#", which binds like "^", after an inserted 0. For example "2*-x" becomes
+				// "2*0#x", and CreateOperatorNode later turns "0 # x" into Negate(x).
 				if (c == '-' && _notTokenEnder.IsMatch(lastRealChar.ToString()))
 				{
 					// Positions in formula have shifted by the zeros already inserted, so i is
 					// offset by inserted.
-					formula = formula.Substring(0, i + inserted) + "0" + formula.Substring(i + inserted);
+					formula = formula.Substring(0, i + inserted) + "0#" + formula.Substring(i + inserted + 1);
 					inserted++;
 				}
 				if (c != ' ')
@@ -512,7 +512,7 @@ namespace CyvaRa.Wow.Simulator.Parser
 		}
 
 		private static Regex _notTokenEnder = new Regex(@"[^a-zA-Z0-9_\)]");
-		private static Regex _disallowedChars = new Regex(@"[`:;~&\|]");
+		private static Regex _disallowedChars = new Regex(@"[`:;~&\|#]");
 
 		private static readonly Dictionary<string, string> _writtenToInternalOp = new Dictionary<string, string>
 		{
@@ -523,7 +523,7 @@ namespace CyvaRa.Wow.Simulator.Parser
 
 		private static readonly Dictionary<string, string> _internalToWrittenOp = new Dictionary<string, string>
 		{
-			{"`", "not"},
+			{"`", "not"}, {"#", "-"},
 			{":", "<=" }, {";", ">=" }, {"~", "!=" },
 			{"&", "and" }, {"|", "or" }
 		};
@@ -536,7 +536,7 @@ namespace CyvaRa.Wow.Simulator.Parser
 		{
 			{".", 9},
 			{"`", 8},
-			{"^", 7},
+			{"^", 7}, {"#", 7},
 			{"*", 6}, {"/", 6},
 			{"+", 5}, {"-", 5},
 			{"<", 4}, {">", 4}, {":", 4}, {";", 4},
@@ -549,7 +549,7 @@ namespace CyvaRa.Wow.Simulator.Parser
 		{
 			{".", ExpressionType.Call},
 			{"`", ExpressionType.Not},
-			{"^", ExpressionType.Power},
+			{"^", ExpressionType.Power}, {"#", ExpressionType.Subtract},
 			{"*", ExpressionType.Multiply}, {"/", ExpressionType.Divide},
 			{"+", ExpressionType.Add}, {"-", ExpressionType.Subtract},
 			{"<", ExpressionType.LessThan}, {">", ExpressionType.GreaterThan},

@@ -276,7 +276,10 @@ namespace CyvaRa.Wow.Simulator.Services
 			MechanicsCollection mechanics = payload.Mechanics[parameters.Version];
 			ret.Rotations.AddRange(payload.Rotations.Values.ToList());
 			ret.RotationId = parameters.Rotation;
-			ret.Boss = payload.Bosses[parameters.Boss];
+			if (!payload.Bosses.TryGetValue(parameters.Boss, out ret.Boss))
+			{
+				throw new ChillFormatException($"The referenced boss '{parameters.Boss}' could not be found.");
+			}
 			ret.Class = mechanics.Class;
 			ret.TalentTree = mechanics.TalentTree;
 			ret.Arrays.AddRange(mechanics.Arrays);
