@@ -34,7 +34,9 @@ namespace Garmetra.Tests
       Assert.True(first.Dps > 0 && first.MarginOfError > 0);
       Assert.True(first.Iterations >= 100 && first.Iterations < 1000);
       // Two runs from two timestamp seeds agree within their margins of error.
-      Assert.InRange(second.Dps, first.Dps - first.MarginOfError - second.MarginOfError, first.Dps + first.MarginOfError + second.MarginOfError);
+      // Twice the summed margins: two honest runs differ by more only about once in a million.
+      var bound = 2 * (first.MarginOfError + second.MarginOfError);
+      Assert.InRange(second.Dps, first.Dps - bound, first.Dps + bound);
 
       var strongerStaff = Run((report, payload) => payload.Items["900003"].Stats[WowStats.Intellect] += 1000);
       Assert.True(strongerStaff.Dps > first.Dps * 1.2);
