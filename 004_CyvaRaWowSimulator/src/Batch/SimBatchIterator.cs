@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
@@ -51,12 +52,14 @@ namespace CyvaRa.Wow.Simulator.Batch
         public WowSimulatorParameters Setup { get; private set; }
 
         /// <summary>
-        /// Runs the chain from this link once for the given setup: start, iterate, end.
+        /// Runs the chain from this link once for the given setup: start, iterate, end. started
+        /// runs between start and iterate, e.g. to add the reference setups to a queued batch.
         /// </summary>
-        public async Task RunAsync(WowSimulatorParameters setup)
+        public async Task RunAsync(WowSimulatorParameters setup, Action started = null)
         {
             ReplaceSetup(setup);
             await OnStartAsync();
+            started?.Invoke();
             await IterateAsync();
             await OnEndAsync();
         }

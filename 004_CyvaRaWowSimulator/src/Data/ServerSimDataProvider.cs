@@ -97,13 +97,14 @@ namespace CyvaRa.Wow.Simulator.Data
 			};
 			string statusPartitionKey = result.ReportId + "_status";
 			string statusRowKey = chunk.ChunkNumber.ToString().PadLeft(10, '0') ?? "";
-			// A continuation keeps the original StartDate by not setting it and adds this run's
-			// time to the stored runtime.
+			// A continuation keeps the stored StartDate (the row is replaced, not merged) and adds
+			// this run's time to the stored runtime.
 			if (result.IsContinuation)
 			{
 				// Preserve old runtime
 				var existingStatus = await chunkTableDb.GetRowAsync<SimBatchChunkStatus>(chunkTableName, statusPartitionKey, statusRowKey);
 				chunkStatus.RuntimeMs = (existingStatus?.RuntimeMs ?? 0) + result.RuntimeMs;
+				chunkStatus.StartDate = existingStatus?.StartDate;
 			}
 			else
 			{

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
@@ -148,7 +149,9 @@ namespace CyvaRa.Wow.Simulator.Services
                 var tail = new QueueSimBatchIterator(report, wowParams, _provider, payload, charComplete, batchParams, agg);
                 var head = BuildChain(wowParams, payload, charComplete, batchParams, tail);
                 agg.Start();
-                await head.RunAsync(wowParams);
+                // The reference setups lead the first chunk; the queue link holds its chunk only
+                // once started.
+                await head.RunAsync(wowParams, tail.ExecuteReference);
                 await agg.EndAsync();
                 return null;
             }
@@ -160,12 +163,17 @@ namespace CyvaRa.Wow.Simulator.Services
         }
 
         /// <summary>
-        /// Links Explicit (when setups are listed), General, FightLength, Talent, SetBonus, Enchant,
-        /// Item, Stat and RoatParam in front of tail and returns the first link. Built from the last
-        /// link up, so the stat link reads the item overrides before the item link changes them.
+        /// Links General, FightLength, Talent, SetBonus, Enchant, Item, Stat and RoatParam in front
+        /// of tail and returns the first link. Built from the last link up, so the stat link reads
+        /// the item overrides before the item link changes them. Listed setups are complete, so
+        /// they go straight to tail, as in SimBatchSequencer.
         /// </summary>
         private SimBatchIterator BuildChain(WowSimulatorParameters wowParams, SimPayload payload, CharacterComplete charComplete, SimBatchParameters batchParams, SimBatchIterator tail)
         {
+            if (batchParams.ExplicitSetups?.Count > 0)
+            {
+                return new ExplicitSimBatchIterator(wowParams, payload, charComplete, batchParams, tail);
+            }
             SimBatchIterator it = new RoatParamSimBatchIterator(payload, charComplete, batchParams, tail);
             it = new StatSimBatchIterator(wowParams, _provider, payload, charComplete, batchParams, it);
             it = new ItemSimBatchIterator(wowParams, _provider, payload, charComplete, batchParams, it);
@@ -173,12 +181,7 @@ namespace CyvaRa.Wow.Simulator.Services
             it = new SetBonusSimBatchIterator(wowParams, payload, charComplete, batchParams, it);
             it = new TalentSimBatchIterator(wowParams, payload, charComplete, batchParams, it);
             it = new FightLengthIterator(payload, charComplete, batchParams, it);
-            it = new GeneralSimBatchIterator(payload, charComplete, batchParams, it);
-            if (batchParams.ExplicitSetups?.Count > 0)
-            {
-                it = new ExplicitSimBatchIterator(wowParams, payload, charComplete, batchParams, it);
-            }
-            return it;
+            return new GeneralSimBatchIterator(payload, charComplete, batchParams, it);
         }
 
         /// <summary>
@@ -223,6 +226,13 @@ namespace CyvaRa.Wow.Simulator.Services
                 }
 
                 payload = await _provider.CreatePayloadAsync(runSetup);
+                // The item link makes blank items for the slots it empties; the service has none,
+                // so they are made again for the setups that hold them.
+                foreach (var id in chunk.Setups.SelectMany(x => x.ItemOverrides.If().Select(y => y.Value)))
+                {
+                    var blank = int.TryParse(id, out var itemId) ? GearConstants.GetBlankItem(itemId) : null;
+                    if (blank != null) payload.Items[blank.UniqueId] = blank;
+                }
                 charComplete = new CharacterComplete(profile);
                 charComplete.Initialize(payload);
 
