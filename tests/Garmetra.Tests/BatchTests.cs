@@ -313,6 +313,7 @@ namespace Garmetra.Tests
         SimulationProcessor.MAX_CHUNK_TIME_MS = maxChunkTimeMs;
         await services.DisconnectAsync();
         services.Dispose();
+        Directory.Delete(folder, true);
       }
     }
 
