@@ -347,7 +347,7 @@ namespace fenvelin
                     {
                         bool queueRefresh;
                         double glonetSec, glonetIterations;
-                        ConnectRequest rq;
+                        string jsonRq;
                         // The snapshot and the request body are taken under the same lock, so the
                         // values subtracted later match exactly what was reported.
                         lock (QueueLock)
@@ -362,7 +362,7 @@ namespace fenvelin
                             // within four hours of expiring. With a ping every 45 seconds there
                             // are many chances to renew before they lapse.
                             queueRefresh = (DateTime.UtcNow.AddHours(4) >= QueueInfo.Expiration);
-                            rq = new ConnectRequest
+                            var rq = new ConnectRequest
                             {
                                 ClientId = UserOptions.Value.ClientId,
                                 ClientRuntimeSec = UserOptions.Value.ClientRuntimeMs,
@@ -372,8 +372,9 @@ namespace fenvelin
                             };
                             glonetSec = _glonetSec;
                             glonetIterations = _glonetIterations;
+                            // The runtime digests are the live ones, so they are written out here.
+                            jsonRq = JsonUtility.SerializeObject(rq, false, true, true);
                         }
-                        string jsonRq = JsonUtility.SerializeObject(rq, false, true, true);
                         var content = new StringContent(jsonRq, Encoding.UTF8, "application/json");
                         HttpResponseMessage response = await HttpWeb.PostAsync(
                             $"api/wow/client/ping?{UserQuery()}&refresh={queueRefresh}",

@@ -188,7 +188,7 @@ namespace fenvelin
             {
                 // Mechanics are cached per sub-spec and version, but the payload itself is keyed
                 // by version.Id.
-                var name = $"{character.SubSpec}_{version}";
+                var name = $"{character.SubSpec}_{version.Id}";
 
                 var inMemory = _mechanicsCache.Get(name);
                 // A cached entry with a different timestamp counts as missing, as does an absent
@@ -328,10 +328,7 @@ namespace fenvelin
                 foreach (var v in local.Mechanics.If().Where(x => x.Value != null))
                 {
                     payload.Mechanics[v.Key] = v.Value;
-                    // Mechanics are cached under the version Id returned by the service, while the
-                    // lookup above uses "subspec_version". Because the keys differ, this entry
-                    // does not satisfy that lookup.
-                    _mechanicsCache.Add(v.Key, v.Value);
+                    _mechanicsCache.Add($"{character.SubSpec}_{v.Key}", v.Value);
                 }
 
                 foreach (var v in local.Items.If().Where(x => x.Value != null))

@@ -335,8 +335,10 @@ namespace fenvelin
                     ChooseRunMode(false);
                     break;
                 // Clearing the name and token and saving them forces a new sign-in on the next
-                // start. This client still exits, through RequestCancellation.
+                // start. This client still exits, through RequestCancellation. It disconnects
+                // first, while the disconnect request can still carry the credentials.
                 case 2: //Change User
+                    _services.DisconnectAsync().Wait();
                     _services.UserOptions.Value.Username = null;
                     _services.UserOptions.Value.Token = null;
                     _services.SaveUserSettings(_appBasePath, true);
