@@ -25,8 +25,6 @@ namespace CyvaRa.Wow.Simulator.Data
         Cancelled,
         TooSlow,
         Expired,
-        Default,
-        Loading,
-        ChillFactorTooLow
+        Loading
     }
 }
