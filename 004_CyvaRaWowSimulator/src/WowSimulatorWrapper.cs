@@ -147,18 +147,18 @@ namespace CyvaRa.Wow.Simulator
                 WowSimulator sim = Simulators[index];
                 SimulationData data = new SimulationData();
                 datas[index] = data;
+                sim.GearStatOverrides = GearStatOverrides;
+                sim.ItemLevelOverride = ItemLevelOverride;
+                sim.WeightedItemLevelOverride = WeightedItemLevelOverride;
+                sim.RotationParameterOverrides = RotationParameterOverrides;
+                sim.IsReportEnabled = EnableReporting;
                 try
                 {
                     while (TryStartIteration())
                     {
-                        sim.GearStatOverrides = GearStatOverrides;
-                        sim.ItemLevelOverride = ItemLevelOverride;
-                        sim.WeightedItemLevelOverride = WeightedItemLevelOverride;
-                        sim.RotationParameterOverrides = RotationParameterOverrides;
                         // The length is drawn evenly within plus or minus VaryPercent of the base.
                         sim.DurationMs = sim.FixedLength ? BaseDurationMs :
                             (int)Math.Round(BaseDurationMs * (1 + VaryPercent * (2 * sim.Rng.NextDouble() - 1)));
-                        sim.IsReportEnabled = EnableReporting;
                         // Only the first iteration of the first simulator is logged.
                         sim.IsLoggingEnabled = EnableLogging && index == 0 && log == null;
                         sim.Run();
