@@ -206,7 +206,6 @@ namespace fenvelin
             payload.ItemMetadatas = new Dictionary<int, ItemMetadata>();
             payload.ItemSets = new Dictionary<int, ItemSet>();
             payload.Enchants = new Dictionary<int, Enchant>();
-            payload.Gems = new Dictionary<string, Item>();
             local.Items = new Dictionary<string, Item>();
             local.ItemMetadatas = new Dictionary<int, ItemMetadata>();
             local.ItemSets = new Dictionary<int, ItemSet>();
