@@ -268,7 +268,6 @@ namespace fenvelin {
 
 					cTokenSource?.Dispose();
 					cTokenSource = null;
-					cTokenSource = new CancellationTokenSource(5000);
 					await ChunkQueueHelpers.ExecuteChunkMessageAsync(lockTableDb, chunkDb, chunkQueueName, chunkTableName,
 						TimeSpan.FromSeconds(25), message, _client.UserOptions.Value.Username, chunkAction, canceller);
 
@@ -305,7 +304,6 @@ namespace fenvelin {
 
 					cTokenSource?.Dispose();
 					cTokenSource = null;
-					cTokenSource = new CancellationTokenSource(5000);
 					await ChunkQueueHelpers.ExecuteChunkMessageAsync(lockTableDb, chunkDb, chunkQueueName, chunkTableName,
 						TimeSpan.FromSeconds(25), message, _client.UserOptions.Value.Username, chunkAction, canceller);
 
