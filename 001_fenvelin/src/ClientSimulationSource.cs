@@ -478,8 +478,7 @@ namespace fenvelin {
 					// don't care
 					break;
 				} finally {
-					//cleanup gn
-					//we still have a chance for jar loose since we only cancel our gloNetToken after an exec
+					//cleanup gn: the nested listener is cancelled whenever this check ends, then waited for
 					//we can get stuck a chunk open and uncompleted ,which is not ideal and really should never happen, but is possible
 					if (gloNetTask != null) {
 						gloNetTokenSource.Cancel();
