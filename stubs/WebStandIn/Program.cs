@@ -282,12 +282,10 @@ app.Map("/svc/wow/sim/notify/{**rest}", async (HttpRequest req, string rest) =>
 
 // ---- Admin endpoints for tests ----
 
-// Queues a simulation as the web site would: stores the report and puts a JSON SimBatchQueueMessage on the user's queue.
-app.MapPost("/standin/queue/{username}", async (HttpRequest req, string username) =>
+// Stores a report posted to a queue endpoint as the user's, under its Id (a new one when it has none), with the given status and a
+// Date when it has none; returns the Id.
+string StoreReport(JObject report, User user, string status)
 {
-    var user = state.FindUser(username);
-    if (user == null) return Message(404, "No such user.");
-    var report = JObject.Parse(await ReadTextAsync(req));
     var id = (string)report["Id"];
     if (string.IsNullOrEmpty(id))
     {
@@ -295,15 +293,21 @@ app.MapPost("/standin/queue/{username}", async (HttpRequest req, string username
     }
     report["Id"] = id;
     report["Username"] = user.Username;
-    report["Status"] = "Queued";
-    if (report["Date"] == null)
-    {
-        report["Date"] = DateTime.UtcNow;
-    }
+    report["Status"] = status;
+    report["Date"] ??= DateTime.UtcNow;
     lock (state.Lock)
     {
         state.Reports[id] = report;
     }
+    return id;
+}
+
+// Queues a simulation as the web site would: stores the report and puts a JSON SimBatchQueueMessage on the user's queue.
+app.MapPost("/standin/queue/{username}", async (HttpRequest req, string username) =>
+{
+    var user = state.FindUser(username);
+    if (user == null) return Message(404, "No such user.");
+    var id = StoreReport(JObject.Parse(await ReadTextAsync(req)), user, "Queued");
     var simVersion = int.Parse(req.Query["simVersion"].FirstOrDefault() ?? state.SimVersion.ToString());
     var message = new JObject
     {
@@ -331,11 +335,6 @@ app.MapPost("/standin/gnqueue/{username}", async (HttpRequest req, string userna
     var user = state.FindUser(username);
     if (user == null) return Message(404, "No such user.");
     var report = JObject.Parse(await ReadTextAsync(req));
-    var id = (string)report["Id"];
-    if (string.IsNullOrEmpty(id))
-    {
-        id = Guid.NewGuid().ToString("N");
-    }
     var count = int.Parse(req.Query["setups"].FirstOrDefault() ?? "2");
     var setup = (JObject)report["RunSetup"]["Setup"];
     setup["Parameters"]["SequenceType"] = "Custom";
@@ -345,17 +344,10 @@ app.MapPost("/standin/gnqueue/{username}", async (HttpRequest req, string userna
     {
         setup["Parameters"]["AllyItemLevel"] = int.Parse(req.Query["allyItemLevel"].FirstOrDefault() ?? "100");
     }
-    report["Id"] = id;
-    report["Username"] = user.Username;
-    report["Status"] = "Started";
     report["IsGlobalNetwork"] = true;
     report["BatchRuns"] = count;
     report["BatchChunks"] = new JArray { count };
-    report["Date"] ??= DateTime.UtcNow;
-    lock (state.Lock)
-    {
-        state.Reports[id] = report;
-    }
+    var id = StoreReport(report, user, "Started");
     var chunk = new JObject
     {
         ["Id"] = id + "_1",
