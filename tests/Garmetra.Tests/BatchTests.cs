@@ -3,15 +3,12 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Net.Http;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using CyvaRa.Wow.Simulator.Batch;
 using CyvaRa.Wow.Simulator.Data;
 using CyvaRa.Wow.Simulator.Services;
 using fenvelin;
-using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -31,9 +28,6 @@ namespace Garmetra.Tests
   public class BatchTests
   {
     private const string User = "batcher";
-
-    private static readonly string Data = Path.Combine(FindRoot(), "stubs", "data");
-    private static readonly HttpClient Web = new HttpClient { BaseAddress = new Uri("https://localhost/") };
 
     private class Run
     {
@@ -242,20 +236,10 @@ namespace Garmetra.Tests
       Assert.Null(run.Csv);
     }
 
-    private static string FindRoot()
-    {
-      var dir = AppContext.BaseDirectory;
-      while (!File.Exists(Path.Combine(dir, "garmetra.sln")))
-      {
-        dir = Path.GetDirectoryName(dir.TrimEnd(Path.DirectorySeparatorChar));
-      }
-      return dir;
-    }
-
     private static JObject Report(string variant)
     {
-      var report = JObject.Parse(File.ReadAllText(Path.Combine(Data, "sample-report.json")));
-      report.Merge(JObject.Parse(File.ReadAllText(Path.Combine(Data, "batches", variant + ".json"))),
+      var report = StandIn.SampleReport();
+      report.Merge(JObject.Parse(File.ReadAllText(Path.Combine(StandIn.Data, "batches", variant + ".json"))),
         new JsonMergeSettings { MergeArrayHandling = MergeArrayHandling.Replace });
       return report;
     }
@@ -267,14 +251,13 @@ namespace Garmetra.Tests
     {
       var run = new Run();
       var folder = Directory.CreateTempSubdirectory("batches").FullName;
-      var services = await ConnectAsync(folder);
+      var services = await StandIn.ConnectAsync(User, folder);
       var maxChunkTimeMs = SimulationProcessor.MAX_CHUNK_TIME_MS;
       try
       {
         var wow = services.WowOptions.Value;
         wow.SimulationMaxIterations = iterations;
-        var queued = await Web.PostAsync($"standin/queue/{User}", new StringContent(report.ToString()));
-        var id = (string)JObject.Parse(await queued.Content.ReadAsStringAsync())["ReportId"];
+        var id = await StandIn.QueueAsync($"queue/{User}", report);
         var done = await services.Processor.RunAsync(id, 0, new Dictionary<string, int>(), wow.ChunkQueueName, wow.ChunkTableName, folder,
           run.Status.Add, CancellationToken.None);
         if (chunkTimeMs > 0)
@@ -296,12 +279,12 @@ namespace Garmetra.Tests
           run.ChunkStatus.Add(status);
           return false;
         });
-        run.Report = JObject.Parse(await Web.GetStringAsync($"standin/reports/{id}"));
-        var csv = await Web.GetAsync($"standin/csv/{id}");
+        run.Report = JObject.Parse(await StandIn.Web.GetStringAsync($"standin/reports/{id}"));
+        var csv = await StandIn.Web.GetAsync($"standin/csv/{id}");
         if (csv.IsSuccessStatusCode)
         {
           var url = (string)JObject.Parse(await csv.Content.ReadAsStringAsync())["CsvUrl"];
-          using (var reader = new StreamReader(new GZipStream(await Web.GetStreamAsync(url), CompressionMode.Decompress)))
+          using (var reader = new StreamReader(new GZipStream(await StandIn.Web.GetStreamAsync(url), CompressionMode.Decompress)))
           {
             run.Csv = (await reader.ReadToEndAsync()).Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(x => x.TrimEnd('\r').Split(',')).ToList();
           }
@@ -315,26 +298,6 @@ namespace Garmetra.Tests
         services.Dispose();
         Directory.Delete(folder, true);
       }
-    }
-
-    // Signs in and connects as the worker does, with the storage credentials the stand-in hands out; the user's queues start empty.
-    private static async Task<ClientServices> ConnectAsync(string folder)
-    {
-      var login = await Web.PostAsync("account/loginclient", new StringContent(
-        new JObject { ["Username"] = User, ["Password"] = User + "-pass" }.ToString(), Encoding.UTF8, "application/json"));
-      var token = (string)JObject.Parse(await login.Content.ReadAsStringAsync())["Token"];
-      var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string>
-      {
-        ["WowSettings:SimWebHost"] = "localhost",
-        ["WowSettings:SimNotifierHost"] = "localhost",
-        ["ClientUserSettings:Username"] = User,
-        ["ClientUserSettings:Token"] = token
-      }).Build();
-      var services = new ClientServices(config, folder);
-      Assert.True(await services.ConnectAsync(Path.Combine(folder, "version1")));
-      await services.InitializeAsync();
-      await services.ClearQueuesAsync();
-      return services;
     }
   }
 }

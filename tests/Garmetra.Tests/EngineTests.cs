@@ -23,8 +23,6 @@ namespace Garmetra.Tests
   // SimulationProcessor.RunAsync does: CharacterComplete, SimulatorFactory, WowSimulatorWrapper.
   public class EngineTests
   {
-    private static readonly string DataFolder = FindDataFolder();
-
     [Fact]
     public void OneSimulationGivesASteadyDpsThatFollowsItsInput()
     {
@@ -114,19 +112,9 @@ namespace Garmetra.Tests
       }
     }
 
-    private static string FindDataFolder()
-    {
-      var dir = new DirectoryInfo(AppContext.BaseDirectory);
-      while (!File.Exists(Path.Combine(dir.FullName, "garmetra.sln")))
-      {
-        dir = dir.Parent;
-      }
-      return Path.Combine(dir.FullName, "stubs", "data");
-    }
-
     private static T ReadData<T>(params string[] path)
     {
-      return JsonUtility.DeserializeObject<T>(File.ReadAllText(Path.Combine(DataFolder, Path.Combine(path))));
+      return JsonUtility.DeserializeObject<T>(File.ReadAllText(Path.Combine(StandIn.Data, Path.Combine(path))));
     }
 
     // Answers the worker's data provider with the data set's raw scale data.
@@ -134,7 +122,7 @@ namespace Garmetra.Tests
     {
       protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
       {
-        var json = File.ReadAllText(Path.Combine(DataFolder, "RawScaleData", "4.json"));
+        var json = File.ReadAllText(Path.Combine(StandIn.Data, "RawScaleData", "4.json"));
         return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(json) });
       }
     }
@@ -148,7 +136,7 @@ namespace Garmetra.Tests
         Rotations = report.RunSetup.Rotations,
         Bosses = report.RunSetup.Bosses,
         Mechanics = new Dictionary<string, MechanicsCollection> { ["sample"] = ReadData<MechanicsCollection>("Mechanics", "sample.json") },
-        Items = Directory.GetFiles(Path.Combine(DataFolder, "Items")).ToDictionary(Path.GetFileNameWithoutExtension, x => ReadData<Item>(x)),
+        Items = Directory.GetFiles(Path.Combine(StandIn.Data, "Items")).ToDictionary(Path.GetFileNameWithoutExtension, x => ReadData<Item>(x)),
         ItemMetadatas = new Dictionary<int, ItemMetadata>(),
         ItemSets = new Dictionary<int, ItemSet>(),
         Enchants = new Dictionary<int, Enchant>(),

@@ -2,13 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using CyvaRa.Wow.Simulator.Data;
 using fenvelin;
-using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -21,9 +18,6 @@ namespace Garmetra.Tests
   {
     private const string User = "glonet";
     private const string OtherUser = "tester2";
-
-    private static readonly string Data = Path.Combine(FindRoot(), "stubs", "data");
-    private static readonly HttpClient Web = new HttpClient { BaseAddress = new Uri("https://localhost/") };
 
     [Fact]
     public void BlankScheduleIsAlwaysOn()
@@ -83,7 +77,7 @@ namespace Garmetra.Tests
       var body = Convert.FromBase64String((string)posted["Body"]);
       Assert.True(body.Length > 20 && body[0] == 0x1f && body[1] == 0x8b);
       Assert.Contains(worker.Status(), x => x.IsGlobalNetwork && x.ReportId == reportId && x.Iterations > 0);
-      Assert.Equal("Started", (string)JObject.Parse(await Web.GetStringAsync($"standin/reports/{reportId}"))["Status"]);
+      Assert.Equal("Started", (string)JObject.Parse(await StandIn.Web.GetStringAsync($"standin/reports/{reportId}"))["Status"]);
     }
 
     // The engine refuses the chunk (no ally item level), and the error goes to the web service on the same path.
@@ -105,9 +99,8 @@ namespace Garmetra.Tests
       await using var worker = await StartWorkerAsync();
       await WaitAsync(() => Task.FromResult(worker.Status().Any(x => x.IsGlobalNetwork && x.Count > 0)));
 
-      var queued = JObject.Parse(await (await Web.PostAsync($"standin/queue/{User}",
-        new StringContent(File.ReadAllText(Path.Combine(Data, "sample-report.json"))))).Content.ReadAsStringAsync());
-      await WaitAsync(async () => (string)JObject.Parse(await Web.GetStringAsync($"standin/reports/{queued["ReportId"]}"))["Status"] == "Completed");
+      var queued = await StandIn.QueueAsync($"queue/{User}", StandIn.SampleReport());
+      await WaitAsync(async () => (string)JObject.Parse(await StandIn.Web.GetStringAsync($"standin/reports/{queued}"))["Status"] == "Completed");
 
       // The chunk posts what it had run when it was stopped.
       await WaitForChunkPostAsync(worker.ClientId, "POST");
@@ -118,32 +111,16 @@ namespace Garmetra.Tests
 
     private static ClientSimulationSource Source() => new ClientSimulationSource(null, null, null, null, null, null);
 
-    private static string FindRoot()
-    {
-      var dir = AppContext.BaseDirectory;
-      while (!File.Exists(Path.Combine(dir, "garmetra.sln")))
-      {
-        dir = Path.GetDirectoryName(dir.TrimEnd(Path.DirectorySeparatorChar));
-      }
-      return dir;
-    }
-
     // sample-report.json as a report of the other user, one chunk of it on the global-network queue. Queued before the worker
     // starts, so its first look at the queue finds it rather than the one 30 s later.
-    private static async Task<string> QueueGnChunkAsync(string query)
-    {
-      var response = await Web.PostAsync($"standin/gnqueue/{OtherUser}?{query}",
-        new StringContent(File.ReadAllText(Path.Combine(Data, "sample-report.json"))));
-      response.EnsureSuccessStatusCode();
-      return (string)JObject.Parse(await response.Content.ReadAsStringAsync())["ReportId"];
-    }
+    private static Task<string> QueueGnChunkAsync(string query) => StandIn.QueueAsync($"gnqueue/{OtherUser}?{query}", StandIn.SampleReport());
 
     private static async Task<JObject> WaitForChunkPostAsync(string clientId, string method)
     {
       JObject found = null;
       await WaitAsync(async () =>
       {
-        found = JArray.Parse(await Web.GetStringAsync("standin/chunks")).Cast<JObject>()
+        found = JArray.Parse(await StandIn.Web.GetStringAsync("standin/chunks")).Cast<JObject>()
           .FirstOrDefault(x => (string)x["ClientId"] == clientId && (string)x["Method"] == method);
         return found != null;
       });
@@ -193,22 +170,14 @@ namespace Garmetra.Tests
     private static async Task<RunningWorker> StartWorkerAsync()
     {
       var folder = Directory.CreateTempSubdirectory("glonet").FullName;
-      var login = await Web.PostAsync("account/loginclient", new StringContent(
-        new JObject { ["Username"] = User, ["Password"] = User + "-pass" }.ToString(), Encoding.UTF8, "application/json"));
-      var token = (string)JObject.Parse(await login.Content.ReadAsStringAsync())["Token"];
-      var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string>
+      var worker = new RunningWorker
       {
-        ["WowSettings:SimWebHost"] = "localhost",
-        ["WowSettings:SimNotifierHost"] = "localhost",
-        ["ClientUserSettings:Username"] = User,
-        ["ClientUserSettings:Token"] = token,
-        ["ClientUserSettings:RunMode"] = "Background",
-        ["ClientUserSettings:GlobalNetworkRunMode"] = "Background"
-      }).Build();
-      var worker = new RunningWorker { Services = new ClientServices(config, folder) };
-      Assert.True(await worker.Services.ConnectAsync(Path.Combine(folder, "version1")));
-      await worker.Services.InitializeAsync();
-      await worker.Services.ClearQueuesAsync();
+        Services = await StandIn.ConnectAsync(User, folder, new Dictionary<string, string>
+        {
+          ["ClientUserSettings:RunMode"] = "Background",
+          ["ClientUserSettings:GlobalNetworkRunMode"] = "Background"
+        })
+      };
       var wow = worker.Services.WowOptions.Value;
       wow.SimulationMaxIterations = 10;
       worker.Run = Task.Run(() => worker.Services.Worker.Run((report, ms) => { }, text => { }, message =>

@@ -1,10 +1,7 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
 using System.Reflection;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using CyvaRa;
@@ -12,7 +9,6 @@ using CyvaRa.Wow;
 using CyvaRa.Wow.Simulator.Batch;
 using CyvaRa.Wow.Simulator.Data;
 using fenvelin;
-using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -31,8 +27,6 @@ namespace Garmetra.Tests
   public class WorkerTests
   {
     private const string User = "workertest";
-
-    private static readonly HttpClient Web = new HttpClient { BaseAddress = new Uri("https://localhost/") };
 
     [Fact]
     public void WorkerSettingsLiveOneFolderAboveTheProgram()
@@ -81,7 +75,7 @@ namespace Garmetra.Tests
     public async Task ASavedTokenSignsInAgainOnTheNextStart()
     {
       using var app = new AppFolder();
-      app.WriteSettings(new JObject { ["Username"] = "WorkerTest", ["Token"] = await SignInAsync() });
+      app.WriteSettings(new JObject { ["Username"] = "WorkerTest", ["Token"] = await StandIn.SignInAsync(User) });
 
       Assert.True(SignInShown(Start(app), app).Item1);
       var next = Start(app);
@@ -95,13 +89,13 @@ namespace Garmetra.Tests
     public async Task ALockedOutUserIsToldSoAndKeepsTheSavedToken()
     {
       using var app = new AppFolder();
-      var token = await SignInAsync();
+      var token = await StandIn.SignInAsync(User);
       app.WriteSettings(new JObject { ["Username"] = User, ["Token"] = token });
       try
       {
         for (var i = 0; i < 5; i++)
         {
-          await Web.PostAsync("account/loginclient", Json(new JObject { ["Username"] = User, ["Password"] = "wrong" }));
+          await StandIn.Web.PostAsync("account/loginclient", StandIn.Json(new JObject { ["Username"] = User, ["Password"] = "wrong" }));
         }
 
         var (signedIn, shown) = SignInShown(Start(app), app);
@@ -112,7 +106,7 @@ namespace Garmetra.Tests
       }
       finally
       {
-        await Web.PostAsync($"standin/users/{User}/unlock", null);
+        await StandIn.Web.PostAsync($"standin/users/{User}/unlock", null);
       }
     }
 
@@ -120,8 +114,8 @@ namespace Garmetra.Tests
     public async Task AServerErrorOnSignInIsShownAndEndsTheSignIn()
     {
       using var app = new AppFolder();
-      app.WriteSettings(new JObject { ["Username"] = User, ["Token"] = await SignInAsync() });
-      await Web.PostAsync("standin/fail?path=account/loginclient&count=1", null);
+      app.WriteSettings(new JObject { ["Username"] = User, ["Token"] = await StandIn.SignInAsync(User) });
+      await StandIn.Web.PostAsync("standin/fail?path=account/loginclient&count=1", null);
 
       var (signedIn, shown) = SignInShown(Start(app), app);
 
@@ -204,14 +198,14 @@ namespace Garmetra.Tests
       var services = await ConnectAsync(app, true);
       try
       {
-        var id = await QueueAsync(SampleReport());
+        var id = await StandIn.QueueAsync($"queue/{User}", StandIn.SampleReport());
 
         var (report, runMs) = await RunUntilFinishedAsync(services);
 
         Assert.Equal(id, report.Id);
         Assert.Equal(SimRunStatuses.Completed, report.Status);
         Assert.True(report.Result.Dps > 0 && runMs > 0);
-        var posted = JObject.Parse(await Web.GetStringAsync($"standin/reports/{id}"));
+        var posted = JObject.Parse(await StandIn.Web.GetStringAsync($"standin/reports/{id}"));
         Assert.Equal("Completed", (string)posted["Status"]);
         Assert.Equal(report.Result.Dps, (double)posted["Result"]["Dps"]);
         Assert.Equal(report.Result.Iterations, (int)posted["Result"]["Iterations"]);
@@ -229,14 +223,14 @@ namespace Garmetra.Tests
       var services = await ConnectAsync(app, true);
       try
       {
-        var bad = SampleReport();
+        var bad = StandIn.SampleReport();
         bad["RunSetup"]["Setup"]["Parameters"]["Boss"] = "NoSuchBoss";
-        var id = await QueueAsync(bad);
+        var id = await StandIn.QueueAsync($"queue/{User}", bad);
 
         var (report, _) = await RunUntilFinishedAsync(services);
 
         Assert.Equal(SimRunStatuses.Error, report.Status);
-        var posted = JObject.Parse(await Web.GetStringAsync($"standin/reports/{id}"));
+        var posted = JObject.Parse(await StandIn.Web.GetStringAsync($"standin/reports/{id}"));
         Assert.Equal("Error", (string)posted["Status"]);
         Assert.Equal("The referenced boss 'NoSuchBoss' could not be found.", (string)posted["ErrorMessage"]);
       }
@@ -254,8 +248,8 @@ namespace Garmetra.Tests
       var services = await ConnectAsync(app, true);
       try
       {
-        await QueueAsync(SampleReport());
-        await QueueAsync(SampleReport());
+        await StandIn.QueueAsync($"queue/{User}", StandIn.SampleReport());
+        await StandIn.QueueAsync($"queue/{User}", StandIn.SampleReport());
         var queue = services.WowOptions.Value.CpuSimQueueName;
         Assert.NotNull(await services.DbQueue.PeekMessageAsync<SimBatchQueueMessage>(queue, CancellationToken.None));
 
@@ -286,7 +280,7 @@ namespace Garmetra.Tests
       var entry = Assert.Single(logged);
       Assert.Equal(ticket, (string)entry["Id"]);
       Assert.Equal("outer\r\n inner", (string)entry["Message"]);
-      var posted = JArray.Parse(await Web.GetStringAsync("standin/errors")).Single(x => (string)x["Id"] == ticket);
+      var posted = JArray.Parse(await StandIn.Web.GetStringAsync("standin/errors")).Single(x => (string)x["Id"] == ticket);
       Assert.Equal("outer\r\n inner", (string)posted["Message"]);
     }
 
@@ -299,8 +293,8 @@ namespace Garmetra.Tests
       var version = services.WowOptions.Value.SimVersion;
       try
       {
-        await Web.PostAsync($"standin/version/{version + 1}", null);
-        await QueueAsync(SampleReport(), $"?simVersion={version + 1}");
+        await StandIn.Web.PostAsync($"standin/version/{version + 1}", null);
+        await StandIn.QueueAsync($"queue/{User}?simVersion={version + 1}", StandIn.SampleReport());
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
 
         var error = await Assert.ThrowsAsync<SimUpgradeException>(() => Task.Run(() => services.Worker.Run((r, ms) => { }, _ => { }, _ => { },
@@ -310,7 +304,7 @@ namespace Garmetra.Tests
       }
       finally
       {
-        await Web.PostAsync($"standin/version/{version}", null);
+        await StandIn.Web.PostAsync($"standin/version/{version}", null);
         await services.ClearQueuesAsync();
         await services.DisconnectAsync();
       }
@@ -324,7 +318,7 @@ namespace Garmetra.Tests
       var services = await ConnectAsync(app, true);
       try
       {
-        var id = await QueueAsync(SampleReport(), $"?simVersion={services.WowOptions.Value.SimVersion - 1}");
+        var id = await StandIn.QueueAsync($"queue/{User}?simVersion={services.WowOptions.Value.SimVersion - 1}", StandIn.SampleReport());
         using var cts = new CancellationTokenSource();
         var finished = false;
         var run = Task.Run(() => services.Worker.Run((r, ms) => finished = true, _ => { }, _ => { },
@@ -334,7 +328,7 @@ namespace Garmetra.Tests
         for (var i = 0; i < 150 && (string)posted?["Status"] != "Error"; i++)
         {
           await Task.Delay(200);
-          posted = JObject.Parse(await Web.GetStringAsync($"standin/reports/{id}"));
+          posted = JObject.Parse(await StandIn.Web.GetStringAsync($"standin/reports/{id}"));
         }
         cts.Cancel();
         await run.WaitAsync(TimeSpan.FromSeconds(15));
@@ -354,10 +348,10 @@ namespace Garmetra.Tests
     public async Task MechanicsComeFromTheCacheOnTheNextPayload()
     {
       using var app = new AppFolder();
-      app.WriteSettings(new JObject { ["Username"] = User, ["Token"] = await SignInAsync() });
+      app.WriteSettings(new JObject { ["Username"] = User, ["Token"] = await StandIn.SignInAsync(User) });
       var services = Start(app);
       var provider = new ClientSimDataProvider(services.WowOptions, services.UserOptions, services.HttpWeb, null, null, null);
-      var runSetup = JsonUtility.DeserializeObject<SimReport>(SampleReport().ToString()).RunSetup;
+      var runSetup = JsonUtility.DeserializeObject<SimReport>(StandIn.SampleReport().ToString()).RunSetup;
 
       var first = await provider.CreatePayloadAsync(runSetup);
       var next = await provider.CreatePayloadAsync(runSetup);
@@ -392,16 +386,10 @@ namespace Garmetra.Tests
       }
     }
 
-    private static async Task<string> SignInAsync()
-    {
-      var login = await Web.PostAsync("account/loginclient", Json(new JObject { ["Username"] = User, ["Password"] = User + "-pass" }));
-      return (string)JObject.Parse(await login.Content.ReadAsStringAsync())["Token"];
-    }
-
     // Signs in, connects and (with initialize) builds the storage, engine and simulation worker, as Worker.Start does.
     private static async Task<ClientServices> ConnectAsync(AppFolder app, bool initialize = false)
     {
-      app.WriteSettings(new JObject { ["Username"] = User, ["Token"] = await SignInAsync() });
+      app.WriteSettings(new JObject { ["Username"] = User, ["Token"] = await StandIn.SignInAsync(User) });
       var services = Start(app);
       Assert.True(await services.ConnectAsync(app.Path));
       if (initialize)
@@ -430,25 +418,6 @@ namespace Garmetra.Tests
         await run.WaitAsync(TimeSpan.FromSeconds(15));
       }
     }
-
-    private static async Task<string> QueueAsync(JObject report, string query = "")
-    {
-      var queued = await Web.PostAsync($"standin/queue/{User}{query}", new StringContent(report.ToString()));
-      queued.EnsureSuccessStatusCode();
-      return (string)JObject.Parse(await queued.Content.ReadAsStringAsync())["ReportId"];
-    }
-
-    private static JObject SampleReport()
-    {
-      var dir = AppContext.BaseDirectory;
-      while (!File.Exists(Path.Combine(dir, "garmetra.sln")))
-      {
-        dir = Path.GetDirectoryName(dir.TrimEnd(Path.DirectorySeparatorChar));
-      }
-      return JObject.Parse(File.ReadAllText(Path.Combine(dir, "stubs", "data", "sample-report.json")));
-    }
-
-    private static StringContent Json(JObject value) => new StringContent(value.ToString(), Encoding.UTF8, "application/json");
 
     // A client folder: the program in version1165/ (Path, with the trailing separator the program's base path has) and
     // settings.json above it.
@@ -488,17 +457,7 @@ namespace Garmetra.Tests
       var root = Directory.CreateTempSubdirectory("garmetra-keepalive").FullName;
       var app = Path.Combine(root, "version1165") + Path.DirectorySeparatorChar;
       Directory.CreateDirectory(app);
-      var web = new HttpClient { BaseAddress = new Uri("https://localhost/") };
-      var login = await web.PostAsync("account/loginclient", new StringContent(
-        new JObject { ["Username"] = "keepalive", ["Password"] = "keepalive-pass" }.ToString(), Encoding.UTF8, "application/json"));
-      var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string>
-      {
-        ["WowSettings:SimWebHost"] = "localhost",
-        ["WowSettings:SimNotifierHost"] = "localhost",
-        ["ClientUserSettings:Username"] = "keepalive",
-        ["ClientUserSettings:Token"] = (string)JObject.Parse(await login.Content.ReadAsStringAsync())["Token"]
-      }).Build();
-      var services = new ClientServices(config, app);
+      var services = await StandIn.ServicesAsync("keepalive", app);
       using var cts = new CancellationTokenSource();
       Assert.True(await services.ConnectAsync(app));
       try
@@ -516,7 +475,7 @@ namespace Garmetra.Tests
 
         Assert.True(services.QueueInfo.Expiration > DateTime.UtcNow.AddHours(4));
         Assert.Null(await services.DbQueue.PeekMessageAsync<SimBatchQueueMessage>(services.QueueInfo.Name, CancellationToken.None));
-        var ping = JObject.Parse(await web.GetStringAsync("standin/connections"))["keepalive"]["LastPing"];
+        var ping = JObject.Parse(await StandIn.Web.GetStringAsync("standin/connections"))["keepalive"]["LastPing"];
         Assert.Equal(services.UserOptions.Value.ClientId, (string)ping["ClientId"]);
         Assert.Equal(1, (int)ping["ClientRuntimeSec"]["MageFire_SampleDummy"]["Size"]);
       }
