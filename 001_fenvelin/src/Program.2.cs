@@ -134,7 +134,12 @@ namespace fenvelin
                 {
                     ExitError = string.Format("An unexpected error has occurred: {0}", e.Message);
 
-                    _services?.Logger?.LogExceptionAsync(e).Wait();
+                    // The ticket number of the logged error is shown with it, as for a lost connection.
+                    var ticketId = _services?.Logger?.LogExceptionAsync(e).Result;
+                    if (ticketId != null)
+                    {
+                        ExitError += $" Ticket number: {ticketId}";
+                    }
                 }
 
                 ExitOnKeyPress = true;
