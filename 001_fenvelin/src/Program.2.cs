@@ -134,12 +134,7 @@ namespace fenvelin
                 {
                     ExitError = string.Format("An unexpected error has occurred: {0}", e.Message);
 
-                    // The ticket number of the logged error is shown with it, as for a lost connection.
-                    var ticketId = _services?.Logger?.LogExceptionAsync(e).Result;
-                    if (ticketId != null)
-                    {
-                        ExitError += $" Ticket number: {ticketId}";
-                    }
+                    _services?.Logger?.LogExceptionAsync(e).Wait();
                 }
 
                 ExitOnKeyPress = true;

@@ -263,7 +263,7 @@ namespace Garmetra.Tests
       }
     }
 
-    // An error is appended to logs/errors.json and posted to logerror under one id, the ticket number the user is shown.
+    // An error is appended to logs/errors.json and posted to logerror under one id, the ticket number a lost connection shows.
     [Fact]
     public async Task AnErrorIsLoggedAndPostedUnderItsTicketNumber()
     {
