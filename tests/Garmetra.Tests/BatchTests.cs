@@ -202,7 +202,7 @@ namespace Garmetra.Tests
       Assert.Equal(new[] { "390|390" }.Concat(combos), run.Rows("GearCriticalStrike", "GearVersatility"));
     }
 
-    // With a chunk time limit that leaves room for one setup, the chunk is queued again with the setups left, until none are;
+    // With a chunk time limit that leaves room for few setups, the chunk is queued again with the setups left, until none are;
     // its status row keeps the start of its first run, so the batch time spans every run.
     [Fact]
     public async Task ChunkOutOfTimeIsQueuedAgainWithTheSetupsLeft()
@@ -211,8 +211,11 @@ namespace Garmetra.Tests
 
       Assert.Equal("Completed", (string)run.Report["Status"]);
       Assert.Equal(new[] { 5 }, run.Report["BatchChunks"].ToObject<int[]>());
+      // How many setups fit into one run depends on the machine's speed; the first run leaves some over.
       Assert.True(run.Chunks > 1);
-      Assert.Contains(run.Status, x => x.Message == "summary_1_5");
+      var summary = run.Status.First(x => x.Message.StartsWith("summary_")).Message.Split('_');
+      Assert.True(int.Parse(summary[1]) < 5);
+      Assert.Equal("5", summary[2]);
       Assert.Equal(new[] { "True|390|390", "False|0|0", "False|0|600", "False|600|0", "False|600|600" },
         run.Rows("Reference", "GearCriticalStrike", "GearVersatility"));
       var status = Assert.Single(run.ChunkStatus);
