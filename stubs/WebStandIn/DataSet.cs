@@ -1,4 +1,5 @@
 // Stand-in for the web service, for local runs and tests: game data read from the data folder, one JSON file per dictionary and key.
+using System;
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
@@ -40,6 +41,48 @@ namespace WebStandIn
                 }
             }
             return request;
+        }
+
+        /// <summary>
+        /// The raw scale data in RawScaleData/{version}.json for every item level from 1 to MaxItemLevel: a level the file holds
+        /// as it is, one between two of its levels linear between them, one beyond either end as the nearest level; null without
+        /// the file.
+        /// </summary>
+        public JObject RawScaleData(string version)
+        {
+            if (!(Load("RawScaleData", version) is JObject file) || !file.HasValues)
+            {
+                return null;
+            }
+            var levels = file.Properties().Select(p => int.Parse(p.Name)).OrderBy(x => x).ToArray();
+            var result = new JObject();
+            for (var ilvl = 1; ilvl <= MaxItemLevel; ilvl++)
+            {
+                // The nearest levels at or below and at or above it; beyond either end both are the end.
+                var low = levels.LastOrDefault(x => x <= ilvl, levels[0]);
+                var high = levels.FirstOrDefault(x => x >= ilvl, levels[^1]);
+                result[ilvl.ToString()] = low == high
+                    ? file[low.ToString()].DeepClone()
+                    : Interpolate(file[low.ToString()], file[high.ToString()], (ilvl - low) / (double)(high - low));
+            }
+            return result;
+        }
+
+        public const int MaxItemLevel = 1300;
+
+        // Every number of a between it and the number at the same place in b, at the fraction t; whole numbers stay whole.
+        private static JToken Interpolate(JToken a, JToken b, double t)
+        {
+            switch (a)
+            {
+                case JObject o:
+                    return new JObject(o.Properties().Select(p => new JProperty(p.Name, Interpolate(p.Value, b[p.Name], t))));
+                case JArray array:
+                    return new JArray(array.Select((x, i) => Interpolate(x, b[i], t)));
+                default:
+                    var value = (double)a + ((double)b - (double)a) * t;
+                    return a.Type == JTokenType.Integer ? new JValue((long)Math.Round(value)) : new JValue(value);
+            }
         }
 
         private static bool IsPlainName(string name) =>

@@ -186,7 +186,7 @@ app.MapDelete("/api/wow/client/clearqueue", async (HttpRequest req) =>
 });
 
 app.MapGet("/api/wow/rawscaledata", (HttpRequest req) =>
-    Json(data.Load("RawScaleData", req.Query["version"]) ?? new JObject()));
+    Json(data.RawScaleData(req.Query["version"]) ?? new JObject()));
 
 app.MapPost("/api/wow/client/payload", async (HttpRequest req) =>
 {
