@@ -8,12 +8,16 @@ using System.Net;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading.Tasks;
+using CyvaRa;
+using CyvaRa.Wow.Simulator.Data;
+using CyvaRa.Wow.Simulator.Services;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.FileProviders;
 using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using WebStandIn;
@@ -40,6 +44,9 @@ var state = new State(SettingPath("UsersFile"))
 };
 var storage = new Storage(config);
 var data = new DataSet(SettingPath("DataFolder"));
+var math = new MathService();
+var strategyProvider = new ServerSimDataProvider(null, null, RawScaleRepository.Create(data, config["StandIn:ItemVersion"]), null, math,
+    new MachineLearningService(math), NullLogger<ServerSimDataProvider>.Instance, null, null);
 var sasHours = config.GetValue<double>("StandIn:SasHours");
 var targetError2 = config["StandIn:TargetError2"];
 var csvUrls = new Dictionary<string, string>();
@@ -194,8 +201,22 @@ app.MapPost("/api/wow/client/payload", async (HttpRequest req) =>
     return Json(data.FillPayload(JObject.Parse(await ReadTextAsync(req))));
 });
 
-app.MapPost("/api/wow/client/transformstrategy", (HttpRequest req) =>
-    Auth(req) == null ? Forbidden() : Message(422, "The stand-in has no regression for gearing strategies."));
+// The server's own TransformRawStrategyAsync, with the stand-in's least squares fit as its machine learning service; a request
+// without stat samples, or whose samples cannot be fitted, answers 422.
+app.MapPost("/api/wow/client/transformstrategy", async (HttpRequest req) =>
+{
+    if (Auth(req) == null) return Forbidden();
+    try
+    {
+        var raw = await strategyProvider.TransformRawStrategyAsync(JsonUtility.DeserializeObject<RawGearingStrategy>(await ReadTextAsync(req)));
+        return raw.Results == null ? Message(422, "There are no stat samples to fit.")
+            : Results.Content(JsonUtility.SerializeObject(raw), "application/json", Encoding.UTF8);
+    }
+    catch (ArgumentException e)
+    {
+        return Message(422, e.Message);
+    }
+});
 
 app.MapGet("/api/wow/client/report/{id}", (HttpRequest req, string id) =>
 {

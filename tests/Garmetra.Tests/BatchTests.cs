@@ -5,6 +5,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using CyvaRa.Wow;
 using CyvaRa.Wow.Simulator.Batch;
 using CyvaRa.Wow.Simulator.Data;
 using CyvaRa.Wow.Simulator.Services;
@@ -159,19 +160,36 @@ namespace Garmetra.Tests
         run.Rows("Reference", "GearCriticalStrike", "GearVersatility", "Iterations"));
     }
 
-    // The strategy's steps run as chunks; the stand-in has no regression (422 for transformstrategy), which the client reports
-    // as a regression without a solution, so the report ends failed with that message, its CSV uploaded.
+    // The strategy's steps run as chunks, then the web stand-in fits the stat samples (transformstrategy) and the report ends with
+    // the fitted strategy: one weight per sampled stat (the gear stats of the CSV and Stamina), a positive one for Intellect, which
+    // raises the damage.
     [Fact]
-    public async Task GearingStrategyRunsItsStepsAndFailsWithoutARegression()
+    public async Task GearingStrategyRunsItsStepsAndFitsTheStatWeights()
     {
       var run = await RunBatchAsync(Report("strategy"));
 
+      Assert.Equal("Completed", (string)run.Report["Status"]);
+      Assert.Equal(new[] { 20, 2 }, run.Report["BatchChunks"].ToObject<int[]>());
+      Assert.Equal(Enumerable.Repeat("1", 20).Concat(new[] { "2", "3" }), run.Rows("BatchIndex"));
+      Assert.Equal(Enumerable.Repeat("0", 21).Concat(new[] { "900500" }), run.Rows("MhEnchant"));
+      Assert.Contains(run.Status, x => x.Message == "Building gearing strategy...");
+      var weights = run.Report["StrategyNew"]["MlList"].ToDictionary(x => (WowStats)(int)x["S"][0], x => (double?)x["C"] ?? 0);
+      Assert.Equal(run.Csv[0].Count(x => x.StartsWith("Gear")) + 1, weights.Count);
+      Assert.True(weights[WowStats.Intellect] > 0);
+    }
+
+    // Three stat samples cannot determine a weight for each stat, so the stand-in finds no fit and the report ends failed.
+    [Fact]
+    public async Task GearingStrategyWithTooFewSamplesFailsWithoutARegression()
+    {
+      var report = Report("strategy");
+      report["RunSetup"]["Setup"]["BatchParameters"]["StratParameters"]["StatPoints"] = 3;
+
+      var run = await RunBatchAsync(report);
+
       Assert.Equal("Error", (string)run.Report["Status"]);
       Assert.Equal("No solution to the regression could be found.", (string)run.Report["ErrorMessage"]);
-      Assert.Equal(new[] { 5, 2 }, run.Report["BatchChunks"].ToObject<int[]>());
-      Assert.Equal(new[] { "1", "1", "1", "1", "1", "2", "3" }, run.Rows("BatchIndex"));
-      Assert.Equal(new[] { "0", "0", "0", "0", "0", "0", "900500" }, run.Rows("MhEnchant"));
-      Assert.Contains(run.Status, x => x.Message == "Building gearing strategy...");
+      Assert.Null(run.Report["StrategyNew"]);
     }
 
     // 31 setups at error target 0.1 are queued as 28 and 3, too few chunks, so they are split again into three, claimed from the
