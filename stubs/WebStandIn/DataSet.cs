@@ -44,28 +44,43 @@ namespace WebStandIn
         }
 
         /// <summary>
-        /// The raw scale data in RawScaleData/{version}.json for every item level from 1 to MaxItemLevel: a level the file holds
-        /// as it is, one between two of its levels linear between them, one beyond either end as the nearest level; null without
-        /// the file.
+        /// The raw scale data in RawScaleData/{version}.json for every item level from 1 to MaxItemLevel (see RawScaleLevel); null
+        /// without the file.
         /// </summary>
         public JObject RawScaleData(string version)
         {
-            if (!(Load("RawScaleData", version) is JObject file) || !file.HasValues)
+            var file = RawScaleFile(version);
+            if (file == null)
             {
                 return null;
             }
-            var levels = file.Properties().Select(p => int.Parse(p.Name)).OrderBy(x => x).ToArray();
             var result = new JObject();
             for (var ilvl = 1; ilvl <= MaxItemLevel; ilvl++)
             {
-                // The nearest levels at or below and at or above it; beyond either end both are the end.
-                var low = levels.LastOrDefault(x => x <= ilvl, levels[0]);
-                var high = levels.FirstOrDefault(x => x >= ilvl, levels[^1]);
-                result[ilvl.ToString()] = low == high
-                    ? file[low.ToString()].DeepClone()
-                    : Interpolate(file[low.ToString()], file[high.ToString()], (ilvl - low) / (double)(high - low));
+                result[ilvl.ToString()] = RawScaleLevel(file, ilvl);
             }
             return result;
+        }
+
+        /// <summary>The raw scale data of one item level (see RawScaleLevel); null without the file.</summary>
+        public JToken RawScaleData(string version, int ilvl)
+        {
+            var file = RawScaleFile(version);
+            return file == null ? null : RawScaleLevel(file, ilvl);
+        }
+
+        private JObject RawScaleFile(string version) => Load("RawScaleData", version) is JObject file && file.HasValues ? file : null;
+
+        // A level the file holds as it is, one between two of its levels linear between them, one beyond either end as the nearest.
+        private static JToken RawScaleLevel(JObject file, int ilvl)
+        {
+            var levels = file.Properties().Select(p => int.Parse(p.Name)).OrderBy(x => x).ToArray();
+            // The nearest levels at or below and at or above it; beyond either end both are the end.
+            var low = levels.LastOrDefault(x => x <= ilvl, levels[0]);
+            var high = levels.FirstOrDefault(x => x >= ilvl, levels[^1]);
+            return low == high
+                ? file[low.ToString()].DeepClone()
+                : Interpolate(file[low.ToString()], file[high.ToString()], (ilvl - low) / (double)(high - low));
         }
 
         public const int MaxItemLevel = 1300;

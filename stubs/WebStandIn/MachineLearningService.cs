@@ -49,10 +49,9 @@ namespace WebStandIn
             strategy.MlBase = regression[0];
             strategy.MlList = stats.Select((stat, i) => new MlListItem { C = regression[i + 1], S = new[] { (int)stat } }).ToList();
 
+            var predicted = testStatValues.Select(row => regression[0] + row.Select((value, i) => value * regression[i + 1]).Sum()).ToArray();
             // Errors as fractions of the test responses.
-            var errors = testStatValues.Select((row, k) =>
-                Math.Abs(regression[0] + row.Select((value, i) => value * regression[i + 1]).Sum() - testStatResponses[k]) / Math.Abs(testStatResponses[k]))
-                .ToArray();
+            var errors = predicted.Select((value, k) => Math.Abs(value - testStatResponses[k]) / Math.Abs(testStatResponses[k])).ToArray();
             return new List<StrategyQualityResult>
             {
                 new StrategyQualityResult
@@ -60,7 +59,7 @@ namespace WebStandIn
                     Mae = errors.Average(),
                     MaeStdDev = errors.PopulationStandardDeviation(),
                     MaeMax = errors.Max(),
-                    RSquared = _math.RSquared(regression, testStatValues, testStatResponses)
+                    RSquared = _math.RSquared(predicted, testStatResponses)
                 }
             };
         }

@@ -28,7 +28,7 @@ namespace WebStandIn
             }
             // The epic budgets of the item level, as the client reads them; slot types outside 0 to 4 yield 0.
             var slotType = (int)args[1];
-            var level = _data.RawScaleData(_version)?[args[0].ToString()];
+            var level = _data.RawScaleData(_version, (int)args[0]);
             return level == null || slotType < 0 || slotType > 4 ? 0 : (int)level["Budget"][((int)ItemQualities.Epic).ToString()][slotType];
         }
     }
