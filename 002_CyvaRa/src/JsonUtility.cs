@@ -350,23 +350,22 @@ namespace CyvaRa
       {
         CompareBasicProperty(path, ref ret, propName, oldVal, newVal, oldBuild, newBuild);
       }
-      else if (newVal.Type == JTokenType.Object)
+      else if (newVal.Type == JTokenType.Object && oldVal.Type == JTokenType.Object)
       {
-        // The old value is assumed to have the same token type as the new one; a type change
-        // between builds makes this cast throw.
+        // A token type change between builds falls through to a basic comparison.
         CompareObject(path, ref ret, (JObject)oldVal, (JObject)newVal, oldBuild, newBuild);
       }
-      else if (newVal.Type == JTokenType.Array)
+      else if (newVal.Type == JTokenType.Array && oldVal.Type == JTokenType.Array)
       {
         var oldArr = (JArray)oldVal;
         var newArr = (JArray)newVal;
-        // Only indexes in the new array are walked, so elements present only in a longer old array
-        // are never reported.
-        for (int i = 0; i < newArr.Count; i++)
+        // Indexes of the longer array are walked, so elements present in only one side are
+        // reported as added or removed.
+        for (int i = 0; i < Math.Max(oldArr.Count, newArr.Count); i++)
         {
           path.Push(i.ToString());
           var oldArrVal = oldArr.Count > i ? oldArr[i] : null;
-          var newArrVal = newArr[i];
+          var newArrVal = newArr.Count > i ? newArr[i] : null;
           // The parent property name is passed down for each element, so ignore rules such as
           // "Build" also apply to array items.
           CompareRawProperty(path, ref ret, propName, oldArrVal, newArrVal, oldBuild, newBuild);
