@@ -80,6 +80,10 @@ namespace CyvaRa
                             catch
                             { }
                         }
+                        else
+                        {
+                            onDisk.RemoveAt(onDisk.Count - 1);
+                        }
                     }
                 }
             }
