@@ -83,7 +83,7 @@ namespace CyvaRa
         {
             // A TaskCanceledException counts only when its token was actually cancelled, so HTTP
             // timeouts, which also throw it, are not treated as cancellation.
-            if (ex is OperationCanceledException || ex is TaskCanceledException && (ex as TaskCanceledException)?.CancellationToken.IsCancellationRequested == true)
+            if (ex is OperationCanceledException && !(ex is TaskCanceledException) || ex is TaskCanceledException && (ex as TaskCanceledException)?.CancellationToken.IsCancellationRequested == true)
             {
                 return true;
             }
@@ -91,7 +91,7 @@ namespace CyvaRa
             {
                 foreach (var innerEx in (ex as AggregateException).Flatten().InnerExceptions.If())
                 {
-                    if (innerEx is OperationCanceledException || innerEx is TaskCanceledException && (innerEx as TaskCanceledException)?.CancellationToken.IsCancellationRequested == true)
+                    if (innerEx is OperationCanceledException && !(innerEx is TaskCanceledException) || innerEx is TaskCanceledException && (innerEx as TaskCanceledException)?.CancellationToken.IsCancellationRequested == true)
                     {
                         return true;
                     }
