@@ -136,7 +136,7 @@ namespace CyvaRa.Wow {
         /// as null under its socket index, so the socket check below sees a null gem.
         /// </summary>
         bool IsSocketBonusActive(CharacterItem item, Item rawItem) {
-            if (item.GemIds == null || item.GemIds.Length == 0 || rawItem.Sockets == null) { return false; }
+            if (item.GemIds == null || item.GemIds.Length == 0 || rawItem?.Sockets == null) { return false; }
             if (rawItem.SocketBonusStats == null ||rawItem.SocketBonusStats.Count == 0) { return false; }
 
             var rawGems = new Dictionary<int, Item>();
