@@ -116,6 +116,10 @@ namespace CyvaRa.Wow
                 Items = new Dictionary<Slots, CharacterItem>();
             }
             Items.RemoveWhere(x => x.Value == null);
+            if (Professions == null)
+            {
+                Professions = new Dictionary<ProfessionTypes, int>();
+            }
 
             var charComplete = new CharacterComplete(new SpecProfile
             {
