@@ -181,15 +181,14 @@ namespace CyvaRa.Wow.Classic
         public ClassicReleasePhases ReleasePhase { get; set; }
 
         /// <summary>
-        /// Only the first source is checked; an empty Sources list throws rather than returning
-        /// null.
+        /// Only the first source is checked; an empty Sources list returns null.
         /// </summary>
         public string GetQuestRestriction()
         {
             // If this item's primary source is a quest reward, and it is not a meta-item describing faction,
             // return the title of this restriction.
             // 2018-09-15 For classic, made this amnesic about faction.
-            if (Sources != null && Sources[0].Type == ItemSourceTypes.QuestReward)
+            if (Sources != null && Sources.Count > 0 && Sources[0].Type == ItemSourceTypes.QuestReward)
             {
                 // These source descriptions name groupings rather than quest chains, so they
                 // impose no restriction.
