@@ -111,7 +111,7 @@ namespace CyvaRa.Wow.Classic
             {
                 // No refresh of bib slots without re-calculate/update.
                 Items = null;
-                InventoryItems.RemoveWhere(x => inventory.GetClassicItem(x.Value) == null);
+                InventoryItems?.RemoveWhere(x => inventory.GetClassicItem(x.Value) == null);
                 Enchants = null;
             }
             else
