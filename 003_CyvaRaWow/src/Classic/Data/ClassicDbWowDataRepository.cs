@@ -192,7 +192,7 @@ namespace CyvaRa.Wow.Classic.Data
                     // Groups suffix ids by suffix name, so every variant with the same name sits
                     // under one key.
                     var vars = GetRandomVariants(meta);
-                    foreach (var pair in vars)
+                    foreach (var pair in vars ?? new Dictionary<string, List<int>>())
                     {
                         var dicKey = pair.Key;
                         vd.RandomVariants[dicKey] = new ClassicItemVariationData.RandomVariantData[pair.Value.Count];
