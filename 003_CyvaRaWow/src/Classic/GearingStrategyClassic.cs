@@ -89,8 +89,8 @@ namespace CyvaRa.Wow.Classic
         }
 
         /// <summary>
-        /// Returns null when no weight is stored under the key, so the getters below that set
-        /// FlatMode on the result throw when a flat mode exists for a key that has no weight.
+        /// Returns null when no weight is stored under the key, so the getters below skip setting
+        /// FlatMode and return null when a flat mode exists for a key that has no weight.
         /// </summary>
         public static ClassicSpecialWeightValue ConvertWeight(SpecialWeightV3 weight, ClassicSpecialWeightTypes type, string key, int ilvl = 0)
         {
@@ -110,7 +110,7 @@ namespace CyvaRa.Wow.Classic
             string key = SetBonusKey(tier, threshold);
             SpecialWeightsV3.TryGetValue(key, out var weight);
             var val = ConvertWeight(weight, ClassicSpecialWeightTypes.Set, key);
-            if (FlatWeights != null && FlatWeights.TryGetValue(key, out var fm))
+            if (val != null && FlatWeights != null && FlatWeights.TryGetValue(key, out var fm))
             {
                 val.FlatMode = fm;
             }
@@ -122,7 +122,7 @@ namespace CyvaRa.Wow.Classic
             string key = EnchantKey(mhEnchantId, ohEnchantId);
             SpecialWeightsV3.TryGetValue(key, out var weight);
             var val = ConvertWeight(weight, ClassicSpecialWeightTypes.Enchant, key);
-            if (FlatWeights != null && FlatWeights.TryGetValue(key, out var fm))
+            if (val != null && FlatWeights != null && FlatWeights.TryGetValue(key, out var fm))
             {
                 val.FlatMode = fm;
             }
@@ -134,7 +134,7 @@ namespace CyvaRa.Wow.Classic
             string key = TrinketKey(itemId);
             SpecialWeightsV3.TryGetValue(key, out var weight);
             var val = ConvertWeight(weight, ClassicSpecialWeightTypes.Trinket, key, ilvl);
-            if (FlatWeights != null && FlatWeights.TryGetValue(key, out var fm))
+            if (val != null && FlatWeights != null && FlatWeights.TryGetValue(key, out var fm))
             {
                 val.FlatMode = fm;
             }
