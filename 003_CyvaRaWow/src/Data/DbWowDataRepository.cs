@@ -674,10 +674,11 @@ namespace CyvaRa.Wow.Data
 					}
 				}
 
-				if (baseMeta.RandomVariants?.Length > 0)
+				var randomVariants = GetRandomVariants(baseMeta);
+				if (randomVariants != null)
 				{
 					ret.RandomVariants = new Dictionary<string, ItemVariationData.RandomVariantData[]>();
-					foreach (var kvp in GetRandomVariants(baseMeta))
+					foreach (var kvp in randomVariants)
 					{
 						var key = kvp.Key;
 						ret.RandomVariants[key] = new ItemVariationData.RandomVariantData[kvp.Value.Count];
