@@ -64,9 +64,9 @@ namespace CyvaRa.Wow
 
         public bool IsRunSpeed()
         {
-            // EnchantString is null-checked but Description is not, so a null Description with a
-            // "speed" EnchantString throws.
-            return EnchantString != null && EnchantString.ToLower().Contains("speed") && Description.ToLower().Contains("movement speed");
+            // EnchantString and Description are both null-checked; a null in either counts as not
+            // run speed.
+            return EnchantString != null && EnchantString.ToLower().Contains("speed") && Description != null && Description.ToLower().Contains("movement speed");
         }
 
         public bool IsExpensive()
