@@ -717,6 +717,7 @@ namespace CyvaRa.Wow
                     case SubSpecs.DeathKnightUnholy:
                     case SubSpecs.PaladinRetribution:
                     case SubSpecs.WarriorArms:
+                    case SubSpecs.WarriorFury:
                         ret.WeaponType = WeaponTypes.Sword;
                         ret.Subclass = ItemSubclasses.TwoHand;
                         ret.WeaponSpeed = 3.6;
@@ -748,6 +749,7 @@ namespace CyvaRa.Wow
                         break;
                     case SubSpecs.DruidFeral:
                     case SubSpecs.DruidGuardian:
+                    case SubSpecs.HunterSurvival:
                     case SubSpecs.MonkBrewmaster:
                         ret.WeaponType = WeaponTypes.Polearm;
                         ret.Subclass = ItemSubclasses.TwoHand;
@@ -755,7 +757,6 @@ namespace CyvaRa.Wow
                         break;
                     case SubSpecs.HunterBeastMastery:
                     case SubSpecs.HunterMarksmanship:
-                    case SubSpecs.HunterSurvival:
                         ret.WeaponType = WeaponTypes.Bow;
                         ret.Subclass = ItemSubclasses.Ranged;
                         ret.WeaponSpeed = 3.0;
@@ -777,7 +778,6 @@ namespace CyvaRa.Wow
                         break;
                     case SubSpecs.PaladinProtection:
                     case SubSpecs.RogueOutlaw:
-                    case SubSpecs.WarriorFury:
                     case SubSpecs.WarriorProtection:
                         ret.WeaponType = WeaponTypes.Sword;
                         ret.Subclass = ItemSubclasses.OneHand;
@@ -866,8 +866,16 @@ namespace CyvaRa.Wow
                         ret.WeaponType = WeaponTypes.Shield;
                         ret.Subclass = ItemSubclasses.Shield;
                         break;
-                    case SubSpecs.RogueOutlaw:
                     case SubSpecs.WarriorFury:
+                        ret.Dps = 0.001;
+                        ret.WeaponSpeed = 3.6;
+                        ret.WeaponType = WeaponTypes.Sword;
+                        ret.Subclass = ItemSubclasses.TwoHand;
+                        ret.DamageMin = StatConstants.WeaponMinDamage(ret.WeaponType, ret.Dps, ret.WeaponSpeed);
+                        ret.DamageMax = StatConstants.WeaponMaxDamage(ret.WeaponType, ret.Dps, ret.WeaponSpeed);
+
+                        break;
+                    case SubSpecs.RogueOutlaw:
                         ret.Dps = 0.001;
                         ret.WeaponSpeed = 2.6;
                         ret.WeaponType = WeaponTypes.Sword;
@@ -911,8 +919,8 @@ namespace CyvaRa.Wow
             int slot, subspec;
             // Characters 6-7 hold the slot and 8-9 the spec. Example: "-123450105" yields "01" as
             // 1 and "05" as 5.
-            slot = int.Parse(sid.Substring(6, 2).TrimStart('0'));
-            subspec = int.Parse(sid.Substring(8, 2).TrimStart('0'));
+            slot = int.Parse(sid.Substring(6, 2));
+            subspec = int.Parse(sid.Substring(8, 2));
             // The prefix test accepts any two digits, so both numbers are checked against their
             // enums before the cast.
             if (!TrEnum.IsDefined<Slots>(slot)) return null;
