@@ -371,7 +371,7 @@ namespace CyvaRa.Wow
                 {
                     HashSet<int> excluded;
                     if ((ExcludedTalents != null && ExcludedTalents.TryGetValue(i, out excluded) && excluded.Contains(talents[i])) ||
-                        (ClusterExcludedTalents != null && ClusterExcludedTalents.TryGetValue(i, out excluded) && excluded.Contains(talents[i])))
+                        (forCluster && ClusterExcludedTalents != null && ClusterExcludedTalents.TryGetValue(i, out excluded) && excluded.Contains(talents[i])))
                     {
                         talents[i] = defaults[i];
                     }
