@@ -437,7 +437,7 @@ namespace CyvaRa.Wow
 
         /// <summary>
         /// Types without an explicit case use the first three letters of their lowercased enum
-        /// name, e.g. Set gives "set" and Azerite gives "aze".
+        /// name, e.g. Set gives "set".
         /// </summary>
         private static string WeightTypePrefix(SpecialWeightTypes type)
         {
@@ -451,6 +451,8 @@ namespace CyvaRa.Wow
                     return "tin";
                 case SpecialWeightTypes.AzeriteCombo:
                     return "ain";
+                case SpecialWeightTypes.Azerite:
+                    return "azt";
                 default:
                     return type.ToString().ToLowerInvariant().Substring(0, 3);
             }
