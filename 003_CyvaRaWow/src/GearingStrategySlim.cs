@@ -648,8 +648,8 @@ namespace CyvaRa.Wow
         /// or null if the potential special weight isn't found.</returns>
         private SpecialWeightValue SpecialWeight(ulong key, int ilvl = 0)
         {
-            // A missing key returns null. The Get*Weight callers then set FlatMode on that result
-            // without checking for null.
+            // A missing key returns null, and the Get*Weight callers then return null without
+            // setting FlatMode.
             if (!RawSpecials.Map.TryGetValue(key, out int offset))
             {
                 return null;
@@ -825,7 +825,7 @@ namespace CyvaRa.Wow
         {
             SpecialWeightValue val = SpecialWeight(SetBonusKey(tier, threshold));
             // The flat mode is looked up with the legacy string key, not the packed key.
-            if (FlatWeights != null && FlatWeights.TryGetValue(GearingStrategySimple.SetBonusKey(tier, threshold), out FlatWeightModes flatMode))
+            if (val != null && FlatWeights != null && FlatWeights.TryGetValue(GearingStrategySimple.SetBonusKey(tier, threshold), out FlatWeightModes flatMode))
             {
                 val.FlatMode = flatMode;
             }
@@ -841,7 +841,7 @@ namespace CyvaRa.Wow
         public SpecialWeightValue GetSimpleAzeriteWeight(int azeriteId, int ilvl)
         {
             SpecialWeightValue val = SpecialWeight(AzeriteKey(azeriteId), ilvl);
-            if (FlatWeights != null && FlatWeights.TryGetValue(GearingStrategySimple.AzeriteKey(azeriteId), out FlatWeightModes flatMode))
+            if (val != null && FlatWeights != null && FlatWeights.TryGetValue(GearingStrategySimple.AzeriteKey(azeriteId), out FlatWeightModes flatMode))
             {
                 val.FlatMode = flatMode;
             }
@@ -874,7 +874,7 @@ namespace CyvaRa.Wow
         public SpecialWeightValue GetEnchantWeight(int mhEnchantId, int ohEnchantId)
         {
             SpecialWeightValue val = SpecialWeight(EnchantKey(mhEnchantId, ohEnchantId));
-            if (FlatWeights != null && FlatWeights.TryGetValue(GearingStrategySimple.EnchantKey(mhEnchantId, ohEnchantId), out FlatWeightModes flatMode))
+            if (val != null && FlatWeights != null && FlatWeights.TryGetValue(GearingStrategySimple.EnchantKey(mhEnchantId, ohEnchantId), out FlatWeightModes flatMode))
             {
                 val.FlatMode = flatMode;
             }
@@ -895,7 +895,7 @@ namespace CyvaRa.Wow
                 return null;
             }
             SpecialWeightValue val = SpecialWeight(TrinketKey(itemId), ilvl);
-            if (FlatWeights != null && FlatWeights.TryGetValue(GearingStrategySimple.TrinketKey(itemId), out FlatWeightModes flatMode))
+            if (val != null && FlatWeights != null && FlatWeights.TryGetValue(GearingStrategySimple.TrinketKey(itemId), out FlatWeightModes flatMode))
             {
                 val.FlatMode = flatMode;
             }
@@ -1150,7 +1150,7 @@ namespace CyvaRa.Wow
                         key = GearingStrategySimple.EnchantKey(mh, oh);
                         break;
                     case SpecialWeightTypes.Trinket:
-                        key = GearingStrategySimple.TrinketKey(ParseTrinketKey(kv.Key));
+                        key = GearingStrategySimple.TrinketKey(ItemIdReverseMap[ParseTrinketKey(kv.Key)]);
                         break;
                     case SpecialWeightTypes.TrinketCombo:
                         key = GearingStrategySimple.TrinketComboKey(ParseTrinketComboKey(kv.Key));
