@@ -336,8 +336,8 @@ namespace CyvaRa.Wow
                         {
                             if (ArathiHeartLevels)
                             {
-                                // BonusIds is read here without a null check.
-                                for (var i = 0; i < BonusIds.Length; i++)
+                                // With no BonusIds, the item is treated as having no Arathi bonus.
+                                for (var i = 0; BonusIds != null && i < BonusIds.Length; i++)
                                 {
                                     if (CyvaRa.Wow.BonusIds.IsArathiAzerite(BonusIds[i]))
                                     {
