@@ -248,7 +248,7 @@ namespace CyvaRa.Wow.Log.Report
             BlockDamageTotal = raw[i++];
 
             Immune = (int)raw[i++];
-            IsReflect = (int)raw[i++] == 1;
+            IsReflect = raw[i++] > 0;
         }
     }
 }
