@@ -951,7 +951,7 @@ namespace CyvaRa.Wow
                 },
                 [SubSpecs.WarriorArms] = new Dictionary<bool, (WowStats, double)>() {
                     [false] = (WowStats.Haste, 0.37606680000000003),
-                    [true] = (WowStats.Haste, 0.37606680000000003),
+                    [true] = (WowStats.Haste, 0.4596372),
                 },
                 [SubSpecs.WarriorFury] = new Dictionary<bool, (WowStats, double)>() {
                     [false] = (WowStats.Haste, 0.37606680000000003),
