@@ -216,7 +216,7 @@ namespace CyvaRa.Wow
                   }
                   if(inVariable)
                   {
-                    output.Append(scaled);
+                    output.Append(scaled.ToString(CultureInfo.InvariantCulture));
                   }
                   else
                   {
@@ -258,11 +258,12 @@ namespace CyvaRa.Wow
       //Remove "sec" mentions; they don't actually do anything
       formula = formula.Replace("sec", "");
 
-      //Remove double minus signs
+      //Turn double minus signs after an operand into a plus, and remove the rest
+      formula = Regex.Replace(formula, @"([a-zA-Z0-9_\)]\s*)--", "$1+");
       formula = formula.Replace("--", "");
 
       //Some formulas have -3 in the denominator, but they should actually be /(-3)
-      formula = _negDivide.Replace(formula, m => "/(" + m.Groups[1].Value + ")");
+      formula = _negDivide.Replace(formula, m => "/(-" + m.Groups[1].Value + ")");
 
       //Replace possible negative signs from operator with zero
       //Only do this if they couldn't be recognized as numbers
