@@ -83,13 +83,13 @@ namespace CyvaRa.Wow
 
         static string PlayerScaledToken(int type, int maxLevel, double val)
         {
-            return ToToken($"p_{Math.Abs(type)}_{maxLevel}_{val}");
+            return ToToken($"p_{Math.Abs(type)}_{maxLevel}_{val.ToString(System.Globalization.CultureInfo.InvariantCulture)}");
         }
 
         static string ItemScaledToken(bool isRating, bool isEffect, double val)
         {
             string ie = isEffect ? "e" : isRating ? "r" : "s";
-            return ToToken($"i_{ie}_{val}");
+            return ToToken($"i_{ie}_{val.ToString(System.Globalization.CultureInfo.InvariantCulture)}");
         }
 
         public static PreParseToken ParseToken(string token)
@@ -581,6 +581,14 @@ namespace CyvaRa.Wow
                     else if ((foundWord || foundWordColon) && c == ';')
                     {
                         token.Append(c);
+                        if (foundWordColon && !foundWord)
+                        {
+                            newDesc.Append(ParseToken(token.ToString(), foundCondition, ret, info, getRawSpell));
+                            foundToken = false;
+                            foundWord = false;
+                            foundWordColon = false;
+                            continue;
+                        }
                     }
                     else
                     {
