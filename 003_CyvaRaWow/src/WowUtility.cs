@@ -51,7 +51,7 @@ namespace CyvaRa.Wow
                 return ParseFlags(s);
             }
 
-            int ret = 0;
+            double ret = 0;
             int m = 1;
             int i = 0;
             if (s[i] == '-')
@@ -59,7 +59,7 @@ namespace CyvaRa.Wow
                 m = -1;
                 i = 1;
             }
-            int dec = 0;
+            double dec = 0;
             for (; i < len; i++)
             {
                 dec *= 10;
