@@ -452,7 +452,7 @@ namespace CyvaRa.Wow.Simulator
                         // Only equipped trinkets that are not blacklisted become child entries.
                         // They copy the parent's settings but never repeat, multi-DoT or delegate
                         // to a pet.
-                        if (_sim.SpellActions.ContainsKey(trinketId) &&
+                        if (s != null && _sim.SpellActions.ContainsKey(s) &&
                             !(actionJson.TrinketBlacklist?.Contains(s) == true))
                         {
                             int trinketEntryId = _sim.ActionIdCounter++;
@@ -2437,14 +2437,14 @@ namespace CyvaRa.Wow.Simulator
                         isAvailable = true;
                     }
                 }
-                else if (temp.MostDeadTarget)
+                else if (action.MostDeadTarget)
                 {
                     if (TryOnMostDeadTarget(action, offGcd))
                     {
                         isAvailable = true;
                     }
                 }
-                else if (temp.SkipCurrentTarget)
+                else if (action.SkipCurrentTarget)
                 {
                     if (TryOnSecondaryTargets(action, offGcd))
                     {
