@@ -862,7 +862,7 @@ namespace CyvaRa.Wow.Simulator
                     else if (isPhysical && item.ShieldType == Input.ShieldTypes.Physical ||
                         !isPhysical && item.ShieldType == Input.ShieldTypes.Magic)
                     {
-                        if (shield == null || item.AmountRemaining < shield.AmountRemaining)
+                        if (shield == null || !shield.IsGuard && !shield.IsStagger && item.AmountRemaining < shield.AmountRemaining)
                             shield = item;
                     }
                 }
