@@ -328,7 +328,7 @@ namespace CyvaRa.Wow.Simulator.Batch
                     // without a two-hander are both tried.
                     if (_unmodifiedBaseOverrides.ContainsKey(Slots.SecondaryHand))
                     {
-                        toTry.GetOrAdd(Slots.SecondaryHand).Add(_baseOverrides[Slots.SecondaryHand]);
+                        toTry.GetOrAdd(Slots.SecondaryHand).Add(_unmodifiedBaseOverrides[Slots.SecondaryHand]);
                     }
                     else if (_charComplete.Profile.Character[Slots.SecondaryHand] is CharacterItem cItem)
                     {
@@ -355,6 +355,7 @@ namespace CyvaRa.Wow.Simulator.Batch
                                     {
                                         i = GearConstants.CreateBlankItem(kv.Key, _charComplete.Profile.Character.SubSpec);
                                         id = i.UniqueId;
+                                        _payload.Items[id] = i;
                                         blanks.Add(id);
                                     }
                                     else
@@ -609,7 +610,7 @@ namespace CyvaRa.Wow.Simulator.Batch
             // this slot is forced empty ("0") instead of branching over its candidates; Discipline
             // is the only spec exempt from that rule here.
             if (slot == Slots.SecondaryHand && _charComplete.Profile.Character.SubSpec != SubSpecs.PriestDiscipline && current.TryGetValue(Slots.MainHand, out string mainHand)
-                && _payload.Items[mainHand].Subclass == ItemSubclasses.TwoHand)
+                && _payload.Items[new CharacterItem(mainHand).UniqueId].Subclass == ItemSubclasses.TwoHand)
             {
                 equipped[slot] = null;
                 current[slot] = "0";
