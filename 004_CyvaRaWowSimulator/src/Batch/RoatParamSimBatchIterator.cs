@@ -182,11 +182,11 @@ namespace CyvaRa.Wow.Simulator.Batch
             }
             var modeEnd = up ? value.Max : value.Min;
             var modeIncrement = up ? value.Increment : -value.Increment;
-            // Floating point steps can build up error, so a bound such as max may be missed by a
-            // small amount.
-            for (var i = modeStart; (up && i <= modeEnd) || (!up && i >= modeEnd); i += modeIncrement)
+            // Steps are taken in decimal, since floating point steps can build up error and miss a
+            // bound such as max by a small amount.
+            for (var i = (decimal)modeStart; (up && i <= (decimal)modeEnd) || (!up && i >= (decimal)modeEnd); i += (decimal)modeIncrement)
             {
-                combo[key] = i;
+                combo[key] = (double)i;
                 if (pos == ranges.Count - 1)
                 {
                     var comboKey = string.Join("_", combo.OrderBy(x => x.Key).Select(x => string.Format("{0}={1}", x.Key, x.Value)));
