@@ -118,7 +118,14 @@ namespace CyvaRa.Wow.Simulator.Batch
             _comboCache = new List<Dictionary<int, int>>();
             var combo = new Dictionary<int, int>();
             // Traverse reads tiers[0], so at least one tier entry is needed here.
-            Traverse(_comboCache, combo, 0, tiers, bonusByTier);
+            if (tiers.Count == 0)
+            {
+                _comboCache.Add(combo);
+            }
+            else
+            {
+                Traverse(_comboCache, combo, 0, tiers, bonusByTier);
+            }
             return _comboCache;
         }
         private void Traverse(List<Dictionary<int, int>> list, Dictionary<int, int> combo, int pos, List<int> tiers,
