@@ -91,7 +91,10 @@ namespace CyvaRa.Wow.Simulator.Batch
 
                         // A copy is handed on so later edits to curConfig do not alter the
                         // overrides the next step saw.
-                        Setup.ItemOverrides = new Dictionary<Slots, string>(curConfig);
+                        var overrides = curOverrides == null ? new Dictionary<Slots, string>() : new Dictionary<Slots, string>(curOverrides);
+                        foreach (var kvp in curConfig)
+                            overrides[kvp.Key] = kvp.Value;
+                        Setup.ItemOverrides = overrides;
                         foreach (var stat in curExtras)
                             _extraStats.IncrementItem(stat.Key, stat.Value);
                         // The stat extras are pushed before and popped after the awaited step, so
