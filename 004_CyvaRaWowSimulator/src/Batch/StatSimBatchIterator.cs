@@ -497,7 +497,7 @@ namespace CyvaRa.Wow.Simulator.Batch
             }
             if (combo.ContainsKey(WowStats.OffHandDamageMultiplier))
             {
-                combo[WowStats.OffHandDamageMultiplier] = _alloc.GetOrDefault(WowStats.SpellPower, 0);
+                combo[WowStats.OffHandDamageMultiplier] = _alloc.GetOrDefault(WowStats.OffHandDamageMultiplier, 0);
             }
             if (combo.ContainsKey(WowStats.BlockAmount))
             {
@@ -524,6 +524,10 @@ namespace CyvaRa.Wow.Simulator.Batch
 
             foreach (var stat in _statRanges.Keys)
             {
+                if (!combo.ContainsKey(stat))
+                {
+                    continue;
+                }
                 combo[stat] = Math.Round(combo[stat] / sum, 4);
             }
             return true;
