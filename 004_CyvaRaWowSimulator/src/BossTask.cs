@@ -2021,7 +2021,7 @@ namespace CyvaRa.Wow.Simulator
                             _sim.ScheduleTask(this, Math.Min(_sim.CurrentTimeMs + interval, _finishMs));
                             done = false;
                         }
-                        else if (interval <= _finishMs)
+                        else if (_sim.CurrentTimeMs + interval <= _finishMs)
                         {
                             _sim.ScheduleTask(this, _sim.CurrentTimeMs + interval);
                             _sim.SetSource(ogSource);
