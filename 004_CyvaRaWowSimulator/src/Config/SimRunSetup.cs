@@ -134,9 +134,9 @@ namespace CyvaRa.Wow.Simulator.Config
                 bosses.AddRange(setup.BatchParameters.Bosses);
             }
             var bossTasks = bosses.Select(getBoss);
-            // With two or more batch versions one bulk listing serves them all; a version not in
+            // With one or more batch versions one bulk listing serves them all; a version not in
             // the list is stored as null rather than throwing.
-            if (setup.BatchParameters?.Versions?.Count > 1)
+            if (setup.BatchParameters?.Versions?.Count > 0)
             {
                 var versions = await simRepo.GetVersionsAsync(setup.Username);
                 foreach (var ver in setup.BatchParameters.Versions)
@@ -150,7 +150,7 @@ namespace CyvaRa.Wow.Simulator.Config
             }
             else
             {
-                // A single run, or a batch with at most one version, stores only the main version,
+                // A single run, or a batch without versions, stores only the main version,
                 // wrapped in an index entry.
                 var sver = await simRepo.GetVersionAsync(setup.Parameters.Version);
                 rv.Versions[setup.Parameters.Version] = new SimVersionIndexEntry(sver);
