@@ -341,13 +341,13 @@ namespace CyvaRa.Wow.Simulator.Data
             Dictionary<string, string> sourceEntities = new Dictionary<string, string>();
             Dictionary<string, string> destEntities = new Dictionary<string, string>();
 
-            var sourceListTask = sourceDb.ProcessPartitionAsJsonAsync("WowSimMechanics", sourceVersion,
+            var sourceListTask = sourceDb.ProcessPartitionAsJsonAsync("WowSimMechanics", MechanicPartitionKey(sourceVersion),
                 (json, row) =>
                     {
                         sourceEntities[row] = json;
                         return false;
                     });
-            var destListTask = destDb.ProcessPartitionAsJsonAsync("WowSimMechanics", destVersion,
+            var destListTask = destDb.ProcessPartitionAsJsonAsync("WowSimMechanics", MechanicPartitionKey(destVersion),
                 (json, row) =>
                 {
                     destEntities[row] = json;
@@ -1015,7 +1015,8 @@ namespace CyvaRa.Wow.Simulator.Data
 
             // update record if the list of intended subspecs has changed.
             if (userIndex != null && (userIndex.SubSpecs.If().Intersect(rotation.SubSpecs.If()).Count()
-                != userIndex.SubSpecs.If().Count()))
+                != userIndex.SubSpecs.If().Count()
+                || rotation.SubSpecs.If().Except(userIndex.SubSpecs.If()).Any()))
             {
                 userIndex.SubSpecs = rotation.SubSpecs;
                 await _db.UpdateRowAsync(indexTable, RotationPartitionKey(username), RotationShareRowKey(shareId), userIndex);
