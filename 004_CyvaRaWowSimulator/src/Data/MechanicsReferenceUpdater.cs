@@ -545,7 +545,7 @@ namespace CyvaRa.Wow.Simulator.Data
 
                 // Only keys valid for this spec are copied, using the same rule as the reference
                 // lists.
-                foreach (var kvp in byCastSpecRef[subspec])
+                foreach (var kvp in byCastSpecRef.GetOrAdd(subspec))
                 {
                     if (refKeyToSpecs.TryGetValue(kvp.Key, out var specs) && specs.Contains(subspec))
                     {
@@ -553,7 +553,7 @@ namespace CyvaRa.Wow.Simulator.Data
                     }
                 }
 
-                foreach (var kvp in toCastsBySpec[subspec])
+                foreach (var kvp in toCastsBySpec.GetOrAdd(subspec))
                 {
                     if (refKeyToSpecs.TryGetValue(kvp.Key, out var specs) && specs.Contains(subspec))
                     {
