@@ -210,9 +210,8 @@ namespace CyvaRa.Wow.Simulator
 
                 if (s == WowStats.CritRatingMultiplier || s == WowStats.HasteRatingMultiplier || s == WowStats.MasteryRatingMultiplier || s == WowStats.VersatilityRatingMultiplier)
                 {
-                    // The multiplier is read but never stored, so multiplier stats are absent from
-                    // the returned dictionary.
-                    sim.Player.StatMultiplier(s);
+                    // The multiplier is read from the player directly and stored.
+                    stats[s] = sim.Player.StatMultiplier(s);
                 }
                 else
                 {
