@@ -477,7 +477,7 @@ namespace CyvaRa.Wow.Simulator.Effects
 
                 // Distinct missiles send one missile per target, each timed by that target's own
                 // distance.
-                if (_distinctMissiles)
+                if (_distinctMissiles && !_calculateOnImpact)
                 {
                     var targetBak = _sim.CurrentNpcTask;
                     for (int i = 0; i < evts.Count; i++)
