@@ -448,7 +448,7 @@ namespace CyvaRa.Wow.Simulator.Effects
 
                 // Each ally gets its own missile whose travel time uses that ally's distance; the
                 // current ally is switched per missile and restored after.
-                if (_distinctMissiles)
+                if (_distinctMissiles && !_calculateOnImpact)
                 {
                     var ally = _sim.CurrentAllyTask;
                     for (int i = 0, size = evts.Count; i < size; i++)
