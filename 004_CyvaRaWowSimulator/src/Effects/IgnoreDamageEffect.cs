@@ -111,8 +111,8 @@ namespace CyvaRa.Wow.Simulator.Effects
             if (_sim.IsLoggingEnabled) LogInfoEvent(Convert.ToInt32(dmg).ToString(), "ignored " + effect.Identifier.Name + (crit ? " crit" : multi ? " multi" : ""), targetId: _sim.CurrentNpcTask.Id);
 
             var procs = crit ? _critProcs : _hitProcs;
-            // The argument order is baseDmg then dmg, while TryProcs expects dmg then baseDmg.
-            TryProcs(effect.Spell, procs, baseDmg, dmg);
+            // The argument order is dmg then baseDmg, as TryProcs expects.
+            TryProcs(effect.Spell, procs, dmg, baseDmg);
         }
         public void Remove(List<NpcTask> npcs)
         {
