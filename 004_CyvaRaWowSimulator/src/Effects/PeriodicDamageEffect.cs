@@ -373,9 +373,7 @@ namespace CyvaRa.Wow.Simulator.Effects {
             } else {
                 TakeSnapshot();
                 _finishMs = newFinishMs;
-                var interval = _refreshType == PeriodicRefreshTypes.Replace
-                    ? GetIntervalMs()
-                    : 0;
+                var interval = GetIntervalMs();
                 var tickTime = _tickTask.ScheduledTimeMs;
                 // -2146483648 means the tick task is not scheduled. The next tick is then taken as
                 // one interval after the last tick.
@@ -386,8 +384,7 @@ namespace CyvaRa.Wow.Simulator.Effects {
                     // Rounds the new finish to whichever tick boundary is nearer. Example: ticks
                     // at 1000 and then every 3000, finish at 8200: 2 intervals fit, giving
                     // boundaries 7000 and 10000. 7000 is nearer, so the finish becomes 7000. The
-                    // interval comes from GetIntervalMs only for Replace and is 0 otherwise, which
-                    // would divide by zero here.
+                    // interval comes from GetIntervalMs for every refresh type.
                     var ticksBefore = Math.Max(0, _finishMs - tickTime) / interval;
                     var tickTimeBefore = (tickTime + (interval * ticksBefore));
                     var tickTimeAfter = tickTimeBefore + interval;
