@@ -652,13 +652,14 @@ namespace CyvaRa.Wow.Simulator.Effects
 			}
 
 			_ticksDone = 0;
+			var wasActive = IsActive;
 			IsActive = true;
 			_cancelled = false;
 			_refreshed = true;
 
-			// IsActive was set true just above, so only the Restart test decides this branch; a
-			// plain first application lands in OnRefreshed as well.
-			if (!IsActive || _refreshType == PeriodicRefreshTypes.Restart)
+			// The state from before IsActive was set decides this branch, so a plain first
+			// application lands in OnApplied.
+			if (!wasActive || _refreshType == PeriodicRefreshTypes.Restart)
 				OnApplied(intervalMs);
 			else
 				OnRefreshed(intervalMs);
