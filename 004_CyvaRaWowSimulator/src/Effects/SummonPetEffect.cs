@@ -379,7 +379,7 @@ namespace CyvaRa.Wow.Simulator.Effects
         /// <summary>
         /// Size of the unit id block reserved per effect.
         /// </summary>
-        const int MAX_CONCURRENT = 32;
+        const int MAX_CONCURRENT = MAX_INSTANCES + 1;
         private const int MAX_INSTANCES = 100;
 
         #endregion
