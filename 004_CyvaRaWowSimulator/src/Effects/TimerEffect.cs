@@ -248,7 +248,7 @@ namespace CyvaRa.Wow.Simulator.Effects
                     // expiry, so the duration is split into count minus one gaps; e.g. 10000 ms
                     // and 5 ticks gives 2500 ms spacing at 0, 2500, 5000, 7500, 10000. Without it,
                     // 5 ticks give 2000 ms spacing ending at expiry.
-                    var interval = Convert.ToInt32((double) durationMs / (_tickImmediately ? count - 1 : count));
+                    var interval = Convert.ToInt32((double) durationMs / (_tickImmediately ? Math.Max(count - 1, 1) : count));
                     _tickTimes = new int[count];
                     var i = 0;
                     var offset = 0;
