@@ -706,19 +706,14 @@ namespace CyvaRa.Wow.Simulator
             /// </summary>
             public AllyTask Try()
             {
-                if (_nextAvailableMs > _sim.CurrentTimeMs)
-                {
-                    return null;
-                }
-
-                // At most one boundary is consumed per Try. If several boundaries have passed
-                // between calls, the toggles catch up over later calls, not all at once.
-                if (_intervals != null && _intervalPos < _intervals.Length && _sim.CurrentTimeMs >= _intervals[_intervalPos])
+                // Every boundary that has passed is consumed here, also while the rule is on
+                // cooldown, so the window state always matches the current time.
+                while (_intervals != null && _intervalPos < _intervals.Length && _sim.CurrentTimeMs >= _intervals[_intervalPos])
                 {
                     _intervalPos++;
                     _off = !_off;
                 }
-                if (_off)
+                if (_off || _nextAvailableMs > _sim.CurrentTimeMs)
                 {
                     return null;
                 }
