@@ -129,7 +129,7 @@ namespace CyvaRa.Wow.Simulator.Input
             }
 
             // is there at least one neighbor available in my tier?
-            return this.Neighbors.Any(x => current[x] >= powersById[x].GetActivateRank());
+            return this.Neighbors.Any(x => current.GetOrDefault(x, 0) >= powersById[x].GetActivateRank());
         }
 
         public IEnumerable<string> ValidateAll(bool create)
