@@ -215,8 +215,8 @@ namespace CyvaRa.Wow.Simulator.Input
             // listed.
             bool whitelisted = Spells != null && (Spells.Contains(spell.Name) ||
                                                   spellEffects.Any(x => Spells.Contains(x.Name)));
-            // Unlike Passes, a whitelisted spell does not return early here; it still has to clear
-            // every option check below.
+            // Like Passes, a whitelisted spell returns early here once any option is set.
+            if (hasOptions && whitelisted) return true;
             if (!hasOptions && Spells != null && !whitelisted) return false;
             if (ExcludedSpells != null && ExcludedSpells.Contains(spell.Name)) return false;
             if (IsActive && !spell.IsActive) return false;
