@@ -263,10 +263,12 @@ namespace CyvaRa.Wow.Simulator
                 // With no TargetCount the cycle takes every ally that qualifies, in AllAllies
                 // order.
                 int count = _funcTargetCount == -1 ? int.MaxValue : Convert.ToInt32(_sim.ExecuteDoubleFormula(_funcTargetCount));
+                AllyTask original = _sim.CurrentAllyTask;
                 foreach (AllyTask ally in _sim.AllAllies)
                 {
                     if (allyTypes.Count <= 0 || allyTypes.Contains(ally.Type))
                     {
+                        _sim.SetAlly(ally);
                         if (_funcTargetCondition == -1 || _sim.ExecuteBoolFormula(_funcTargetCondition))
                         {
                             _targetCycle.Add(ally);
@@ -277,6 +279,7 @@ namespace CyvaRa.Wow.Simulator
                         }
                     }
                 }
+                _sim.SetAlly(original);
                 if (_targetCycleTask == null)
                 {
                     _targetCycleTask = new ScheduleActionTask(CycleTarget, _sim);
@@ -302,8 +305,8 @@ namespace CyvaRa.Wow.Simulator
                 // TryOnAlly, nobody is hit this time.
                 if (_funcTargetCycleFreqMs != -1)
                 {
-                    AllyTask nextAlly = _targetCycle[_targetCyclePos];
-                    if (TryOnAlly(nextAlly))
+                    AllyTask nextAlly = _targetCycle.Count > 0 ? _targetCycle[_targetCyclePos] : null;
+                    if (nextAlly != null && TryOnAlly(nextAlly))
                     {
                         Cast(nextAlly);
                         targets--;
@@ -454,9 +457,9 @@ namespace CyvaRa.Wow.Simulator
             {
                 if (!ally.IsDead)
                 {
+                    _sim.SetAlly(ally);
                     if (_aoeMode != AoeModes.Conditional || _sim.ExecuteBoolFormula(_funcAoeCondition))
                     {
-                        _sim.SetAlly(ally);
                         double damage = (_sim.ExecuteDoubleFormula(_funcDamage) * stack) * _dmgMult;
                         // The Self ally takes its max health from the player object.
                         double maxHealth = ally.Type == AllyTypes.Self ? _sim.Player.MaxHealth() : ally.MaxHealth();
