@@ -963,7 +963,7 @@ namespace CyvaRa.Wow.Simulator
                 if (currentMs >= phaseStartMs + phaseDurationMs) { break; }
             }
 
-            if (_sim.IsLoggingEnabled && priorLogLabel != null)
+            if (_sim.IsLoggingEnabled && priorLogLabel != null && logLabels.Count > 0)
             {
                 logLabels[logLabels.Count - 1] = priorLogLabel;
             }
@@ -1025,7 +1025,7 @@ namespace CyvaRa.Wow.Simulator
                         {
                             if (pack.IsPresent)
                             {
-                                DistanceYd = Math.Min(DistanceYd, pack.DistanceYd);
+                                DistanceYd = DistanceYd == 0 ? pack.DistanceYd : Math.Min(DistanceYd, pack.DistanceYd);
                             }
                         }
                     }
