@@ -641,9 +641,9 @@ namespace CyvaRa.Wow.Simulator
             int timeToRunes = 0;
             for (var i = 0; i < _runesRechargingCount; i++)
             {
-                // Recharging runes are summed one after another, so this estimate assumes each
-                // slot only starts once the one before it finishes.
-                timeToRunes += (int)Math.Ceiling(rechargeMs * _runesRecharging[i].CooldownRemainingMs / RUNE_COOLDOWN_MS);
+                // Recharging slots tick down together, so the wait is the longest of the runes
+                // needed.
+                timeToRunes = Math.Max(timeToRunes, (int)Math.Ceiling(rechargeMs * _runesRecharging[i].CooldownRemainingMs / RUNE_COOLDOWN_MS));
                 powerCurrent += 1;
                 if (powerCurrent >= runes)
                 {
