@@ -376,11 +376,11 @@ namespace CyvaRa.Wow.Simulator
             }
 
             // Movement limits apply only to player casts that can't be done while moving and
-            // aren't blocked by CannotCast. The +1 ms makes a cast that would end exactly at the
-            // next move count as too long.
+            // aren't blocked by CannotCast. A cast that would end exactly at the next move counts
+            // as too long.
             if (canCast && pet == null && !_isWhileMoving && _sim.Player.StatExtra(WowStats.MoveCasting) <= 0 && StatExtra(WowStats.MoveCasting) <= 0)
             {
-                var secMove = (int)(_sim.SecondsUntilMove() * 1000) + 1;
+                var secMove = (int)(_sim.SecondsUntilMove() * 1000);
                 var ctc = CastTimeMs();
                 
                 if (ctc > 0 && ctc >= secMove)
@@ -514,6 +514,10 @@ namespace CyvaRa.Wow.Simulator
                 if (_delayTask == null) _delayTask = new DelayEffectsTask(_sim, this);
                 
                 _sim.ScheduleTask(_delayTask, _sim.CurrentTimeMs + effectDelayMs);
+
+                _delayTask.Source = _sim.CurrentSourceTask;
+                _delayTask.Target = _sim.CurrentNpcTask;
+                _delayTask.AllyTarget = _sim.CurrentAllyTask;
             }
             else
             {
