@@ -91,7 +91,7 @@ namespace CyvaRa.Wow.Simulator
 					noTargetIntervals = IntersectIntervalLists(noTargetIntervals, untargetableIntervals);
 				}
 			}
-			for (int i = 0; i < noTargetIntervals.Count; i += 2)
+			for (int i = 0; i < (noTargetIntervals?.Count ?? 0); i += 2)
 			{
 				NoTargetCheckpoints.Add(new AoeCheckpoint { TimeMs = noTargetIntervals[i], DurationMs = noTargetIntervals[i + 1] - noTargetIntervals[i] });
 			}
