@@ -992,8 +992,8 @@ namespace CyvaRa.Wow.Simulator
         public double ShieldAmountRemaining(string name)
         {
             IShield shieldHandle = null;
-            // CurrentAllyTask is dereferenced without a null check, so this needs an ally target
-            // to be set. The first shield whose code name matches wins.
+            // With no ally target this returns 0. The first shield whose code name matches wins.
+            if (CurrentAllyTask == null) return 0;
             foreach (var shield in CurrentAllyTask.Shields)
                 if (shield.CodeName == name)
                 {
