@@ -601,7 +601,7 @@ namespace CyvaRa.Wow.Simulator
                                     break;
                                 }
                             }
-                            if (active) break;
+                            if (active) continue;
                         }
                     }
                 }
@@ -613,8 +613,8 @@ namespace CyvaRa.Wow.Simulator
                     }
                 }
                 // A target counts as covered only if every buff group and every dot is found on
-                // it. At most one buff is counted, because the buff loop breaks after the first
-                // active buff.
+                // it. Each buff is counted at most once, because the effect loop breaks after the
+                // first active effect.
                 if (found == required) applied.Add(npc);
                 else missing.Add(npc);
             }
