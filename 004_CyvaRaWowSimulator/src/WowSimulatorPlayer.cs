@@ -659,8 +659,8 @@ namespace CyvaRa.Wow.Simulator
                 return 0;
             }
             double power = _powerTracker.Power();
-            // Returns 0 when power is at or below the threshold.
-            if (power <= threshold)
+            // Returns 0 when power is at or above the threshold.
+            if (power >= threshold)
             {
                 return 0;
             }
@@ -671,12 +671,11 @@ namespace CyvaRa.Wow.Simulator
             }
             if (_powerTracker.PowerType == PowerTypes.Runes)
             {
-                // This rune branch returns milliseconds, unlike the seconds returned by the other
-                // branches here.
-                return _powerTracker.TimeToRunesMs(threshold, regen);
+                // The rune tracker works in milliseconds, converted here to seconds like the other
+                // branches.
+                return _powerTracker.TimeToRunesMs(threshold, regen) / 1000d;
             }
-            // The result is negative whenever power is above the threshold, which is the only case
-            // that reaches here.
+            // Power is below the threshold here, so the result is positive.
             return ((threshold - power) / regen);
         }
 
