@@ -31,29 +31,32 @@ namespace CyvaRa.OpenSource
 
         ulong NextUlong()
         {
-            var buffer = _buffer;
-            // Interlocked.Add gives each thread its own offset without taking the lock.
-            var offset = Interlocked.Add(ref _bufferPos, 8);
-            if (offset >= _len)
+            lock (_lock)
             {
-                lock (_lock)
+                var buffer = _buffer;
+                // Interlocked.Add gives each call its own offset.
+                var offset = Interlocked.Add(ref _bufferPos, 8);
+                if (offset >= _len)
                 {
-                    // another thread might have swapped buffers
-                    if (buffer == _buffer)
+                    lock (_lock)
                     {
-                        _rng.NextBytes(_otherBuffer);
-                        var temp = Interlocked.Exchange(ref _buffer, _otherBuffer);
-                        _otherBuffer = temp;
-                        // Set to -8 so the next Add returns offset 0.
-                        Interlocked.Exchange(ref _bufferPos, -8);
+                        // The outer lock is held, so no other call has swapped the buffers since the read.
+                        if (buffer == _buffer)
+                        {
+                            _rng.NextBytes(_otherBuffer);
+                            var temp = Interlocked.Exchange(ref _buffer, _otherBuffer);
+                            _otherBuffer = temp;
+                            // Set to -8 so the next Add returns offset 0.
+                            Interlocked.Exchange(ref _bufferPos, -8);
+                        }
                     }
+
+                    // Tail call recursion
+                    return NextUlong();
                 }
 
-                // Tail call recursion
-                return NextUlong();
+                return BitConverter.ToUInt64(buffer, offset);
             }
-
-            return BitConverter.ToUInt64(buffer, offset);
         }
 
         /// <summary>
