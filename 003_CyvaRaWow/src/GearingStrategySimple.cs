@@ -321,8 +321,7 @@ namespace CyvaRa.Wow
         }
 
         /// <summary>
-        /// A null weight yields null. The callers that then apply a flat mode would fail on that
-        /// null when FlatWeights has the key.
+        /// A null weight yields null, and the callers then skip applying a flat mode.
         /// </summary>
         public static SpecialWeightValue ConvertWeight(SpecialWeightV3 weight, SpecialWeightTypes type, string key, int ilvl = 0)
         {
@@ -350,7 +349,7 @@ namespace CyvaRa.Wow
             var k = SetBonusKey(tier, threshold);
             SpecialWeightsV3.TryGetValue(k, out var weight);
             var result = ConvertWeight(weight, SpecialWeightTypes.Set, k);
-            if (FlatWeights != null && FlatWeights.TryGetValue(k, out var flatMode))
+            if (result != null && FlatWeights != null && FlatWeights.TryGetValue(k, out var flatMode))
             {
                 result.FlatMode = flatMode;
             }
@@ -362,7 +361,7 @@ namespace CyvaRa.Wow
             var k = AzeriteKey(azeriteId);
             SpecialWeightsV3.TryGetValue(k, out var weight);
             var result = ConvertWeight(weight, SpecialWeightTypes.Azerite, k, ilvl);
-            if (FlatWeights != null && FlatWeights.TryGetValue(k, out var flatMode))
+            if (result != null && FlatWeights != null && FlatWeights.TryGetValue(k, out var flatMode))
             {
                 result.FlatMode = flatMode;
             }
@@ -382,7 +381,7 @@ namespace CyvaRa.Wow
             var k = EnchantKey(mhEnchantId, ohEnchantId);
             SpecialWeightsV3.TryGetValue(k, out var weight);
             var result = ConvertWeight(weight, SpecialWeightTypes.Enchant, k);
-            if (FlatWeights != null && FlatWeights.TryGetValue(k, out var flatMode))
+            if (result != null && FlatWeights != null && FlatWeights.TryGetValue(k, out var flatMode))
             {
                 result.FlatMode = flatMode;
             }
@@ -394,7 +393,7 @@ namespace CyvaRa.Wow
             var k = TrinketKey(itemId);
             SpecialWeightsV3.TryGetValue(k, out var weight);
             var result = ConvertWeight(weight, SpecialWeightTypes.Trinket, k, ilvl);
-            if (FlatWeights != null && FlatWeights.TryGetValue(k, out var flatMode))
+            if (result != null && FlatWeights != null && FlatWeights.TryGetValue(k, out var flatMode))
             {
                 result.FlatMode = flatMode;
             }
