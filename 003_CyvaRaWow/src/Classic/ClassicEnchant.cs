@@ -64,8 +64,8 @@ namespace CyvaRa.Wow.Classic
         public bool IsRunSpeed()
         {
             // Needs both the enchant string and the description to mention speed and movement; a
-            // null Description throws here once EnchantString matches.
-            return EnchantString != null && EnchantString.ToLower().Contains("speed") && Description.ToLower().Contains("move");
+            // null in either counts as not run speed.
+            return EnchantString != null && EnchantString.ToLower().Contains("speed") && Description != null && Description.ToLower().Contains("move");
         }
 
         public bool IsExpensive()
