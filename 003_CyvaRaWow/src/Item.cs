@@ -140,7 +140,7 @@ namespace CyvaRa.Wow
         {
             // Only the first source is checked. A quest reward whose description is one of the
             // listed names is treated as unrestricted.
-            if (Sources != null && Sources[0].Type == ItemSourceTypes.QuestReward)
+            if (Sources != null && Sources.Count > 0 && Sources[0].Type == ItemSourceTypes.QuestReward)
             {
                 if (Sources[0].Description == "Battlefield: Barrens") return null;
                 if (Sources[0].Description == "Garrison Invasion") return null;
