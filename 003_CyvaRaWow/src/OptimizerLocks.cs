@@ -114,7 +114,7 @@ namespace CyvaRa.Wow {
         public void Validate (OptimizerActions action, CharacterProfile player, CharacterInventory inventory, IWowDataRepository dataRepo) {
             if (IsBib) {
                 Items = null;
-                InventoryItems.RemoveWhere (x => inventory.GetItem (x.Value) == null);
+                InventoryItems?.RemoveWhere (x => inventory.GetItem (x.Value) == null);
                 Azerite = null;
                 Gems = null;
                 Enchants = null;
