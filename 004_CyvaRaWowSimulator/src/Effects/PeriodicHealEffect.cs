@@ -712,15 +712,14 @@ namespace CyvaRa.Wow.Simulator.Effects {
 			else {
 				TakeSnapshot();
 				_finishMs = newFinishMs;
-				var intervalMs = _refreshType == PeriodicRefreshTypes.Replace ? GetIntervalMs() : 0;
+				var intervalMs = GetIntervalMs();
 				var tickTimeMs = _tickTask.ScheduledTimeMs;
 				if (tickTimeMs == NotSetMs)
 					tickTimeMs = _lastTickMs + intervalMs;
 				if (alignToTick) {
 					// Integer division gives whole intervals between the pending tick and the new
 					// finish. The finish then snaps to the nearer of the tick times on either side
-					// of it. Only Replace gets a non-zero interval here, so alignment with other
-					// refresh types would divide by zero.
+					// of it. The interval comes from GetIntervalMs for every refresh type.
 					var ticksPast = Math.Max(0, _finishMs - tickTimeMs) / intervalMs;
 					var prevTickTime = tickTimeMs + intervalMs * ticksPast;
 					var nextTickTime = prevTickTime + intervalMs;
