@@ -42,8 +42,8 @@ namespace CyvaRa.Wow.Log
         }
 
         /// <summary>
-        /// The value is accumulated in an int and exp grows by 10 per digit after the '.'. Example:
-        /// "12.34" gives 1234 / 100 = 12.34. Too many digits overflow.
+        /// The value is accumulated in a double and exp grows by 10 per digit after the '.'. Example:
+        /// "12.34" gives 1234 / 100 = 12.34.
         /// </summary>
         public static double ParseDouble(string s)
         {
@@ -53,7 +53,7 @@ namespace CyvaRa.Wow.Log
             }
 
             var n = s.Length;
-            var result = 0;
+            double result = 0;
             char c;
             var mul = 1;
 
@@ -63,7 +63,7 @@ namespace CyvaRa.Wow.Log
                 mul = -1;
                 index = 1;
             }
-            int exp = 0;
+            double exp = 0;
             for (; index < n; index++)
             {
                 exp *= 10;
