@@ -87,6 +87,19 @@ namespace Garmetra.Tests
       Assert.Equal(new[] { "0|0", "240|0.05", "240|0.1", "360|0.05", "360|0.1" }, run.Rows("FightLengthSec", "FightVaryPercent"));
     }
 
+    // A set bonus list of the reference alone runs it with no bonus.
+    [Fact]
+    public async Task SetBonusBatchOfTheReferenceAloneRunsWithoutTheBonus()
+    {
+      var report = Report("set-bonuses");
+      report["RunSetup"]["Setup"]["BatchParameters"]["SetBonuses"] = new JArray("0");
+
+      var run = await RunBatchAsync(report);
+
+      Assert.Equal("Completed", (string)run.Report["Status"]);
+      Assert.Equal(new[] { "0", "0" }, run.Rows("Set-206"));
+    }
+
     // In All mode the reference runs without talents.
     [Fact]
     public async Task TalentBatchRunsEveryTalentOfTheTier()
@@ -126,6 +139,20 @@ namespace Garmetra.Tests
         run.Rows("EqHeadId", "GearCriticalStrike", "GearVersatility"));
     }
 
+    // In Isolate mode a blank candidate is measured with its stats like any other item.
+    [Fact]
+    public async Task IsolatedItemBatchRunsABlankCandidateWithItsStats()
+    {
+      var report = Report("items");
+      report["RunSetup"]["Setup"]["BatchParameters"]["ComboModes"]["Items"] = "Isolate";
+      report["RunSetup"]["Setup"]["BatchParameters"]["Items"]["Head"] = new JArray("0", "900004");
+
+      var run = await RunBatchAsync(report);
+
+      Assert.Equal("Completed", (string)run.Report["Status"]);
+      Assert.Contains("-123450114", run.Rows("EqHeadId"));
+    }
+
     [Fact]
     public async Task StatBatchRunsEveryStatCombination()
     {
@@ -145,6 +172,20 @@ namespace Garmetra.Tests
       Assert.Equal("Completed", (string)run.Report["Status"]);
       Assert.Equal(new[] { "SampleRotationTuned|0", "SampleRotationTuned|0", "SampleRotationTuned|3", "SampleRotationTuned|6" },
         run.Rows("Rotation", "Parameter1"));
+    }
+
+    // Decimal steps reach the maximum.
+    [Fact]
+    public async Task RotationParameterBatchInDecimalStepsRunsTheMax()
+    {
+      var report = Report("rotation-parameters");
+      report["RunSetup"]["Setup"]["BatchParameters"]["ParameterRanges"]["BrandRefreshSec"] =
+        JObject.Parse("{'Min': 0.1, 'Max': 0.3, 'Increment': 0.1, 'Mode': 'All'}");
+
+      var run = await RunBatchAsync(report);
+
+      Assert.Equal("Completed", (string)run.Report["Status"]);
+      Assert.Equal(new[] { "0", "0.1", "0.2", "0.3" }, run.Rows("Parameter1"));
     }
 
     // A debug batch writes its setups into the report's CSV at once, simulating none and queueing no chunk.

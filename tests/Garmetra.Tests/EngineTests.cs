@@ -112,6 +112,19 @@ namespace Garmetra.Tests
       }
     }
 
+    // Mana that stays below a threshold above its maximum is still to come, so a condition on that wait lets Searing Brand be
+    // cast as before.
+    [Fact]
+    public void ConditionOnPowerToComeKeepsItsSpell()
+    {
+      var first = Run();
+      var changed = Run((report, payload) => payload.Rotations["SampleRotation"].ActionLists[0].Actions[1].Condition.Formula =
+        "CanRefreshDot(SearingBrand) and PowerSecToThreshold(MaxPower() + 1) > 0");
+
+      var bound = 2 * (first.MarginOfError + changed.MarginOfError);
+      Assert.InRange(changed.Dps, first.Dps - bound, first.Dps + bound);
+    }
+
     private static T ReadData<T>(params string[] path)
     {
       return JsonUtility.DeserializeObject<T>(File.ReadAllText(Path.Combine(StandIn.Data, Path.Combine(path))));

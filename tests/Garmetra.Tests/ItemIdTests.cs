@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using CyvaRa.Wow;
 using Xunit;
 
@@ -31,6 +32,24 @@ namespace Garmetra.Tests
       Assert.Null(level);
       Assert.Null(fakeIlvl);
       Assert.Equal(0, ItemBase.SplitUniqueId(null).Id);
+    }
+
+    // An item batch tries a blank in each compared slot: a two-hand spec gets a two-handed blank.
+    [Fact]
+    public void BlankWeaponsFitTheSpecsWeaponRules()
+    {
+      Assert.Equal(ItemSubclasses.TwoHand, GearConstants.CreateBlankItem(Slots.MainHand, SubSpecs.WarriorFury).Subclass);
+      Assert.Equal(ItemSubclasses.TwoHand, GearConstants.CreateBlankItem(Slots.OffHand, SubSpecs.WarriorFury).Subclass);
+      Assert.Equal(ItemSubclasses.TwoHand, GearConstants.CreateBlankItem(Slots.MainHand, SubSpecs.HunterSurvival).Subclass);
+    }
+
+    // An item batch checks each candidate with CanEquipItem; one with an empty source list has no quest restriction.
+    [Fact]
+    public void ItemWithoutSourcesCanBeEquipped()
+    {
+      var item = new Item { Slot = Slots.Head, Sources = new List<ItemSource>() };
+
+      Assert.True(CharacterComplete.CanEquipItem(item, Slots.Head, new Dictionary<Slots, Item>()));
     }
   }
 }
