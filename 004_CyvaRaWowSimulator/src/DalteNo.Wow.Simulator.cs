@@ -45,7 +45,7 @@ namespace CyvaRa.Wow.Simulator
 			{
 				// Marks the task as not queued, so a later ScheduleTask or CancelTask does not try
 				// to unlink it from the old chain.
-				_firstTask.ScheduledTimeMs = -2146483648;
+				_firstTask.ScheduledTimeMs = SimulatorTask.NOT_SCHEDULED;
 				var task = _firstTask.Next;
 				_firstTask.Next = null;
 				if(task != null)
@@ -70,7 +70,7 @@ namespace CyvaRa.Wow.Simulator
 				else
 					_lastTask = null;
 				task.Next = null;
-				task.ScheduledTimeMs = -2146483648;
+				task.ScheduledTimeMs = SimulatorTask.NOT_SCHEDULED;
 				RecursionCounter = 0;
 				task.Execute();
 				RecursionCounter = 0;
@@ -97,7 +97,7 @@ namespace CyvaRa.Wow.Simulator
 		public void ScheduleTask(SimulatorTask task, int timeMs)
 		{
 			// A task already queued is unlinked first, so it is never in the list twice.
-			if(task.ScheduledTimeMs != -2146483648)
+			if(task.ScheduledTimeMs != SimulatorTask.NOT_SCHEDULED)
 				CancelTask(task);
 			task.ScheduledTimeMs = timeMs;
 			// Times within 3000 ms of now are placed by scanning from the head and later times by
@@ -165,7 +165,7 @@ namespace CyvaRa.Wow.Simulator
 
 		public void CancelTask(SimulatorTask task)
 		{
-			if(task.ScheduledTimeMs != -2146483648)
+			if(task.ScheduledTimeMs != SimulatorTask.NOT_SCHEDULED)
 			{
 				if(task.Previous == null)
 					_firstTask = task.Next;
@@ -177,7 +177,7 @@ namespace CyvaRa.Wow.Simulator
 					task.Next.Previous = task.Previous;
 				task.Previous = null;
 				task.Next = null;
-				task.ScheduledTimeMs = -2146483648;
+				task.ScheduledTimeMs = SimulatorTask.NOT_SCHEDULED;
 			}
 		}
 

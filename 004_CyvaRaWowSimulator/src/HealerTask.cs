@@ -898,7 +898,7 @@ namespace CyvaRa.Wow.Simulator
                             state.FinishMs = Math.Min(extension, Convert.ToInt32(_sim.CurrentTimeMs + 1.3 * duration));
                             // On a refresh the existing tick cadence is kept. The next tick stays
                             // at its scheduled time, or follows one interval after the last tick.
-                            tickms = (state.TickTask.ScheduledTimeMs == -2146483648) ? state.LastTickMs + interval : state.TickTask.ScheduledTimeMs;
+                            tickms = (state.TickTask.ScheduledTimeMs == SimulatorTask.NOT_SCHEDULED) ? state.LastTickMs + interval : state.TickTask.ScheduledTimeMs;
                         }
                         else
                         {
@@ -1375,7 +1375,7 @@ namespace CyvaRa.Wow.Simulator
                     }
                     if (_sim.IsLoggingEnabled)
                     {
-                        if (_removeTask.ScheduledTimeMs != -2146483648)
+                        if (_removeTask.ScheduledTimeMs != SimulatorTask.NOT_SCHEDULED)
                         {
                             LogInfoEvent("-Shield", $"{remaining:F0} remaining");
                         }

@@ -305,7 +305,7 @@ namespace CyvaRa.Wow.Simulator
         /// <summary>
         /// Returns true if the player is currently in a global cooldown.
         /// </summary>
-        public bool IsOnGcd() => Gcd.ScheduledTimeMs != -2146483648;
+        public bool IsOnGcd() => Gcd.ScheduledTimeMs != SimulatorTask.NOT_SCHEDULED;
 
         /// <summary>
         /// Returns true if the spell was the last global cooldown cast.
@@ -631,7 +631,7 @@ namespace CyvaRa.Wow.Simulator
                 int ms = dot.MasterNextTickMs();
                 // This sentinel marks a dot with no scheduled tick, and it yields 0 seconds. The
                 // same value is tested in IsOnGcd and HotNextTickSec.
-                if (ms != -2146483648)
+                if (ms != SimulatorTask.NOT_SCHEDULED)
                 {
                     // The result is an absolute tick time minus now. Example: a tick at 12500 ms
                     // with now at 11000 ms gives 1.5 seconds.
@@ -689,7 +689,7 @@ namespace CyvaRa.Wow.Simulator
             if (_hotEffects.TryGetValue(name, out HotEffect hot))
             {
                 int ms = hot.MasterNextTickMs();
-                if (ms != -2146483648)
+                if (ms != SimulatorTask.NOT_SCHEDULED)
                 {
                     seconds = (ms - CurrentTimeMs) / 1000d;
                 }

@@ -344,7 +344,7 @@ namespace CyvaRa.Wow.Simulator
         public bool IsMoving()
         {
             // The move task counts as pending unless its scheduled time equals this value.
-            return _inMovePhase || _moveTask.ScheduledTimeMs != -2146483648;
+            return _inMovePhase || _moveTask.ScheduledTimeMs != SimulatorTask.NOT_SCHEDULED;
         }
 
         public double SecondsUntilMove()

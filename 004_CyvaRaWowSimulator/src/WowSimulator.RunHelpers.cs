@@ -284,7 +284,7 @@ namespace CyvaRa.Wow.Simulator
 			}
 			// Returns this value when no anticipatable task is queued. The same value is compared
 			// against Gcd.ScheduledTimeMs below.
-			return -2146483648;
+			return SimulatorTask.NOT_SCHEDULED;
 		}
 
 		internal void RecordTankHit(double amt, double hp, double maxHp)
@@ -704,7 +704,7 @@ namespace CyvaRa.Wow.Simulator
 					{
 						_hastedCooldowns[j].UpdateCooldown();
 					}
-					if (Gcd.ScheduledTimeMs != -2146483648) Gcd.Update();
+					if (Gcd.ScheduledTimeMs != SimulatorTask.NOT_SCHEDULED) Gcd.Update();
 				}
 				if (StatDependentBuffs.TryGetValue(stat, out List<CyvaRa.Wow.Simulator.Effects.BuffEffect> effects))
 				{

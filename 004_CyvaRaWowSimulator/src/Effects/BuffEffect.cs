@@ -922,7 +922,7 @@ namespace CyvaRa.Wow.Simulator.Effects
                     // The sentinel compared here marks a duration task with no scheduled time;
                     // only a real scheduled time is folded into the new duration. Example: 4000 ms
                     // left plus a 10000 ms formula gives 14000 ms.
-                    if (_appendDuration && _durationTask.ScheduledTimeMs != -2146483648)
+                    if (_appendDuration && _durationTask.ScheduledTimeMs != SimulatorTask.NOT_SCHEDULED)
                     {
                         durationMs += (_durationTask.ScheduledTimeMs - _sim.CurrentTimeMs);
                     }

@@ -64,7 +64,7 @@ namespace CyvaRa.Wow.Simulator.Effects
                             int count = _sim.ExecuteIntFormula(_dimissCountFunc);
                             // Pets with the sentinel scheduled time sort last as int.MaxValue, and
                             // ties are broken by Id so the order is stable.
-                            var l_old = hashSet.OrderBy(x => x.ScheduledTimeMs == -2146483648 ? int.MaxValue : x.ScheduledTimeMs).ThenBy(x => x.Id).ToList();
+                            var l_old = hashSet.OrderBy(x => x.ScheduledTimeMs == SimulatorTask.NOT_SCHEDULED ? int.MaxValue : x.ScheduledTimeMs).ThenBy(x => x.Id).ToList();
 
                             // A count larger than the number of pets dismisses them all; zero or
                             // less dismisses none.

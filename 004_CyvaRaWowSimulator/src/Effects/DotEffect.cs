@@ -286,7 +286,7 @@ namespace CyvaRa.Wow.Simulator.Effects
                 int nextTickMs = _task.ScheduledTimeMs;
                 // This sentinel marks a tick scheduled for immediate execution; counting then
                 // starts one interval from now.
-                if (nextTickMs == int.MinValue + 1000000) // Probably won't happen, but just in case: We have axactly 1 tick left but its scheduled for immediately. Give it an interval from now.
+                if (nextTickMs == SimulatorTask.NOT_SCHEDULED) // Probably won't happen, but just in case: We have axactly 1 tick left but its scheduled for immediately. Give it an interval from now.
                 {
                     nextTickMs = _sim.CurrentTimeMs + intervalMs;
                 }
@@ -356,7 +356,7 @@ namespace CyvaRa.Wow.Simulator.Effects
             // ScheduleNextTick is needed for Sphere of Dread, since we're spreading a dot in the simluation while we're still calculating beginning the ScheduleTask loop for the source's start of simulation
             // (if the spread happens immidiately, like for a Spell2Action like Incarnation). When a dot starts in the simulation normally, it always has a nex tick already scheduled, that's why
             // we don't already have this else statement, and have to account for it here.
-            if (_task.ScheduledTimeMs == int.MinValue + 1000000) // Used for immediate spreading (from an apply, refresh, expire, or channeled tick proc). We don't schedule or call ScheduleNextTick when ScheduledTimeMs == CurrentTime
+            if (_task.ScheduledTimeMs == SimulatorTask.NOT_SCHEDULED) // Used for immediate spreading (from an apply, refresh, expire, or channeled tick proc). We don't schedule or call ScheduleNextTick when ScheduledTimeMs == CurrentTime
             {
                 // The clone's old task is cancelled before scheduling, so the spread dot does not
                 // end up with two pending ticks.

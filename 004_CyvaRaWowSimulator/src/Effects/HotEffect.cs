@@ -20,7 +20,7 @@ namespace CyvaRa.Wow.Simulator.Effects
         /// Sentinel that marks an unscheduled task time or the absence of a count snapshot. It is
         /// compared against _task.ScheduledTimeMs and _countSnapshotTimeMs.
         /// </summary>
-        const int NoTimeMs = -2146483648;
+        const int NoTimeMs = SimulatorTask.NOT_SCHEDULED;
 
         int _funcHealing;
         bool _snapshotHealing;

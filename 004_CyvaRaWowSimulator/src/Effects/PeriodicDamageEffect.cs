@@ -375,9 +375,9 @@ namespace CyvaRa.Wow.Simulator.Effects {
                 _finishMs = newFinishMs;
                 var interval = GetIntervalMs();
                 var tickTime = _tickTask.ScheduledTimeMs;
-                // -2146483648 means the tick task is not scheduled. The next tick is then taken as
+                // SimulatorTask.NOT_SCHEDULED means the tick task is not scheduled. The next tick is then taken as
                 // one interval after the last tick.
-                if (tickTime == -2146483648) {
+                if (tickTime == SimulatorTask.NOT_SCHEDULED) {
                     tickTime = _lastTickMs + interval;
                 }
                 if (alignToTick) {
@@ -575,9 +575,9 @@ namespace CyvaRa.Wow.Simulator.Effects {
                     // is capped to 15600, so 15000 is kept; with 5000 left, 17000 is capped to
                     // 15600.
                     _finishMs = Math.Min(_finishMs + finalDuration, Convert.ToInt32(_sim.CurrentTimeMs + (1.3 * finalDuration)));
-                    // -2146483648 marks a tick task that has no scheduled time. In that case the
+                    // SimulatorTask.NOT_SCHEDULED marks a tick task that has no scheduled time. In that case the
                     // next tick is derived from the last tick plus one interval.
-                    scheduled = _tickTask.ScheduledTimeMs == -2146483648 ? _lastTickMs + finalInterval : _tickTask.ScheduledTimeMs;
+                    scheduled = _tickTask.ScheduledTimeMs == SimulatorTask.NOT_SCHEDULED ? _lastTickMs + finalInterval : _tickTask.ScheduledTimeMs;
                     if (scheduled > _finishMs) {
                         // A tick that would fall after the new finish is pulled in to the finish
                         // and scaled by the fraction of an interval it covers. Example: 1000ms to
@@ -711,7 +711,7 @@ namespace CyvaRa.Wow.Simulator.Effects {
                 dot._snapshot = _snapshot?.Clone();
                 // The source DoT has no pending tick, so the copy builds its own next tick from
                 // the copied state instead of reusing a time.
-                if (_tickTask.ScheduledTimeMs == -2146483648) {
+                if (_tickTask.ScheduledTimeMs == SimulatorTask.NOT_SCHEDULED) {
                     // If this DoT is supposed to be active but missing its tick schedule, then schedule it now.
                     _sim.CancelTask(dot._tickTask);
                     dot.ScheduleNextTick();
@@ -846,7 +846,7 @@ namespace CyvaRa.Wow.Simulator.Effects {
                     if (interval == 0) {
                         throw new ChillFormatException("Attempt to calculate DamageRemaining, but the current tick interval is 0, so we can't figure out how many more ticks will happen.");
                     }
-                    var tickTime = _tickTask.ScheduledTimeMs == -2146483648 ? _sim.CurrentTimeMs + interval : _tickTask.ScheduledTimeMs;
+                    var tickTime = _tickTask.ScheduledTimeMs == SimulatorTask.NOT_SCHEDULED ? _sim.CurrentTimeMs + interval : _tickTask.ScheduledTimeMs;
                     for (; tickTime <= _finishMs; tickTime += interval) {
                         total += tickDamage;
                     }

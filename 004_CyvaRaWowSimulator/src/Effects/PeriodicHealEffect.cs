@@ -58,7 +58,7 @@ namespace CyvaRa.Wow.Simulator.Effects {
 		/// Sentinel for "no scheduled time", used when comparing against ScheduledTimeMs and for
 		/// the count snapshot time.
 		/// </summary>
-		private const int NotSetMs = -2146483648;
+		private const int NotSetMs = SimulatorTask.NOT_SCHEDULED;
 
 		private PeriodicRefreshTypes _refreshType;
 		private int _funcHeal;

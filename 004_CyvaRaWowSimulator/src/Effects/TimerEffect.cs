@@ -314,7 +314,7 @@ namespace CyvaRa.Wow.Simulator.Effects
                     // This compares against a fixed sentinel scheduled time; only a task whose
                     // time differs from it is taken off the scheduler and logged. The instance is
                     // finished either way.
-                    if (instance._task.ScheduledTimeMs != -2146483648)
+                    if (instance._task.ScheduledTimeMs != SimulatorTask.NOT_SCHEDULED)
                     {
                         _sim.CancelTask(instance._task);
                         if (_sim.IsLoggingEnabled)
