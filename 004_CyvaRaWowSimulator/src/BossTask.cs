@@ -157,8 +157,8 @@ namespace CyvaRa.Wow.Simulator
                 = CreateIdentifier("st-parrystat", 82245, "Gear - Parry", "ability_parry");
             _statIdentifiers[WowStats.Block]
                 = CreateIdentifier("st-blockstat", -82245, "BlockPlaceholder", "");
-            _statIdentifiers[WowStats.Dodge].CustomGroupSpellId = 81;
-            _statIdentifiers[WowStats.Parry].CustomGroupSpellId = 3127;
+            _statIdentifiers[WowStats.Dodge].CustomGroupSpellId = SimConstants.SPELL_ID_BASE_DODGE;
+            _statIdentifiers[WowStats.Parry].CustomGroupSpellId = SimConstants.SPELL_ID_BASE_PARRY;
 
             foreach (var action in Json.Actions.If())
             {
@@ -1133,17 +1133,17 @@ namespace CyvaRa.Wow.Simulator
 
             // Boss damage is ignored until the revive 3000 ms later; DoDamage returns early while
             // CurrentTimeMs <= DeadUntilMs.
-            Freeze(3000);
+            Freeze(ActionListTask.TANK_DEAD_MS);
             var ally = _sim.ClosestAlly[AllyTypes.Self];
             // Raises health by overkill + 1 so the following damage subtraction leaves exactly 1
             // hp while the tank waits to be revived.
             _sim.Player.AddHealth(overkill + 1);
             ally.SyncWithPlayer();
             ally.IsDead = true;
-            _sim.ScheduleTask(_rezTask, _sim.CurrentTimeMs + 3000);
+            _sim.ScheduleTask(_rezTask, _sim.CurrentTimeMs + ActionListTask.TANK_DEAD_MS);
 
             // The player's action list is paused for the same length as the death window.
-            _sim.MainActionListTask.Freeze(3000);
+            _sim.MainActionListTask.Freeze(ActionListTask.TANK_DEAD_MS);
         }
 
         private void Rez()
@@ -2312,8 +2312,8 @@ namespace CyvaRa.Wow.Simulator
 
                         // These spell ids count as attempts (Normal); successful avoids are
                         // counted in Hit.
-                        if (ident.SpellId == -123 || ident.SpellId == 107
-                            || ident.SpellId == 81 || ident.SpellId == 3127)
+                        if (ident.SpellId == SimConstants.SPELL_ID_BASE_MISS || ident.SpellId == SimConstants.SPELL_ID_BASE_BLOCK
+                            || ident.SpellId == SimConstants.SPELL_ID_BASE_DODGE || ident.SpellId == SimConstants.SPELL_ID_BASE_PARRY)
                         {
                             row.Normal += 1;
                         }
@@ -2322,7 +2322,7 @@ namespace CyvaRa.Wow.Simulator
                             row.Hit += 1;
                         }
 
-                        if (Crit && ident.SpellId == 107) // block cast
+                        if (Crit && ident.SpellId == SimConstants.SPELL_ID_BASE_BLOCK) // block cast
                         {
                             row.Crit += 1;
                             row.CritTotal += (int)(avoidAmt * perc);

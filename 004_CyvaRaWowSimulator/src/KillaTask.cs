@@ -138,7 +138,7 @@ namespace CyvaRa.Wow.Simulator
             {
                 _dmgMult = parameters.NpcDamageMultiplier;
                 // A base item level of zero or below falls back to 357.
-                int bossItemLevel = boss.BaseItemLevel <= 0 ? 357 : boss.BaseItemLevel;
+                int bossItemLevel = boss.BaseItemLevel <= 0 ? HealerTask.DEFAULT_BASE_ILVL : boss.BaseItemLevel;
                 if (parameters.AllyItemLevel != bossItemLevel)
                 {
                     double bossMaxHealth = AllyTask.CalculateMaxHealth(bossItemLevel, false, _sim);

@@ -36,7 +36,7 @@ namespace CyvaRa.Wow.Simulator
             _sim.TaskCount++;
             // Every task run counts toward a cap of 50000. Going past it aborts the run as a
             // likely endless loop.
-            if (_sim.TaskCount > 50000)
+            if (_sim.TaskCount > WowSimulator.MAX_TASKS_PER_SIM)
             {
                 throw new ChillFormatException("Simulation aborted: there is a very high chance that there is an infinite loop in your simulation. This usually happens if you e.g. put something high in your rotation with no cooldown, cost, or condition.");
             }

@@ -468,7 +468,7 @@ namespace CyvaRa.Wow.Simulator
             }
             else
             {
-                GcdMinMs = 750;
+                GcdMinMs = SimConstants.GCD_MIN;
             }
         }
 
