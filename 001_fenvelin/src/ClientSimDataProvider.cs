@@ -96,7 +96,7 @@ namespace fenvelin
             var retBudget = 0;
             foreach (var ilvl in _rawScaleData.Keys.OrderBy(x => x))
             {
-                var b = Budget(ilvl, 0);
+                var b = Budget(ilvl, RawScaleDataConstants.SLOT_TRINKET_BUDGET);
                 if (b < budget)
                 {
                     ret = ilvl;
@@ -160,7 +160,7 @@ namespace fenvelin
 
         public double ScaleTrinket(int ilvl, double coefficient)
         {
-            return WowConstants.ApplyBudgetMultiplier(coefficient, Budget(ilvl, 0));
+            return WowConstants.ApplyBudgetMultiplier(coefficient, Budget(ilvl, RawScaleDataConstants.SLOT_TRINKET_BUDGET));
         }
 
         public double ScaleTrinketEffect(int ilvl, double coefficient)
@@ -170,7 +170,7 @@ namespace fenvelin
 
         public double ScaleTrinketRating(int ilvl, double coefficient, Slots slot = Slots.Trinket1)
         {
-            return WowConstants.ApplyRatingMultiplier(coefficient, Budget(ilvl, 0), slot, ilvl);
+            return WowConstants.ApplyRatingMultiplier(coefficient, Budget(ilvl, RawScaleDataConstants.SLOT_TRINKET_BUDGET), slot, ilvl);
         }
 
         public async Task<SimPayload> CreatePayloadAsync(SimRunSetup runSetup)

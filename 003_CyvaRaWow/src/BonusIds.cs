@@ -37,7 +37,7 @@ namespace CyvaRa.Wow
         /// </summary>
         public static readonly Dictionary<int, int> AzeriteSpellIdToBonusId = new Dictionary<int, int>
         {
-            { 263978, AZERITE_EMPOWERED },
+            { GearConstants.AZERITE_EMPOWERED_SPELL_ID, AZERITE_EMPOWERED },
         };
 
         /// <summary>

@@ -72,7 +72,7 @@ namespace CyvaRa.Wow
         public bool IsExpensive()
         {
             // A null Materials counts as not expensive.
-            if (Materials?.ContainsKey(152877) ?? false)
+            if (Materials?.ContainsKey(GearConstants.ItemIds.VeiledCrystal) ?? false)
                 return true;
             return false;
         }
@@ -93,22 +93,22 @@ namespace CyvaRa.Wow
             // stat-based text.
             switch (Id)
             {
-                case 3370: return "Razor";
-                case 3368: return "FC";
-                case 3847: return "Stone";
-                case 5965: return "Crit";
-                case 5950: return "Gale";
-                case 5964: return "Mastery";
-                case 5963: return "Haste";
-                case 5948: return "Siphon";
-                case 5966: return "Armor";
-                case 5946: return "Coast";
-                case 5949: return "Torrent";
-                case 5962: return "Vers";
-                case 5955: return "Crow";
-                case 5956: return "Monelite";
-                case 5958: return "Frost";
-                case 5957: return "Incend";
+                case (int)EnchantIds.RuneOfRazorice: return "Razor";
+                case (int)EnchantIds.RuneOfTheFallenCrusader: return "FC";
+                case (int)EnchantIds.RuneOfTheStoneskinGargoyle: return "Stone";
+                case (int)EnchantIds.DeadlyNavigation: return "Crit";
+                case (int)EnchantIds.GaleForceStriking: return "Gale";
+                case (int)EnchantIds.MasterfulNavigation: return "Mastery";
+                case (int)EnchantIds.QuickNavigation: return "Haste";
+                case (int)EnchantIds.Siphoning: return "Siphon";
+                case (int)EnchantIds.StalwartNavigation: return "Armor";
+                case (int)EnchantIds.CoastalSurge: return "Coast";
+                case (int)EnchantIds.TorrentOfElements: return "Torrent";
+                case (int)EnchantIds.VersatileNavigation: return "Vers";
+                case (int)EnchantIds.CrowsNestScope: return "Crow";
+                case (int)EnchantIds.MoneliteScopeOfAlacrity: return "Monelite";
+                case (int)EnchantIds.FrostLacedAmmunition: return "Frost";
+                case (int)EnchantIds.IncendiaryAmmunition: return "Incend";
                 default:
                     if (addon)
                     {

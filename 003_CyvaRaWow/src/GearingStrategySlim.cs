@@ -403,7 +403,7 @@ namespace CyvaRa.Wow
         /// </summary>
         /// <param name="talents">Talents to generate key for.</param>
         /// <returns>A key identifying the talents.</returns>
-        public ulong TalentKey(int[] talents) => 1 | TalentKeyInternal(talents) << 4;
+        public ulong TalentKey(int[] talents) => (ulong)SpecialWeightTypes.Talent | TalentKeyInternal(talents) << TYPE_WIDTH;
 
         /// <summary>
         /// Internal method for assembling talent row data into a distinct key
@@ -448,7 +448,7 @@ namespace CyvaRa.Wow
         /// <param name="threshold">Set bonus threshold.</param>
         /// <returns>The special weight key to use to find this weight.</returns>
         public ulong SetBonusKey(int tier, int threshold)
-            => (uint)(3 | Array.IndexOf(OptimizerSetTiers, tier) << 4 | threshold << (4 + TIER_WIDTH));
+            => (uint)((int)SpecialWeightTypes.Set | Array.IndexOf(OptimizerSetTiers, tier) << TYPE_WIDTH | threshold << (TYPE_WIDTH + TIER_WIDTH));
 
         /// <summary>
         /// Parses out components of a set bonus key.
@@ -461,7 +461,7 @@ namespace CyvaRa.Wow
             int offset = TYPE_WIDTH;
             int tierIndex = GetKeyPart(ukey, ref offset, TIER_WIDTH);
             // The threshold is read with TIER_WIDTH bits. That matches its position, because it
-            // was written at 4 + TIER_WIDTH.
+            // was written at TYPE_WIDTH + TIER_WIDTH.
             int threshold = GetKeyPart(ukey, ref offset, TIER_WIDTH);
             // The stored index is mapped back to a tier, so OptimizerSetTiers must keep the same
             // order as when the key was built.
@@ -480,7 +480,7 @@ namespace CyvaRa.Wow
                 throw new ArgumentException("azeriteId must be positive.");
             }
             // Type 4 with the azerite ID from bit 4. Parsing reads only 30 bits back.
-            return 4 | ((ulong)azeriteId << 4);
+            return (ulong)SpecialWeightTypes.Azerite | ((ulong)azeriteId << TYPE_WIDTH);
         }
 
         /// <summary>
@@ -507,7 +507,7 @@ namespace CyvaRa.Wow
                 throw new ArgumentException("enchant IDs must be positive.");
             }
             // max 1048575; use 20 bits for each
-            return 5 | ((ulong)mhEnchantId << 4) | ((ulong)ohEnchantId << 24);
+            return (ulong)SpecialWeightTypes.Enchant | ((ulong)mhEnchantId << TYPE_WIDTH) | ((ulong)ohEnchantId << (TYPE_WIDTH + ENCH_WIDTH));
         }
 
         /// <summary>
@@ -529,7 +529,7 @@ namespace CyvaRa.Wow
         /// </summary>
         /// <param name="itemId">Item ID.</param>
         /// <returns>The special weight key to use to find this weight.</returns>
-        public ulong TrinketKey(int itemId) => (uint)(6 | (ItemIdMap[itemId] << 4));
+        public ulong TrinketKey(int itemId) => (uint)((int)SpecialWeightTypes.Trinket | (ItemIdMap[itemId] << TYPE_WIDTH));
 
         /// <summary>
         /// Parses out components of a trinket key.
@@ -556,7 +556,7 @@ namespace CyvaRa.Wow
             {
                 throw new ArgumentException("Trinket combo keys can have at most two items right now.");
             }
-            ulong ret = 7;
+            ulong ret = (ulong)SpecialWeightTypes.TrinketCombo;
             int offset = TYPE_WIDTH;
             // IDs are ordered so the same pair always produces the same key, whatever order the
             // caller gives.
@@ -605,7 +605,7 @@ namespace CyvaRa.Wow
             {
                 throw new ArgumentException("Azerite combo keys can have at most six spells right now.");
             }
-            ulong ret = 8;
+            ulong ret = (ulong)SpecialWeightTypes.AzeriteCombo;
             int offset = TYPE_WIDTH;
             foreach (int spellId in azeriteIds.InOrder())
             {
@@ -658,7 +658,7 @@ namespace CyvaRa.Wow
             SpecialWeightValue weight = new SpecialWeightValue
             {
                 Key = key,
-                Type = (SpecialWeightTypes)GetKeyPart(key, ref pos, 4),
+                Type = (SpecialWeightTypes)GetKeyPart(key, ref pos, TYPE_WIDTH),
                 Mode = (SpecialWeightModes)(int)RawSpecials.Data[offset++]
             };
             if (weight.Mode == SpecialWeightModes.Stats)

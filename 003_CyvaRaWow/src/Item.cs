@@ -180,7 +180,7 @@ namespace CyvaRa.Wow
             }
             return false;
         }
-        public bool IsLegionArtifact => Id != 158075 && Quality == ItemQualities.Artifact && GearConstants.WeaponSlots.Contains(Slot);
+        public bool IsLegionArtifact => Id != GearConstants.ItemIds.HeartOfAzeroth && Quality == ItemQualities.Artifact && GearConstants.WeaponSlots.Contains(Slot);
         public bool IsSpecial()
         {
             return !NotRelevant && (ProcInfo != null || HasSpecialEffects);

@@ -262,7 +262,7 @@ namespace CyvaRa.Wow
         public bool EnchantFilter(Enchant enchant, Slots slot)
         {
             // These three enchant ids are always allowed, whatever EnchantThreshold is.
-            if (enchant.Id == 3370 || enchant.Id == 3368 || enchant.Id == 3847)
+            if (enchant.Id == (int)EnchantIds.RuneOfRazorice || enchant.Id == (int)EnchantIds.RuneOfTheFallenCrusader || enchant.Id == (int)EnchantIds.RuneOfTheStoneskinGargoyle)
             {
                 return true;
             }
