@@ -172,7 +172,7 @@ namespace CyvaRa.Wow.Classic
                             // 0 is no enchant
                             if (enchantId != 0)
                             {
-                                var ench = dataRepo.Enchant(enchantId, 60);
+                                var ench = dataRepo.Enchant(enchantId, ClassicWowConstants.PlayerLevel);
                                 if (ench != null)
                                     enchants.Add(ench);
                             }

@@ -94,7 +94,7 @@ namespace CyvaRa.Wow.Classic.Data
             return new ItemStoreEntry { Item = item.Item.Clone(), Meta = item.Meta };
         }
 
-        public ClassicItem Item(ClassicCharacterItem desc, int playerLevel = 60, SubSpecs subspec = SubSpecs.None)
+        public ClassicItem Item(ClassicCharacterItem desc, int playerLevel = ClassicWowConstants.PlayerLevel, SubSpecs subspec = SubSpecs.None)
         {
             if (desc == null)
                 return null;
@@ -105,7 +105,7 @@ namespace CyvaRa.Wow.Classic.Data
         /// Returns null for an empty id or an unknown item. Fake trinkets, blank items and ids
         /// carrying an enchant throw NotSupportedException.
         /// </summary>
-        public ClassicItem Item(string uniqueId, int playerLevel = 60, SubSpecs subspec = SubSpecs.None)
+        public ClassicItem Item(string uniqueId, int playerLevel = ClassicWowConstants.PlayerLevel, SubSpecs subspec = SubSpecs.None)
         {
             if (string.IsNullOrEmpty(uniqueId))
                 return null;
@@ -146,7 +146,7 @@ namespace CyvaRa.Wow.Classic.Data
         /// <summary>
         /// Second ring and trinket slots share the lists of their first slot.
         /// </summary>
-        public List<ClassicItem> ItemList(SubSpecs subspec, ClassicSlots slot, int playerLevel = 60)
+        public List<ClassicItem> ItemList(SubSpecs subspec, ClassicSlots slot, int playerLevel = ClassicWowConstants.PlayerLevel)
         {
             if (slot == ClassicSlots.Finger2 || slot == ClassicSlots.Trinket2)
                 slot = slot.OtherSlot();
@@ -281,7 +281,7 @@ namespace CyvaRa.Wow.Classic.Data
         /// <summary>
         /// Ids 0 and -1 mean no enchant.
         /// </summary>
-        public ClassicEnchant Enchant(int id, int playerLevel = 60)
+        public ClassicEnchant Enchant(int id, int playerLevel = ClassicWowConstants.PlayerLevel)
         {
             if (id == 0 || id == -1)
                 return null;
@@ -292,7 +292,7 @@ namespace CyvaRa.Wow.Classic.Data
             return JsonUtility.DeserializeObject<ClassicEnchant>(_items.RawEnchants[index]);
         }
 
-        public List<ClassicEnchant> EnchantList(SubSpecs subspec, ClassicSlots slot, int playerLevel = 60)
+        public List<ClassicEnchant> EnchantList(SubSpecs subspec, ClassicSlots slot, int playerLevel = ClassicWowConstants.PlayerLevel)
         {
             if (slot == ClassicSlots.Finger2 || slot == ClassicSlots.Trinket2)
                 slot = slot.OtherSlot();

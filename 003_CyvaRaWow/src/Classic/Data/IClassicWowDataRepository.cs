@@ -18,9 +18,9 @@ namespace CyvaRa.Wow.Classic.Data
         /// <summary>
         /// playerLevel defaults to 60, so callers that omit it get level-60 lists.
         /// </summary>
-        List<ClassicItem> ItemList(SubSpecs subspec, ClassicSlots slot, int playerLevel = 60);
+        List<ClassicItem> ItemList(SubSpecs subspec, ClassicSlots slot, int playerLevel = ClassicWowConstants.PlayerLevel);
 
-        List<ClassicEnchant> EnchantList(SubSpecs subspec, ClassicSlots slot, int playerLevel = 60);
+        List<ClassicEnchant> EnchantList(SubSpecs subspec, ClassicSlots slot, int playerLevel = ClassicWowConstants.PlayerLevel);
 
         Task<IEnumerable<ClassicGearingStrategyIndex>> StrategiesAsync(SubSpecs subspec, string username);
 
@@ -30,15 +30,15 @@ namespace CyvaRa.Wow.Classic.Data
         /// Both Item overloads default to level 60 and SubSpecs.None. Pass the subspec explicitly
         /// when a spec-specific result is needed.
         /// </summary>
-        ClassicItem Item(ClassicCharacterItem desc, int playerLevel = 60, SubSpecs subspec = SubSpecs.None);
+        ClassicItem Item(ClassicCharacterItem desc, int playerLevel = ClassicWowConstants.PlayerLevel, SubSpecs subspec = SubSpecs.None);
 
-        ClassicItem Item(string uniqueId, int playerLevel = 60, SubSpecs subspec = SubSpecs.None);
+        ClassicItem Item(string uniqueId, int playerLevel = ClassicWowConstants.PlayerLevel, SubSpecs subspec = SubSpecs.None);
 
         ClassicItemMetadata ItemMetadata(int id);
 
         ClassicItemSet ItemSet(int id);
 
-        ClassicEnchant Enchant(int id, int playerLevel = 60);
+        ClassicEnchant Enchant(int id, int playerLevel = ClassicWowConstants.PlayerLevel);
 
         ClassicTalentMetadata[] TalentMetadata(Classes cls);
     }
