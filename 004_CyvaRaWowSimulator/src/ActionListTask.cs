@@ -1244,7 +1244,7 @@ namespace CyvaRa.Wow.Simulator
                         double power = _sim.Player.Power();
                         if (power < _sim.Player.MaxPower())
                         {
-                            double minWait = double.MaxValue;
+                            double minCostAbovePower = double.MaxValue;
                             if (_powerSpells != null)
                             {
                                 for (int i = 0; i < _powerSpells.Length; i++)
@@ -1252,9 +1252,9 @@ namespace CyvaRa.Wow.Simulator
                                     double cost = _powerSpells[i].PowerCost();
                                     if (cost > power)
                                     {
-                                        // minWait holds the lowest power amount still out of
-                                        // reach, not a time. It is turned into a time below.
-                                        minWait = Math.Min(minWait, cost);
+                                        // The lowest power amount still out of reach; it is
+                                        // turned into a time below.
+                                        minCostAbovePower = Math.Min(minCostAbovePower, cost);
                                     }
                                 }
                             }
@@ -1270,7 +1270,7 @@ namespace CyvaRa.Wow.Simulator
                                             double cost = _sim.ExecuteDoubleFormula(powerSwitch.SwitchOffPowerFunc);
                                             if (cost > power)
                                             {
-                                                minWait = Math.Min(minWait, cost);
+                                                minCostAbovePower = Math.Min(minCostAbovePower, cost);
                                             }
                                         }
                                     }
@@ -1279,17 +1279,17 @@ namespace CyvaRa.Wow.Simulator
                                         double cost = _sim.ExecuteDoubleFormula(powerSwitch.SwitchOnPowerFunc);
                                         if (cost > power)
                                         {
-                                            minWait = Math.Min(minWait, cost);
+                                            minCostAbovePower = Math.Min(minCostAbovePower, cost);
                                         }
                                     }
                                 }
                             }
-                            if (minWait != double.MaxValue)
+                            if (minCostAbovePower != double.MaxValue)
                             {
                                 int scheduleMs;
                                 if (_sim.Player.PowerType == PowerTypes.Runes)
                                 {
-                                    scheduleMs = _sim.CurrentTimeMs + _sim.Player.TimeToRunesMs(minWait, regen);
+                                    scheduleMs = _sim.CurrentTimeMs + _sim.Player.TimeToRunesMs(minCostAbovePower, regen);
                                 }
                                 else
                                 {
@@ -1297,7 +1297,7 @@ namespace CyvaRa.Wow.Simulator
                                     // rounded up so the task never wakes one ms early. Example:
                                     // cost 50, power 30, regen 10/s gives 2000 ms.
                                     scheduleMs = _sim.CurrentTimeMs + (int)Math.Ceiling(
-                                        ((minWait - power) / regen) * 1000.0);
+                                        ((minCostAbovePower - power) / regen) * 1000.0);
                                 }
                                 // The task was just placed at the current time by
                                 // ScheduleAfterNext. It only moves if the power wake-up is earlier
@@ -1426,7 +1426,7 @@ namespace CyvaRa.Wow.Simulator
             // reflects what was visible at anticipation time.
             if (_chaining)
             {
-                _sim.SetUseSnaphots(true);
+                _sim.SetUseSnapshots(true);
             }
 
             bool hasTarget = GetTarget();
@@ -1456,7 +1456,7 @@ namespace CyvaRa.Wow.Simulator
 
             if (_chaining)
             {
-                _sim.SetUseSnaphots(false);
+                _sim.SetUseSnapshots(false);
 
                 //if the sim chose the chaining action and then the actual condition turns out to be false, 
                 //will fall back to an earlier/higher priority spell as the fallback to chaining
@@ -1627,7 +1627,7 @@ namespace CyvaRa.Wow.Simulator
             }
 
             int wait = 0;
-            int maxWait;
+            int castMs;
             if (action != null && action.PetName != null)
             {
                 // Delegating to a pet from that same pet's own list would recurse forever, so it
@@ -1651,13 +1651,13 @@ namespace CyvaRa.Wow.Simulator
                     tasks.First().ActionList.DoDelegatedSpell(action);
                 }
             }
-            else if ((maxWait = spell.CastTimeMs()) > 0 || spell.HasChannelTime())
+            else if ((castMs = spell.CastTimeMs()) > 0 || spell.HasChannelTime())
             {
                 int gcd = spell.GlobalCooldownMs();
                 wait = spell.ChannelTimeMs();
-                if (maxWait > 0)
+                if (castMs > 0)
                 {
-                    wait += maxWait;
+                    wait += castMs;
                     _sim.IsInCast = true;
                     if (_sim.CurrentSourceTask == null)
                     {
@@ -1697,11 +1697,11 @@ namespace CyvaRa.Wow.Simulator
                     }
                     // A cast that is followed by a channel is flagged so the cast task starts the
                     // channel when the cast ends.
-                    _castTask.HasChannel = spell.HasChannelTime() && wait > maxWait;
+                    _castTask.HasChannel = spell.HasChannelTime() && wait > castMs;
                     _castTask.NoExecute = noExecute;
                     _castTask.IsBigHealCooldown = action?.IsBigHealCooldown == true;
 
-                    _sim.ScheduleTask(_castTask, _sim.CurrentTimeMs + maxWait);
+                    _sim.ScheduleTask(_castTask, _sim.CurrentTimeMs + castMs);
 
                     if (_sim.IsLoggingEnabled)
                     {
@@ -1725,11 +1725,11 @@ namespace CyvaRa.Wow.Simulator
                 }
                 // Here wait is the channel time plus the cast time, so any excess over the cast
                 // time is channel. The channel task fires at the combined end.
-                if (wait > maxWait)
+                if (wait > castMs)
                 {
                     // A channel started directly has no cast stage, so the channeling state is set
                     // now. After a cast, CastTask sets it instead.
-                    if (maxWait == 0)
+                    if (castMs == 0)
                     {
                         _sim.IsInChannel = true;
                         if (_sim.CurrentSourceTask == null)
@@ -1776,7 +1776,7 @@ namespace CyvaRa.Wow.Simulator
                         _sim.CurrentNpcTask.ChannelingSpells.Add(spell);
                     }
                 }
-                StartSpellChannelOrCast(wait, maxWait > 0);
+                StartSpellChannelOrCast(wait, castMs > 0);
                 EarliestAvailableMs = _sim.CurrentTimeMs + wait;
                 if (PetTask == null)
                 {
@@ -2483,8 +2483,7 @@ namespace CyvaRa.Wow.Simulator
                     {
                         hasNonBuffStat = true;
                     }
-                    // Buff duration is in ms despite the names (durs, durationSec), and 0 means
-                    // the trinket grants no stat buff.
+                    // Buff duration is in ms, and 0 means the trinket grants no stat buff.
                     durs[action] = statBuffName == null ? 0 : Convert.ToInt32(_sim.BuffDurationSec(statBuffName) * 1000);
 
                     if (isAvailable)
@@ -2622,21 +2621,21 @@ namespace CyvaRa.Wow.Simulator
                             // against uptime if it waits for the buff. Example: 300000 ms left,
                             // 120000 cooldown and 20000 duration gives 2*20000 + min(20000, 60000)
                             // = 60000.
-                            int secLeftInFight = _sim.DurationMs - _sim.CurrentTimeMs;
-                            int durationSec = durs[action1];
+                            int msLeftInFight = _sim.DurationMs - _sim.CurrentTimeMs;
+                            int durationMs = durs[action1];
                             // A zero duration counts as 1 so a non-buff trinket still weighs as
                             // one unit.
-                            if (durationSec == 0) durationSec = 1;
-                            int sumOldSec = secLeftInFight / fullCds[action1] * durationSec +
-                                Math.Min(durationSec, secLeftInFight % fullCds[action1]);
+                            if (durationMs == 0) durationMs = 1;
+                            int sumOldMs = msLeftInFight / fullCds[action1] * durationMs +
+                                Math.Min(durationMs, msLeftInFight % fullCds[action1]);
                             int waitMs = buffRemainingMs > 0 ? buffRemainingMs : diffRemainingMs;
-                            secLeftInFight = _sim.DurationMs - (_sim.CurrentTimeMs + waitMs);
-                            int sumNewSec = secLeftInFight / fullCds[action1] * durationSec +
-                                Math.Min(durationSec, secLeftInFight % fullCds[action1]);
+                            msLeftInFight = _sim.DurationMs - (_sim.CurrentTimeMs + waitMs);
+                            int sumNewMs = msLeftInFight / fullCds[action1] * durationMs +
+                                Math.Min(durationMs, msLeftInFight % fullCds[action1]);
 
                             // Waiting is judged worthwhile when the power gained from alignment
                             // beats the uptime lost by delaying.
-                            if (durationSec * estimatedPower > sumOldSec - sumNewSec)
+                            if (durationMs * estimatedPower > sumOldMs - sumNewMs)
                             {
                                 worthWaiting = true;
                             }
@@ -2809,15 +2808,15 @@ namespace CyvaRa.Wow.Simulator
                 ActionListEntry other = temp.List[i];
                 int d = durs[other];
                 if (d == 0) d = 1;
-                int beforeSec = _sim.DurationMs - (_sim.CurrentTimeMs + cds[other]);
+                int beforeMs = _sim.DurationMs - (_sim.CurrentTimeMs + cds[other]);
                 // The number of uses left in the fight times the duration, including a partial
                 // last use. The lockout counts as harmful if it lowers this.
-                int beforeUsedSec = (beforeSec / fullCds[other]) * d +
-                    Math.Min(d, beforeSec % fullCds[other]);
-                int afterSec = _sim.DurationMs - (_sim.CurrentTimeMs + Math.Max(lockouts[action], cds[other]));
-                int afterUsedSec = (afterSec / fullCds[other]) * d +
-                    Math.Min(d, afterSec % fullCds[other]);
-                if (afterUsedSec < beforeUsedSec)
+                int beforeUsedMs = (beforeMs / fullCds[other]) * d +
+                    Math.Min(d, beforeMs % fullCds[other]);
+                int afterMs = _sim.DurationMs - (_sim.CurrentTimeMs + Math.Max(lockouts[action], cds[other]));
+                int afterUsedMs = (afterMs / fullCds[other]) * d +
+                    Math.Min(d, afterMs % fullCds[other]);
+                if (afterUsedMs < beforeUsedMs)
                 {
                     return true;
                 }

@@ -766,15 +766,15 @@ namespace CyvaRa.Wow.Simulator
                 }
             }
 
-            double phaseSec = 0;
+            double fixedSecMs = 0;
             for (int i = 0; i < intervals.Count; i++)
             {
-                if (intervals[i].Type == NpcIntervalTypes.Sec) { phaseSec += secDurations[i] * 1000; }
+                if (intervals[i].Type == NpcIntervalTypes.Sec) { fixedSecMs += secDurations[i] * 1000; }
             }
 
-            // Despite its name, seconds holds milliseconds: the phase budget minus all fixed Sec
-            // time. TotalPercent intervals are fractions of this remainder.
-            double seconds = totalMs - phaseSec;
+            // The phase budget minus all fixed Sec time. TotalPercent intervals are fractions of
+            // this remainder.
+            double percentBudgetMs = totalMs - fixedSecMs;
             double untargetableMs = 0;
             for (int i = 0; i < intervals.Count; i++)
             {
@@ -787,7 +787,7 @@ namespace CyvaRa.Wow.Simulator
                     }
                     else if (interval.Type == NpcIntervalTypes.TotalPercent)
                     {
-                        untargetableMs += secDurations[i] * seconds;
+                        untargetableMs += secDurations[i] * percentBudgetMs;
                     }
                     else
                     {
@@ -830,7 +830,7 @@ namespace CyvaRa.Wow.Simulator
                         intervalDurationMs = (int)(secDurations[i] * 1000);
                         break;
                     case NpcIntervalTypes.TotalPercent:
-                        intervalDurationMs = (int)(secDurations[i] * seconds);
+                        intervalDurationMs = (int)(secDurations[i] * percentBudgetMs);
                         break;
                     case NpcIntervalTypes.TargetablePercent:
                         intervalDurationMs = (int)(secDurations[i] * targetableMs);

@@ -536,7 +536,7 @@ namespace CyvaRa.Wow.Simulator
 			SnapshotCastMs = 0;
 			SnapshotRealMs = 0;
 		}
-		public void SetUseSnaphots(bool use) => UseSnapshots = SnapshotCutoffMs > 0 && use;
+		public void SetUseSnapshots(bool use) => UseSnapshots = SnapshotCutoffMs > 0 && use;
 
 		public List<PetInstanceTask> GetUnitModeUnits(UnitModes unitMode, HashSet<string> unitNames, int condFunc)
 		{

@@ -22,7 +22,7 @@ namespace CyvaRa.Wow.Simulator.Batch
         {
             var origVersion = Setup.Version;
             var origBoss = Setup.Boss;
-            var origRoat = Setup.Rotation;
+            var origRotation = Setup.Rotation;
             var origLevel = Setup.RotationLevel;
 
             // A dimension with no given values keeps the current setup value as its single entry.
@@ -56,7 +56,7 @@ namespace CyvaRa.Wow.Simulator.Batch
                             // value left from a previous combination.
                             Setup.RotationLevel = origLevel;
                         }
-                        Setup.Rotation = origRoat;
+                        Setup.Rotation = origRotation;
                     }
                     Setup.Boss = origBoss;
                 }
@@ -65,7 +65,7 @@ namespace CyvaRa.Wow.Simulator.Batch
             // Resets every field even when the loops did not run.
             Setup.Version = origVersion;
             Setup.Boss = origBoss;
-            Setup.Rotation = origRoat;
+            Setup.Rotation = origRotation;
             Setup.RotationLevel = origLevel;
         }
     }

@@ -157,7 +157,7 @@ namespace CyvaRa.Wow.Simulator.Effects
                     {
                         Stat = buffStat.Type,
                         CombineType = buffStat.CombineType,
-                        AmountFunc = _sim.Parser.ParseDoubleFormula(Spell?.Json.Name, nameof(BuffStatJson.Amount), buffStat.Amount, thingToCache: this),
+                        AmountFunc = _sim.Parser.ParseDoubleFormula(Spell?.Json.Name, nameof(BuffStatJson.Amount), buffStat.Amount, statBuff: this),
                         Recalculate = buffStat.Recalculate
                     };
 

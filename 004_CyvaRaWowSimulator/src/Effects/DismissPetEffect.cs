@@ -10,7 +10,7 @@ namespace CyvaRa.Wow.Simulator.Effects
     {
         public string PetName;
         private PetDismissModes _dismissMode;
-        private int _dimissCountFunc = -1;
+        private int _dismissCountFunc = -1;
 
         public DismissPetEffect(WowSimulator sim, EffectJson json, SpellAction spell)
             : base(sim, json, spell)
@@ -26,7 +26,7 @@ namespace CyvaRa.Wow.Simulator.Effects
             // stays -1.
             if (_dismissMode != PetDismissModes.Current && Json.DismissCount != null)
             {
-                _dimissCountFunc = _sim.Parser.ParseIntFormula(Spell?.Name, nameof(Json.DismissCount), Json.DismissCount);
+                _dismissCountFunc = _sim.Parser.ParseIntFormula(Spell?.Name, nameof(Json.DismissCount), Json.DismissCount);
             }
         }
 
@@ -61,7 +61,7 @@ namespace CyvaRa.Wow.Simulator.Effects
 
                             break;
                         case PetDismissModes.Oldest:
-                            int count = _sim.ExecuteIntFormula(_dimissCountFunc);
+                            int count = _sim.ExecuteIntFormula(_dismissCountFunc);
                             // Pets with the sentinel scheduled time sort last as int.MaxValue, and
                             // ties are broken by Id so the order is stable.
                             var l_old = hashSet.OrderBy(x => x.ScheduledTimeMs == SimulatorTask.NOT_SCHEDULED ? int.MaxValue : x.ScheduledTimeMs).ThenBy(x => x.Id).ToList();
@@ -75,7 +75,7 @@ namespace CyvaRa.Wow.Simulator.Effects
 
                             break;
                         case PetDismissModes.Random:
-                            count = _sim.ExecuteIntFormula(_dimissCountFunc);
+                            count = _sim.ExecuteIntFormula(_dismissCountFunc);
                             var l_rand = hashSet.ToList();
                             _sim.Rng.Shuffle(l_rand);
 

@@ -106,7 +106,7 @@ namespace CyvaRa.Wow.Simulator.Effects
                 {
                     // Report figures are scaled by 1000 so fractional power survives the
                     // conversion to whole numbers, e.g. a gain of 2.5 is stored as 2500.
-                    double amtBefore = 0;
+                    double wasted = 0;
                     double powerBefore = 0;
                     if (IsReportEnabled)
                     {
@@ -124,7 +124,7 @@ namespace CyvaRa.Wow.Simulator.Effects
                     }
                     else
                     {
-                        amtBefore = _sim.Player.AddPower(amt);
+                        wasted = _sim.Player.AddPower(amt);
                         procs = amt < 0 ? _consumePowerProcs : _gainPowerProcs;
                     }
 
@@ -141,10 +141,10 @@ namespace CyvaRa.Wow.Simulator.Effects
                         // measuring the change in the power bar.
                         if (_resource == PowerTypes.RunicPower)
                         {
-                            ReportRow.Total += Convert.ToInt64((amt - amtBefore) * 1000);
-                            if (amtBefore > 0)
+                            ReportRow.Total += Convert.ToInt64((amt - wasted) * 1000);
+                            if (wasted > 0)
                             {
-                                ReportRow.NormalTotal += Convert.ToInt64(amtBefore * 1000);
+                                ReportRow.NormalTotal += Convert.ToInt64(wasted * 1000);
                             }
                         }
                         else

@@ -208,8 +208,8 @@ namespace CyvaRa.Wow.Simulator.Effects
                     var r = ReportRow;
                     r.Hit++;
 
-                    int zrId = _sim.PetToFirstUnitId[instance.Name];
-                    var info = _sim.UnitTracker[zrId];
+                    int firstUnitId = _sim.PetToFirstUnitId[instance.Name];
+                    var info = _sim.UnitTracker[firstUnitId];
                     // Uptime is counted while at least one pet of this name is alive: start time
                     // is set on 0 -> 1, and the span is added when the count drops back to 0. For
                     // example, pets alive 1000-4000 and 2000-6000 add 5000 ms, not 7000.
@@ -302,14 +302,14 @@ namespace CyvaRa.Wow.Simulator.Effects
                 // name, so every effect summoning the same pet adds to one row.
                 UptimeReportRow.Total += _sim.CurrentTimeMs - instance.SummonMs;
 
-                int zrId = _sim.PetToFirstUnitId[instance.Name];
-                var info = _sim.UnitTracker[zrId];
+                int firstUnitId = _sim.PetToFirstUnitId[instance.Name];
+                var info = _sim.UnitTracker[firstUnitId];
                 info.Count--;
                 if (info.Count == 0)
                 {
                     // StartMs is always set here, because the count only reaches zero after an
                     // increment that set it.
-                    _sim.Data.UnitDurationMs.IncrementItem(zrId, _sim.CurrentTimeMs - info.StartMs.Value);
+                    _sim.Data.UnitDurationMs.IncrementItem(firstUnitId, _sim.CurrentTimeMs - info.StartMs.Value);
                     info.StartMs = null;
                 }
             }

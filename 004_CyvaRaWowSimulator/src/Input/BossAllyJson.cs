@@ -77,17 +77,17 @@ namespace CyvaRa.Wow.Simulator.Input
         /// <returns></returns>
         public override string ToString()
         {
-            // sb is a plain string, not a StringBuilder. A null Name is not a problem:
-            // concatenating onto null treats it as empty, so a null Name with Count 3 gives ", 3".
-            var sb = Name;
+            // A null Name is not a problem: concatenating onto null treats it as empty, so a null
+            // Name with Count 3 gives ", 3".
+            var text = Name;
             // A Count of zero or below is left out entirely. For example, Name "Melee" with Count
             // 0 gives "Melee", while Count 5 gives "Melee, 5".
             if (Count > 0)
             {
-                sb += $", {Count}";
+                text += $", {Count}";
             }
             // With a null Name and Count of zero or below, this returns null.
-            return sb;
+            return text;
         }
 
         /// <summary>

@@ -52,14 +52,14 @@ namespace CyvaRa.Wow.Simulator.Parser
 
         public int ParseDoubleFormula(string spellName, string propName, FormulaJson formula, SpellAction cooldownSpell = null, bool powerRegen = false, bool altPowerRegen = false,
             Func<Expression, Dictionary<string, ParameterExpression>, List<KeyValuePair<string, List<Expression>>>, List<Expression>> extraAttachments = null,
-            string identifier = null, BuffEffect thingToCache = null)
+            string identifier = null, BuffEffect statBuff = null)
         {
             if (formula == null)
                 return -1;
 
             var calls = new List<KeyValuePair<string, List<Expression>>>();
             var func = Compile(spellName, propName, formula, "double", VariableTypes.Double, typeof(double), x => x, extraAttachments, identifier, calls, Context.DoubleFuncCache);
-            return _sim.AddToExpressionCache(func, propName, calls, spellName, formula.ToString(propName), powerRegen, altPowerRegen, cooldownSpell, thingToCache);
+            return _sim.AddToExpressionCache(func, propName, calls, spellName, formula.ToString(propName), powerRegen, altPowerRegen, cooldownSpell, statBuff);
         }
 
         public int ParseIntFormula(string spellName, string propName, FormulaJson formula)

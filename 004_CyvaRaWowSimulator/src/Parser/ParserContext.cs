@@ -57,7 +57,7 @@ namespace CyvaRa.Wow.Simulator.Parser
             var typeString = typeof(String);
             var typeTargetMode = typeof(Input.TargetModes);
             var typeAllyType = typeof(Input.AllyTypes);
-            var typeSimHealEvenType = typeof(SimHealEventTypes);
+            var typeSimHealEventType = typeof(SimHealEventTypes);
 
             // Purpose: Math functions
 
@@ -311,15 +311,13 @@ namespace CyvaRa.Wow.Simulator.Parser
                     instanceType: FormulaFunctionInstanceTypes.Sim, isDynamic: true);
                 AddMethod(type, "SecondsUntilNoTarget", new Type[] { },
                     instanceType: FormulaFunctionInstanceTypes.Sim, isDynamic: true);
-                // The parameter is SimHealEventTypes. The local variable name for it differs, but
-                // this is the type the lookup uses.
-                AddMethod(type, "SecondsUntilHealPhase", new[] { typeSimHealEvenType },
+                AddMethod(type, "SecondsUntilHealPhase", new[] { typeSimHealEventType },
                     instanceType: FormulaFunctionInstanceTypes.Sim, isDynamic: true);
                 AddMethod(type, "NextMovementDurationSec", new Type[] { },
                     instanceType: FormulaFunctionInstanceTypes.Sim, isDynamic: true);
                 AddMethod(type, "NextNoTargetDurationSec", new Type[] { },
                     instanceType: FormulaFunctionInstanceTypes.Sim, isDynamic: true);
-                AddMethod(type, "NextHealPhaseDurationSec", new[] { typeSimHealEvenType },
+                AddMethod(type, "NextHealPhaseDurationSec", new[] { typeSimHealEventType },
                     instanceType: FormulaFunctionInstanceTypes.Sim, isDynamic: true);
                 AddMethod(type, "SecondsUntilAggro", new Type[] { },
                     instanceType: FormulaFunctionInstanceTypes.Sim, isDynamic: true);

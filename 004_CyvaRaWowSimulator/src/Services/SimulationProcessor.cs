@@ -163,7 +163,7 @@ namespace CyvaRa.Wow.Simulator.Services
         }
 
         /// <summary>
-        /// Links General, FightLength, Talent, SetBonus, Enchant, Item, Stat and RoatParam in front
+        /// Links General, FightLength, Talent, SetBonus, Enchant, Item, Stat and RotationParam in front
         /// of tail and returns the first link. Built from the last link up, so the stat link reads
         /// the item overrides before the item link changes them. Listed setups are complete, so
         /// they go straight to tail, as in SimBatchSequencer.
@@ -174,7 +174,7 @@ namespace CyvaRa.Wow.Simulator.Services
             {
                 return new ExplicitSimBatchIterator(wowParams, payload, charComplete, batchParams, tail);
             }
-            SimBatchIterator it = new RoatParamSimBatchIterator(payload, charComplete, batchParams, tail);
+            SimBatchIterator it = new RotationParamSimBatchIterator(payload, charComplete, batchParams, tail);
             it = new StatSimBatchIterator(wowParams, _provider, payload, charComplete, batchParams, it);
             it = new ItemSimBatchIterator(wowParams, _provider, payload, charComplete, batchParams, it);
             it = new EnchantSimBatchIterator(wowParams, payload, charComplete, batchParams, it);

@@ -11,12 +11,12 @@ namespace CyvaRa.Wow.Simulator.Batch
     /// Expands each setup over rotation parameter value combinations and may stop a line of values
     /// once results turn.
     /// </summary>
-    class RoatParamSimBatchIterator : SimBatchIterator
+    class RotationParamSimBatchIterator : SimBatchIterator
     {
         private List<Dictionary<string, double>> _comboUpCache;
         private List<Dictionary<string, double>> _comboDownCache;
 
-        public RoatParamSimBatchIterator(SimPayload payload, CharacterComplete charComplete,
+        public RotationParamSimBatchIterator(SimPayload payload, CharacterComplete charComplete,
             SimBatchParameters parameters, SimBatchIterator next)
             : base(payload, charComplete, parameters, next)
         { }
