@@ -525,16 +525,16 @@ namespace fenvelin {
 
 				// this one will never run correctly since the simulator version changed
 				try {
-					var repo = await _client.Provider.GetReportAsync(reportId);
-					repo.SetErrorState(SimRunErrorTypes.Loading, null,
+					var report = await _client.Provider.GetReportAsync(reportId);
+					report.SetErrorState(SimRunErrorTypes.Loading, null,
 						"The simulator was updated before this simulation was able to run. Please try starting a new run.");
-					await _client.Provider.UpdateReportAsync(repo);
+					await _client.Provider.UpdateReportAsync(report);
 					try {
-						await _client.Notifier.BroadcastCompleteAsync(repo.Id);
+						await _client.Notifier.BroadcastCompleteAsync(report.Id);
 					} catch {
 						// didn't get broadcast to client, no big deal
 					}
-					Console.WriteLine($"{reportId} {repo.Status}");
+					Console.WriteLine($"{reportId} {report.Status}");
 				} catch {
 					// ignored - if this doesn't work it's really not the end of the world...
 				}

@@ -457,7 +457,7 @@ namespace fenvelin
             Console.WriteLine();
             // The enum value is mapped to a menu index. Background (1) is item 0, so the index is
             // the enum value minus one. None (0) has no menu item and starts the cursor on Normal.
-            // Line 424 adds one back.
+            // The assignment after the menu adds one back.
             int opt = (int)_services.UserOptions.Value.RunMode;
             opt = opt == 0 ? 1 : opt - 1;
             opt = ConsoleUtil.ReadMenuChoice(opt, false,

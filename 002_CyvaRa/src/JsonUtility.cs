@@ -94,7 +94,7 @@ namespace CyvaRa
     };
 
     /// <summary>
-    /// Creates dotnet standard J.NET serializer settings object.
+    /// Creates dotnet standard Json.NET serializer settings object.
     /// </summary>
     /// <param name="indent">Indent standard?</param>
     /// <param name="ignoreNulls">Ignore nulls?</param>
@@ -108,7 +108,7 @@ namespace CyvaRa
     }
 
     /// <summary>
-    /// Populates a dotnet standard J.NET serializer settings object.
+    /// Populates a dotnet standard Json.NET serializer settings object.
     /// </summary>
     /// <param name="settings">Settings.</param>
     /// <param name="indent">Indent standard?</param>
@@ -303,13 +303,13 @@ namespace CyvaRa
         path = new Stack<string>();
       }
       
-      // Despite the name, this set holds the keys already seen in the new object, so the second
-      // loop only visits keys that were removed.
-      var oldKeys = new HashSet<string>();
+      // The keys already seen in the new object, so the second loop only visits keys that were
+      // removed.
+      var newKeys = new HashSet<string>();
       // Check properties present in new
       foreach (var kv in newObj)
       {
-        oldKeys.Add(kv.Key);
+        newKeys.Add(kv.Key);
         path.Push(kv.Key);
         var oldVal = oldObj[kv.Key];
         var newVal = kv.Value;
@@ -321,7 +321,7 @@ namespace CyvaRa
       // Check for properties that are only present in old
       foreach (var kv in oldObj)
       {
-        if (!oldKeys.Contains(kv.Key))
+        if (!newKeys.Contains(kv.Key))
         {
           path.Push(kv.Key);
           var newVal = newObj[kv.Key];

@@ -107,9 +107,9 @@ namespace CyvaRa
             lock (_writeLock)
             {
                 var logWriter = GetWriter();
-                while (_pendingWrites.TryDequeue(out var onesTwos))
+                while (_pendingWrites.TryDequeue(out var line))
                 {
-                    logWriter.WriteLine(onesTwos);
+                    logWriter.WriteLine(line);
                 }
             }
         }

@@ -205,23 +205,23 @@ namespace CyvaRa.Wow
                     var items = ItemsBySlot[slot];
                     var charItems = CharacterItemsBySlot[slot];
 
-                    var maxLevel = 0;
+                    var minLevel = 0;
                     // Tiered floor: three or more usable items at 320+ put the floor at 270, three
                     // at 270+ put it at 200, and three at 200+ put it at 120. For example, items
                     // at 330, 325, 321 and 250 give a floor of 270, so 250 is removed. Items whose
                     // required level is above the character's do not count toward the three, but
                     // they are still removed when below the floor.
                     if (items.Count(x => x.ItemLevel >= 320 && (!x.RequiredLevel.HasValue || x.RequiredLevel.Value <= player.Level)) >= 3)
-                        maxLevel = 270;
+                        minLevel = 270;
                     else if (items.Count(x => x.ItemLevel >= 270 && (!x.RequiredLevel.HasValue || x.RequiredLevel.Value <= player.Level)) >= 3)
-                        maxLevel = 200;
+                        minLevel = 200;
                     else if (items.Count(x => x.ItemLevel >= 200 && (!x.RequiredLevel.HasValue || x.RequiredLevel.Value <= player.Level)) >= 3)
-                        maxLevel = 120;
-                    if (maxLevel > 0)
+                        minLevel = 120;
+                    if (minLevel > 0)
                     {
                         for (var i = items.Count - 1; i >= 0; i--)
                         {
-                            if (items[i].ItemLevel < maxLevel)
+                            if (items[i].ItemLevel < minLevel)
                             {
                                 items.RemoveAt(i);
                                 charItems.RemoveAt(i);

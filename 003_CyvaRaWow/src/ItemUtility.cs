@@ -213,19 +213,19 @@ namespace CyvaRa.Wow
 
 		private static int GetPlayerScaledItemLevel(int distId, int? level, int playerLevel, IWowDataRepository wowRepo)
 		{
-			var rights = wowRepo.RawDistribution(distId);
-			if (rights != null)
+			var distribution = wowRepo.RawDistribution(distId);
+			if (distribution != null)
 			{
-				var rCurve = wowRepo.RawCurve(rights[2]);
+				var rCurve = wowRepo.RawCurve(distribution[2]);
 				if (rCurve != null)
 				{
 					// An explicit item level takes precedence over the player level, then it is
 					// clamped to the distribution's min and, when nonzero, its max.
 					var newLevel = (double)(level ?? playerLevel);
-					if (newLevel < rights[0])
-						newLevel = rights[0];
-					else if (rights[1] != 0 && newLevel > rights[1])
-						newLevel = rights[1];
+					if (newLevel < distribution[0])
+						newLevel = distribution[0];
+					else if (distribution[1] != 0 && newLevel > distribution[1])
+						newLevel = distribution[1];
 					// A result of 0 from here tells the caller to keep the ilvl built from the
 					// level bonus ids.
 					return (int)Math.Round(GetCurveValue(rCurve, newLevel));

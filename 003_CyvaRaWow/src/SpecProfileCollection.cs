@@ -603,14 +603,14 @@ namespace CyvaRa.Wow
                             bib.Locks.InventoryItems.Remove(entry.Key);
                         else
                         {
-                            InvLockedAzerite.TryGetValue(entry.Value, out var erock);
+                            InvLockedAzerite.TryGetValue(entry.Value, out var lockedAzerite);
                             InvLockedGems.TryGetValue(entry.Value, out var gems);
-                            InvLockedEnchants.TryGetValue(entry.Value, out var echantInt);
+                            InvLockedEnchants.TryGetValue(entry.Value, out var lockedEnchantId);
                             int? enchant = null;
                             // An enchant of 0 means no enchant lock, so it is passed as null.
-                            if (echantInt != 0)
-                                enchant = echantInt;
-                            var invMatch = inventory.FindMatchingItem(oldItem, erock, gems, enchant, oldLocations);
+                            if (lockedEnchantId != 0)
+                                enchant = lockedEnchantId;
+                            var invMatch = inventory.FindMatchingItem(oldItem, lockedAzerite, gems, enchant, oldLocations);
                             if (invMatch != null)
                             {
                                 bib.Locks.InventoryItems[entry.Key] = invMatch.InventoryId.Value;

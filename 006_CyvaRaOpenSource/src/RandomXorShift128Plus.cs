@@ -92,17 +92,17 @@ namespace CyvaRa.OpenSource
         public void NextBytes(byte[] bytes)
         {
             var count = bytes.Length;
-            var bitsInCache = 0;
+            var bytesLeft = 0;
 
             // Fills the array from its end backwards. The low byte of each value goes to the
             // highest remaining index. A length not divisible by 8 uses only part of the last
             // value.
             while (count != 0)
             {
-                bitsInCache = Math.Min(count, 8);
+                bytesLeft = Math.Min(count, 8);
                 var randomLong = NextUlong();
 
-                while (bitsInCache-- != 0)
+                while (bytesLeft-- != 0)
                 {
                     bytes[--count] = (byte)randomLong;
                     randomLong >>= 8;

@@ -124,14 +124,14 @@ namespace CyvaRa.Wow.Data
             INoSqlDatabase db)
         {
             // Only digests with compression factor 100 are stored; a null map stores an empty one.
-            var chartMap = (clientRuntimeMs ?? new Dictionary<string, QDigest>())
+            var runtimeDigests = (clientRuntimeMs ?? new Dictionary<string, QDigest>())
                 .Where(x => x.Value.CompressionFactor == 100)
                 .ToDictionary(x => x.Key, x => x.Value);
             var clientIdModel = new ClientIdentifier
             {
                 Id = clientId,
                 LastPing = DateTime.UtcNow,
-                MsPerSimulation = chartMap,
+                MsPerSimulation = runtimeDigests,
             };
 
             // Overwrites the whole row, so timings from the previous check-in are replaced rather

@@ -103,13 +103,13 @@ namespace CyvaRa.Wow.Classic.Data
 
         /// <summary>
         /// Returns null for an empty id or an unknown item. Fake trinkets, blank items and ids
-        /// carrying an enchant throw NotSupportedException.
+        /// carrying a fake item level throw NotSupportedException.
         /// </summary>
         public ClassicItem Item(string uniqueId, int playerLevel = ClassicWowConstants.PlayerLevel, SubSpecs subspec = SubSpecs.None)
         {
             if (string.IsNullOrEmpty(uniqueId))
                 return null;
-            var (itemId, _, suffix, _, _, enchant) = ClassicItemBase.SplitUniqueId(uniqueId);
+            var (itemId, _, suffix, _, _, fakeIlvl) = ClassicItemBase.SplitUniqueId(uniqueId);
             if (GearConstants.IsFakeTrinket(itemId))
                 throw new NotSupportedException();
             if (GearConstants.IsBlankItem(itemId))
@@ -132,7 +132,7 @@ namespace CyvaRa.Wow.Classic.Data
                 }
             }            
 
-            if (enchant.HasValue)
+            if (fakeIlvl.HasValue)
                 throw new NotSupportedException();
 
             return item.Item;
@@ -308,9 +308,9 @@ namespace CyvaRa.Wow.Classic.Data
 
             for (int i = startIndex; i < startIndex + length; i++)
             {
-                var gem = Enchant(_items.RawEnchantIndexes[i], playerLevel);
-                if (gem != null)
-                    list.Add(gem);
+                var enchant = Enchant(_items.RawEnchantIndexes[i], playerLevel);
+                if (enchant != null)
+                    list.Add(enchant);
             }
 
             return list;

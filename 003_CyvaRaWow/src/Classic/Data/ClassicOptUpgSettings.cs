@@ -21,28 +21,28 @@ namespace CyvaRa.Wow.Classic.Data
         /// </summary>
         public string ToCacheKey()
         {
-            var params1 = new List<object>
+            var keys = new List<object>
             {
                 Type
             };
-            bool needResting = false;
+            bool isBossFinder = false;
             switch (Type)
             {
                 case ClassicUpgradeFinderTypes.Raid:
-                    needResting = true;
+                    isBossFinder = true;
                     // Raid adds the excluded bosses in the shared branch below.
                     goto case ClassicUpgradeFinderTypes.WorldBoss;
                 case ClassicUpgradeFinderTypes.Pvp:
-                    params1.Add(PvpType);
+                    keys.Add(PvpType);
                     goto case ClassicUpgradeFinderTypes.WorldBoss;
                 case ClassicUpgradeFinderTypes.WorldBoss:
                 case ClassicUpgradeFinderTypes.Purchased:
                 case ClassicUpgradeFinderTypes.Crafted:
                 case ClassicUpgradeFinderTypes.Dungeon:
                 case ClassicUpgradeFinderTypes.Reputation:
-                    if (needResting)
+                    if (isBossFinder)
                     {
-                        var unrestedDiffParts = new List<string>();
+                        var difficultyParts = new List<string>();
                         foreach (var diff in ExcludedBosses.If().OrderBy(x => x.Key))
                         {
                             var perZoneParts = new List<string>();
@@ -50,12 +50,12 @@ namespace CyvaRa.Wow.Classic.Data
                             {
                                 perZoneParts.Add($"{zone.Key}:{string.Join(",", zone.Value.If().InOrder())}");
                             }
-                            unrestedDiffParts.Add($"{diff.Key}={string.Join("|", perZoneParts)}");
+                            difficultyParts.Add($"{diff.Key}={string.Join("|", perZoneParts)}");
                         }
-                        params1.Add(string.Join("\\", unrestedDiffParts));
+                        keys.Add(string.Join("\\", difficultyParts));
                     }
                     
-                    return string.Join("_", params1);
+                    return string.Join("_", keys);
             }
             // Reached only for a type not listed above.
             throw new NotImplementedException();
@@ -137,15 +137,15 @@ namespace CyvaRa.Wow.Classic.Data
             if (!ExcludedBosses.TryGetValue(diff, out var zones))
                 return false;
 
-            if (!zones.TryGetValue(zone, out var bossez))
+            if (!zones.TryGetValue(zone, out var bosses))
                 return false;
 
             if (boss == null)
             {
-                return bossez.Count == ClassicWowConstants.Bosses.BossesByZoneKey[zone].Length;
+                return bosses.Count == ClassicWowConstants.Bosses.BossesByZoneKey[zone].Length;
             }
 
-            return bossez.Contains(boss);
+            return bosses.Contains(boss);
         }
 
         public Dictionary<Difficulties, Dictionary<string, HashSet<string>>> ExcludedBosses { get; set; } = new Dictionary<Difficulties, Dictionary<string, HashSet<string>>>();
