@@ -49,7 +49,7 @@ namespace CyvaRa
             try
             {
                 var name = $"{FolderName(error.Date.Value)}/{error.Id}";
-                await ((INoSqlDatabase) _db).UpdateBlobAsync("amrerror", name, error);
+                await _db.UpdateBlobAsync("amrerror", name, error);
             }
             catch (Exception)
             {
@@ -71,7 +71,7 @@ namespace CyvaRa
             while (day <= end.Date)
             {
                 var folderName = FolderName(day);
-                var data = await ((INoSqlDatabase)_db).GetBlobDirectoryAsync<ErrorData>("amrerror", folderName);
+                var data = await _db.GetBlobDirectoryAsync<ErrorData>("amrerror", folderName);
                 result.AddRange(data.Where(x => x.Date >= start && x.Date <= end));
                 day = day.AddDays(1);
             }        
@@ -85,7 +85,7 @@ namespace CyvaRa
             //is on the previous or the next date due to it being an extreme case e.g. 2018-08-31T23:59.....
             //try this date
             var name = $"{FolderName(date)}/{id}";
-            var error = await ((INoSqlDatabase) _db).GetBlobAsync<ErrorData>("amrerror", name);
+            var error = await _db.GetBlobAsync<ErrorData>("amrerror", name);
 
             // The caller's date may be local or a different day than the stored UTC folder, so the
             // day before and then the day after are also tried before giving up.
@@ -94,14 +94,14 @@ namespace CyvaRa
                 //try previous date
                 var newDate = date.AddDays(-1);
                 name = $"{FolderName(newDate)}/{id}";
-                error = await ((INoSqlDatabase) _db).GetBlobAsync<ErrorData>("amrerror", name);
+                error = await _db.GetBlobAsync<ErrorData>("amrerror", name);
 
                 if (error == null)
                 {
                     //next date
                     newDate = date.AddDays(1);
                     name = $"{FolderName(newDate)}/{id}";
-                    error = await ((INoSqlDatabase) _db).GetBlobAsync<ErrorData>("amrerror", name);                    
+                    error = await _db.GetBlobAsync<ErrorData>("amrerror", name);                    
                 }                
             }
 

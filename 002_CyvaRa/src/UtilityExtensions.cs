@@ -10,8 +10,7 @@ namespace CyvaRa
         {
             public static int GetLength<T>()
             {
-                string[] names = GetNames<T>();
-                return names.Length;
+                return GetNames<T>().Length;
             }
             public static string[] GetNames<T>()
             {

@@ -773,7 +773,7 @@ namespace CyvaRa.Wow
                     if (point.PlayerItemLevel > playerIlvl)
                     {
                         // Linearly interpolate between item levels
-                        var p = (playerIlvl - previous.PlayerItemLevel) / (double)(point.PlayerItemLevel - previous.PlayerItemLevel);
+                        var p = (playerIlvl - previous.PlayerItemLevel) / (point.PlayerItemLevel - previous.PlayerItemLevel);
                         return previous.Value + (p * (point.Value - previous.Value));
                     }
                     previous = point;

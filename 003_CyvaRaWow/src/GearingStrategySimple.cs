@@ -372,8 +372,7 @@ namespace CyvaRa.Wow
         {
             var k = AzeriteComboKey(azeriteIds);
             SpecialWeightsV3.TryGetValue(k, out var weight);
-            var result = ConvertWeight(weight, SpecialWeightTypes.AzeriteCombo, k);
-            return result;
+            return ConvertWeight(weight, SpecialWeightTypes.AzeriteCombo, k);
         }
 
         public SpecialWeightValue GetEnchantWeight(int mhEnchantId, int ohEnchantId)
@@ -404,8 +403,7 @@ namespace CyvaRa.Wow
         {
             var k = TrinketComboKey(itemIds);
             SpecialWeightsV3.TryGetValue(k, out var weight);
-            var result = ConvertWeight(weight, SpecialWeightTypes.TrinketCombo, k);
-            return result;
+            return ConvertWeight(weight, SpecialWeightTypes.TrinketCombo, k);
         }
 
         /// <summary>

@@ -87,7 +87,7 @@ namespace CyvaRa.Wow
             {
                 dec = 1;
             }
-            return (double)(ret * m) / dec;
+            return ret * m / dec;
         }
 
 		/// <summary>

@@ -117,8 +117,7 @@ namespace CyvaRa.Wow.Simulator
             // 2.33 is the z value for the high confidence option and 1.96 the one for 95%.
             var z = highConfidence ? 2.33 : 1.96;
             // pooled standard deviation * z * sqrt(1/n1 + 1/n2)
-            var error = z * sP * Math.Sqrt(1 / n1 + 1 / n2);
-            return error;
+            return z * sP * Math.Sqrt(1 / n1 + 1 / n2);
         }
 
         public static bool IsDifferenceSignificant(double mean1, double dev1, double n1, double mean2, double dev2, double n2, bool highConfidence = false)

@@ -203,7 +203,7 @@ namespace CyvaRa.Wow.Simulator
 
             #region Implicitly Added Potions (not done already) during combat
             // If Prepot or Using Auto Trinkets Remove From PreFight List
-            SpellsAppliedPreFight.RemoveWhere(x => x == (string)SpellAliases.GetOrDefault("UseTrinket1") || x == (string)SpellAliases.GetOrDefault("UseTrinket2") || x == (string)SpellAliases.GetOrDefault("UsePotion"));
+            SpellsAppliedPreFight.RemoveWhere(x => x == SpellAliases.GetOrDefault("UseTrinket1") || x == SpellAliases.GetOrDefault("UseTrinket2") || x == SpellAliases.GetOrDefault("UsePotion"));
 
             #region Trinkets Used
             foreach (var item in spells.Where(x => x.IsItem && x.IsActive))

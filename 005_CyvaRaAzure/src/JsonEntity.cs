@@ -41,7 +41,7 @@ namespace CyvaRa.Azure
                 {
                     // The gzip stream must be disposed before ToArray so its final block and
                     // trailer are flushed into output.
-                    using (var dest = new GZipStream((Stream) output, CompressionMode.Compress))
+                    using (var dest = new GZipStream(output, CompressionMode.Compress))
                     {
                         source.CopyTo(dest);
                     }

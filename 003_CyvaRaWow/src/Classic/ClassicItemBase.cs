@@ -283,8 +283,7 @@ namespace CyvaRa.Wow.Classic
         {
             try
             {
-                var (id, b, f, u, v, t) = SplitUniqueId(uniqueId);
-                return (id, b, f, u, v, t);
+                return SplitUniqueId(uniqueId);
             }
             catch
             {

@@ -208,8 +208,7 @@ namespace CyvaRa.Wow.Data
 
 			if (!string.IsNullOrEmpty(username))
 			{
-				var userStrats = (await _db.GetPartitionAsync<GearingStrategyIndex>("WowStrategyIndex", StrategyIndexPartitionKey(subspec, username))).ToList();
-				ret.AddRange(userStrats);
+				ret.AddRange(await _db.GetPartitionAsync<GearingStrategyIndex>("WowStrategyIndex", StrategyIndexPartitionKey(subspec, username)));
 			}
 
 			return ret;

@@ -24,7 +24,7 @@ namespace CyvaRa.Wow.Data
 		/// </summary>
 		protected override async Task OnInitializeAsync()
 		{
-			_timestamps = await ((INoSqlDatabase)_db).GetBlobAsync<TimestampStore>("wow-rawdata", "timestamps");
+			_timestamps = await _db.GetBlobAsync<TimestampStore>("wow-rawdata", "timestamps");
 		}
 
 		protected override Task<RawDataStore> GetRawItemDataAsync()

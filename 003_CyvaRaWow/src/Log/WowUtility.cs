@@ -92,7 +92,7 @@ namespace CyvaRa.Wow.Log
                 return result * mul;
             }
 
-            return (double)(result * mul) / exp;
+            return result * mul / exp;
         }
 
         

@@ -103,9 +103,7 @@ namespace CyvaRa.Wow.Simulator.Config
             HashSet<int> itemIds = new HashSet<int>();
             foreach (string uniqueId in itemIdsUnique)
             {
-                var split = ItemBase.SplitUniqueId(uniqueId);
-                int id = split.Id;
-                itemIds.Add(id);
+                itemIds.Add(ItemBase.SplitUniqueId(uniqueId).Id);
             }
 
             return itemIds;

@@ -115,7 +115,7 @@ namespace CyvaRa.Wow.Simulator.Config
                         }
 
                         var subSpec = ProfileCollection.ActiveProfile().Character.SubSpec;
-                        gpam.StratParameters = await SimStratParameters.CreateAsync(subSpec, Parameters.Boss, (bool?)bossToSim?.IsAoe ?? false, BatchParameters?.StratParameters, metaRepo, verSvc);
+                        gpam.StratParameters = await SimStratParameters.CreateAsync(subSpec, Parameters.Boss, bossToSim?.IsAoe ?? false, BatchParameters?.StratParameters, metaRepo, verSvc);
                         if (gpam.StratParameters.ManualTankSettings)
                         {
                             // With manual tank settings both stat ilvls must be positive and the

@@ -182,8 +182,7 @@ namespace CyvaRa.Wow.Simulator.Effects
         private List<NpcTask> TargetsInRadius()
         {
             double yd = _sim.ExecuteDoubleFormula(_funcRadiusYd);
-            var npcs = _sim.GetTargetsInRadius(yd);
-            return npcs;
+            return _sim.GetTargetsInRadius(yd);
         }
     }
 }

@@ -124,8 +124,7 @@ namespace CyvaRa.Wow.Simulator.Effects
         private List<AllyTask> AlliesInRadius()
         {
             double yd = _sim.ExecuteDoubleFormula(_funcRadiusYd);
-            var allies = _sim.GetAlliesInRadius(yd, false);
-            return allies;
+            return _sim.GetAlliesInRadius(yd, false);
         }
     }
 }
