@@ -320,10 +320,10 @@ namespace CyvaRa.Wow.Classic
 				/// Check armor type
 				if (ArmorSlots.Contains(item.Slot) && item.ArmorType != ArmorTypes.None)
 				{
-					// Relies on ArmorTypes being ordered from lightest to heaviest: a class may
+					// Relies on ArmorTypes being ordered from heaviest to lightest: a class may
 					// wear its own type and anything lighter. For example a Hunter (Mail) rejects
-					// Plate but accepts Leather and Cloth. Classes.None maps to ArmorTypes.None so
-					// it passes only items of the lowest value.
+					// Plate but accepts Leather and Cloth. Classes.None maps to ArmorTypes.None,
+					// below every type, so it passes all armour.
 					if (ClassToArmorType[cls] > item.ArmorType)
 					{
 						yield break;
