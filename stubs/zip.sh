@@ -13,10 +13,10 @@ RUN="$HERE/.run"
 VERSION="${1:?usage: $0 N}"
 RUNTIME=debian.8-x64
 SETTING='int SimVersion { get; set; } = '
-BUILT_IN="$(grep -oP "\Q$SETTING\E\K[0-9]+" "$SRC/003_CyvaRaWow/src/WowSettings.cs")"
+BUILT_IN="$(grep -oP "\Q$SETTING\E\K[0-9]+" "$SRC/CyvaRa.Wow/WowSettings.cs")"
 
 publish() {
-  dotnet publish "$1/001_fenvelin/fenvelin.csproj" -c Release -o "$2" > "$RUN/publish.log" 2>&1 \
+  dotnet publish "$1/fenvelin/fenvelin.csproj" -c Release -o "$2" > "$RUN/publish.log" 2>&1 \
     || { tail -n 30 "$RUN/publish.log" >&2; exit 1; }
 }
 
@@ -26,8 +26,8 @@ OUT="$RUN/publish"
 if [ "$VERSION" != "$BUILT_IN" ]; then
   COPY="$RUN/build-$VERSION"
   rm -rf "$COPY" && mkdir -p "$COPY"
-  (cd "$SRC" && tar -c --exclude=bin --exclude=obj Directory.Build.props 00[1-6]_*) | tar -x -C "$COPY"
-  sed -i "s/$SETTING$BUILT_IN;/$SETTING$VERSION;/" "$COPY/003_CyvaRaWow/src/WowSettings.cs"
+  (cd "$SRC" && tar -c --exclude=bin --exclude=obj Directory.Build.props fenvelin CyvaRa CyvaRa.*) | tar -x -C "$COPY"
+  sed -i "s/$SETTING$BUILT_IN;/$SETTING$VERSION;/" "$COPY/CyvaRa.Wow/WowSettings.cs"
   OUT="$RUN/publish-$VERSION"
   rm -rf "$OUT"
   publish "$COPY" "$OUT"
