@@ -52,9 +52,9 @@ namespace CyvaRa.Wow.Simulator.Effects
                     // The effect is found by name in the simulator's heal effects at evaluation
                     // time, so the name must be registered there.
                     var eff = Expression.Property(heals, "Item", Expression.Constant(effect.Name));
-                    var statExprType = typeof(BuffableEffectBase).GetMethod(nameof(BuffableEffectBase.StatExtra));
+                    var statExprMethod = typeof(BuffableEffectBase).GetMethod(nameof(BuffableEffectBase.StatExtra));
                     var statExprArgs = new List<Expression> { Expression.Constant(WowStats.MaxTargetsMod) };
-                    Expression statExpr = Expression.Call(eff, statExprType, statExprArgs);
+                    Expression statExpr = Expression.Call(eff, statExprMethod, statExprArgs);
                     calls.Add(new KeyValuePair<string, List<Expression>>(nameof(BuffableEffectBase.StatExtra), statExprArgs));
                     statExpr = Expression.Add(ret, statExpr);
                     statExpr = Expression.Assign(ret, statExpr);

@@ -146,12 +146,12 @@ namespace CyvaRa.Wow.Simulator.Effects
             var queue = GetQueue();
             TrimQueue(queue);
 
-            double count = 0;
+            double total = 0;
             foreach (var i in queue)
             {
-                count += i.Value;
+                total += i.Value;
             }
-            return count;
+            return total;
         }
 
         public double Peek()

@@ -46,14 +46,14 @@ namespace CyvaRa.Wow.Simulator.Input.Metadata
                 };
             }
 
-            public FunctionMetadataBuilder AddParam(Type type, string name, string desc = null, string def = null)
+            public FunctionMetadataBuilder AddParam(Type type, string name, string desc = null, string autoComplete = null)
             {
                 _func.Parameters.Add(new VariableMetadata
                 {
                     Type = type.Name,
                     Name = name,
                     Description = desc,
-                    AutoCompleteType = def,
+                    AutoCompleteType = autoComplete,
                 });
                 return this;
             }

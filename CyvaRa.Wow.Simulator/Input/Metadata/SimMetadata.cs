@@ -133,7 +133,7 @@ namespace CyvaRa.Wow.Simulator.Input.Metadata
                 .AddParam(typeof(Slots), "slot")
                 .Create(),
             FunctionMetadata.Build("HasItem", typeof(bool), "Return true if the player has the specified item equipped in any slot. Parameter is the code name of the item (removes spaces and punctuation, words are camel-case, e.g. Donkey's Sword would be DonkeysSword).", false)
-                .AddParam(typeof(string), "codeName", def: "RealSpell")
+                .AddParam(typeof(string), "codeName", autoComplete: "RealSpell")
                 .Create(),
             FunctionMetadata.Build("SubSpec", typeof(SubSpecs), "Get the player's sub-spec.", false)
                 .Create(),
@@ -160,24 +160,24 @@ namespace CyvaRa.Wow.Simulator.Input.Metadata
             FunctionMetadata.Build("Race", typeof(Races), "Get the player's race.", false)
                 .Create(),
             FunctionMetadata.Build("HasTalent", typeof(bool), "True if the player has the specified talent.", false)
-                .AddParam(typeof(string), "name", desc: "The talent code name. If a talent name conflicts with another spell, function, or variable name, you can prepend the word 'Talent', e.g. use 'TalentDoubleTime' instead of 'DoubleTime'.", def: "Talent")
+                .AddParam(typeof(string), "name", desc: "The talent code name. If a talent name conflicts with another spell, function, or variable name, you can prepend the word 'Talent', e.g. use 'TalentDoubleTime' instead of 'DoubleTime'.", autoComplete: "Talent")
                 .Create(),
             FunctionMetadata.Build("AzeriteTraitRank", typeof(double), "Rank that the player has in the specified azerite trait.", false)
-                .AddParam(typeof(string), "name", desc: "The azerite spell code name.", def: "RealSpell")
+                .AddParam(typeof(string), "name", desc: "The azerite spell code name.", autoComplete: "RealSpell")
                 .Create(),
             FunctionMetadata.Build("EffectiveAzeriteTraitRank", typeof(double), "'Effective' rank that the player has in the specified azerite trait. This doesn't look at actual number of items with the trait, but instead the budget allocated to the trait compared to the player's average item level. Only useful in special cases.", false)
-                .AddParam(typeof(string), "name", desc: "The azerite spell code name.", def: "RealSpell")
+                .AddParam(typeof(string), "name", desc: "The azerite spell code name.", autoComplete: "RealSpell")
                 .Create(),
             FunctionMetadata.Build("AzeriteItemBudget", typeof(double), "Equivalent to calling ItemBudget for all items with the specified azerite power, and adding the results together.", false)
-                .AddParam(typeof(string), "name", desc: "The azerite spell code name.", def: "RealSpell")
+                .AddParam(typeof(string), "name", desc: "The azerite spell code name.", autoComplete: "RealSpell")
                 .AddParam(typeof(double), "coefficient", desc: "Value to multiply by the budget.")
                 .Create(),
             FunctionMetadata.Build("AzeriteItemEffectBudget", typeof(double), "Equivalent to calling ItemEffectBudget for all items with the specified azerite power, and adding the results together.", false)
-                .AddParam(typeof(string), "name", desc: "The azerite spell code name.", def: "RealSpell")
+                .AddParam(typeof(string), "name", desc: "The azerite spell code name.", autoComplete: "RealSpell")
                 .AddParam(typeof(double), "coefficient", desc: "Value to multiply by the budget.")
                 .Create(),
             FunctionMetadata.Build("AzeriteItemRatingBudget", typeof(double), "Equivalent to calling ItemRatingBudget for all items with the specified azerite power, and adding the results together.", false)
-                .AddParam(typeof(string), "name", desc: "The azerite spell code name.", def: "RealSpell")
+                .AddParam(typeof(string), "name", desc: "The azerite spell code name.", autoComplete: "RealSpell")
                 .AddParam(typeof(double), "coefficient", desc: "Value to multiply by the budget.")
                 .Create(),
             FunctionMetadata.Build("HasSetBonus", typeof(bool), "True if the player has the specified set bonus.", false)
@@ -314,17 +314,17 @@ namespace CyvaRa.Wow.Simulator.Input.Metadata
             FunctionMetadata.Build("AlternatePowerSpent", typeof(double), "The amount of alternate power spent on the current spell, useful for e.g. effects that scale damage based on alternate power spent.", false)
                 .Create(),
             FunctionMetadata.Build("TargetsInRadius", typeof(double), "Get the number of valid targets within the radius of the specified spell were it cast on the current target (including the current target).", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("AlliesInRadius", typeof(double), "Get the number of valid ally targets within the radius of the specified spell were it cast on the current ally target (including the current ally target).", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("InjuredAlliesInRadius", typeof(double), "Get the number of valid, injured ally targets within the radius of the specified spell were it cast on the current ally target (including the current ally target).", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .AddParam(typeof(double), "threshold", desc: "Health threshold to be considered injured, e.g. 0.8 means anyone below 80% health.")
                 .Create(),
             FunctionMetadata.Build("InjuredAlliesWithHot", typeof(double), "Get the number of valid, injured ally targets with the specified HoT on them.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .AddParam(typeof(double), "threshold", desc: "Health threshold to be considered injured, e.g. 0.8 means anyone below 80% health.")
                 .Create(),
             FunctionMetadata.Build("AlliesInExplicitRadius", typeof(double), "Get the number of valid ally targets within the specified explicit radius, can center on either current ally target or self.", false)
@@ -383,60 +383,60 @@ namespace CyvaRa.Wow.Simulator.Input.Metadata
             FunctionMetadata.Build("ImmunitiesDisabled", typeof(bool), "If true, immunities are disabled for the current boss script. Can use this in rotation logic to not use immunity abilities.", false)
                 .Create(),
             FunctionMetadata.Build("ShieldAmountRemaining", typeof(double), "Get the amount remaining of the specified shield on the player, returns 0 if not on.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("CooldownSecRemaining", typeof(double), "Get the seconds remaining on the cooldown of the specified spell before the player can cast it again.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("ChargeSecRemaining", typeof(double), "Get the seconds remaining on the current charge of the specified spell.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("PetCooldownSecRemaining", typeof(double), "Get the seconds remaining on the cooldown of the specified spell before the named pet can cast it again.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
-                .AddParam(typeof(string), "pet", "Code name of the pet to check.", def: "Pet")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
+                .AddParam(typeof(string), "pet", "Code name of the pet to check.", autoComplete: "Pet")
                 .Create(),
             FunctionMetadata.Build("PetChargeSecRemaining", typeof(double), "Get the seconds remaining on the current charge of the specified spell for a named pet.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
-                .AddParam(typeof(string), "pet", "Code name of the pet to check.", def: "Pet")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
+                .AddParam(typeof(string), "pet", "Code name of the pet to check.", autoComplete: "Pet")
                 .Create(),
             FunctionMetadata.Build("ChargesRemaining", typeof(double), "Get the current number of charges remaining for a spell that the player cast. 'Normal' spells have 1 charge. Spells with no cooldown always have 1 charge remaining.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("PetChargesRemaining", typeof(double), "Get the current number of charges remaining for a spell that the named pet cast. 'Normal' spells have 1 charge. Spells with no cooldown always have 1 charge remaining.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
-                .AddParam(typeof(string), "pet", "Code name of the pet to check.", def: "Pet")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
+                .AddParam(typeof(string), "pet", "Code name of the pet to check.", autoComplete: "Pet")
                 .Create(),
             FunctionMetadata.Build("TimerSecRemaining", typeof(double), "Get the seconds remaining on a timer. Returns 0 if the timer is not currently running. If the timer does not have a fixed duration, returns seconds until the next tick.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell the timer is under, or the code name of the timer effect if it has one.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell the timer is under, or the code name of the timer effect if it has one.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("TimerTickNumber", typeof(double), "Get the current tick number for a timer. e.g. the first time it ticks this will be 1. Useful to do something different on each tick of a timer.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell the timer is under, or the code name of the timer effect if it has one.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell the timer is under, or the code name of the timer effect if it has one.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("DotTickNumber", typeof(double), "Get the current tick number for a DoT. e.g. the first time it ticks this will be 1. Useful to do something different on each tick of a DoT.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell the DoT is under, or the code name of the DoT effect if it has one.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell the DoT is under, or the code name of the DoT effect if it has one.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("HotTickNumber", typeof(double), "Get the current tick number for a HoT. e.g. the first time it ticks this will be 1. Useful to do something different on each tick of a HoT.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell the HoT is under, or the code name of the HoT effect if it has one.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell the HoT is under, or the code name of the HoT effect if it has one.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("IsOnGcd", typeof(bool), "True if the player is currently waiting on the global cooldown to finish.", false)
                 .Create(),
             FunctionMetadata.Build("WasLastCast", typeof(bool), "True if the specified spell was the last spell used by the player that triggered a global cooldown, started a cast, or started a channel.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("WasLastSpell", typeof(bool), "True if the specified spell was the last spell used by the player. Unlike WasLastCast, this includes spells that trigger no cooldown.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("Was2ndLastCast", typeof(bool), "True if the specified spell was the second to last spell used by the player that triggered a global cooldown, started a cast, or started a channel.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("Was2ndLastSpell", typeof(bool), "True if the specified spell was the second to last spell used by the player. Unlike WasLastCast, this includes spells that trigger no cooldown.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("Was3rdLastCast", typeof(bool), "True if the specified spell was the third to last spell used by the player that triggered a global cooldown, started a cast, or started a channel.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("Was3rdLastSpell", typeof(bool), "True if the specified spell was the third to last spell used by the player. Unlike WasLastCast, this includes spells that trigger no cooldown.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("LastSpellId", typeof(int), "Get the game spell ID of the last spell used by the player, or 0 if no spell has been used yet.", false)
                 .Create(),
@@ -445,32 +445,32 @@ namespace CyvaRa.Wow.Simulator.Input.Metadata
             FunctionMetadata.Build("ThirdLastSpellId", typeof(int), "Get the game spell ID of the third to last spell used by the player, or 0 if no spell has been used yet.", false)
                 .Create(),
             FunctionMetadata.Build("IsCasting", typeof(bool), "True if the specified spell is being cast by the current actor, but hasn't completed its cast yet. See IsPlayerCasting and IsPetCasting for more clarification on casting check options.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("IsPlayerCasting", typeof(bool), "True if the specified spell is being cast by the player, but hasn't completed its cast yet. Even if called from a pet action list, this will only check what the player is casting.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("IsPetCasting", typeof(bool), "True if the specified spell is being cast by the specified pet, but hasn't completed its cast yet. If more than one of that pet are currently active, returns true if any of them are casting the specified spell.", false)
-                .AddParam(typeof(string), "pet", "The code name of the pet to check.", def: "Pet")
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "pet", "The code name of the pet to check.", autoComplete: "Pet")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("IsChanneling", typeof(bool), "True if the specified spell is being channeled by the current actor, but hasn't completed yet. See IsPlayerChanneling and IsPetChanneling for more clarification on channeling check options.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("IsPlayerChanneling", typeof(bool), "True if the specified spell is being channeled by the player, but hasn't completed yet. Even if called from a pet action list, this will only check what the player is channeling.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("IsPetChanneling", typeof(bool), "True if the specified spell is being channeled by the specified pet, but hasn't completed yet. If more than one of that pet are currently active, returns true if any of them are channeling the specified spell.", false)
-                .AddParam(typeof(string), "pet", "The code name of the pet to check.", def: "Pet")
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "pet", "The code name of the pet to check.", autoComplete: "Pet")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("CanUse", typeof(bool), "True if the specified spell can be used right now (checks cooldown, power cost, and any custom use condition on the spell).", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("InActiveCast", typeof(bool), "True if currently executing from within an active cast of a spell, as opposed to executing as the result of a proc/trigger. Not relevant in rotations (will always return false).", false)
                 .Create(),
             FunctionMetadata.Build("InFlight", typeof(double), "Returns the number of missiles currently in flight for the specified spell or damage effect.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell or damage effect to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell or damage effect to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("HasItemBuff", typeof(bool), "True if the player currently has a buff from an item use or proc (trinket, legendary, etc.).", false)
                 .Create(),
@@ -478,59 +478,59 @@ namespace CyvaRa.Wow.Simulator.Input.Metadata
                 .AddParam(typeof(WowStats), "stat", desc: "The type of stat buff you want to check.")
                 .Create(),
             FunctionMetadata.Build("BuffRemainingSec", typeof(double), "Get the number of seconds remaining on a buff before it will expire. Returns 0 if the buff is not currently active.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("DotRemainingSec", typeof(double), "Get the number of seconds remaining on a DoT on the current target before it will expire. Returns 0 if the DoT is not currently active.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("HotRemainingSec", typeof(double), "Get the number of seconds remaining on a HoT on the current ally target before it will expire. Returns 0 if the HoT is not currently active.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("CanRefreshDot", typeof(bool), "True if the specified DoT can be applied or refreshed on the current target without clipping. False if you have no target. Most useful for 30% rule DoTs. 'Stack' refresh type always returns true. 'Legacy' returns true if it is within the last tick of finishing. 'Extend' returns true if you would not waste at least half of the new duration being added. 'Restart' returns false if the DoT is up.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("CanRefreshHot", typeof(bool), "True if the specified HoT can be applied or refreshed on the current target without clipping. False if you have no ally target. Most useful for 30% rule HoTs. 'Stack' refresh type always returns true. 'Legacy' returns true if it is within the last tick of finishing. 'Extend' returns true if you would not waste at least half of the new duration being added. 'Restart' returns false if the HoT is up.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("HasBuff", typeof(bool), "True if the current actor, player, hostile target, or friendly target has the specified buff/debuff.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("BuffStack", typeof(double), "Get the current number of stacks of the specified buff.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("BuffCount", typeof(double), "Get the current number of units that have the specified buff or debuff.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("BuffStat", typeof(double), "Get the amount of the specified stat that the specified buff is currently giving. Returns 0 if the buff is not active or the buff doesn't give that stat.", false)
                 .AddParam(typeof(WowStats), "stat", "The stat to check for.")
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("CanExecuteTarget", typeof(bool), "Returns true if the current target is in execute range, as defined by ExecuteRange in the spec/class definition.", false)
                 .Create(),
             FunctionMetadata.Build("HasHot", typeof(bool), "True if the player's current ally target (can be the player) has the specified HoT.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("HasDot", typeof(bool), "True if the player's current target has the specified DoT.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("DotStack", typeof(double), "Get the current number of stacks that the player's current target has of the specified DoT.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("HotStack", typeof(double), "Get the current number of stacks that the player's current ally target has of the specified HoT.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("DotCount", typeof(double), "Get the number of targets that currently have the specified DoT.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("HotCount", typeof(double), "Get the number of ally targets that currently have the specified HoT.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .AddParam(typeof(AllyTypes), "allyType", "The type of allies to check (e.g. get HoT count on only Melee allies), or None to check all allies.")
                 .Create(),
             FunctionMetadata.Build("DotTickDamage", typeof(double), "Get the damage that the next tick of the specified DoT will do.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("HotTickHealing", typeof(double), "Get the healing that the next tick of the specified HoT will do.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("ItemBudget", typeof(double), "Multiply a coefficient by the trinket budget of the item in the slot associated to the current spell. Always rounds to a whole number.", false)
                 .AddParam(typeof(double), "coefficient", desc: "Value to multiply by the budget.")
@@ -542,118 +542,118 @@ namespace CyvaRa.Wow.Simulator.Input.Metadata
                 .AddParam(typeof(double), "coefficient", desc: "Value to multiply by the budget.")
                 .Create(),
             FunctionMetadata.Build("DequeueSavedValue", typeof(double), "Get and remove the oldest saved value recorded by a named Save Value effect.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell or Save Value effect.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell or Save Value effect.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("PeekSavedValue", typeof(double), "Get (but do not remove) the oldest saved value recorded by a named Save Value effect.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell or Save Value effect.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell or Save Value effect.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("SavedValueLength", typeof(double), "Get the number of entries in the saved value queue for the named Save Value effect (usually name is the same as the spell the effect is associated to).", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell or Save Value effect.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell or Save Value effect.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("SavedValueTotal", typeof(double), "get the total of the values in the saved value queue for the named Save Value effect (usually name is the same as the spell the effect is associated to).", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell or Save Value effect.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell or Save Value effect.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("IgnoredDamage", typeof(double), "Get the total amount of damage that was ignored while a named Ignore Damage effect was active.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell or Ignore Damage effect.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell or Ignore Damage effect.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("TotalDamage", typeof(double), "Gets the total damage dealt to the specified targets up to this point in the simulation.", false)
                 .AddParam(typeof(TargetModes), "target", "The targets to include in total damge.")
                 .Create(),
             FunctionMetadata.Build("SpellSlot", typeof(Slots), "Returns the slot that the specified Spell or Effect is associated with, e.g. if the spell comes from an item or an enchant.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("SpellDamage", typeof(double), "Returns the amount of damage that the named damage spell or effect will do, essentially executes its damage formula and returns the base damage (non-crit). Useful for e.g. a spell where the damage is based on another spell's damage.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("SpellHealing", typeof(double), "Returns the amount of healing that the named heal spell or effect will do, essentially executes its healing formula and returns the base healing (non-crit). Useful for e.g. a spell where the healing is based on another spell's healing.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("SpellPowerCost", typeof(double), "Returns the current power cost of a spell, including any current modifiers, reductions, etc.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("SpellAlternatePowerCost", typeof(double), "Returns the current alternate power cost of a spell, including any current modifiers, reductions, etc.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("SpellBasePowerCost", typeof(double), "Returns the base power cost of a spell. Effectively executes the power cost formula exactly as it appears on the wiki with no other modifiers applied from e.g. buffs.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("SpellBaseAlternatePowerCost", typeof(double), "Returns the base alternate power cost of a spell. Effectively executes the power cost formula exactly as it appears on the wiki with no other modifiers applied from e.g. buffs.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("SpellStatExtra", typeof(double), "Returns the spell-specific additive bonus to the specified stat. Rare to need this directly, but helps with a few edge cases.", false)
                 .AddParam(typeof(WowStats), "stat", "The stat to get.")
-                .AddParam(typeof(string), "spell", "The code name of the spell.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("SpellStatMultiplier", typeof(double), "Returns the spell-specific extra multiplier to the specified stat. Rare to need this directly, but helps with a few edge cases.", false)
                 .AddParam(typeof(WowStats), "stat", "The stat to get.")
-                .AddParam(typeof(string), "spell", "The code name of the spell.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("SpellCooldownSec", typeof(double), "Get the duration in seconds of the cooldown of the specified spell. This is the TOTAL duration, not the remaining or elapsed duration.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("ItemLockoutSec", typeof(double), "Get the duration in seconds of the lockout using the item in this slot will cause, or 0 if it won't cause a lockout or there is no item or no on-use item in the slot.", false)
                 .AddParam(typeof(Slots), "slot", "The slot to check.")
                 .Create(),
             FunctionMetadata.Build("SpellCharges", typeof(double), "Get the maximum number of charges that a spell can have when cast by the player. This is the MAX, not the remaining or current number of charges. 'Normal' spells or spells with no cooldown always return 1.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("PetSpellCharges", typeof(double), "Get the maximum number of charges that a spell can have when cast by the specified pet. This is the MAX, not the remaining or current number of charges. 'Normal' spells or spells with no cooldown always return 1.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
-                .AddParam(typeof(string), "pet", "Code name of the pet to check.", def: "Pet")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
+                .AddParam(typeof(string), "pet", "Code name of the pet to check.", autoComplete: "Pet")
                 .Create(),
             FunctionMetadata.Build("SpellCastTimeSec", typeof(double), "Get the duration in seconds of the cast time of the specified spell. This is the TOTAL duration, not the remaining or elapsed duration.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("SpellChannelTimeSec", typeof(double), "Get the duration in seconds of the channel time of the specified spell. This is the TOTAL duration, not the remaining or elapsed duration.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("MissileTravelTimeSec", typeof(double), "Get the duration in seconds of the missile travel time of the specified spell. This is the TOTAL duration, not the remaining or elapsed duration.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("WillArriveInTime", typeof(bool), "Returns true if the specified spell will finish casting and the missile fired will arrive before the current target dies or despawns.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("BuffDurationSec", typeof(double), "Get the duration in seconds of a buff. This is the TOTAL duration, not the remaining or elapsed duration.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("DotDurationSec", typeof(double), "Get the duration in seconds of a DoT. This is the TOTAL duration, not the remaining or elapsed duration, and does not account for extensions or accelerations. If there is no Duration specified, returns Ticks * Interval. Even if the DoT is not currently active, this will return a value, unlike DotTotalDurationSec.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("HotDurationSec", typeof(double), "Get the duration in seconds of a HoT. This is the TOTAL duration, not the remaining or elapsed duration.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("DotIntervalSec", typeof(double), "Get the current tick interval of a DoT. This is the TOTAL tick interval, not the remaining or elapsed duration of the current tick. If used when the DoT is not currently ticking, may return 0 for special kinds of DoTs.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("HotIntervalSec", typeof(double), "Get the current tick interval of a HoT. This is the TOTAL tick interval, not the remaining or elapsed duration of the current tick. If used when the HoT is not currently ticking, may return 0 for special kinds of HoTs.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("DotNextTickSec", typeof(double), "Get the time in seconds until the next tick of a DoT will happen. Returns 0 if the DoT is not currently active on the current target.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("DotTotalDurationSec", typeof(double), "Get the total duration of the current DoT, including modifications from extending or accelerating. Returns 0 if the DoT is not currently active on the current target.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("DotTicksDone", typeof(double), "Get the number of ticks already done on the current DoT. Returns 0 if the DoT is not currently active on the current target.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("DotExtendCount", typeof(double), "Get the number of times the current DoT has been extended. Returns 0 if the DoT is not currently active on the current target.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("HotNextTickSec", typeof(double), "Get the time in seconds until the next tick of a HoT will happen. Returns 0 if the HoT is not currently active on the current ally target.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("BuffMaxStack", typeof(double), "Get the maximum stacks that a buff can have.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("DotMaxStack", typeof(double), "Get the maximum stacks that a DoT can have.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("HotMaxStack", typeof(double), "Get the maximum stacks that a HoT can have.", false)
-                .AddParam(typeof(string), "spell", "The code name of the spell to check.", def: "Spell")
+                .AddParam(typeof(string), "spell", "The code name of the spell to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("PetPower", typeof(double), "The named pet's current amount of power.", false)
-                .AddParam(typeof(string), "pet", "The code name of the pet to check.", def: "Pet")
+                .AddParam(typeof(string), "pet", "The code name of the pet to check.", autoComplete: "Pet")
                 .Create(),
             FunctionMetadata.Build("IsSwitchOn", typeof(bool), "True if the specified switch is currently ON (switches are created by special Switch rotation actions to help simplify rotation logic).", false)
                 .AddParam(typeof(string), "switch", "The code name of the switch to check.")
@@ -662,11 +662,11 @@ namespace CyvaRa.Wow.Simulator.Input.Metadata
                 .AddParam(typeof(string), "switch", "The code name of the switch to check.")
                 .Create(),
             FunctionMetadata.Build("PetCount", typeof(double), "Get the number of pets with this name that are currently active.", false)
-                .AddParam(typeof(string), "pet", "The code name of the pet to check.", def: "Pet")
+                .AddParam(typeof(string), "pet", "The code name of the pet to check.", autoComplete: "Pet")
                 .Create(),
             FunctionMetadata.Build("PetsWithBuff", typeof(double), "Get the number of currently active pets that have the specified buff.", false)
-                .AddParam(typeof(string), "pet", "The code name of the pet to check.", def: "Pet")
-                .AddParam(typeof(string), "spell", "The code name of the buff spell or effect to check.", def: "Spell")
+                .AddParam(typeof(string), "pet", "The code name of the pet to check.", autoComplete: "Pet")
+                .AddParam(typeof(string), "spell", "The code name of the buff spell or effect to check.", autoComplete: "Spell")
                 .Create(),
             FunctionMetadata.Build("LearnedValueAverage", typeof(double), "Get the average for a learned value defined in the rotation. If no values have been seen yet, returns the defined default value, or 0 if there is no default.", false)
                 .AddParam(typeof(string), "name", desc: "The code name of the learned value to get.")
