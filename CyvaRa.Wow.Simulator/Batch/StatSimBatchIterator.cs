@@ -429,7 +429,9 @@ namespace CyvaRa.Wow.Simulator.Batch
                 }
 
                 var tuple = Tuple.Create(new Dictionary<WowStats, double>(combo), ilvl);
-                if (IsValidCombo(tuple.Item1, ilvl, tried))
+                // Ratio mode dedupes in IsValidCombo; other modes dedupe the drawn values here.
+                if (IsValidCombo(tuple.Item1, ilvl, tried)
+                    && (_parameters.StatMode == SimBatchStatModes.Ratio || tried.Add(ilvl + "," + string.Join(",", combo.OrderBy(x => x.Key)))))
                 {
                     if (_parameters.StatMode == SimBatchStatModes.Ratio)
                     {

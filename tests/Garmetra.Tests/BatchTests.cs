@@ -164,6 +164,21 @@ namespace Garmetra.Tests
       Assert.All(run.Rows("Iterations"), x => Assert.Equal("10", x));
     }
 
+    // Ten random draws from the four combinations run each combination once.
+    [Fact]
+    public async Task RandomStatBatchRunsEachCombinationOnce()
+    {
+      var report = Report("stats");
+      report["RunSetup"]["Setup"]["BatchParameters"]["StatSampleMode"] = "Random";
+      report["RunSetup"]["Setup"]["BatchParameters"]["StatSampleCount"] = 10;
+
+      var run = await RunBatchAsync(report);
+
+      Assert.Equal("Completed", (string)run.Report["Status"]);
+      Assert.Equal(new[] { "False|0|0", "False|0|600", "False|600|0", "False|600|600", "True|390|390" },
+        run.Rows("Reference", "GearCriticalStrike", "GearVersatility").OrderBy(x => x));
+    }
+
     [Fact]
     public async Task RotationParameterBatchRunsEveryValue()
     {
