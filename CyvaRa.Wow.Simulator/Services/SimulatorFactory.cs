@@ -16,6 +16,7 @@ namespace CyvaRa.Wow.Simulator.Services
 		private readonly LruCache<WowSimulatorWrapper> _simCache = new LruCache<WowSimulatorWrapper>(5);
 
 		private ParserContext _parserContext;
+		private string _parserContextVersion;
 
 		public SimulatorFactory()
 		{
@@ -28,14 +29,15 @@ namespace CyvaRa.Wow.Simulator.Services
 			InitializePlayer(charComplete, parameters, payload);
 			string cacheKey = ToSimulatorKey(charComplete, parameters);
 
-			// The cache is only read when item level changes are allowed; otherwise a fresh
-			// wrapper is built every time and still added, so the cache holds at most five
-			// wrappers keyed by the simulator key.
+			// The cache is only read and filled when item level changes are allowed; otherwise a
+			// fresh wrapper is built every time, so the cache holds at most five wrappers keyed by
+			// the simulator key, all built with item level changes.
 			if (!allowIlvlChanges || !_simCache.TryGet(cacheKey, out WowSimulatorWrapper ret))
 			{
 				PlayerMetadata mechanics = LoadMechanics(charComplete, parameters, payload);
 				ret = CreateSimulators(charComplete, mechanics, parameters, dataProvider, allowIlvlChanges);
-				_simCache.Add(cacheKey, ret);
+				if (allowIlvlChanges)
+					_simCache.Add(cacheKey, ret);
 			}
 
 			// These settings are copied on every call, including cache hits, because they are left
@@ -230,10 +232,11 @@ namespace CyvaRa.Wow.Simulator.Services
 
 			RandomXorShift128Plus rng = new RandomXorShift128Plus();
 
-			// The parser context is built once from the mechanics of the first simulator created
-			// and kept for every later one, even when a later call passes different mechanics.
-			if (_parserContext == null)
+			// The parser context is built from the mechanics of the first simulator of a version
+			// and kept for every later one of that version; another version builds its own.
+			if (_parserContext == null || _parserContextVersion != parameters.Version)
 			{
+				_parserContextVersion = parameters.Version;
 				_parserContext = new ParserContext();
 				_parserContext.Initialize();
 				_parserContext.HasCache = true;
@@ -306,7 +309,7 @@ namespace CyvaRa.Wow.Simulator.Services
 
 			if (profileOptions.Potion == PotionTypes.Best)
 			{
-				ret.Spells.AddRange(mechanics.Spells.Where(x => x.Category == SpellCategories.Consumable && x.Name.Contains("Potion")));
+				ret.Spells.AddRange(mechanics.Spells.Where(x => x.Category == SpellCategories.Consumable && x.Name.Contains("Potion") && !ret.Spells.Contains(x)));
 			}
 			else if (profileOptions.Potion != PotionTypes.None)
 			{

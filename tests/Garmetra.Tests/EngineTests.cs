@@ -125,6 +125,24 @@ namespace Garmetra.Tests
       Assert.InRange(changed.Dps, first.Dps - bound, first.Dps + bound);
     }
 
+    // A batch over versions runs them on one factory, as ExecuteSimBatchIterator does; each version compiles against its own
+    // mechanics, here a second one with a higher base intellect.
+    [Fact]
+    public void EachVersionOnOneFactoryRunsOnItsOwnMechanics()
+    {
+      var factory = new SimulatorFactory();
+      var first = Create(null, factory).Simulate(CancellationToken.None);
+      var stronger = Create((report, payload) =>
+      {
+        var mechanics = JsonUtility.Clone(payload.Mechanics["sample"]);
+        mechanics.Lookups[0].Data["Intellect"] = "3000";
+        payload.Mechanics["stronger"] = mechanics;
+        report.RunSetup.Setup.Parameters.Version = "stronger";
+      }, factory).Simulate(CancellationToken.None);
+
+      Assert.True(stronger.Dps > first.Dps * 1.2);
+    }
+
     private static T ReadData<T>(params string[] path)
     {
       return JsonUtility.DeserializeObject<T>(File.ReadAllText(Path.Combine(StandIn.Data, Path.Combine(path))));
@@ -141,7 +159,7 @@ namespace Garmetra.Tests
     }
 
     // The report, its payload as the web service fills it, the worker's provider and the wrapper.
-    private static WowSimulatorWrapper Create(Action<SimReport, SimPayload> change)
+    private static WowSimulatorWrapper Create(Action<SimReport, SimPayload> change, SimulatorFactory factory = null)
     {
       var report = ReadData<SimReport>("sample-report.json");
       var payload = new SimPayload
@@ -170,7 +188,7 @@ namespace Garmetra.Tests
       {
         wowParams.AllyItemLevel = charComplete.AverageItemLevel();
       }
-      return new SimulatorFactory().Create(charComplete, wowParams, payload, provider);
+      return (factory ?? new SimulatorFactory()).Create(charComplete, wowParams, payload, provider);
     }
 
     private static SimResult Run(Action<SimReport, SimPayload> change = null)
