@@ -93,13 +93,12 @@ namespace CyvaRa.Wow
         /// </summary>
         public void Validate(SubSpecs subspec)
         {
-            // SetDefaultSecondary dereferences SecondaryStats, so this runs before the null check
-            // below. A null dictionary with HasSecondary false will throw here.
-            if (!HasSecondary)
-                SetDefaultSecondary();
-
+            // SetDefaultSecondary dereferences SecondaryStats, so the null check comes first.
             if (SecondaryStats == null)
                 SecondaryStats = new Dictionary<WowStats, int>();
+
+            if (!HasSecondary)
+                SetDefaultSecondary();
 
             // The weights are treated as percentages. Any set without four entries, or whose total
             // is not 100, is replaced with an equal 25 split.

@@ -127,7 +127,7 @@ namespace CyvaRa.Wow {
                 var lockedSlots = Items.Keys.ToList ();
                 // All lookups happen before any removal, so items[i] always belongs to
                 // lockedSlots[i].
-                var items = lockedSlots.Select (x => dataRepo.Item (Items[x], player.Level, player.SubSpec)).ToArray ();
+                var items = lockedSlots.Select (x => dataRepo.Item (Items[x], player?.Level ?? 120, player?.SubSpec ?? SubSpecs.None)).ToArray ();
                 for (var i = 0; i < lockedSlots.Count (); i++) {
                     var slot = lockedSlots[i];
                     var item = items[i];

@@ -760,8 +760,8 @@ namespace CyvaRa.Wow.Simulator.Input
 				if(SaveForAoe)
 				{
 					str.Append(PadHelper($"\nSave for AoE", padding + 2));
-					str.Append(PadHelper($"\ntargets {AoeCount.ToString(nameof(AoeCount), isSingleLineCondition: false)}", padding + 4));
-					str.Append(PadHelper($"\nradius {AoeRadiusYd.ToString(nameof(AoeRadiusYd), isSingleLineCondition: false)}", padding + 4));
+					str.Append(PadHelper($"\ntargets {AoeCount?.ToString(nameof(AoeCount), isSingleLineCondition: false)}", padding + 4));
+					str.Append(PadHelper($"\nradius {AoeRadiusYd?.ToString(nameof(AoeRadiusYd), isSingleLineCondition: false)}", padding + 4));
 				}
 
 				if (EstimatedCooldownSec != null)

@@ -122,7 +122,7 @@ namespace CyvaRa.Wow.Classic
                 {
                     var slots = Items.Keys.ToList();
                     // Slots are copied first because entries are removed from Items while looping.
-                    var items = slots.Select(x => dataRepo.Item(Items[x], player.Level, player.SubSpec)).ToArray();
+                    var items = slots.Select(x => dataRepo.Item(Items[x], player?.Level ?? ClassicWowConstants.PlayerLevel, player?.SubSpec ?? SubSpecs.None)).ToArray();
 
                     for (var i = 0; i < slots.Count; ++i)
                     {
