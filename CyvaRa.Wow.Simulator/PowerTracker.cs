@@ -565,9 +565,10 @@ namespace CyvaRa.Wow.Simulator
                         rune.CooldownRemainingMs = 0;
                         _runesRechargingCount--;
                         _powerCurrent++;
-                        // A depleted rune starts with the overshoot as its offset (runeCdMs is
-                        // zero or negative here), so time already spent past zero counts toward
-                        // its cooldown.
+                        // A depleted rune starts with what this rune had left before the tick
+                        // (runeCdMs) on top of a full cooldown; the next pass takes this tick's
+                        // reduction off it too, so the time spent past zero counts toward its
+                        // cooldown.
                         if (StartDepletedRune(readyAtTimeMs, runeCdMs) == false)
                         {
                             if (_sim.IsReportEnabled)
